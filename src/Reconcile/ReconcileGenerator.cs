@@ -97,7 +97,7 @@ namespace Welririx.Billing.BatchProcesses.Reconcile
                 var reconcileRun = this.GetClonedReconcileRun(completedTask.Context.User);
                 reconcileRun.AccountsReconciled = this.RunStatus.AccountsReconciled;
                 
-                var task = new PostReconcileTask(reconcileRun);  
+                var task = new PostReconcileTask(reconcileRun) { Context = completedTask.Context };
                 e.Worker.InvokeTask(task);
             }
 

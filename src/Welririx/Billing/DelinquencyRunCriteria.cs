@@ -1,7 +1,6 @@
 namespace Welririx.Billing
 {
     using System;
-    using BatchProcess;
     using Core;
     using Core.BatchProcessing;
 

@@ -1,0 +1,115 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using Welririx.Billing;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+
+namespace Welririx.Platform.Components
+{
+    /// <summary>
+    /// A billing account (BILLING.ACCOUNT). Its credits are the unapplied amounts of its account
+    /// transactions (BILLING.ACCTTRAN.UNAPPLIEDAMT).
+    /// </summary>
+    public class Account : Component, IAccount
+    {
+        public Account(IAccessUser user) : base(user)
+        {
+        }
+
+        public int AccountKey { get; set; }
+        public string Number { get; private set; }
+
+        public bool HasCredits
+        {
+            get
+            {
+                return Converter.ConvertToDecimal(Scalar("SELECT SUM(UNAPPLIEDAMT) FROM BILLING.ACCTTRAN WHERE ACCOUNTKEY = @Key AND UNAPPLIEDAMT > 0", P("Key", AccountKey))) > 0;
+            }
+        }
+
+        public Result LoadByKey()
+        {
+            var row = QueryRow("SELECT * FROM BILLING.ACCOUNT WHERE ACCOUNTKEY = @Key", P("Key", AccountKey));
+            if (row == null)
+                return new Result(this, 1, ResultSeverity.Error, "Account " + AccountKey + " does not exist");
+            Fill(row);
+            return Result.Success;
+        }
+
+        internal void Fill(DataRow row)
+        {
+            AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
+            Number = Converter.CastToString(row["ACCOUNTNUMBER"]);
+        }
+
+        /// <summary>
+        /// Applies the account's credits to its open items, oldest first: unpaid bills, one-off
+        /// charges, positive adjustments and deposit charges. What is covered in full is marked paid.
+        /// </summary>
+        public Result ReconcileAccount(DateTime reconcileDate)
+        {
+            var provider = Provider;
+            var result = provider.BeginTransaction("ReconcileAccount");
+            if (result.HasFailed)
+                return result;
+            try
+            {
+                var credits = Query("SELECT TRANNO, UNAPPLIEDAMT FROM BILLING.ACCTTRAN WHERE ACCOUNTKEY = @Key AND UNAPPLIEDAMT > 0 ORDER BY TRANDATE, TRANNO", P("Key", AccountKey));
+                var items = Query(
+                    "SELECT 'BILL' AS KIND, BILLKEY AS ITEMKEY, DUEDATE AS ITEMDATE, BALANCE AS OPENAMT FROM BILLING.BILL WHERE ACCOUNTKEY = @Key AND UPPER(PAIDSTAT) = 'N' AND BALANCE > 0 " +
+                    "UNION ALL SELECT 'ONEOFFCHARGE', ONEOFFCHARGEKEY, CHARGEDATE, AMOUNT - AMOUNTPAID FROM BILLING.ONEOFFCHARGE WHERE ACCOUNTKEY = @Key AND UPPER(FULLYPAIDSTAT) = 'N' " +
+                    "UNION ALL SELECT 'ADJUSTMENT', ADJUSTMENTKEY, ADJDATE, AMOUNT - AMOUNTPAID FROM BILLING.ADJUSTMENT WHERE ACCOUNTKEY = @Key AND UPPER(FULLYPAIDSTAT) = 'N' AND AMOUNT > 0 " +
+                    "UNION ALL SELECT 'DEPOSITCHARGE', DEPOSITCHARGEKEY, CHARGEDATE, AMOUNT - AMOUNTPAID FROM BILLING.DEPOSITCHARGE WHERE ACCOUNTKEY = @Key AND UPPER(FULLYPAIDSTAT) = 'N' " +
+                    "ORDER BY ITEMDATE, KIND, ITEMKEY", P("Key", AccountKey));
+
+                int creditIndex = 0;
+                decimal creditLeft = credits.Rows.Count > 0 ? Converter.ConvertToDecimal(credits.Rows[0]["UNAPPLIEDAMT"]) : 0;
+                foreach (DataRow item in items.Rows)
+                {
+                    decimal open = Converter.ConvertToDecimal(item["OPENAMT"]);
+                    while (open > 0 && creditIndex < credits.Rows.Count)
+                    {
+                        decimal applied = Math.Min(open, creditLeft);
+                        open -= applied;
+                        creditLeft -= applied;
+                        ApplyToItem(Converter.CastToString(item["KIND"]), Converter.CastToInt(item["ITEMKEY"]), applied, open == 0);
+                        if (creditLeft == 0)
+                        {
+                            SetUnapplied(credits.Rows[creditIndex], 0);
+                            creditIndex++;
+                            creditLeft = creditIndex < credits.Rows.Count ? Converter.ConvertToDecimal(credits.Rows[creditIndex]["UNAPPLIEDAMT"]) : 0;
+                        }
+                    }
+                    if (creditIndex >= credits.Rows.Count)
+                        break;
+                }
+                if (creditIndex < credits.Rows.Count)
+                    SetUnapplied(credits.Rows[creditIndex], creditLeft);
+
+                return provider.Commit("ReconcileAccount");
+            }
+            catch (Exception e)
+            {
+                provider.Rollback("ReconcileAccount");
+                return new Result(this, 2, ResultSeverity.Error, "Reconcile of account " + AccountKey + " failed", e);
+            }
+        }
+
+        private void SetUnapplied(DataRow credit, decimal amount)
+        {
+            Execute("UPDATE BILLING.ACCTTRAN SET UNAPPLIEDAMT = @Amount WHERE TRANNO = @TranNo", P("Amount", amount), P("TranNo", credit["TRANNO"]));
+        }
+
+        private void ApplyToItem(string kind, int key, decimal amount, bool covered)
+        {
+            if (kind == "BILL")
+                Execute("UPDATE BILLING.BILL SET BALANCE = BALANCE - @Amount, PAIDSTAT = @Paid WHERE BILLKEY = @ItemKey",
+                    P("Amount", amount), P("Paid", covered ? "Y" : "N"), P("ItemKey", key));
+            else
+                Execute("UPDATE BILLING." + kind + " SET AMOUNTPAID = AMOUNTPAID + @Amount, FULLYPAIDSTAT = @Paid WHERE " + kind + "KEY = @ItemKey",
+                    P("Amount", amount), P("Paid", covered ? "Y" : "N"), P("ItemKey", key));
+        }
+    }
+}

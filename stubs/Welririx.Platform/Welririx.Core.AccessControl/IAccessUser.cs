@@ -1,0 +1,15 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using Welririx.Core.Data;
+
+namespace Welririx.Core.AccessControl
+{
+    /// <summary>The signed-in user a process runs as, with its database provider.</summary>
+    public interface IAccessUser
+    {
+        string UserName { get; }
+        CDBProvider UsersDefaultProvider { get; }
+        Welririx.Core.Business.ComponentBatchFlags BatchFlags { get; set; }
+        CDBProvider GetProvider();
+        bool HasPurchasedServerLicense(string licenseName);
+    }
+}

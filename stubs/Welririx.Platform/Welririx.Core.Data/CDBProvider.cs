@@ -1,0 +1,191 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using MySqlConnector;
+using Welririx.Core.Business;
+
+namespace Welririx.Core.Data
+{
+    /// <summary>
+    /// A connection to the database (MariaDB in Oracle mode, through MySqlConnector). Outside a
+    /// transaction every statement takes a pooled connection of its own; BeginTransaction holds
+    /// one connection until the outermost named transaction commits or rolls back.
+    /// </summary>
+    public class CDBProvider
+    {
+        private readonly object _sync = new object();
+        private MySqlConnection _connection;
+        private MySqlTransaction _transaction;
+        private readonly Stack<string> _transactionNames = new Stack<string>();
+
+        public CDBProvider(string connectionString)
+        {
+            ConnectionString = connectionString;
+            Dialect = new Provider.Dialect.Dialect();
+        }
+
+        public string ConnectionString { get; private set; }
+        public Provider.Dialect.Dialect Dialect { get; private set; }
+        public PlatformVendor PlatformVendor { get { return PlatformVendor.Oracle; } }
+        public bool IsSQLServer { get { return false; } }
+        public bool IsOracle { get { return true; } }
+        public bool InTransaction { get { return _transaction != null; } }
+
+        public object Clone()
+        {
+            return new CDBProvider(ConnectionString);
+        }
+
+        public Result BeginTransaction(string name)
+        {
+            lock (_sync)
+            {
+                try
+                {
+                    if (_transaction == null)
+                    {
+                        _connection = new MySqlConnection(ConnectionString);
+                        _connection.Open();
+                        _transaction = _connection.BeginTransaction();
+                    }
+                    _transactionNames.Push(name);
+                    return Result.Success;
+                }
+                catch (Exception e)
+                {
+                    CloseTransaction();
+                    return new Result(this, 1, ResultSeverity.Error, "BeginTransaction " + name, e);
+                }
+            }
+        }
+
+        public Result Commit(string name)
+        {
+            return EndTransaction(name, true);
+        }
+
+        public Result Rollback(string name)
+        {
+            return EndTransaction(name, false);
+        }
+
+        private Result EndTransaction(string name, bool commit)
+        {
+            lock (_sync)
+            {
+                if (_transaction == null)
+                    return new Result(this, 2, ResultSeverity.Error, "No transaction is open for " + name);
+                try
+                {
+                    if (!commit)
+                    {
+                        _transaction.Rollback();
+                        CloseTransaction();
+                        return Result.Success;
+                    }
+                    _transactionNames.Pop();
+                    if (_transactionNames.Count == 0)
+                    {
+                        _transaction.Commit();
+                        CloseTransaction();
+                    }
+                    return Result.Success;
+                }
+                catch (Exception e)
+                {
+                    CloseTransaction();
+                    return new Result(this, 3, ResultSeverity.Error, (commit ? "Commit " : "Rollback ") + name, e);
+                }
+            }
+        }
+
+        private void CloseTransaction()
+        {
+            _transactionNames.Clear();
+            if (_transaction != null) _transaction.Dispose();
+            if (_connection != null) _connection.Dispose();
+            _transaction = null;
+            _connection = null;
+        }
+
+        /// <summary>Runs work on a command for the SQL, inside the open transaction if there is one.</summary>
+        public T Run<T>(string sql, IEnumerable<DBParameter> parameters, Func<MySqlCommand, T> work)
+        {
+            lock (_sync)
+            {
+                MySqlConnection connection = _connection;
+                bool own = connection == null;
+                if (own)
+                {
+                    connection = new MySqlConnection(ConnectionString);
+                    connection.Open();
+                }
+                try
+                {
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = sql;
+                        command.Transaction = _transaction;
+                        if (parameters != null)
+                        {
+                            foreach (var p in parameters)
+                            {
+                                var name = p.Name.StartsWith("@") || p.Name.StartsWith(":") ? p.Name.Substring(1) : p.Name;
+                                var parameter = command.Parameters.AddWithValue("@" + name, NullDefault.ToDb(p.Value));
+                                parameter.Direction = p.Direction;
+                            }
+                        }
+                        return work(command);
+                    }
+                }
+                finally
+                {
+                    if (own) connection.Dispose();
+                }
+            }
+        }
+
+        public DataTable Query(string sql, IEnumerable<DBParameter> parameters)
+        {
+            return Run(sql, parameters, command =>
+            {
+                var table = new DataTable();
+                using (var reader = command.ExecuteReader())
+                {
+                    table.Load(reader);
+                }
+                return table;
+            });
+        }
+
+        public DataSet QuerySet(string sql, IEnumerable<DBParameter> parameters)
+        {
+            return Run(sql, parameters, command =>
+            {
+                var set = new DataSet();
+                using (var reader = command.ExecuteReader())
+                {
+                    do
+                    {
+                        var table = new DataTable("Table" + (set.Tables.Count == 0 ? "" : set.Tables.Count.ToString()));
+                        table.Load(reader);
+                        set.Tables.Add(table);
+                    }
+                    while (!reader.IsClosed && reader.NextResult());
+                }
+                return set;
+            });
+        }
+
+        public int Execute(string sql, IEnumerable<DBParameter> parameters)
+        {
+            return Run(sql, parameters, command => command.ExecuteNonQuery());
+        }
+
+        public object Scalar(string sql, IEnumerable<DBParameter> parameters)
+        {
+            return Run(sql, parameters, command => command.ExecuteScalar());
+        }
+    }
+}

@@ -1,0 +1,32 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Data;
+
+namespace Welririx.Core.Data
+{
+    /// <summary>A named SQL parameter, written @Name in the SQL text.</summary>
+    public class DBParameter
+    {
+        public DBParameter(string name, DbType dbType)
+            : this(name, DBNull.Value, dbType)
+        {
+        }
+
+        public DBParameter(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public DBParameter(string name, object value, DbType dbType)
+            : this(name, value)
+        {
+            DbType = dbType;
+        }
+
+        public string Name { get; set; }
+        public object Value { get; set; }
+        public DbType? DbType { get; set; }
+        public ParameterDirection Direction { get; set; } = ParameterDirection.Input;
+    }
+}

@@ -1,0 +1,30 @@
+using System.IO;
+using Host;
+using Xunit;
+
+namespace Tests
+{
+    public class ReconcileTests
+    {
+        [Fact]
+        public void ReconcileRunAppliesCreditsToOpenBillsOldestFirstAndClosesTheRun()
+        {
+            Db.Exec(@"DELETE FROM BILLING.ACCOUNT; DELETE FROM BILLING.BILL; DELETE FROM BILLING.ACCTTRAN; DELETE FROM BILLING.RECONCILERUN;
+INSERT INTO BILLING.ACCOUNT (ACCOUNTKEY, ACCOUNTNUMBER, CREDITFLAG) VALUES (1,'A-1','Y'),(2,'A-2','Y'),(3,'A-3','N');
+INSERT INTO BILLING.BILL (BILLKEY, ACCOUNTKEY, BILLDATE, DUEDATE, TOTALAMT, BALANCE, PAIDSTAT) VALUES
+ (11,1,'2026-10-01','2026-10-21',50,50,'N'),(21,2,'2026-09-01','2026-09-21',40,40,'N'),(22,2,'2026-10-01','2026-10-21',40,40,'N');
+INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, TRANDATE, TRANAMT, UNAPPLIEDAMT) VALUES (1,'2026-10-15',-50,50),(2,'2026-10-15',-60,60);
+INSERT INTO BILLING.RECONCILERUN (RECONCILERUNKEY, SCHEDULEKEY, COMMITNUMBER) VALUES (7, 1, 1);");
+
+            var result = Jobs.Reconcile(Db.User(), 7, 2, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal("Y", Db.Text("SELECT PAIDSTAT FROM BILLING.BILL WHERE BILLKEY = 11"));
+            Assert.Equal("Y", Db.Text("SELECT PAIDSTAT FROM BILLING.BILL WHERE BILLKEY = 21"));
+            Assert.Equal(20m, Db.Decimal("SELECT BALANCE FROM BILLING.BILL WHERE BILLKEY = 22"));
+            Assert.Equal(0m, Db.Decimal("SELECT SUM(UNAPPLIEDAMT) FROM BILLING.ACCTTRAN"));
+            Assert.Equal("N", Db.Text("SELECT CREDITFLAG FROM BILLING.ACCOUNT WHERE ACCOUNTKEY = 2"));
+            Assert.Equal("2|2|N", Db.Text("SELECT TOTALACCOUNTS || '|' || ACCOUNTSRECONCILED || '|' || ISPROCESSING FROM BILLING.RECONCILERUN WHERE RECONCILERUNKEY = 7"));
+        }
+    }
+}
