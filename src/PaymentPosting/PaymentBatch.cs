@@ -1,6 +1,5 @@
 using System;
 
-using Welririx.Resources;
 
 namespace Welririx.Billing.BatchProcesses.PaymentPosting {
 	/// <summary>

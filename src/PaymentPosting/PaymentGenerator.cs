@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Welririx.Core;
-using Welririx.Core.Framework;
 
 using Welririx.Core.AccessControl;
 using Welririx.Core.BatchManager;
@@ -10,17 +9,10 @@ using Welririx.Core.BatchManager.Generation;
 using Welririx.Core.BatchManager.Generation.States;
 using Welririx.Core.BatchManager.BatchTasks;
 using Welririx.Core.Business;
-using Welririx.Core.Configuration;
 using Welririx.Core.Data;
 using Welririx.Core.Scheduling;
 
-using Welririx.Billing.Generation.States;
-using Welririx.Resources;
-using Welririx.Billing.Payment;
-using Welririx.Billing.Payment.Default;
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.Scripting.ModuleFormulaScripts;
-using Welririx.Billing.Payment.GeneratorTasks;
 using Welririx.Billing.BatchProcesses.PaymentPosting.Tasks;
 
 namespace Welririx.Billing.BatchProcesses.PaymentPosting {

@@ -45,12 +45,25 @@ namespace Welririx.Core
             return NewComponent<T>(user);
         }
 
+        /// <summary>
+        /// The component of that name: a class of that full name, or else the component of the
+        /// business interface the name stands for (Welririx.Billing.PaymentBatch: IPaymentBatch).
+        /// </summary>
         public static object NewComponent(string typeName, IAccessUser user)
         {
-            var type = Assemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
+            var type = FindType(typeName);
+            int dot = typeName.LastIndexOf('.');
+            var contract = type == null ? FindType(typeName.Substring(0, dot + 1) + "I" + typeName.Substring(dot + 1)) : null;
+            if (contract != null && contract.IsInterface)
+                type = Implementations.GetOrAdd(contract, FindImplementation);
             if (type == null)
                 throw new TypeLoadException("No component " + typeName);
             return Create(type, user);
+        }
+
+        private static Type FindType(string typeName)
+        {
+            return Assemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
         }
 
         private static object Create(Type type, IAccessUser user)

@@ -1,0 +1,18 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using Welririx.Core;
+using Welririx.Core.Business;
+using Welririx.Core.Scheduling;
+
+namespace Welririx.Billing
+{
+    /// <summary>A payment batch (BILLING.PAYMENTBATCH) and its payments (BILLING.PAYMENT).</summary>
+    public interface IPaymentBatch : IComponent
+    {
+        int BatchKey { get; set; }
+        Schedule ScheduleId { get; }
+        IPaymentCollection Payments { get; }
+        Result LoadByKey();
+        Result Post(DateTime postDate, int runKey);
+    }
+}
