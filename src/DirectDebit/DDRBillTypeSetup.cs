@@ -1,7 +1,6 @@
 using System;
 
 using Welririx.Core;
-using Welririx.Core.Persistence;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Text;
 
-using Welririx.Core.Persistence;
+using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 

@@ -1,6 +1,5 @@
 using Welririx.Core;
 using Welririx.Core.Business;
-using Welririx.Core.Persistence;
 using Welririx.Core.AccessControl;
 
 namespace Welririx.Billing.BatchProcesses.DirectDebit

@@ -9,7 +9,6 @@ using Welririx.Core.Data;
 using Welririx.Core.Data.Provider.Dialect;
 using Welririx.Core.Security;
 using Welririx.Core.BatchProcessing;
-using Welririx.Core.Windows.Security;
 using Welririx.Core.AccessControl;
 using Welririx.Billing.BillingCommon;
 

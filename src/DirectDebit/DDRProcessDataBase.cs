@@ -6,30 +6,18 @@ using System.Linq;
 using System.Text;
 using System.Collections;
 using Welririx.Core;
-using Welririx.Core.Threading;
 using Welririx.Core.Business;
 using Welririx.Core.Security;
 using Welririx.Core.AccessControl;
-using Welririx.Core.Background;
-using Welririx.Core.Configuration;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;
-using Welririx.Core.Services;
-using Welririx.Core.ProcessScheduler;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.BatchManager;
 using Welririx.Core.BatchManager.Generation;
 using Welririx.CDBProcsLib;
 using Welririx.Core.Data.Provider;
 using Welririx.Core.Data.Provider.Dialect;
-using Welririx.Symphony.SystemArchitect.SADLibrary;
 using Welririx.Billing;
-using Welririx.Customer;
-using Welririx.Taxonomy;
-using Welririx.ServiceSuite;
-using Welririx.Resources.CSR;
-using Welririx.Internal;
-using Welririx.Internal.Billing;
 
 namespace Welririx.Billing.BatchProcesses.DirectDebit
 {

@@ -1,10 +1,3 @@
-using Logging = Welririx.Core.Logging;
-
-using RateTableCommon;
-using BatchProcessCommon;
-using BillingQueries;
-using BillSuppCommon;
-
 namespace Welririx.Billing.BatchProcesses.DirectDebit
 {
     /// <summary>

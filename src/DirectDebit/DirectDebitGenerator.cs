@@ -12,8 +12,6 @@ using Welririx.Core.BatchManager.Generation;
 using Welririx.Core.BatchManager.Generation.Context;
 using Welririx.Billing.BatchProcesses.DirectDebit.States;
 using Welririx.Billing.BatchProcesses.DirectDebit.Tasks;
-using Welririx.Core.UtilityServices;
-using Welririx.Core.Logging;
 using Welririx.Billing.BillingCommon;
 
 namespace Welririx.Billing.BatchProcesses.DirectDebit

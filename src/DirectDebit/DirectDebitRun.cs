@@ -69,12 +69,15 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 
         /// <summary>
         /// Flag values, so one run can record several phases, for example Run | Output = 9.
+        /// The loads name a fresh run Create and a re-run SelectBill.
         /// </summary>
         public enum DirectDebitRunPhases
         {
             None = 0,
             Run = 1,
+            Create = 1,
             ReRun = 2,
+            SelectBill = 2,
             ReCalculate = 4,
             Output = 8
         }

@@ -20,6 +20,7 @@ namespace Welririx.Platform.Components
 
         public int AccountKey { get; set; }
         public string Number { get; private set; }
+        public bool IsLoaded { get; private set; }
 
         public bool HasCredits
         {
@@ -35,6 +36,7 @@ namespace Welririx.Platform.Components
             if (row == null)
                 return new Result(this, 1, ResultSeverity.Error, "Account " + AccountKey + " does not exist");
             Fill(row);
+            IsLoaded = true;
             return Result.Success;
         }
 

@@ -55,6 +55,12 @@ namespace Welririx.Billing.BillingCommon
             }
         }
 
+        /// <summary>Stores an exception message for the key under the object's name.</summary>
+        public static Result Save(int key, string message, string objectName, int processKey, IAccessUser user, UserExceptionProcessType processType, int scheduleKey)
+        {
+            return Save(key, new Result(objectName, 0, ResultSeverity.Warning, message), objectName, processKey, user, processType, scheduleKey);
+        }
+
         private static string SourceName(object source)
         {
             return source == null ? "" : source as string ?? source.GetType().Name;

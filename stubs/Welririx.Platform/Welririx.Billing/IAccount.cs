@@ -10,6 +10,7 @@ namespace Welririx.Billing
     {
         int AccountKey { get; set; }
         string Number { get; }
+        bool IsLoaded { get; }
         bool HasCredits { get; }
         Result LoadByKey();
         Result ReconcileAccount(DateTime reconcileDate);

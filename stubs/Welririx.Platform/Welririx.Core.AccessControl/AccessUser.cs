@@ -8,7 +8,7 @@ namespace Welririx.Core.AccessControl
     /// The access user: a name and a provider of its own. It is also a component, so batch flags
     /// can be set on it. No server licence is ever purchased here: every licence check refuses.
     /// </summary>
-    public class AccessUser : IAccessUser, IComponent
+    public class AccessUser : IAccessUser, IComponent, IReadOnlyComponent
     {
         public AccessUser(CDBProvider provider, string userName)
         {
@@ -16,7 +16,7 @@ namespace Welririx.Core.AccessControl
             UserName = userName;
         }
 
-        public string UserName { get; private set; }
+        public string UserName { get; set; }
         public CDBProvider UsersDefaultProvider { get; private set; }
         public ComponentBatchFlags BatchFlags { get; set; }
         public IAccessUser UserInfo { get { return this; } set { } }
@@ -29,6 +29,35 @@ namespace Welririx.Core.AccessControl
         public bool HasPurchasedServerLicense(string licenseName)
         {
             return false;
+        }
+
+        /// <summary>The employee the user signs as: the user name is the employee ID.</summary>
+        public Employee Employee { get { return new Employee(UserName); } }
+
+        public Result BeginTransaction(string name)
+        {
+            return UsersDefaultProvider.BeginTransaction(name);
+        }
+
+        public Result CommitTransaction(string name)
+        {
+            return UsersDefaultProvider.Commit(name);
+        }
+
+        public Result RollBackTransaction(string name)
+        {
+            return UsersDefaultProvider.Rollback(name);
+        }
+
+        /// <summary>The user exists as soon as it has a name and a provider.</summary>
+        public Result Load()
+        {
+            return string.IsNullOrEmpty(UserName) ? new Result(this, 1, ResultSeverity.Error, "No user name") : Result.Success;
+        }
+
+        public Result Login(System.Security.Principal.WindowsIdentity identity)
+        {
+            return Result.Success;
         }
     }
 }

@@ -7,5 +7,8 @@ namespace Welririx.Core.BatchManager.BatchTasks
     public interface IOrderedBatchTask : IBatchTask
     {
         List<IOrderedBatchTask> Successors { get; }
+
+        /// <summary>Raised by the task while it works, when it has progress to report.</summary>
+        event System.EventHandler<BatchTaskProgressEventArgs> ProgressChanged;
     }
 }

@@ -41,7 +41,17 @@ namespace Welririx.Core.BatchManager.BatchTasks
 
         public virtual string Description { get { return GetType().Name; } }
 
+        public event EventHandler<BatchTaskProgressEventArgs> ProgressChanged;
+
         public abstract void Invoke();
+
+        /// <summary>Raises ProgressChanged for this task.</summary>
+        protected void InternalOnProgressChanged(object sender, BatchTaskProgressEventArgs e)
+        {
+            var handler = ProgressChanged;
+            if (handler != null)
+                handler(sender, e);
+        }
 
         /// <summary>Called by the worker before Invoke.</summary>
         public virtual void OnBeforeInvoke()

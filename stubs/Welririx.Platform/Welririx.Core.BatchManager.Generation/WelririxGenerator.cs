@@ -12,9 +12,10 @@ using Welririx.Core.Data;
 namespace Welririx.Core.BatchManager.Generation
 {
     /// <summary>
-    /// The batch manager. Generate runs three stages: PreGeneration (the state's startup chain),
-    /// Generation (the parallel chain, once per work package) and PostGeneration (the cleanup
-    /// chain). In each stage GetTasksToEnqueue gives the tasks to run; in the Generation stage it
+    /// The batch manager. Generate runs four stages: PreGeneration (the state's startup chain),
+    /// Retrieval (work the generator fetches itself, once per work package), Generation (the
+    /// parallel chain, once per work package) and PostGeneration (the cleanup chain). In each
+    /// stage GetTasksToEnqueue gives the tasks to run; in the Retrieval and Generation stages it
     /// is called again whenever a worker is free, until it returns null or an empty list. The
     /// tasks of one list that are nobody's successor go to the workers; each runs with its
     /// successors on one worker thread. Every task's result adds to LastInvocationResult.
@@ -55,6 +56,7 @@ namespace Welririx.Core.BatchManager.Generation
         public virtual void Generate()
         {
             RunStage(GeneratorStage.PreGeneration);
+            RunStage(GeneratorStage.Retrieval);
             RunStage(GeneratorStage.Generation);
             RunStage(GeneratorStage.PostGeneration);
         }
@@ -121,7 +123,8 @@ namespace Welririx.Core.BatchManager.Generation
 
         private void RunStage(GeneratorStage stage)
         {
-            int size = stage == GeneratorStage.Generation ? NumberOfWorkers : 1;
+            bool repeated = stage == GeneratorStage.Generation || stage == GeneratorStage.Retrieval;
+            int size = repeated ? NumberOfWorkers : 1;
             using (var pool = new WorkerPool(size))
             {
                 pool.TaskInvoked += HandleTaskInvoked;
@@ -139,7 +142,7 @@ namespace Welririx.Core.BatchManager.Generation
                     foreach (var task in tasks.Where(t => !successors.Contains(t)))
                         pool.EnqueueTask(task);
 
-                    if (stage != GeneratorStage.Generation)
+                    if (!repeated)
                         break;
                 }
                 pool.Stop();

@@ -3,24 +3,26 @@ using System;
 
 namespace Welririx.Core.Business
 {
-    /// <summary>The values that stand for "not set" in component properties (stored as NULL).</summary>
+    /// <summary>
+    /// The values that stand for "not set" in component properties. The int and decimal defaults
+    /// are 0 (callers count up from them and compare amounts with them) and are fields, as callers
+    /// pass them by reference.
+    /// </summary>
     public static class NullDefault
     {
-        public static int IntDefault { get { return int.MinValue; } }
+        public static int IntDefault = 0;
         public static long LongDefault { get { return long.MinValue; } }
-        public static decimal DecimalDefault { get { return decimal.MinValue; } }
+        public static decimal DecimalDefault = 0m;
         public static double DoubleDefault { get { return double.MinValue; } }
         public static DateTime DateTimeDefault { get { return DateTime.MinValue; } }
         public static string StringDefault { get { return string.Empty; } }
         public static bool BoolDefault { get { return false; } }
 
-        /// <summary>The value to store for a property: DBNull for a null default.</summary>
+        /// <summary>The value to store for a property: DBNull for a null default (ints and decimals are stored as they are).</summary>
         public static object ToDb(object value)
         {
             if (value == null) return DBNull.Value;
-            if (value is int i && i == IntDefault) return DBNull.Value;
             if (value is long l && l == LongDefault) return DBNull.Value;
-            if (value is decimal m && m == DecimalDefault) return DBNull.Value;
             if (value is double d && d == DoubleDefault) return DBNull.Value;
             if (value is DateTime t && t == DateTimeDefault) return DBNull.Value;
             if (value is Enum) return Convert.ToInt32(value);

@@ -27,6 +27,17 @@ namespace Welririx.Core.Data.Paging
 
         public bool HasMoreRecords { get { return _next < _all.Count; } }
 
+        /// <summary>The pages from the first on, MaxRecords items each (0 = all in one).</summary>
+        public IEnumerable<System.Collections.ICollection> Batches
+        {
+            get
+            {
+                int size = MaxRecords > 0 ? MaxRecords : System.Math.Max(1, _all.Count);
+                for (int i = 0; i < _all.Count; i += size)
+                    yield return _all.Skip(i).Take(size).ToList();
+            }
+        }
+
         public int GetTotalCount()
         {
             return _all.Count;

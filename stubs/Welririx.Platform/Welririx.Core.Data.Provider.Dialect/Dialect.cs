@@ -14,6 +14,28 @@ namespace Welririx.Core.Data.Provider.Dialect
             return RenderUpperFunction(expression);
         }
 
+        /// <summary>The condition "UPPER(expression) = value".</summary>
+        public string RenderUpperExpression(string expression, string value)
+        {
+            return RenderUpperFunction(expression) + " = " + value;
+        }
+
+        /// <summary>The condition "NVL(column, nullValue) op value": a null date counts as nullValue.</summary>
+        public string RenderNullDateExpression(string column, string nullValue, Welririx.Core.Data.ComparisonOperator comparison, string value)
+        {
+            string op;
+            switch (comparison)
+            {
+                case Welririx.Core.Data.ComparisonOperator.NotEquals: op = "<>"; break;
+                case Welririx.Core.Data.ComparisonOperator.GreaterThan: op = ">"; break;
+                case Welririx.Core.Data.ComparisonOperator.GreaterThanEqual: op = ">="; break;
+                case Welririx.Core.Data.ComparisonOperator.LessThan: op = "<"; break;
+                case Welririx.Core.Data.ComparisonOperator.LessThanEqual: op = "<="; break;
+                default: op = "="; break;
+            }
+            return "NVL(" + column + ", " + nullValue + ") " + op + " " + value;
+        }
+
         public string RenderCurrentDateFunction()
         {
             return "SYSDATE";

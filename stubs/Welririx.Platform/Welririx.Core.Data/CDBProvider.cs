@@ -183,6 +183,22 @@ namespace Welririx.Core.Data
             return Run(sql, parameters, command => command.ExecuteNonQuery());
         }
 
+        public Result ExecuteAScalarCall(string sql, out object value)
+        {
+            value = null;
+            try
+            {
+                value = Scalar(sql, null);
+                if (value == DBNull.Value)
+                    value = null;
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 4, ResultSeverity.Error, "SQL failed: " + sql, e);
+            }
+        }
+
         public object Scalar(string sql, IEnumerable<DBParameter> parameters)
         {
             return Run(sql, parameters, command => command.ExecuteScalar());

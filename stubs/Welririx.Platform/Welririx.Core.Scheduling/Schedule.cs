@@ -5,5 +5,8 @@ namespace Welririx.Core.Scheduling
     public class Schedule
     {
         public int ScheduleKey { get; set; }
+
+        /// <summary>The scheduler's task of the schedule (its condition holds the run's progress).</summary>
+        public Welririx.Core.BatchManager.ITask Task { get; set; }
     }
 }

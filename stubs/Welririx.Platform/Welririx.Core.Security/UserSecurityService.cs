@@ -20,5 +20,10 @@ namespace Welririx.Core.Security
                 if (_processUser == null) _processUser = value;
             }
         }
+
+        public static bool IsCurrentUserAvailable
+        {
+            get { return CurrentUser != null; }
+        }
     }
 }

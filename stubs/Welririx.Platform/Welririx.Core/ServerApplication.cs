@@ -20,6 +20,26 @@ namespace Welririx.Core
 
         public static SysConfig SysConfig { get; } = new SysConfig();
 
+        /// <summary>The server's configuration sections.</summary>
+        public static ConfigContext ConfigContext { get; } = new ConfigContext();
+
+        /// <summary>The server's localised strings.</summary>
+        public static StringResources Strings { get; } = new StringResources();
+
+        /// <summary>The provider of that name: the project's database (there is one).</summary>
+        public static Result GetProvider(string name, out Data.CDBProvider provider)
+        {
+            provider = new Data.CDBProvider(Data.ConnectionSettings.ConnectionString);
+            return Result.Success;
+        }
+
+        /// <summary>A new, still nameless user on the provider.</summary>
+        public static Result NewUserComponent(Data.CDBProvider provider, ref IAccessUser user)
+        {
+            user = new AccessUser(provider, null);
+            return Result.Success;
+        }
+
         public static DateTime GetDateNow()
         {
             return DateTime.Now;
@@ -49,7 +69,16 @@ namespace Welririx.Core
         {
             var type = Assemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
             if (type == null)
-                throw new TypeLoadException("No component " + typeName);
+            {
+                // A moniker such as "Welririx.Billing.Payment" names the component by its
+                // interface "Welririx.Billing.IPayment": create that interface's implementation.
+                int dot = typeName.LastIndexOf('.');
+                string interfaceName = typeName.Substring(0, dot + 1) + "I" + typeName.Substring(dot + 1);
+                var contract = Assemblies().Select(a => a.GetType(interfaceName, false)).FirstOrDefault(t => t != null && t.IsInterface);
+                if (contract == null)
+                    throw new TypeLoadException("No component " + typeName);
+                type = Implementations.GetOrAdd(contract, FindImplementation);
+            }
             return Create(type, user);
         }
 

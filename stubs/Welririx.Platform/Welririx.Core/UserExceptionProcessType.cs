@@ -9,6 +9,8 @@ namespace Welririx.Core
         RLB = 2,
         PostPayment = 3,
         ReconcileRun = 4,
-        ReconcileBilling = 5
+        ReconcileBilling = 5,
+        DirectDebit = 6,
+        Pre_Note_Direct_Debit_Batch_Processing = 7
     }
 }

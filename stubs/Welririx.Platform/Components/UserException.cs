@@ -1,0 +1,60 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using Welririx.Billing;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Core.BatchProcessing;
+
+namespace Welririx.Platform.Components
+{
+    /// <summary>
+    /// Evaluates an account against user exception codes: the first code (by key) that is set on
+    /// the account (CORE_BATCHPROCESSING.ACCOUNTEXCEPTION) is raised.
+    /// </summary>
+    public class UserException : Component, IUserException
+    {
+        public UserException(IAccessUser user) : base(user)
+        {
+        }
+
+        public UserExceptionProcessType CurrentProcessType { get; set; }
+        public bool IsEvaluatedException { get; private set; }
+        public UserExceptionSeverityLevel IsEvaluatedSeverityLevel { get; private set; }
+        public IBatchProcessException CurrentBatchProcessException { get; private set; }
+
+        public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountDirectDebit accountDirectDebit)
+        {
+            IsEvaluatedException = false;
+            IsEvaluatedSeverityLevel = UserExceptionSeverityLevel.None;
+            CurrentBatchProcessException = null;
+            try
+            {
+                foreach (var exception in exceptions)
+                {
+                    if (Converter.CastToInt(Scalar("SELECT COUNT(*) FROM CORE_BATCHPROCESSING.ACCOUNTEXCEPTION WHERE ACCOUNTKEY = @Account AND BATCHPROCESSEXCEPTIONKEY = @Key",
+                        P("Account", account.AccountKey), P("Key", exception.BatchProcessExceptionKey))) > 0)
+                    {
+                        IsEvaluatedException = true;
+                        IsEvaluatedSeverityLevel = exception.SeverityLevel;
+                        CurrentBatchProcessException = exception;
+                        break;
+                    }
+                }
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 1, ResultSeverity.Error, "User exceptions of account " + account.AccountKey + " not evaluated", e);
+            }
+        }
+
+        /// <summary>The statement that stores the raised exception for the run and account.</summary>
+        public string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey)
+        {
+            return "INSERT INTO CORE_BATCHPROCESSING.USEREXCEPTION (ACCOUNTKEY, RUNKEY, PROCESSTYPE, BATCHPROCESSEXCEPTIONKEY, SOURCE, SEVERITY, ERRORCODE, DESCRIPTION, ADDBY, ADDDTTM) VALUES ("
+                + accountKey + ", " + runKey + ", " + (int)CurrentProcessType + ", " + exception.BatchProcessExceptionKey + ", 'UserException', "
+                + (int)ResultSeverity.Warning + ", 0, '" + (exception.Code + " " + exception.Description).Replace("'", "''") + "', '"
+                + (UserInfo.UserName ?? "").Replace("'", "''") + "', SYSDATE)";
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+namespace Welririx.Core.ConfigurationNew.Derived.Billing
+{
+    /// <summary>The billing configuration section; its type lists are rows of BILLING.CONFIGTYPE.</summary>
+    public class BillingConfig
+    {
+        public BillingConfig()
+        {
+            Items = new BillingConfigItems();
+        }
+
+        public BillingConfig Config { get { return this; } }
+
+        public BillingConfigItems Items { get; private set; }
+    }
+}
