@@ -187,7 +187,9 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 
                 if (batch != null && batch.Count > 0)
                 {
-                    DirectDebitContext context = GetContext(false);
+                    // Each task works on a copy of the run data of its own: progress adds the
+                    // copy's counters to the stored totals, which a shared copy would repeat.
+                    DirectDebitContext context = GetContext(true);
                     nextDirectDebitTask = new DirectDebitTask(context, batch);
                     nextDirectDebitTask.ProgressChanged += task_ProgressChanged;
                 }
@@ -207,7 +209,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 
                 if (batch != null && batch.Count > 0)
                 {
-                    DirectDebitContext context = GetContext(false);
+                    DirectDebitContext context = GetContext(true);
                     nextPrenoteTask = new PrenoteTask(context, batch);
                     nextPrenoteTask.ProgressChanged += task_ProgressChanged;
                 }
