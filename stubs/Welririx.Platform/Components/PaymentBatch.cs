@@ -10,7 +10,11 @@ using Welririx.Core.Scheduling;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A payment batch (BILLING.PAYMENTBATCH); its payments are BILLING.PAYMENT rows.</summary>
+    /// <summary>
+    /// A payment batch (BILLING.PAYBATCH); its payments are BILLING.PAYMENT rows. Add gives it the
+    /// next key of BILLING.ZEQ_PAYBATCH and the number AutoGeneratePrefix + key; it starts open
+    /// (BATCHSTAT 'O') and unposted (POSTFLAG 'N').
+    /// </summary>
     public class PaymentBatch : Component, IPaymentBatch
     {
         private readonly PaymentCollection _payments;
@@ -19,15 +23,42 @@ namespace Welririx.Platform.Components
         {
             ScheduleId = new Schedule();
             _payments = new PaymentCollection(this);
+            Source = new PayBatchSource(user);
+            DirectDebitRun = new DirectDebitRun(user);
+            AutoGeneratePrefix = string.Empty;
         }
 
         public int BatchKey { get; set; }
+        public string AutoGeneratePrefix { get; set; }
+        public bool IsAutoPost { get; set; }
+        public IPayBatchSource Source { get; private set; }
+        public IDirectDebitRun DirectDebitRun { get; private set; }
+        public DateTime FromDateTime { get; set; }
+        public string Description { get; set; }
         public Schedule ScheduleId { get; private set; }
         public IPaymentCollection Payments { get { return _payments; } }
 
+        public Result Add()
+        {
+            try
+            {
+                int key = Converter.CastToInt(Scalar("SELECT BILLING.ZEQ_PAYBATCH.NEXTVAL FROM DUAL"));
+                Execute("INSERT INTO BILLING.PAYBATCH (BATCHKEY, BATCHNO, SOURCECODE, AUTOPOSTFLAG, DIRECTDEBITRUNKEY, BATCFROMDTTM, DESCRIPTION, BATCHCT, BATCHAMT, BATCHSTAT, POSTFLAG, RDYPSTFLAG) " +
+                    "VALUES (@Key, @Number, @Source, @AutoPost, @Run, @From, @Description, 0, 0, 'O', 'N', 'N')",
+                    P("Key", key), P("Number", AutoGeneratePrefix + key), P("Source", Source.Code), P("AutoPost", IsAutoPost ? "Y" : "N"),
+                    P("Run", DirectDebitRun.DirectDebitRunKey), P("From", FromDateTime), P("Description", Description));
+                BatchKey = key;
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 1, ResultSeverity.Error, "Payment batch not added", e);
+            }
+        }
+
         public Result LoadByKey()
         {
-            var row = QueryRow("SELECT SCHEDULEKEY FROM BILLING.PAYMENTBATCH WHERE BATCHKEY = @Key", P("Key", BatchKey));
+            var row = QueryRow("SELECT SCHEDULEKEY FROM BILLING.PAYBATCH WHERE BATCHKEY = @Key", P("Key", BatchKey));
             if (row == null)
                 return Result.NoDataFound;
             ScheduleId.ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);
@@ -66,7 +97,7 @@ namespace Welririx.Platform.Components
                         }
                         accounts.Add(account);
                     }
-                    decimal amount = Converter.ConvertToDecimal(payment["AMOUNT"]);
+                    decimal amount = Converter.ConvertToDecimal(payment["PAYAMT"]);
                     Execute("INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, TRANDATE, TRANBY, TRANAMT, UNAPPLIEDAMT, NEEDSJOURNAL) VALUES (@Account, @PayKey, @TranDate, @TranBy, @TranAmt, @Unapplied, 'Y')",
                         P("Account", accountKey), P("PayKey", payment["PAYKEY"]), P("TranDate", postDate), P("TranBy", UserInfo.UserName), P("TranAmt", -amount), P("Unapplied", amount));
                 }
@@ -80,7 +111,7 @@ namespace Welririx.Platform.Components
                         return result;
                     }
                 }
-                Execute("UPDATE BILLING.PAYMENTBATCH SET POSTEDSTAT = 'Y', POSTDTTM = @PostDate, PAYMENTPOSTINGKEY = @RunKey WHERE BATCHKEY = @Key",
+                Execute("UPDATE BILLING.PAYBATCH SET POSTFLAG = 'Y', POSTDTTM = @PostDate, PAYMENTPOSTINGKEY = @RunKey WHERE BATCHKEY = @Key",
                     P("PostDate", postDate), P("RunKey", runKey), P("Key", BatchKey));
                 return provider.Commit("PostPaymentBatch");
             }

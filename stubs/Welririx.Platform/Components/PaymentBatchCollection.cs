@@ -28,7 +28,7 @@ namespace Welririx.Platform.Components
         public Result Load()
         {
             _batches.Clear();
-            foreach (DataRow row in Query("SELECT BATCHKEY, SCHEDULEKEY FROM BILLING.PAYMENTBATCH WHERE POSTEDSTAT = 'N' ORDER BY BATCHKEY").Rows)
+            foreach (DataRow row in Query("SELECT BATCHKEY, SCHEDULEKEY FROM BILLING.PAYBATCH WHERE POSTFLAG = 'N' ORDER BY BATCHKEY").Rows)
             {
                 var batch = new PaymentBatch(UserInfo) { BatchKey = Converter.CastToInt(row["BATCHKEY"]) };
                 batch.ScheduleId.ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);

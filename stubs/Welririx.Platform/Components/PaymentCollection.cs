@@ -30,7 +30,7 @@ namespace Welririx.Platform.Components
         {
             StartRecord = startRecord;
             MaxRecords = maxRecords;
-            _page = Query("SELECT PAYKEY, ACCOUNTKEY, AMOUNT FROM BILLING.PAYMENT WHERE BATCHKEY = @Key ORDER BY PAYKEY LIMIT @Max OFFSET @Skip",
+            _page = Query("SELECT PAYKEY, ACCOUNTKEY, PAYAMT FROM BILLING.PAYMENT WHERE BATCHKEY = @Key ORDER BY PAYKEY LIMIT @Max OFFSET @Skip",
                 P("Key", _batch.BatchKey), P("Max", Math.Max(maxRecords, 0)), P("Skip", Math.Max(startRecord, 1) - 1));
             return _page.Rows.Count;
         }

@@ -4,7 +4,7 @@ using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
-    /// <summary>The payment batches that are open for posting (BILLING.PAYMENTBATCH), as IPaymentBatch items.</summary>
+    /// <summary>The payment batches that are open for posting (BILLING.PAYBATCH), as IPaymentBatch items.</summary>
     public interface IPaymentBatchCollection : IComponent
     {
         int Count { get; }
