@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using Welririx.Billing.BatchProcesses.JournalsRun.States;
 using Welririx.Billing.BatchProcesses.JournalsRun.Tasks;
-using Welririx.Billing.BatchProcesses.TransactionsRun.Lib;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -29,7 +28,6 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
         private readonly IJournalRun _journalRun;
         private readonly object _sync = new object();
 
-        private PagerService _pagerService;
         private int _accountTranJournalCount = 0;
         private int _depTranJournalCount = 0;
 
@@ -53,7 +51,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
             _journalRun = journalRun;
 
             // This forces the batch to run with its own database connections and cloned components/components
-            ((IComponent) _journalRun).BatchFlags.Add(ComponentBatchFlags.Clone);
+            ((IComponent) _journalRun).BatchFlags |= ComponentBatchFlags.Clone;
 
             // Everything below calls GetAccessUser, whose RequiresCloning check depends on the
             // Clone flag added above, so the flag must be set first.
@@ -64,9 +62,9 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
             FiscalService = new FiscalService(GetAccessUser());
             BudgetNumberService = new BudgetNumberService(GetAccessUser());
 
-            // JournalSetups is read here, so the setups load before DefaultContext is assigned;
-            // GetJournalSetups reads DefaultContext, so a load failure at this point may hit a
-            // null context.
+            // JournalSetups is read below, and GetJournalSetups reads DefaultContext, so a context
+            // without the setups is assigned first; the one below replaces it.
+            DefaultContext = new JournalsContext(((IComponent)_journalRun).UserInfo, _journalRun, null, null, FiscalService, BudgetNumberService, TransactionManager);
             DefaultContext = new JournalsContext(
                 ((IComponent)_journalRun).UserInfo,
                 _journalRun,

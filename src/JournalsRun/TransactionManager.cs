@@ -6,7 +6,6 @@ using Welririx.Core.Data.Paging;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
 using Welririx.Billing.BillingCommon;
 using Welririx.Resources;
-using Core.Logging;
 
 namespace Welririx.Billing.BatchProcesses.JournalsRun {
   /// <summary>
@@ -131,7 +130,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun {
     /// <returns>configured pager for deposit transaction</returns>
     private static StaticFreeformPager CreatePagerForDepTran(int batchSize) {
 
-      var pager = PagerFactory.CreateStaticFreeformPagerFor<IAccountTransaction>(
+      var pager = PagerFactory.CreateStaticFreeformPagerFor<IDepositTransaction>(
         "SELECT 'D' AS ORIGIN, DT.DEPTRANNO AS TRANSACTIONNUMBER, DT.TRANDTTM AS TRANSACTIONDATETIME, DT.TRANBY AS TRANSACTIONBY, DT.TRANAMT AS TRANSACTIONAMOUNT, DT.TRANSACTIONDESIGNATOR, DT.TRANSACTIONTYPE ",
         "FROM BILLING.DEPTRAN DT ",
         "DT.DEPTRANNO > @p_PrimaryKey AND UPPER(NEEDSJOURNAL) IS NOT NULL",

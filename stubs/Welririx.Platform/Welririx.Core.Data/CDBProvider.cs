@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using MySqlConnector;
 using Welririx.Core.Business;
+using Welririx.Core.Data.StmtHandler.SqlBuilder;
 
 namespace Welririx.Core.Data
 {
@@ -31,6 +32,9 @@ namespace Welririx.Core.Data
         public bool IsSQLServer { get { return false; } }
         public bool IsOracle { get { return true; } }
         public bool InTransaction { get { return _transaction != null; } }
+
+        /// <summary>Creates the SQL builders that write components' rows on this provider.</summary>
+        public SqlBuilderFactory SqlBuilder { get { return new SqlBuilderFactory(this); } }
 
         public object Clone()
         {

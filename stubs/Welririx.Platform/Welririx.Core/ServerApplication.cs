@@ -45,6 +45,15 @@ namespace Welririx.Core
             return NewComponent<T>(user);
         }
 
+        /// <summary>Runs the formula of the handler with the arguments; result is the value it gives (null for none).</summary>
+        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, out object result, params object[] arguments)
+        {
+            result = null;
+            if (handler == null || handler.Event == null)
+                return new Result(null, 1, ResultSeverity.Error, "No formula to invoke");
+            return handler.Event.Invoke(user, arguments, out result);
+        }
+
         public static object NewComponent(string typeName, IAccessUser user)
         {
             var type = Assemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);

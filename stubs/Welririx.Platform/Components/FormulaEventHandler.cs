@@ -1,0 +1,28 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+
+namespace Welririx.Platform.Components
+{
+    /// <summary>A formula of CORE.EVENTHANDLER, known by its key.</summary>
+    public class FormulaEventHandler : Component, IEventHandler
+    {
+        private int _handlerKey;
+
+        public FormulaEventHandler(IAccessUser user) : base(user)
+        {
+        }
+
+        public int HandlerKey
+        {
+            get { return _handlerKey; }
+            set
+            {
+                _handlerKey = value;
+                Event = new FormulaEvent(value, UserInfo);
+            }
+        }
+
+        public FormulaEvent Event { get; private set; }
+    }
+}

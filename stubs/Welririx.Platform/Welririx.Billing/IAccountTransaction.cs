@@ -1,0 +1,16 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using Welririx.Core;
+using Welririx.Core.Business;
+using Welririx.Core.Schema;
+
+namespace Welririx.Billing
+{
+    /// <summary>An account transaction (BILLING.ACCTTRAN, key TRANNO).</summary>
+    [BusinessTable("BILLING.ACCTTRAN")]
+    public interface IAccountTransaction : IComponent
+    {
+        long TransactionNumber { get; set; }
+        IAccount Account { get; }
+        Result LoadByKey();
+    }
+}

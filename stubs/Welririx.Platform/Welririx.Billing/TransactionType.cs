@@ -1,0 +1,8 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+namespace Welririx.Billing
+{
+    /// <summary>The kind of an account or deposit transaction, stored as its number.</summary>
+    public enum TransactionType
+    {
+    }
+}
