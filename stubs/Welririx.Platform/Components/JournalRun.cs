@@ -16,9 +16,9 @@ namespace Welririx.Platform.Components
 
         public int JournalRunKey { get; set; }
         public Schedule Schedule { get; private set; }
-        public int CommitNumber { get; set; }
-        public DateTime InitiatedDateTime { get; set; }
-        public DateTime StartOfRunDateTime { get; set; }
+        public int CommitNumber { get; private set; }
+        public DateTime InitiatedDateTime { get; private set; }
+        public DateTime StartOfRunDateTime { get; private set; }
         public DateTime EndOfRunDateTime { get; set; }
         public bool ProcessedWithException { get; set; }
         public int NumberOfATProcessed { get; set; }

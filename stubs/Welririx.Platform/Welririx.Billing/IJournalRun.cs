@@ -12,9 +12,9 @@ namespace Welririx.Billing
     {
         int JournalRunKey { get; set; }
         Schedule Schedule { get; }
-        int CommitNumber { get; set; }
-        DateTime InitiatedDateTime { get; set; }
-        DateTime StartOfRunDateTime { get; set; }
+        int CommitNumber { get; }
+        DateTime InitiatedDateTime { get; }
+        DateTime StartOfRunDateTime { get; }
         DateTime EndOfRunDateTime { get; set; }
         int NumberOfATProcessed { get; set; }
         int NumberOfDTProcessed { get; set; }

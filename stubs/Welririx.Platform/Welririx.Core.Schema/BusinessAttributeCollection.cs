@@ -11,7 +11,7 @@ namespace Welririx.Core.Schema
 
         public BusinessAttribute this[string name]
         {
-            get { return _attributes.GetOrAdd(name, n => new BusinessAttribute(n, n.ToUpperInvariant())); }
+            get { return _attributes.GetOrAdd(name, n => new BusinessAttribute(n.ToUpperInvariant())); }
         }
     }
 }

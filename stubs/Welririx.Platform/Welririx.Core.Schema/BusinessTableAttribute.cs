@@ -5,7 +5,7 @@ namespace Welririx.Core.Schema
 {
     /// <summary>Names the table (SCHEMA.TABLE) that holds the rows of a business component.</summary>
     [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Class)]
-    public sealed class BusinessTableAttribute : Attribute
+    internal sealed class BusinessTableAttribute : Attribute
     {
         public BusinessTableAttribute(string table)
         {
