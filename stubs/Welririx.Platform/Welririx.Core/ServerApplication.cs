@@ -65,6 +65,15 @@ namespace Welririx.Core
             return NewComponent<T>(user);
         }
 
+        /// <summary>Runs the formula of the handler with the arguments; result is the value it gives (null for none).</summary>
+        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, out object result, params object[] arguments)
+        {
+            result = null;
+            if (handler == null || handler.Event == null)
+                return new Result(null, 1, ResultSeverity.Error, "No formula to invoke");
+            return handler.Event.Invoke(user, arguments, out result);
+        }
+
         /// <summary>
         /// The component of that name: a class of that full name, or else the component of the
         /// business interface the name stands for (Welririx.Billing.PaymentBatch: IPaymentBatch).
