@@ -2,14 +2,11 @@ using System;
 using System.Runtime.CompilerServices;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Common;
 using Welririx.Billing.BillingCommon;
-using Welririx.Common.Setup;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.BatchProcessing;
-using Welririx.Core.Performance;
 using Welririx.Core.Security;
 using Welririx.Resources;
-using Welririx.Utilities;
 
 namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 {

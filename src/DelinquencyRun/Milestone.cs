@@ -8,10 +8,8 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 
     using Welririx.Core;
     using Welririx.Core.Data;
-    using Welririx.Core.DB.DBResult;
     using Welririx.Core.AccessControl;
     using Welririx.Core.Business;
-    using Welririx.Billing.BillingCommon.Interfaces;
 
     /// <summary>
     /// Delinquency Milestone represents the milestone that an account delinquency

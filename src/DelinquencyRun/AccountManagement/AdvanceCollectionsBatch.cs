@@ -7,7 +7,6 @@ using System.Linq;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Common;
 using Welririx.Core;
 using Welririx.Core.Data;
-using Welririx.Core.Messaging;
 
 #endregion
 

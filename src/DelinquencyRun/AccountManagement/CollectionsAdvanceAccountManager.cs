@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Welririx.Billing.BatchProcesses.DelinquencyRun.DataQueries;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Statistics;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
@@ -12,7 +11,6 @@ using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;
-using Welririx.Core.Extensions;
 
 #endregion
 

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
-using Welririx.Billing.BatchProcesses.DelinquencyRun.DataQueries;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Statistics;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;
-using Welririx.Core.Extensions;
 
 namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement
 {

@@ -11,7 +11,6 @@ using Welririx.Core.Business;
 using Welririx.Core.ConfigurationNew.Derived.Billing;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;
-using Welririx.Core.Error;
 using Welririx.Billing.BillingCommon;
 
 namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement

@@ -9,8 +9,6 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun.Common
     using Welririx.Core.Business;
     using Welririx.Core.ConfigurationNew.Derived.Billing;
     using Welririx.Core.Data;
-    using Welririx.Core.Logging;
-    using Welririx.Core.Logging.Context.Derived;
     using Welririx.Billing.BillingCommon;
 
     /// <summary>

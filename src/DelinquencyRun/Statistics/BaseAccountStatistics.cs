@@ -1,7 +1,6 @@
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
-using Welririx.Core.Performance;
 
 namespace Welririx.Billing.BatchProcesses.DelinquencyRun.Statistics
 {

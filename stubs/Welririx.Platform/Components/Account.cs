@@ -16,7 +16,18 @@ namespace Welririx.Platform.Components
     {
         public Account(IAccessUser user) : base(user)
         {
+            Parcel = new ParcelReference();
+            Address = new AddressReference();
+            Identity = new IdentityReference();
+            AccountContact = new AccountContactReference();
         }
+
+        public ParcelReference Parcel { get; private set; }
+        public AddressReference Address { get; private set; }
+        public IdentityReference Identity { get; private set; }
+        public AccountContactReference AccountContact { get; private set; }
+        public bool IsExemptFromCollections { get; private set; }
+        public bool IsExemptFromLien { get; private set; }
 
         public int AccountKey { get; set; }
         public string Number { get; private set; }
@@ -42,6 +53,16 @@ namespace Welririx.Platform.Components
         {
             AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
             Number = Converter.CastToString(row["ACCOUNTNUMBER"]);
+            if (row.Table.Columns.Contains("ADDRKEY"))
+            {
+                Address.AddressKey = Math.Max(1, Converter.CastToInt(row["ADDRKEY"]));
+                Parcel.ParcelKey = Math.Max(1, Converter.CastToInt(row["PARCELKEY"]));
+                Identity.IdentityKey = Math.Max(1, Converter.CastToInt(row["IDKEY"]));
+                AccountContact.AccountContactKey = Math.Max(1, Converter.CastToInt(row["ACCOUNTCONTACTKEY"]));
+                AccountContact.Contact.EMailAddress = Converter.CastToString(row["EMAILADDR"]);
+                IsExemptFromCollections = Converter.StringToBoolean(row["COLLECTIONSEXEMPTFLAG"]);
+                IsExemptFromLien = Converter.StringToBoolean(row["LIENEXEMPTFLAG"]);
+            }
         }
 
         /// <summary>
@@ -95,6 +116,37 @@ namespace Welririx.Platform.Components
                 provider.Rollback("ReconcileAccount");
                 return new Result(this, 2, ResultSeverity.Error, "Reconcile of account " + AccountKey + " failed", e);
             }
+        }
+
+        /// <summary>What the account owes on the unpaid line items that the collections record holds pending.</summary>
+        public Result GetAccountCollectionsBalance(int accountKey, int collectionsKey, out decimal balance)
+        {
+            balance = PendingBalance(accountKey, "COLLECTIONSKEY", collectionsKey);
+            return Result.Success;
+        }
+
+        /// <summary>What the account owes on the unpaid line items that the address lien holds pending.</summary>
+        public Result GetAccountAddressLienBalance(int accountKey, int lienKey, ref decimal balance)
+        {
+            balance = PendingBalance(accountKey, "ADDRESSLIENKEY", lienKey);
+            return Result.Success;
+        }
+
+        /// <summary>What the account owes on the unpaid line items that the parcel lien holds pending.</summary>
+        public Result GetAccountParcelLienBalance(int accountKey, int lienKey, ref decimal balance)
+        {
+            balance = PendingBalance(accountKey, "PARCELLIENKEY", lienKey);
+            return Result.Success;
+        }
+
+        private decimal PendingBalance(int accountKey, string keyColumn, int key)
+        {
+            return Converter.ConvertToDecimal(Scalar(
+                "SELECT NVL(SUM(AT.TRANAMT), 0) FROM BILLING.BILL B INNER JOIN BILLING.LINEITEM LI ON LI.BILLKEY = B.BILLKEY " +
+                "INNER JOIN BILLING.ACCTTRAN AT ON AT.LINEITEMKEY = LI.LINEITEMKEY " +
+                "WHERE B.ACCOUNTKEY = @Account AND UPPER(LI.PAIDSTAT) = 'N' AND EXISTS (SELECT 1 FROM BILLING.LINEITEMPENDINGSTATE PS " +
+                "WHERE PS.LINEITEMKEY = LI.LINEITEMKEY AND PS." + keyColumn + " = @Key AND UPPER(PS.RESOLVEDFLAG) = 'N')",
+                P("Account", accountKey), P("Key", key)));
         }
 
         private void SetUnapplied(DataRow credit, decimal amount)

@@ -13,5 +13,14 @@ namespace Welririx.Billing
         bool HasCredits { get; }
         Result LoadByKey();
         Result ReconcileAccount(DateTime reconcileDate);
+        ParcelReference Parcel { get; }
+        AddressReference Address { get; }
+        IdentityReference Identity { get; }
+        bool IsExemptFromCollections { get; }
+        bool IsExemptFromLien { get; }
+        AccountContactReference AccountContact { get; }
+        Result GetAccountCollectionsBalance(int accountKey, int collectionsKey, out decimal balance);
+        Result GetAccountAddressLienBalance(int accountKey, int lienKey, ref decimal balance);
+        Result GetAccountParcelLienBalance(int accountKey, int lienKey, ref decimal balance);
     }
 }

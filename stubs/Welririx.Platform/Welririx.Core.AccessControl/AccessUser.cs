@@ -14,6 +14,25 @@ namespace Welririx.Core.AccessControl
         {
             UsersDefaultProvider = provider;
             UserName = userName;
+            Employee = new Employee { EmployeeID = userName };
+        }
+
+        /// <summary>The employee the user signs in as (its ID is the user name).</summary>
+        public Employee Employee { get; private set; }
+
+        public Result BeginTransaction(string name)
+        {
+            return UsersDefaultProvider.BeginTransaction(name);
+        }
+
+        public Result CommitTransaction(string name)
+        {
+            return UsersDefaultProvider.Commit(name);
+        }
+
+        public Result RollBackTransaction(string name)
+        {
+            return UsersDefaultProvider.Rollback(name);
         }
 
         public string UserName { get; private set; }

@@ -11,5 +11,9 @@ namespace Welririx.Core.AccessControl
         Welririx.Core.Business.ComponentBatchFlags BatchFlags { get; set; }
         CDBProvider GetProvider();
         bool HasPurchasedServerLicense(string licenseName);
+        Employee Employee { get; }
+        Result BeginTransaction(string name);
+        Result CommitTransaction(string name);
+        Result RollBackTransaction(string name);
     }
 }

@@ -8,6 +8,8 @@ namespace Welririx.Core.BatchManager.Generation
         PreGeneration,
         Generation,
         PostGeneration,
+        Stage1 = Generation,
+        Stage2 = PostGeneration,
         Retrieval,
         PostProcess,
         Stage

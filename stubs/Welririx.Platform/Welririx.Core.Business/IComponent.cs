@@ -1,5 +1,6 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using Welririx.Core.AccessControl;
+using Welririx.Core;
 
 namespace Welririx.Core.Business
 {
@@ -8,5 +9,11 @@ namespace Welririx.Core.Business
     {
         ComponentBatchFlags BatchFlags { get; set; }
         IAccessUser UserInfo { get; set; }
+
+        /// <summary>Loads the component's row by its key (a component without one cannot).</summary>
+        Result LoadByKey() { return new Result(this, 1, ResultSeverity.Error, GetType().Name + " has no LoadByKey"); }
+
+        /// <summary>Saves the component's row (a component without one cannot).</summary>
+        Result Update() { return new Result(this, 1, ResultSeverity.Error, GetType().Name + " has no Update"); }
     }
 }

@@ -1,4 +1,6 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using Welririx.Core.Data;
+
 namespace Welririx.Core.Data.Provider.Dialect
 {
     /// <summary>Renders the vendor-specific pieces of SQL; the database runs in Oracle mode.</summary>
@@ -12,6 +14,33 @@ namespace Welririx.Core.Data.Provider.Dialect
         public string RenderUpperExpression(string expression)
         {
             return RenderUpperFunction(expression);
+        }
+
+        /// <summary>UPPER(column) = value.</summary>
+        public string RenderUpperExpression(string expression, string value)
+        {
+            return RenderUpperExpression(expression, ComparisonOperator.Equal, value);
+        }
+
+        public string RenderUpperExpression(string expression, ComparisonOperator comparison, string value)
+        {
+            return RenderUpperFunction(expression) + (comparison == ComparisonOperator.NotEquals ? " <> " : " = ") + value;
+        }
+
+        /// <summary>UPPER(column) IN (v1, v2, ...), the values as given (already quoted).</summary>
+        public string RenderUpperExpression(string expression, ArrayComparisonOperator comparison, string[] values)
+        {
+            return RenderUpperFunction(expression) + (comparison == ArrayComparisonOperator.NotIn ? " NOT IN (" : " IN (") + string.Join(", ", values) + ")";
+        }
+
+        public string RenderNullFunction()
+        {
+            return "NVL";
+        }
+
+        public string RenderNullExpression(string expression, object replacement)
+        {
+            return RenderNullFunction() + "(" + expression + ", " + System.Convert.ToString(replacement, System.Globalization.CultureInfo.InvariantCulture) + ")";
         }
 
         public string RenderCurrentDateFunction()

@@ -37,6 +37,19 @@ namespace Welririx.Core.Data
             return new CDBProvider(ConnectionString);
         }
 
+        /// <summary>Runs the work; a deadlock outside a transaction is tried once more.</summary>
+        public Result ExecuteWithRetry(Func<Result> work)
+        {
+            try
+            {
+                return work();
+            }
+            catch (MySqlException e) when (e.ErrorCode == MySqlErrorCode.LockDeadlock && !InTransaction)
+            {
+                return work();
+            }
+        }
+
         public Result BeginTransaction(string name)
         {
             lock (_sync)

@@ -19,6 +19,13 @@ namespace Welririx.Core.Data
             CommonId = commonId;
         }
 
+        /// <summary>An order-by operative.</summary>
+        public IDOperativeByCommonID(string schema, string commonId, Mapping.OrderByDirection direction)
+            : this(schema, commonId)
+        {
+            Direction = direction;
+        }
+
         public IDOperativeByCommonID(string schema, string commonId, ComparisonOperator comparison, object value)
             : this(schema, commonId)
         {
@@ -32,6 +39,7 @@ namespace Welririx.Core.Data
         public ComparisonOperator Comparison { get; private set; }
         public object Value { get; private set; }
         public bool IsCondition { get; private set; }
+        public Mapping.OrderByDirection Direction { get; private set; }
 
         public string Entity { get { return CommonId.Split('.')[0]; } }
         public string Alias { get { return Entity.ToLowerInvariant(); } }

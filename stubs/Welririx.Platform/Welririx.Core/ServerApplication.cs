@@ -20,6 +20,22 @@ namespace Welririx.Core
 
         public static SysConfig SysConfig { get; } = new SysConfig();
 
+        public static ConfigContext ConfigContext { get; } = new ConfigContext();
+
+        public static Strings Strings { get; } = new Strings();
+
+        /// <summary>
+        /// Runs the formula a setting points to. No formulas are set up here: a handler key above 1
+        /// fails, key 1 (none) gives the type's default.
+        /// </summary>
+        public static Result InvokeSpecificEvent<T>(IEventHandler handler, out T value, params object[] arguments)
+        {
+            value = default(T);
+            if (handler == null || handler.HandlerKey <= 1)
+                return Result.Success;
+            return new Result(null, 1, ResultSeverity.Error, "No formula " + handler.HandlerKey + " is set up");
+        }
+
         public static DateTime GetDateNow()
         {
             return DateTime.Now;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 namespace Welririx.Billing
 {
     using System;

@@ -1,0 +1,89 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Welririx.Billing;
+using Welririx.Billing.BillingCommon;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Core.Business;
+using Welririx.Core.Data;
+
+namespace Welririx.Platform.Components
+{
+    /// <summary>A collections or lien run (BILLING.COLLECTIONSRUN), its line items and its criteria.</summary>
+    public class CollectionsRun : Component, ICollectionsRun
+    {
+        private IDelinquencyRunCriteria _criteria;
+
+        public CollectionsRun(IAccessUser user) : base(user)
+        {
+            LineItems = new List<long>();
+        }
+
+        public int CollectionsRunKey { get; set; }
+        public CollectionsProcessType ProcessingType { get; set; }
+        public int CommitNumber { get; set; }
+        public string CollectionsStatus { get; set; }
+        public IList<long> LineItems { get; private set; }
+        public IDelinquencyHistory DelinquencyHistory { get; set; }
+        public bool IsNSFReversal { get; set; }
+        public bool IsCollectionsExecutesLienProcess { get; set; }
+        public int AccountDelinquencyKey { get; set; }
+        public DateTime CompletedDateTime { get; set; }
+        public int NumberOfExceptions { get; set; }
+        public int CollectionsAccountsProcessed { get; set; }
+        public int LienAccountsProcessed { get; set; }
+        public int AccountsProcessed { get; set; }
+        public int ScheduleKey { get; private set; }
+
+        /// <summary>The run's criteria (the library's class), made on first use: the run key, its schedule and the start time.</summary>
+        public IDelinquencyRunCriteria DelinquencyRunCriteria
+        {
+            get
+            {
+                if (_criteria == null)
+                {
+                    _criteria = ServerApplication.NewComponent<IDelinquencyRunCriteria>(UserInfo);
+                    _criteria.ProcessStartTime = DateTime.Now;
+                    _criteria.ProcessType = UserExceptionProcessType.CollectionDelinquencyEntryRun;
+                }
+                _criteria.RunKey = CollectionsRunKey;
+                _criteria.ScheduleKey = ScheduleKey;
+                return _criteria;
+            }
+        }
+
+        public Result LoadByKey()
+        {
+            var row = QueryRow("SELECT * FROM BILLING.COLLECTIONSRUN WHERE COLLECTIONSRUNKEY = @Key", P("Key", CollectionsRunKey));
+            if (row == null)
+                return new Result(this, 1, ResultSeverity.Error, "Collections run " + CollectionsRunKey + " does not exist");
+            ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);
+            CommitNumber = Converter.CastToInt(row["COMMITNUMBER"]);
+            ProcessingType = (CollectionsProcessType)Converter.CastToString(row["PROCESSTYPE"]).FirstOrDefault();
+            CollectionsStatus = Converter.CastToString(row["COLLECTIONSSTATUS"]);
+            IsCollectionsExecutesLienProcess = Converter.StringToBoolean(row["LIENPROCESSFLAG"]);
+            AccountDelinquencyKey = Math.Max(1, Converter.CastToInt(row["ACCOUNTDELINQUENCYKEY"]));
+            CompletedDateTime = Converter.CastToDateTime(row["COMPLETEDDTTM"]);
+            NumberOfExceptions = Converter.CastToInt(row["EXCEPTIONS"]);
+            CollectionsAccountsProcessed = Converter.CastToInt(row["COLLECTIONSACCOUNTS"]);
+            LienAccountsProcessed = Converter.CastToInt(row["LIENACCOUNTS"]);
+            AccountsProcessed = Converter.CastToInt(row["ACCOUNTSPROCESSED"]);
+            LineItems.Clear();
+            foreach (DataRow item in Query("SELECT LINEITEMKEY FROM BILLING.COLLECTIONSRUNLINEITEM WHERE COLLECTIONSRUNKEY = @Key ORDER BY LINEITEMKEY", P("Key", CollectionsRunKey)).Rows)
+                LineItems.Add(Converter.CastToLong(item["LINEITEMKEY"]));
+            return Result.Success;
+        }
+
+        public Result Update()
+        {
+            Execute("UPDATE BILLING.COLLECTIONSRUN SET COMPLETEDDTTM = @Completed, EXCEPTIONS = @Exceptions, COLLECTIONSACCOUNTS = @Collections, LIENACCOUNTS = @Liens, " +
+                    "ACCOUNTSPROCESSED = @Processed WHERE COLLECTIONSRUNKEY = @Key",
+                P("Completed", CompletedDateTime), P("Exceptions", NumberOfExceptions), P("Collections", CollectionsAccountsProcessed), P("Liens", LienAccountsProcessed),
+                P("Processed", AccountsProcessed), P("Key", CollectionsRunKey));
+            return Result.Success;
+        }
+    }
+}

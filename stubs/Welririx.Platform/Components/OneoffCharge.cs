@@ -1,0 +1,42 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using Welririx.Billing;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Resources.RateTable;
+
+namespace Welririx.Platform.Components
+{
+    /// <summary>A one-off charge (BILLING.ONEOFFCHARGE).</summary>
+    public class OneoffCharge : Component, IOneoffCharge
+    {
+        public OneoffCharge(IAccessUser user) : base(user)
+        {
+            Account = new Account(user);
+        }
+
+        public IAccount Account { get; private set; }
+        public decimal Quantity { get; set; }
+        public ILineItemSetup LineItemSetup { get; set; }
+        public decimal Amount { get; set; }
+        public Employee ChargedBy { get; set; }
+        public DateTime ChargedDateTime { get; set; }
+        public decimal Subtotal { get; set; }
+        public bool IsFullyPaid { get; set; }
+        public string PrintText { get; set; }
+
+        public Result AddOneoffChargeDetails(ICalculationDetailCollection calculationDetails)
+        {
+            return AddOneoffChargeDetails(calculationDetails, TransactionDesignator.OneoffCharge);
+        }
+
+        public Result AddOneoffChargeDetails(ICalculationDetailCollection calculationDetails, TransactionDesignator designator)
+        {
+            Execute("INSERT INTO BILLING.ONEOFFCHARGE (ACCOUNTKEY, LINEITEMSETUPKEY, CHARGEDATE, AMOUNT, AMOUNTPAID, FULLYPAIDSTAT, CHARGEDBY, PRINTTEXT, TRANSACTIONDESIGNATOR) " +
+                    "VALUES (@Account, @Setup, @Date, @Amount, 0, @Paid, @ChargedBy, @PrintText, @Designator)",
+                P("Account", Account.AccountKey), P("Setup", LineItemSetup.LineItemSetupKey), P("Date", ChargedDateTime), P("Amount", Amount),
+                P("Paid", IsFullyPaid ? "Y" : "N"), P("ChargedBy", ChargedBy == null ? null : ChargedBy.EmployeeID), P("PrintText", PrintText), P("Designator", (int)designator));
+            return Result.Success;
+        }
+    }
+}
