@@ -75,12 +75,12 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement
         }
 
         /// <summary>
-        /// Internal runs are recorded as CheckState, and every other run type is passed through as
-        /// it is.
+        /// Internal runs and runs with no run type are recorded as CheckState, and every other run
+        /// type is passed through as it is.
         /// </summary>
         private DelinquencyRunType SetRunType()
         {
-            return DelinquencyRun.DelinquencyRunCriteria.RunType != DelinquencyRunType.Internal
+            return DelinquencyRun.DelinquencyRunCriteria.RunType != DelinquencyRunType.Internal && DelinquencyRun.DelinquencyRunCriteria.RunType != DelinquencyRunType.None
                 ? DelinquencyRun.DelinquencyRunCriteria.RunType
                 : DelinquencyRunType.CheckState;
         }
