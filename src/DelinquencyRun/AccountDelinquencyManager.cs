@@ -758,6 +758,8 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 			{
 				AccountDelinquencyProxy = acctDelinquency,
 				AddressLienKey = acctDelinquency.AddressLien.LienKey,
+				CollectionsKey = acctDelinquency.Collections.CollectionsKey,
+				ParcelLienKey = acctDelinquency.ParcelLien.LienKey,
 				BillTypeKey = acctDelinquency.BillType.BillTypeKey,
 				IsInHold = acctDelinquency.IsInHold,
 				MilestoneEntryDateTime = acctDelinquency.MilestoneEntryDate,

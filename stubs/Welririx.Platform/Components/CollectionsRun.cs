@@ -38,6 +38,10 @@ namespace Welririx.Platform.Components
         public int AccountsProcessed { get; set; }
         public int ScheduleKey { get; private set; }
 
+    /// <summary>The delinquency group and scheme the run puts accounts into.</summary>
+    public string GroupCode { get; private set; }
+    public string SchemeCode { get; private set; }
+
         /// <summary>The run's criteria (the library's class), made on first use: the run key, its schedule and the start time.</summary>
         public IDelinquencyRunCriteria DelinquencyRunCriteria
         {
@@ -51,6 +55,8 @@ namespace Welririx.Platform.Components
                 }
                 _criteria.RunKey = CollectionsRunKey;
                 _criteria.ScheduleKey = ScheduleKey;
+                _criteria.GroupCode = GroupCode;
+                _criteria.SchemeCode = SchemeCode;
                 return _criteria;
             }
         }
@@ -64,6 +70,8 @@ namespace Welririx.Platform.Components
             CommitNumber = Converter.CastToInt(row["COMMITNUMBER"]);
             ProcessingType = (CollectionsProcessType)Converter.CastToString(row["PROCESSTYPE"]).FirstOrDefault();
             CollectionsStatus = Converter.CastToString(row["COLLECTIONSSTATUS"]);
+        GroupCode = Converter.CastToString(row["GROUPCODE"]);
+        SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
             IsCollectionsExecutesLienProcess = Converter.StringToBoolean(row["LIENPROCESSFLAG"]);
             AccountDelinquencyKey = Math.Max(1, Converter.CastToInt(row["ACCOUNTDELINQUENCYKEY"]));
             CompletedDateTime = Converter.CastToDateTime(row["COMPLETEDDTTM"]);
