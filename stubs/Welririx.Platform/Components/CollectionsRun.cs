@@ -38,6 +38,9 @@ namespace Welririx.Platform.Components
         public int AccountsProcessed { get; set; }
         public int ScheduleKey { get; private set; }
 
+    /// <summary>What the run does to the delinquencies it advances (none: the batches decide).</summary>
+    public DelinquencyRunType RunType { get; private set; }
+
     /// <summary>The delinquency group and scheme the run puts accounts into.</summary>
     public string GroupCode { get; private set; }
     public string SchemeCode { get; private set; }
@@ -55,6 +58,7 @@ namespace Welririx.Platform.Components
                 }
                 _criteria.RunKey = CollectionsRunKey;
                 _criteria.ScheduleKey = ScheduleKey;
+                _criteria.RunType = RunType;
                 _criteria.GroupCode = GroupCode;
                 _criteria.SchemeCode = SchemeCode;
                 return _criteria;
@@ -68,6 +72,7 @@ namespace Welririx.Platform.Components
                 return new Result(this, 1, ResultSeverity.Error, "Collections run " + CollectionsRunKey + " does not exist");
             ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);
             CommitNumber = Converter.CastToInt(row["COMMITNUMBER"]);
+        RunType = (DelinquencyRunType)Converter.CastToInt(row["RUNTYPE"]);
             ProcessingType = (CollectionsProcessType)Converter.CastToString(row["PROCESSTYPE"]).FirstOrDefault();
             CollectionsStatus = Converter.CastToString(row["COLLECTIONSSTATUS"]);
         GroupCode = Converter.CastToString(row["GROUPCODE"]);

@@ -13,6 +13,7 @@ namespace Welririx.Platform.Components
         public OneoffCharge(IAccessUser user) : base(user)
         {
             Account = new Account(user);
+            ChargedBy = new Employee();
         }
 
         public IAccount Account { get; private set; }
