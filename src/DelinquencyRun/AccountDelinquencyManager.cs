@@ -2,14 +2,11 @@ using System;
 using System.Runtime.CompilerServices;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Common;
 using Welririx.Billing.BillingCommon;
-using Welririx.Common.Setup;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.BatchProcessing;
-using Welririx.Core.Performance;
 using Welririx.Core.Security;
 using Welririx.Resources;
-using Welririx.Utilities;
 
 namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 {
@@ -761,6 +758,8 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 			{
 				AccountDelinquencyProxy = acctDelinquency,
 				AddressLienKey = acctDelinquency.AddressLien.LienKey,
+				CollectionsKey = acctDelinquency.Collections.CollectionsKey,
+				ParcelLienKey = acctDelinquency.ParcelLien.LienKey,
 				BillTypeKey = acctDelinquency.BillType.BillTypeKey,
 				IsInHold = acctDelinquency.IsInHold,
 				MilestoneEntryDateTime = acctDelinquency.MilestoneEntryDate,

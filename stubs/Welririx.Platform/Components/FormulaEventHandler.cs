@@ -13,6 +13,12 @@ namespace Welririx.Platform.Components
         {
         }
 
+        /// <summary>The formula of that key; a key below 1 is 1 (none).</summary>
+        public FormulaEventHandler(IAccessUser user, int handlerKey) : base(user)
+        {
+            HandlerKey = handlerKey < 1 ? 1 : handlerKey;
+        }
+
         public int HandlerKey
         {
             get { return _handlerKey; }

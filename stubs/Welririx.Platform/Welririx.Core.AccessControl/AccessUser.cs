@@ -16,22 +16,7 @@ namespace Welririx.Core.AccessControl
             UserName = userName;
         }
 
-        public string UserName { get; set; }
-        public CDBProvider UsersDefaultProvider { get; private set; }
-        public ComponentBatchFlags BatchFlags { get; set; }
-        public IAccessUser UserInfo { get { return this; } set { } }
-
-        public CDBProvider GetProvider()
-        {
-            return UsersDefaultProvider;
-        }
-
-        public bool HasPurchasedServerLicense(string licenseName)
-        {
-            return false;
-        }
-
-        /// <summary>The employee the user signs as: the user name is the employee ID.</summary>
+        /// <summary>The employee the user signs in as (its ID is the user name).</summary>
         public Employee Employee { get { return new Employee(UserName); } }
 
         public Result BeginTransaction(string name)
@@ -47,6 +32,21 @@ namespace Welririx.Core.AccessControl
         public Result RollBackTransaction(string name)
         {
             return UsersDefaultProvider.Rollback(name);
+        }
+
+        public string UserName { get; set; }
+        public CDBProvider UsersDefaultProvider { get; private set; }
+        public ComponentBatchFlags BatchFlags { get; set; }
+        public IAccessUser UserInfo { get { return this; } set { } }
+
+        public CDBProvider GetProvider()
+        {
+            return UsersDefaultProvider;
+        }
+
+        public bool HasPurchasedServerLicense(string licenseName)
+        {
+            return false;
         }
 
         /// <summary>The user exists as soon as it has a name and a provider.</summary>

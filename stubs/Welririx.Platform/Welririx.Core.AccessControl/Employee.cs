@@ -4,12 +4,16 @@ namespace Welririx.Core.AccessControl
     /// <summary>The employee a user signs as.</summary>
     public class Employee
     {
+        public Employee()
+        {
+        }
+
         public Employee(string employeeId)
         {
             EmployeeID = employeeId;
         }
 
-        public string EmployeeID { get; private set; }
+        public string EmployeeID { get; set; }
 
         public override string ToString()
         {

@@ -1,7 +1,10 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 namespace Welririx.Core.ConfigurationNew.Derived.Billing
 {
-    /// <summary>The billing configuration section; its type lists are rows of BILLING.CONFIGTYPE.</summary>
+    /// <summary>
+    /// The billing configuration section: its type lists are rows of BILLING.CONFIGTYPE; its
+    /// delinquency section has the defaults.
+    /// </summary>
     public class BillingConfig
     {
         public BillingConfig()
@@ -12,5 +15,20 @@ namespace Welririx.Core.ConfigurationNew.Derived.Billing
         public BillingConfig Config { get { return this; } }
 
         public BillingConfigItems Items { get; private set; }
+
+        public enum DelinquencyBalanceType
+        {
+            EntryBalance,
+            DelinquentBalance
+        }
+
+        /// <summary>The delinquency section.</summary>
+        public class DelinquencySection
+        {
+            public bool CanAutoDecrementResolveHolds { get; set; } = true;
+            public DelinquencyBalanceType BalanceType { get; set; } = DelinquencyBalanceType.EntryBalance;
+        }
+
+        public DelinquencySection Delinquency { get; set; } = new DelinquencySection();
     }
 }

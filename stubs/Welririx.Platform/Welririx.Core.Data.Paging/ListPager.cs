@@ -23,9 +23,9 @@ namespace Welririx.Core.Data.Paging
 
         public int Count { get { return _all.Count; } }
 
-        public bool HasPaged { get { return _next > 0; } }
+        public bool? HasPaged { get { return _next > 0; } }
 
-        public bool HasMoreRecords { get { return _next < _all.Count; } }
+        public bool? HasMoreRecords { get { return _next < _all.Count; } }
 
         /// <summary>The pages from the first on, MaxRecords items each (0 = all in one).</summary>
         public IEnumerable<System.Collections.ICollection> Batches

@@ -3,14 +3,15 @@ using Welririx.Core.ConfigurationNew.Derived.Billing;
 
 namespace Welririx.Core
 {
-    /// <summary>The server's configuration sections by name (the billing section is read from BILLING.CONFIGTYPE).</summary>
+    /// <summary>The server's configuration sections by name.</summary>
     public class ConfigContext
     {
-        public object GetConfig(string sectionName)
+        private readonly BillingConfig _billing = new BillingConfig();
+
+        /// <summary>The section of that name, or null.</summary>
+        public object GetConfig(string name)
         {
-            if (sectionName == "Billing")
-                return new BillingConfig();
-            return null;
+            return name == "Billing" ? _billing : null;
         }
     }
 }

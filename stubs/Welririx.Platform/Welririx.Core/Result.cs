@@ -74,11 +74,11 @@ namespace Welririx.Core
             return this;
         }
 
-        /// <summary>Throws a ResultException with the message in front of the description when the result has failed.</summary>
+        /// <summary>Throws a ResultException with the message before the description when the result failed.</summary>
         public Result Assert(string message)
         {
             if (HasFailed)
-                throw new ResultException(this + new Result(Source, Code, ResultSeverity.Error, message));
+                throw new ResultException(new Result(Source, Code, Severity, message + " " + Description, Exception));
             return this;
         }
 

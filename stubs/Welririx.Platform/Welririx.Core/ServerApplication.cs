@@ -24,7 +24,7 @@ namespace Welririx.Core
         public static ConfigContext ConfigContext { get; } = new ConfigContext();
 
         /// <summary>The server's localised strings.</summary>
-        public static StringResources Strings { get; } = new StringResources();
+        public static Strings Strings { get; } = new Strings();
 
         /// <summary>The provider of that name: the project's database (there is one).</summary>
         public static Result GetProvider(string name, out Data.CDBProvider provider)
@@ -38,6 +38,22 @@ namespace Welririx.Core
         {
             user = new AccessUser(provider, null);
             return Result.Success;
+        }
+
+        /// <summary>
+        /// Runs the formula a setting points to, as the current user; key 1 (none) gives the
+        /// type's default.
+        /// </summary>
+        public static Result InvokeSpecificEvent<T>(IEventHandler handler, out T value, params object[] arguments)
+        {
+            value = default(T);
+            if (handler == null || handler.HandlerKey <= 1)
+                return Result.Success;
+            object result;
+            var outcome = InvokeSpecificEvent(handler, UserSecurityService.CurrentUser, out result, arguments);
+            if (outcome.IsSuccess && result != null && result != DBNull.Value)
+                value = (T)System.Convert.ChangeType(result, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+            return outcome;
         }
 
         public static DateTime GetDateNow()

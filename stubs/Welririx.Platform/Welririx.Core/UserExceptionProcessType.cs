@@ -11,6 +11,9 @@ namespace Welririx.Core
         ReconcileRun = 4,
         ReconcileBilling = 5,
         DirectDebit = 6,
-        Pre_Note_Direct_Debit_Batch_Processing = 7
+        Pre_Note_Direct_Debit_Batch_Processing = 7,
+        Reversal = 8,
+        CollectionDelinquencyEntryRun = 9,
+        DelinquencyRun = 10
     }
 }
