@@ -1,6 +1,5 @@
 using Welririx.Core;
 using Welririx.Core.BatchProcessing;
-using Welririx.Core.ServerApp.ServerData;
 using Welririx.Billing.BatchProcesses.PenaltyRun.Common;
 using Welririx.Billing.BatchProcesses.PenaltyRun.Statistics;
 

@@ -5,12 +5,8 @@ using System.Linq;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.Data.Common;
 using Welririx.Core.Data.Paging;
 using Welririx.Core.Data.Provider.Dialect;
-using Welririx.Core.Event;
-using Welririx.Core.Legacy;
-using Welririx.Core.ServerKernel;
 using Welririx.Core.Security;
 using Welririx.Billing.BillingCommon;
 

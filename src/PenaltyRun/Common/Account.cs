@@ -7,11 +7,9 @@ using Welririx.Core.BatchManager;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.Logging;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
 
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.BatchProcesses.Generation;
 using Welririx.Core.BatchManager.Generation;
 
 

@@ -9,10 +9,8 @@ using Welririx.Core.BatchProcessing;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
 using Welririx.Core.Data.StmtHandler;
-using Welririx.Core.Logging;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.BatchProcesses.Generation;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 {

@@ -8,14 +8,10 @@ using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Business;
-using Welririx.Core.Configuration;
 using Welririx.Core.Data;
-using Welririx.Core.Util;
-using Welririx.Core.Logging;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
 
-using Welririx.Billing.BatchProcesses.Generation;
 using Welririx.Core.BatchManager.Generation;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common

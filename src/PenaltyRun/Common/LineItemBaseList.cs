@@ -1,5 +1,4 @@
 using Welririx.Core;
-using Welririx.Core.Logging;
 using System.Collections.Generic;
 using System.Data;
 using Welririx.Billing.BillingCommon;

@@ -3,12 +3,8 @@ using System.Linq;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
-using Welririx.Core.Business.DataMapper.TypeConverter;
-using Welririx.Core.Business.PageMapper;
 using Welririx.Core.Data.StmtHandler;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
-using Welririx.Core.Extend;
-using Welririx.Resources;
 using Welririx.Billing.BillingCommon;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common

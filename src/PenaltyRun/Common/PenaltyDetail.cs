@@ -6,10 +6,6 @@ using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
-using Welririx.Core.Extend;
-using Welririx.Core.Reflection;
-using Welririx.Core.Business.PageMapper;
-using Welririx.Core.Exceptions;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 {

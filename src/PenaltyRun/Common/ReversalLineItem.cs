@@ -5,7 +5,6 @@ using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Resources;
 using Welririx.Billing.BatchProcesses.PenaltyRun;
 using Welririx.Billing.BillingCommon;
 

@@ -5,9 +5,7 @@ using System.Text;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.ServerProxy;
 using Welririx.Billing.BillingCommon;
-using Welririx.Resources;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 {

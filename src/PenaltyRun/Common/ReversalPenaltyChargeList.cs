@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Welririx.Core;
-using Welririx.Core.ServerProxy;
 using Welririx.Billing.BillingCommon;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common

@@ -1,6 +1,5 @@
 using Welririx.Core;
 using Welririx.Core.Business;
-using Welririx.Resources;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using Welririx.Core;
 using Welririx.Core.Business;
-using Welririx.Resources;
 
 namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 {

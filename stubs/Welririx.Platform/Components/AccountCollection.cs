@@ -20,6 +20,8 @@ namespace Welririx.Platform.Components
         }
 
         public int MaxRecords { get; set; }
+        /// <summary>Loads page by page; off, Load reads every matching account at once.</summary>
+        public bool AutoPage { get; set; }
         public int Count { get { return _accounts.Count; } }
 
         public Result Load(DBOperativeCollection criteria)

@@ -10,6 +10,7 @@ namespace Welririx.Billing
     public interface IAccountCollection : IComponent, IEnumerable<IAccount>
     {
         int MaxRecords { get; set; }
+        bool AutoPage { get; set; }
         int Count { get; }
         Result Load(DBOperativeCollection criteria);
         Result BatchUpdateCreditFlag(List<int> accountKeys, int commitNumber);

@@ -21,6 +21,24 @@ namespace Welririx.Core.AccessControl
         public ComponentBatchFlags BatchFlags { get; set; }
         public IAccessUser UserInfo { get { return this; } set { } }
 
+        /// <summary>The employee record of the user: its ID is the user name.</summary>
+        public Employee Employee { get { return new Employee { EmployeeID = UserName }; } }
+
+        public Result BeginTransaction(string name)
+        {
+            return UsersDefaultProvider.BeginTransaction(name);
+        }
+
+        public Result CommitTransaction(string name)
+        {
+            return UsersDefaultProvider.Commit(name);
+        }
+
+        public Result RollBackTransaction(string name)
+        {
+            return UsersDefaultProvider.Rollback(name);
+        }
+
         public CDBProvider GetProvider()
         {
             return UsersDefaultProvider;

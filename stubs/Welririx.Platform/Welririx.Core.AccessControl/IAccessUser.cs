@@ -10,6 +10,10 @@ namespace Welririx.Core.AccessControl
         CDBProvider UsersDefaultProvider { get; }
         Welririx.Core.Business.ComponentBatchFlags BatchFlags { get; set; }
         CDBProvider GetProvider();
+        Employee Employee { get; }
         bool HasPurchasedServerLicense(string licenseName);
+        Result BeginTransaction(string name);
+        Result CommitTransaction(string name);
+        Result RollBackTransaction(string name);
     }
 }

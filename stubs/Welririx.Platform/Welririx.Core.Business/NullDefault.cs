@@ -8,19 +8,18 @@ namespace Welririx.Core.Business
     {
         public static int IntDefault { get { return int.MinValue; } }
         public static long LongDefault { get { return long.MinValue; } }
-        public static decimal DecimalDefault { get { return decimal.MinValue; } }
+        public static decimal DecimalDefault { get { return 0m; } }
         public static double DoubleDefault { get { return double.MinValue; } }
         public static DateTime DateTimeDefault { get { return DateTime.MinValue; } }
         public static string StringDefault { get { return string.Empty; } }
         public static bool BoolDefault { get { return false; } }
 
-        /// <summary>The value to store for a property: DBNull for a null default.</summary>
+        /// <summary>The value to store for a property: DBNull for a null default (an amount of 0 is stored as 0).</summary>
         public static object ToDb(object value)
         {
             if (value == null) return DBNull.Value;
             if (value is int i && i == IntDefault) return DBNull.Value;
             if (value is long l && l == LongDefault) return DBNull.Value;
-            if (value is decimal m && m == DecimalDefault) return DBNull.Value;
             if (value is double d && d == DoubleDefault) return DBNull.Value;
             if (value is DateTime t && t == DateTimeDefault) return DBNull.Value;
             if (value is Enum) return Convert.ToInt32(value);

@@ -23,9 +23,9 @@ namespace Welririx.Core.Data.Paging
 
         public int Count { get { return _all.Count; } }
 
-        public bool HasPaged { get { return _next > 0; } }
+        public bool? HasPaged { get { return _next > 0; } }
 
-        public bool HasMoreRecords { get { return _next < _all.Count; } }
+        public bool? HasMoreRecords { get { return _next < _all.Count; } }
 
         public int GetTotalCount()
         {

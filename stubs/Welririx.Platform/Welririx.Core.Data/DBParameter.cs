@@ -24,7 +24,16 @@ namespace Welririx.Core.Data
             DbType = dbType;
         }
 
+        /// <summary>Where a parameter goes; a stored procedure's parameters are passed in order.</summary>
+        public enum ParameterDestination
+        {
+            Statement,
+            Procedure
+        }
+
         public string Name { get; set; }
+        public string ParameterName { get { return Name; } set { Name = value; } }
+        public ParameterDestination Destination { get; set; }
         public object Value { get; set; }
         public DbType? DbType { get; set; }
         public ParameterDirection Direction { get; set; } = ParameterDirection.Input;

@@ -76,6 +76,14 @@ namespace Welririx.Core.Data
             return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
         }
 
+        /// <summary>Runs a stored procedure: CALL name(its procedure parameters, in order).</summary>
+        public static Result ExecSqlNonSelect(CDBProvider provider, DBStmtAndAll statement, out int rowsAffected)
+        {
+            var parameters = statement.Parameters;
+            string sql = "CALL " + statement.StatementText + "(" + string.Join(", ", parameters.ConvertAll(p => "@" + p.Name.TrimStart('@'))) + ")";
+            return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
+        }
+
         private static Result Failed(string sql, Exception e)
         {
             return new Result(null, 1, ResultSeverity.Error, "SQL failed: " + sql, e);

@@ -12,12 +12,12 @@ namespace Welririx.Core
             return value == null || value == DBNull.Value || (value is string s && s.Length == 0);
         }
 
-        public static int CastToInt(object value)
+        public static int CastToInt(this object value)
         {
             return IsNull(value) ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         }
 
-        public static int ConvertToInt32(object value)
+        public static int ConvertToInt32(this object value)
         {
             return CastToInt(value);
         }

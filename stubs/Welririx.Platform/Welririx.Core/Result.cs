@@ -74,6 +74,14 @@ namespace Welririx.Core
             return this;
         }
 
+        /// <summary>Throws a ResultException, with the message in front, when the result has failed.</summary>
+        public Result Assert(string message)
+        {
+            if (HasFailed)
+                throw new ResultException(new Result(Source, Code, Severity, message + " " + Description, Exception));
+            return this;
+        }
+
         public static Result operator +(Result left, Result right)
         {
             if (left == null) return right ?? Success;

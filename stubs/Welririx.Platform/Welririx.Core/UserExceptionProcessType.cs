@@ -9,6 +9,9 @@ namespace Welririx.Core
         RLB = 2,
         PostPayment = 3,
         ReconcileRun = 4,
-        ReconcileBilling = 5
+        ReconcileBilling = 5,
+        PenaltyRun = 6,
+        BillPenaltyRun = 7,
+        LineItemCalculation = 8
     }
 }

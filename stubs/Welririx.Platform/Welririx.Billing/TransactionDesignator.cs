@@ -1,0 +1,11 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+namespace Welririx.Billing
+{
+    /// <summary>What an account transaction is for (BILLING.ACCTTRAN.TRANSACTIONDESIGNATOR).</summary>
+    public enum TransactionDesignator
+    {
+        Principal = 1,
+        PenaltyCharge = 8,
+        InterestCharge = 9
+    }
+}

@@ -1,0 +1,12 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+namespace Welririx.Billing
+{
+    /// <summary>The type of an account transaction (BILLING.ACCTTRAN.TRANSACTIONTYPE).</summary>
+    public enum TransactionType
+    {
+        Adjustment = 2,
+        Charge = 3,
+        Payment = 9,
+        PaymentAdjustment = 10
+    }
+}

@@ -1,0 +1,17 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+namespace Welririx.Core.Data
+{
+    /// <summary>A statement with its parameters: SQL text, or the name of a stored procedure.</summary>
+    public class DBStmtAndAll
+    {
+        public DBStmtAndAll(string statementText)
+        {
+            StatementText = statementText;
+            Parameters = new DBParameterCollection();
+        }
+
+        public string StatementText { get; private set; }
+        public DBStatementType StatementType { get; set; }
+        public DBParameterCollection Parameters { get; private set; }
+    }
+}
