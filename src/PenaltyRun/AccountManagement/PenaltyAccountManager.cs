@@ -220,7 +220,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
             // Added before the select clause's subquery uses @RunDate. Both queries depend on this
             // call adding it.
             AddParameter(new DBParameter("@RunDate", Context.ClonedPenalty.RunDate, System.Data.DbType.DateTime));
-            string query = " WHERE " + Dialect.RenderUpperExpression("Bill.PaidStat", ComparisonOperator.NotEquals, "'N'") +
+            string query = " WHERE " + Dialect.RenderUpperExpression("Bill.PaidStat", ComparisonOperator.NotEquals, "'Y'") +
                 " AND " + Dialect.RenderUpperExpression("LineItem.PendType", "'N'") + " AND " + Dialect.RenderUpperExpression("LineItem.PenalizedFlag", "'N'") +
                 " AND Bill.DelinquentDate <= @RunDate AND LineItemSetup.PenaltyCodeKey > 1 AND LineItem.PenaltyDate <= @RunDate " +
                 " AND " + Dialect.RenderNullExpression("PagedAccounts.PENEXEMPT", "' '") + "=' ' ";
