@@ -1,0 +1,112 @@
+using System.IO;
+using Host;
+using Xunit;
+
+namespace Tests
+{
+    public class PenaltyTests
+    {
+        /// <summary>
+        /// Accounts 601 and 602 owe overdue bills (line items of 100 and 50, and 80); account 603's bill
+        /// is paid. The penalty table charges 5.00 flat and 1.5 percent a line item every 30 days.
+        /// Run 601 is a penalty run, 602 a projection, 603 the reversal of 601, 604 the waiver of the
+        /// line items listed for it (line item 60001).
+        /// </summary>
+        private static void Seed()
+        {
+            Db.Exec(@"DELETE FROM BILLING.ACCOUNT WHERE ACCOUNTKEY IN (601,602,603);
+DELETE FROM BILLING.BILL WHERE BILLKEY IN (6001,6002,6003);
+DELETE FROM BILLING.LINEITEM WHERE LINEITEMKEY IN (60001,60002,60003,60004);
+DELETE FROM BILLING.ACCTTRAN WHERE ACCOUNTKEY IN (601,602,603);
+DELETE FROM BILLING.LINEITEMPENALTYSTAGE WHERE LINEITEMPENALTYKEY IN (SELECT LINEITEMPENALTYKEY FROM BILLING.LINEITEMPENALTY WHERE ACCOUNTKEY IN (601,602,603));
+DELETE FROM BILLING.LINEITEMPENALTY WHERE ACCOUNTKEY IN (601,602,603);
+DELETE FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601,602,603);
+DELETE FROM BILLING.PENALTY WHERE PENALTYKEY IN (601,602,603,604);
+DELETE FROM BILLING.PENALTYLINEITEMS WHERE PENALTYRUNKEY IN (601,602,603,604);
+DELETE FROM BILLING.BILLTYPE WHERE BILLTYPEKEY = 6;
+DELETE FROM BILLING.BILLTYPELINEITEMSETUP WHERE BILLTYPEKEY = 6;
+DELETE FROM BILLING.LINEITEMSETUP WHERE LINEITEMSETUPKEY IN (61,62);
+DELETE FROM BILLING.PENALTYTABLE WHERE PENALTYTABLEKEY = 66;
+DELETE FROM BILLING.PENALTYTABLEDETAIL WHERE PENALTYTABLEKEY = 66;
+INSERT INTO BILLING.BILLTYPE (BILLTYPEKEY) VALUES (6);
+INSERT INTO BILLING.LINEITEMSETUP (LINEITEMSETUPKEY, PENALTYCODEKEY, TYPEINDICATOR, ONEOFFOPTIONINDICATOR, EFFDATE) VALUES (61, 65, 1, 0, '2020-01-01'), (62, 1, 4, 0, '2020-01-01');
+INSERT INTO BILLING.BILLTYPELINEITEMSETUP (BILLTYPEKEY, LINEITEMSETUPKEY) VALUES (6, 61), (6, 62);
+INSERT INTO BILLING.PENALTYTABLE (PENALTYTABLEKEY, PENALTYCODEKEY, EFFDATE) VALUES (66, 65, '2020-01-01');
+INSERT INTO BILLING.PENALTYTABLEDETAIL (PENALTYTABLEDETAILKEY, PENALTYTABLEKEY, CHARGETYPE, CHARGEAMOUNT, FREQUENCYDAYS) VALUES (661, 66, 'F', 5, 30), (662, 66, 'P', 1.5, 30);
+INSERT INTO BILLING.ACCOUNT (ACCOUNTKEY, ACCOUNTNUMBER) VALUES (601, 'P-601'), (602, 'P-602'), (603, 'P-603');
+INSERT INTO BILLING.BILL (BILLKEY, ACCOUNTKEY, BILLTYPEKEY, BILLDATE, BILLPERFRDATE, DELINQUENTDATE, PAIDSTAT) VALUES
+ (6001, 601, 6, '2026-10-25', '2026-10-01', '2026-11-15', 'N'), (6002, 602, 6, '2026-10-25', '2026-10-01', '2026-11-15', 'N'),
+ (6003, 603, 6, '2026-10-25', '2026-10-01', '2026-11-15', 'Y');
+INSERT INTO BILLING.LINEITEM (LINEITEMKEY, BILLKEY, LINEITEMSETUPKEY, PENALTYDATE, PAIDSTAT) VALUES
+ (60001, 6001, 61, '2026-11-15', 'N'), (60002, 6001, 61, '2026-11-15', 'N'), (60003, 6002, 61, '2026-11-15', 'N'), (60004, 6003, 61, '2026-11-15', 'Y');
+INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, LINEITEMKEY, TRANDATE, TRANAMT, TRANSACTIONTYPE, TRANSACTIONDESIGNATOR) VALUES
+ (601, 60001, '2026-10-25', 100, 3, 1), (601, 60002, '2026-10-25', 50, 3, 1), (602, 60003, '2026-10-25', 80, 3, 1),
+ (603, 60004, '2026-10-25', 60, 3, 1), (603, 60004, '2026-11-05', -60, 9, 1);
+INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY) VALUES
+ (601, 'N', '2026-12-01', 1), (602, 'P', '2026-12-01', 1), (603, 'R', '2026-12-02', 601), (604, 'R', '2026-12-02', 1);
+INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 60001);");
+        }
+
+        private static decimal Penalties(string where)
+        {
+            return Db.Decimal("SELECT NVL(SUM(TRANAMT), 0) FROM BILLING.ACCTTRAN WHERE TRANSACTIONDESIGNATOR IN (8, 9) AND " + where);
+        }
+
+        [Fact]
+        public void PenaltyRunChargesTheOverdueLineItemsOnlyAndRecordsItsTotals()
+        {
+            Seed();
+
+            var result = Jobs.Penalty(Db.User(), 601, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(6.50m, Penalties("LINEITEMKEY = 60001"));
+            Assert.Equal(5.75m, Penalties("LINEITEMKEY = 60002"));
+            Assert.Equal(6.20m, Penalties("LINEITEMKEY = 60003"));
+            Assert.Equal(0m, Penalties("ACCOUNTKEY = 603"));
+            Assert.Equal("2026-12-31", Db.Text("SELECT TO_CHAR(PENALTYDATE, 'YYYY-MM-DD') FROM BILLING.LINEITEM WHERE LINEITEMKEY = 60001"));
+            Assert.Equal("2|2|0|18.45", Db.Text("SELECT NUMBEROFACCOUNTS || '|' || TOTALNUMBEROFACCOUNTS || '|' || NUMBEROFEXCEPTIONS || '|' || TOTALAMOUNT FROM BILLING.PENALTY WHERE PENALTYKEY = 601"));
+        }
+
+        [Fact]
+        public void ProjectionRunWritesNoPenalty()
+        {
+            Seed();
+
+            var result = Jobs.Penalty(Db.User(), 602, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(0m, Penalties("ACCOUNTKEY IN (601, 602, 603)"));
+            Assert.Equal("2026-11-15", Db.Text("SELECT TO_CHAR(PENALTYDATE, 'YYYY-MM-DD') FROM BILLING.LINEITEM WHERE LINEITEMKEY = 60001"));
+            Assert.Equal(18.45m, Db.Decimal("SELECT TOTALAMOUNT FROM BILLING.PENALTY WHERE PENALTYKEY = 602"));
+        }
+
+        [Fact]
+        public void ReversalRunTakesBackThePenaltiesOfTheRun()
+        {
+            Seed();
+            Assert.True(Jobs.Penalty(Db.User(), 601, 1, TextWriter.Null).IsSuccess);
+
+            var result = Jobs.Penalty(Db.User(), 603, 2, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(0m, Penalties("ACCOUNTKEY IN (601, 602)"));
+            Assert.Equal(-18.45m, Penalties("PENALTYKEY = 603 AND SOURCEKEY = 601"));
+            Assert.Equal(0m, Db.Decimal("SELECT COUNT(*) FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601, 602)"));
+        }
+
+        [Fact]
+        public void WaiverByLineItemListWaivesOnlyTheListedLineItems()
+        {
+            Seed();
+            Assert.True(Jobs.Penalty(Db.User(), 601, 1, TextWriter.Null).IsSuccess);
+
+            var result = Jobs.Penalty(Db.User(), 604, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(0m, Penalties("LINEITEMKEY = 60001"));
+            Assert.Equal(5.75m, Penalties("LINEITEMKEY = 60002"));
+            Assert.Equal(6.20m, Penalties("LINEITEMKEY = 60003"));
+        }
+    }
+}
