@@ -3,10 +3,13 @@ using System;
 
 namespace Welririx.Core.Business
 {
-    /// <summary>The values that stand for "not set" in component properties (stored as NULL).</summary>
+    /// <summary>
+    /// The values that stand for "not set" in component properties. An int or decimal one is 0 (the
+    /// batch processes compare counts and amounts with it); the others are stored as NULL.
+    /// </summary>
     public static class NullDefault
     {
-        public static int IntDefault { get { return int.MinValue; } }
+        public static int IntDefault { get { return 0; } }
         public static long LongDefault { get { return long.MinValue; } }
         public static decimal DecimalDefault { get { return 0m; } }
         public static double DoubleDefault { get { return double.MinValue; } }
@@ -14,11 +17,10 @@ namespace Welririx.Core.Business
         public static string StringDefault { get { return string.Empty; } }
         public static bool BoolDefault { get { return false; } }
 
-        /// <summary>The value to store for a property: DBNull for a null default (an amount of 0 is stored as 0).</summary>
+        /// <summary>The value to store for a property: DBNull for a null default other than 0.</summary>
         public static object ToDb(object value)
         {
             if (value == null) return DBNull.Value;
-            if (value is int i && i == IntDefault) return DBNull.Value;
             if (value is long l && l == LongDefault) return DBNull.Value;
             if (value is double d && d == DoubleDefault) return DBNull.Value;
             if (value is DateTime t && t == DateTimeDefault) return DBNull.Value;
