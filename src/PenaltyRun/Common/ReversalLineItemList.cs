@@ -96,9 +96,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 
             foreach (ReversalLineItem reversalLineItem in this)
             {
-                // The sign is flipped here, so the interest total is positive, unlike
-                // CalculatePenaltyAmount.
-                totalInterestAmount += -1*reversalLineItem.InterestAdjustmentAmount;
+                totalInterestAmount += reversalLineItem.InterestAdjustmentAmount;
             }
 
             return totalInterestAmount;
