@@ -76,11 +76,12 @@ namespace Welririx.Core.Data
             return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
         }
 
-        /// <summary>Runs a stored procedure: CALL name(its procedure parameters, in order).</summary>
+        /// <summary>Runs a statement: its SQL text, or for a stored procedure CALL name(its parameters, in order).</summary>
         public static Result ExecSqlNonSelect(CDBProvider provider, DBStmtAndAll statement, out int rowsAffected)
         {
             var parameters = statement.Parameters;
-            string sql = "CALL " + statement.StatementText + "(" + string.Join(", ", parameters.ConvertAll(p => "@" + p.Name.TrimStart('@'))) + ")";
+            string sql = statement.StatementType != DBStatementType.StoredProcedureType ? statement.StatementText
+                : "CALL " + statement.StatementText + "(" + string.Join(", ", parameters.ConvertAll(p => "@" + p.Name.TrimStart('@'))) + ")";
             return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
         }
 
