@@ -5,12 +5,8 @@ using System.Linq;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.Data.Common;
 using Welririx.Core.Data.Paging;
 using Welririx.Core.Data.Provider.Dialect;
-using Welririx.Core.Event;
-using Welririx.Core.Legacy;
-using Welririx.Core.ServerKernel;
 using Welririx.Core.Security;
 using Welririx.Billing.BillingCommon;
 
@@ -224,7 +220,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
             // Added before the select clause's subquery uses @RunDate. Both queries depend on this
             // call adding it.
             AddParameter(new DBParameter("@RunDate", Context.ClonedPenalty.RunDate, System.Data.DbType.DateTime));
-            string query = " WHERE " + Dialect.RenderUpperExpression("Bill.PaidStat", ComparisonOperator.NotEquals, "'N'") +
+            string query = " WHERE " + Dialect.RenderUpperExpression("Bill.PaidStat", ComparisonOperator.NotEquals, "'Y'") +
                 " AND " + Dialect.RenderUpperExpression("LineItem.PendType", "'N'") + " AND " + Dialect.RenderUpperExpression("LineItem.PenalizedFlag", "'N'") +
                 " AND Bill.DelinquentDate <= @RunDate AND LineItemSetup.PenaltyCodeKey > 1 AND LineItem.PenaltyDate <= @RunDate " +
                 " AND " + Dialect.RenderNullExpression("PagedAccounts.PENEXEMPT", "' '") + "=' ' ";

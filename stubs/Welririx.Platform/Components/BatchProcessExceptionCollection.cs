@@ -28,12 +28,15 @@ namespace Welririx.Platform.Components
             _exceptions.Clear();
             try
             {
-                var rows = Query("SELECT BATCHPROCESSEXCEPTIONKEY, CODE, DESCRIPTION, SEVERITYLEVEL FROM CORE_BATCHPROCESSING.BATCHPROCESSEXCEPTION " +
+                var rows = Query("SELECT BATCHPROCESSEXCEPTIONKEY, CODE, DESCRIPTION, SEVERITYLEVEL, MAXAMOUNT FROM CORE_BATCHPROCESSING.BATCHPROCESSEXCEPTION " +
                     "WHERE PROCESSTYPE = @Type AND BILLTYPEKEY IN (1, @BillType) AND (EFFDATE IS NULL OR EFFDATE <= @AsOf) AND (EXPDATE IS NULL OR EXPDATE > @AsOf) " +
                     "ORDER BY BATCHPROCESSEXCEPTIONKEY", P("Type", (int)processType), P("BillType", billTypeKey), P("AsOf", asOf));
                 foreach (DataRow row in rows.Rows)
                     _exceptions.Add(new BatchProcessException(Converter.CastToInt(row["BATCHPROCESSEXCEPTIONKEY"]), Converter.CastToString(row["CODE"]),
-                        Converter.CastToString(row["DESCRIPTION"]), (UserExceptionSeverityLevel)Converter.CastToInt(row["SEVERITYLEVEL"])));
+                        Converter.CastToString(row["DESCRIPTION"]), (UserExceptionSeverityLevel)Converter.CastToInt(row["SEVERITYLEVEL"]))
+                    {
+                        MaxAmount = row["MAXAMOUNT"] == DBNull.Value ? (decimal?)null : Converter.ConvertToDecimal(row["MAXAMOUNT"])
+                    });
                 return Result.Success;
             }
             catch (Exception e)

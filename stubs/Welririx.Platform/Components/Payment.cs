@@ -1,5 +1,6 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
+using System.Data;
 using Welririx.Billing;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -16,7 +17,7 @@ namespace Welririx.Platform.Components
             Account = new Account(user);
         }
 
-        public int PaymentKey { get; private set; }
+        public int PaymentKey { get; set; }
         public IPaymentBatch PaymentBatch { get; private set; }
         public decimal Amount { get; set; }
         public IPaymentSource Source { get; private set; }
@@ -45,6 +46,52 @@ namespace Welririx.Platform.Components
             {
                 return new Result(this, 1, ResultSeverity.Error, "Payment for account " + Account.AccountKey + " not added", e);
             }
+        }
+    
+        public Result LoadByKey()
+        {
+            var row = QueryRow("SELECT * FROM BILLING.PAYMENT WHERE PAYKEY = @Key", P("Key", PaymentKey));
+            if (row == null)
+                return Result.NoDataFound;
+            PaymentBatch.BatchKey = Converter.CastToInt(row["BATCHKEY"]);
+            Account.AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
+            Amount = Converter.ConvertToDecimal(row["PAYAMT"]);
+            return Result.Success;
+        }
+
+        /// <summary>
+        /// Takes back what the payment paid of penalties and interest: each of its penalty and
+        /// interest transactions gets a reversing transaction on the date, and the amount is a credit
+        /// of the account again. The reversing transactions are handed back.
+        /// </summary>
+        public Result ReversePenaltyPayment(DateTime reversalDate, ref DataTable paymentTransactions)
+        {
+            try
+            {
+                paymentTransactions = Query("SELECT * FROM BILLING.ACCTTRAN WHERE PAYKEY = @Key AND TRANSACTIONDESIGNATOR IN (@Penalty, @Interest)",
+                    P("Key", PaymentKey), P("Penalty", (int)TransactionDesignator.PenaltyCharge), P("Interest", (int)TransactionDesignator.InterestCharge));
+                foreach (DataRow tran in paymentTransactions.Rows)
+                    Execute("INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, LINEITEMKEY, TRANDATE, TRANBY, TRANAMT, UNAPPLIEDAMT, TRANSACTIONDESIGNATOR, TRANSACTIONTYPE) " +
+                        "VALUES (@Account, @Key, @LineItem, @TranDate, @TranBy, @Amount, @Unapplied, @Designator, @Type)",
+                        P("Account", tran["ACCOUNTKEY"]), P("Key", PaymentKey), P("LineItem", tran["LINEITEMKEY"]), P("TranDate", reversalDate), P("TranBy", UserInfo.UserName),
+                        P("Amount", -Converter.ConvertToDecimal(tran["TRANAMT"])), P("Unapplied", Math.Abs(Converter.ConvertToDecimal(tran["TRANAMT"]))),
+                        P("Designator", tran["TRANSACTIONDESIGNATOR"]), P("Type", (int)TransactionType.PaymentAdjustment));
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 2, ResultSeverity.Error, "Penalty payments of payment " + PaymentKey + " not reversed", e);
+            }
+        }
+
+        public void Clear()
+        {
+            PaymentKey = 0;
+            Amount = 0;
+            Method = null;
+            TraceNumber = 0;
+            DonationAmount = 0;
+            IsDonationIncluded = false;
         }
     }
 }

@@ -24,6 +24,17 @@ namespace Welririx.Platform.Components
 
         public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountDirectDebit accountDirectDebit)
         {
+            return Evaluate(exceptions, account, null);
+        }
+
+        public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountTransaction transaction)
+        {
+            return Evaluate(exceptions, account, transaction.Amount);
+        }
+
+        /// <summary>The first code assigned to the account, or whose maximum the amount is above, is raised.</summary>
+        private Result Evaluate(IBatchProcessExceptionCollection exceptions, IAccount account, decimal? amount)
+        {
             IsEvaluatedException = false;
             IsEvaluatedSeverityLevel = UserExceptionSeverityLevel.None;
             CurrentBatchProcessException = null;
@@ -31,8 +42,10 @@ namespace Welririx.Platform.Components
             {
                 foreach (var exception in exceptions)
                 {
-                    if (Converter.CastToInt(Scalar("SELECT COUNT(*) FROM CORE_BATCHPROCESSING.ACCOUNTEXCEPTION WHERE ACCOUNTKEY = @Account AND BATCHPROCESSEXCEPTIONKEY = @Key",
-                        P("Account", account.AccountKey), P("Key", exception.BatchProcessExceptionKey))) > 0)
+                    var maximum = ((BatchProcessException)exception).MaxAmount;
+                    if ((amount.HasValue && maximum.HasValue && amount.Value > maximum.Value)
+                        || Converter.CastToInt(Scalar("SELECT COUNT(*) FROM CORE_BATCHPROCESSING.ACCOUNTEXCEPTION WHERE ACCOUNTKEY = @Account AND BATCHPROCESSEXCEPTIONKEY = @Key",
+                            P("Account", account.AccountKey), P("Key", exception.BatchProcessExceptionKey))) > 0)
                     {
                         IsEvaluatedException = true;
                         IsEvaluatedSeverityLevel = exception.SeverityLevel;

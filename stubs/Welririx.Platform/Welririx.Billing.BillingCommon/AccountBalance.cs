@@ -64,5 +64,14 @@ namespace Welririx.Billing.BillingCommon
                    "INNER JOIN BILLING.ACCTTRAN AT ON AT.LINEITEMKEY = LI.LINEITEMKEY " +
                    "WHERE B.ACCOUNTKEY = " + accountKeyColumn + " AND UPPER(B.PAIDSTAT) = 'N' AND UPPER(LI.PAIDSTAT) = 'N' AND AT.TRANDATE <= @TranDate AND " + lineItemCondition;
         }
+
+        /// <summary>What is still owed on the account's bills of the bill type that were delinquent on the date.</summary>
+        public decimal GetPastDueBalance(int accountKey, int billTypeKey)
+        {
+            return Converter.ConvertToDecimal(_user.GetProvider().Scalar(
+                "SELECT SUM(T.TRANAMT) FROM BILLING.ACCTTRAN T INNER JOIN BILLING.LINEITEM L ON L.LINEITEMKEY = T.LINEITEMKEY " +
+                "INNER JOIN BILLING.BILL B ON B.BILLKEY = L.BILLKEY WHERE B.ACCOUNTKEY = @AccountKey AND B.BILLTYPEKEY = @BillTypeKey AND B.DELINQUENTDATE <= @OnDate",
+                new[] { new DBParameter("AccountKey", accountKey), new DBParameter("BillTypeKey", billTypeKey), new DBParameter("OnDate", _asOf) }));
+        }
     }
 }

@@ -7,9 +7,14 @@ using Welririx.Core.Data;
 
 namespace Welririx.Billing.BillingCommon
 {
-    /// <summary>Runs SQL as a user (inside the user's open transaction, if any); failures come back as failed results.</summary>
+    /// <summary>Runs a statement on the user's provider (in its open transaction, if any).</summary>
     public static class DatabaseOperations
     {
+        public static Result ExecuteNonSelectQuery(string sql, IAccessUser user)
+        {
+            return ExecuteNonSelectQuery(sql, null, user);
+        }
+
         public static Result ExecuteNonSelectQuery(string sql, DBParameterCollection parameters, IAccessUser user)
         {
             try

@@ -1,11 +1,13 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
+using Welririx.Core.Business;
 using Welririx.Core.Data;
 
 namespace Welririx.Billing.BillingCommon
 {
-    /// <summary>Helpers for building SQL with bound parameters.</summary>
+    /// <summary>Small helpers the batch processes share.</summary>
     public static class HelperMethods
     {
         /// <summary>One parameter per value (@Key0, @Key1, ...), added to the collection; returns their names.</summary>
@@ -27,6 +29,20 @@ namespace Welririx.Billing.BillingCommon
             if (names.Count == 0)
                 names.Add("NULL");
             return names.ToArray();
+        }
+
+        /// <summary>The distinct values of one column, as a table of that one column.</summary>
+        public static DataTable SelectDistinct(string tableName, DataTable source, string column)
+        {
+            var table = source.DefaultView.ToTable(true, column);
+            table.TableName = tableName;
+            return table;
+        }
+
+        /// <summary>The batch flags for components a batch process creates: no permission, validation or active checks.</summary>
+        public static ComponentBatchFlags AdjustBatchFlagOptions()
+        {
+            return ComponentBatchFlags.SkipGetComponentPermission | ComponentBatchFlags.SkipValidation | ComponentBatchFlags.DoNotCheckIsActive;
         }
     }
 }

@@ -12,5 +12,11 @@ namespace Welririx.Billing
         long TransactionNumber { get; set; }
         IAccount Account { get; }
         Result LoadByKey();
+        ILineItem LineItem { get; }
+        IPenalty Penalty { get; }
+        decimal Amount { get; set; }
+
+        /// <summary>Takes back a payment or credit applied by this transaction: a reversing transaction, and the credit is unapplied again.</summary>
+        Result CreateAccountTransactionsForUnappliedPaymentOrCredit();
     }
 }

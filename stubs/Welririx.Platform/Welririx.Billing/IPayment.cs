@@ -2,6 +2,7 @@
 using System;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
+using System.Data;
 using Welririx.Core.Business;
 
 namespace Welririx.Billing
@@ -9,7 +10,7 @@ namespace Welririx.Billing
     /// <summary>A payment of a payment batch (BILLING.PAYMENT).</summary>
     public interface IPayment : IComponent
     {
-        int PaymentKey { get; }
+        int PaymentKey { get; set; }
         IPaymentBatch PaymentBatch { get; }
         decimal Amount { get; set; }
         IPaymentSource Source { get; }
@@ -21,5 +22,8 @@ namespace Welririx.Billing
         decimal DonationAmount { get; set; }
         bool IsDonationIncluded { get; set; }
         Result Add();
+        Result LoadByKey();
+        Result ReversePenaltyPayment(DateTime reversalDate, ref DataTable paymentTransactions);
+        void Clear();
     }
 }

@@ -1,8 +1,12 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 namespace Welririx.Billing
 {
-    /// <summary>The kind of an account or deposit transaction, stored as its number.</summary>
+    /// <summary>The type of an account or deposit transaction (TRANSACTIONTYPE), stored as its number.</summary>
     public enum TransactionType
     {
+        Adjustment = 2,
+        Charge = 3,
+        Payment = 9,
+        PaymentAdjustment = 10
     }
 }

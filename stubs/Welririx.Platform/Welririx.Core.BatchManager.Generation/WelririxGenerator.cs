@@ -12,10 +12,9 @@ using Welririx.Core.Data;
 namespace Welririx.Core.BatchManager.Generation
 {
     /// <summary>
-    /// The batch manager. Generate runs four stages: PreGeneration (the state's startup chain),
-    /// Retrieval (work the generator fetches itself, once per work package), Generation (the
-    /// parallel chain, once per work package) and PostGeneration (the cleanup chain). In each
-    /// stage GetTasksToEnqueue gives the tasks to run; in the Retrieval and Generation stages it
+    /// The batch manager. Generate runs three stages: PreGeneration (the state's startup chain),
+    /// Generation (the parallel chain, once per work package) and PostGeneration (the cleanup
+    /// chain). In each stage GetTasksToEnqueue gives the tasks to run; in the Generation stage it
     /// is called again whenever a worker is free, until it returns null or an empty list. The
     /// tasks of one list that are nobody's successor go to the workers; each runs with its
     /// successors on one worker thread. Every task's result adds to LastInvocationResult.
@@ -56,7 +55,6 @@ namespace Welririx.Core.BatchManager.Generation
         public virtual void Generate()
         {
             RunStage(GeneratorStage.PreGeneration);
-            RunStage(GeneratorStage.Retrieval);
             RunStage(GeneratorStage.Generation);
             RunStage(GeneratorStage.PostGeneration);
         }
@@ -123,7 +121,7 @@ namespace Welririx.Core.BatchManager.Generation
 
         private void RunStage(GeneratorStage stage)
         {
-            bool repeated = stage == GeneratorStage.Generation || stage == GeneratorStage.Retrieval;
+            bool repeated = stage == GeneratorStage.Generation;
             int size = repeated ? NumberOfWorkers : 1;
             using (var pool = new WorkerPool(size))
             {

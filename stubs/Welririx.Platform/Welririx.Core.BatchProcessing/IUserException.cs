@@ -12,6 +12,7 @@ namespace Welririx.Core.BatchProcessing
         UserExceptionSeverityLevel IsEvaluatedSeverityLevel { get; }
         IBatchProcessException CurrentBatchProcessException { get; }
         Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountDirectDebit accountDirectDebit);
+        Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountTransaction transaction);
         string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey);
     }
 }

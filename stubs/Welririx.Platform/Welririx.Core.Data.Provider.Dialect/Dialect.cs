@@ -16,18 +16,19 @@ namespace Welririx.Core.Data.Provider.Dialect
             return RenderUpperFunction(expression);
         }
 
-        /// <summary>UPPER(column) = value.</summary>
+        /// <summary>UPPER(expression) = value.</summary>
         public string RenderUpperExpression(string expression, string value)
         {
             return RenderUpperExpression(expression, ComparisonOperator.Equal, value);
         }
 
+        /// <summary>UPPER(expression) compared with value (a literal or a parameter).</summary>
         public string RenderUpperExpression(string expression, ComparisonOperator comparison, string value)
         {
             return RenderUpperFunction(expression) + (comparison == ComparisonOperator.NotEquals ? " <> " : " = ") + value;
         }
 
-        /// <summary>UPPER(column) IN (v1, v2, ...), the values as given (already quoted).</summary>
+        /// <summary>UPPER(expression) IN (values) or NOT IN (values).</summary>
         public string RenderUpperExpression(string expression, ArrayComparisonOperator comparison, string[] values)
         {
             return RenderUpperFunction(expression) + (comparison == ArrayComparisonOperator.NotIn ? " NOT IN (" : " IN (") + string.Join(", ", values) + ")";

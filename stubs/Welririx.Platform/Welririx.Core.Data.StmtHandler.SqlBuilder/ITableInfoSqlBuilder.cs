@@ -1,19 +1,21 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
-using Welririx.Core.Schema;
 
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
     /// <summary>
-    /// A builder of the statements that write one table's rows: AssociateWith starts the row of a
-    /// component, SetValueFor gives that row's columns their values.
+    /// Collects rows for one table, each associated with an object (AssociateWith starts a row,
+    /// SetValueFor gives it its values, Where its conditions for an update), and writes them with
+    /// one statement a row. AfterExecution then tells which objects' rows were written and which failed.
     /// </summary>
     public interface ITableInfoSqlBuilder
     {
-        /// <summary>Raised after each execution, with the rows that failed.</summary>
+        string Schema { get; }
+        string Table { get; }
+        ISqlBuilderValues Where { get; }
         event EventHandler<SqlBuilderExecutionResultArgs> AfterExecution;
-
-        ITableInfoSqlBuilder AssociateWith(object component);
-        ITableInfoSqlBuilder SetValueFor(BusinessAttribute attribute, object value, Type type);
+        ISqlBuilderValues AssociateWith(object associatedObject);
+        void SetPkBindDelegate(Action<object, object> pkBind);
+        Result Execute(out int recordsAffected);
     }
 }

@@ -1,9 +1,7 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
-using Welririx.Core.Schema;
-
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
-    /// <summary>Creates a provider's builders for the table of a component (see BusinessSchema).</summary>
+    /// <summary>Creates a provider's builders for the table of a component (see TableInfoSqlBuilder.TableOf).</summary>
     public class SqlBuilderFactory
     {
         private readonly CDBProvider _provider;
@@ -15,12 +13,12 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 
         public IInsertSqlBuilder CreateInsertBuilder<T>()
         {
-            return new InsertSqlBuilder(_provider, BusinessSchema.For(typeof(T)).Table);
+            return new InsertSqlBuilder(_provider, typeof(T));
         }
 
         public IUpdateSqlBuilder CreateUpdateBuilder<T>()
         {
-            return new UpdateSqlBuilder(_provider, BusinessSchema.For(typeof(T)).Table);
+            return new UpdateSqlBuilder(_provider, typeof(T));
         }
     }
 }

@@ -8,26 +8,25 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
     public class UpdateSqlBuilder : TableInfoSqlBuilder, IUpdateSqlBuilder
     {
-        internal UpdateSqlBuilder(CDBProvider provider, string table)
-            : base(provider, table)
+        public UpdateSqlBuilder(CDBProvider provider, Type component)
+            : base(provider, component)
         {
-            Where = new SqlWhereBuilder(this);
         }
 
-        public SqlWhereBuilder Where { get; private set; }
+        internal override bool IsUpdate { get { return true; } }
 
         public ITableInfoSqlBuilder SetLiteralValueFor(string column, string literal)
         {
-            Current.Values[column] = new Literal(literal);
+            Current.Set(column, new Literal(literal));
             return this;
         }
 
-        /// <summary>A row without a WHERE condition is refused: it would update the whole table.</summary>
+        /// <summary>A row without a where condition is refused: it would update the whole table.</summary>
         internal override string Render(Row row, List<DBParameter> parameters)
         {
             if (row.Where.Count == 0)
-                throw new InvalidOperationException("An update of " + Table + " has no WHERE condition");
-            var set = row.Values.Select(v => v.Key + " = " + (v.Value is Literal ? ((Literal)v.Value).Sql : Parameter(parameters, v.Value)));
+                throw new InvalidOperationException("An update of " + Schema + "." + Table + " has no WHERE condition");
+            var set = row.Values.Select(v => v.Column + " = " + (v.Value is Literal ? ((Literal)v.Value).Sql : Parameter(parameters, v.Value)));
             var where = new StringBuilder();
             foreach (var condition in row.Where)
             {
@@ -35,7 +34,7 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
                     where.Append(condition.AndWithPrevious ? " AND " : " OR ");
                 where.Append(condition.Column).Append(" = ").Append(Parameter(parameters, condition.Value));
             }
-            return "UPDATE " + Table + " SET " + string.Join(", ", set) + " WHERE " + where;
+            return "UPDATE " + Schema + "." + Table + " SET " + string.Join(", ", set) + " WHERE " + where;
         }
     }
 }

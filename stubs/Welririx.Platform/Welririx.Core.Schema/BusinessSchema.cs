@@ -24,6 +24,14 @@ namespace Welririx.Core.Schema
 
         public BusinessAttributeCollection Attributes { get; private set; }
 
+        /// <summary>The table (SCHEMA.TABLE) the BusinessTable attribute names for the component, or null.</summary>
+        internal static string TableOf(Type component)
+        {
+            var table = new[] { component }.Concat(component.GetInterfaces())
+                .Select(t => t.GetCustomAttribute<BusinessTableAttribute>(false)).FirstOrDefault(a => a != null);
+            return table == null ? null : table.Table;
+        }
+
         internal static BusinessSchema For(Type component)
         {
             return Schemas.GetOrAdd(component, type =>

@@ -14,6 +14,9 @@ namespace Welririx.Core
         Pre_Note_Direct_Debit_Batch_Processing = 7,
         Reversal = 8,
         CollectionDelinquencyEntryRun = 9,
-        DelinquencyRun = 10
+        DelinquencyRun = 10,
+        PenaltyRun = 11,
+        BillPenaltyRun = 12,
+        LineItemCalculation = 13
     }
 }
