@@ -252,21 +252,21 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration
             {
                 result = new Result(0, ResultSeverity.Warning, "At least one Account has encountered an error during processing.");
             }
-            else if (BillGenerationContext.UserExceptionLevel != BatchProcessing.UserExceptionSeverityLevel.None)
+            else if (BillGenerationContext.UserExceptionLevel != Core.BatchProcessing.UserExceptionSeverityLevel.None)
             {
-                if (BillGenerationContext.UserExceptionLevel == BatchProcessing.UserExceptionSeverityLevel.AllAccounts)
+                if (BillGenerationContext.UserExceptionLevel == Core.BatchProcessing.UserExceptionSeverityLevel.AllAccounts)
                 {
                     result = new Result(7, ResultSeverity.Warning, "Posting has been halted due to a user defined exception.");
                 }
-                else if (BillGenerationContext.UserExceptionLevel == BatchProcessing.UserExceptionSeverityLevel.SingleAccount)
+                else if (BillGenerationContext.UserExceptionLevel == Core.BatchProcessing.UserExceptionSeverityLevel.SingleAccount)
                 {
                     result = new Result(8, ResultSeverity.Warning, "At least one Account did not bill due to a user defined exception.");
                 }
-                else if (BillGenerationContext.UserExceptionLevel == BatchProcessing.UserExceptionSeverityLevel.SingleLineItem)
+                else if (BillGenerationContext.UserExceptionLevel == Core.BatchProcessing.UserExceptionSeverityLevel.SingleLineItem)
                 {
                     result = new Result(9, ResultSeverity.Warning, "At least one Line Item did not bill due to a user defined exception.");
                 }
-                else if (BillGenerationContext.UserExceptionLevel == BatchProcessing.UserExceptionSeverityLevel.Printing)
+                else if (BillGenerationContext.UserExceptionLevel == Core.BatchProcessing.UserExceptionSeverityLevel.Printing)
                 {
                     result = new Result(10, ResultSeverity.Warning, "At least one Account did not output due to a user defined exception.");
                 }

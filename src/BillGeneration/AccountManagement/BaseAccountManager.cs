@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.RateTable;
 using Welririx.Core;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;

@@ -59,7 +59,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             var result = new DataSet();
             // Execute quyery to get Qualifying Accounts for Initialization
             var queryResult = DatabaseOperations.ExecuteSelectQuery(qualifyingAccountsQuery,
-                                                                      parameters, billRun.UserInfo, out result);
+                                                                      parameters, billRun.UserInfo, ref result);
 
             if (queryResult.HasFailed)
             {
@@ -441,7 +441,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             query.Append(string.Concat(unbilledReadingsQuery, from, readings, joins, clauses, limitq, filterTrackedReadings));
 
             var result = DatabaseOperations.ExecuteSelectQuery(query.ToString(),
-                                                                   queryParameters, billRun.UserInfo, out data);
+                                                                   queryParameters, billRun.UserInfo, ref data);
 
             if (result.HasFailed)
             {
@@ -685,7 +685,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             // parameter once binds both.
             AddParameter(queryParameters, extendedStopDttm);
             var result = DatabaseOperations.ExecuteSelectQuery(readings,
-                                                                   queryParameters, billRun.UserInfo, out data);
+                                                                   queryParameters, billRun.UserInfo, ref data);
 
             if (result.HasFailed)
             {
@@ -707,7 +707,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             // A failed query is not thrown here; it is returned in the combined Result for the
             // caller to check.
             result += DatabaseOperations.ExecuteSelectQuery(GetBudgetBillingPlanQuery(billRun, bbEnabledAccounts, parameters), parameters,
-                                                                billRun.UserInfo, out budgetBillingPlans);
+                                                                billRun.UserInfo, ref budgetBillingPlans);
             return result;
         }
         

@@ -5,7 +5,6 @@ using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.Configuration;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.BudgetBilling

@@ -5,12 +5,9 @@ using System.Linq;
 using Welririx.Billing.BatchProcesses.BillGeneration.BudgetBilling;
 using Welririx.Billing.BatchProcesses.BillGeneration.Services;
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.BillingCommon.Enums;
 using Welririx.Core;
 using Welririx.Core.Business;
-using Welririx.Core.Data.BusinessLayer;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
-using Welririx.Logging;
 using Welririx.Resources.RateTable;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Common

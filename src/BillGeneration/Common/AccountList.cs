@@ -14,7 +14,6 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
     using Welririx.Core.Collection;
     using Welririx.Core.BatchProcessing;
     using Welririx.Core.AccessControl;
-    using Welririx.Core.ListCollection;
     using BudgetBilling;
     using Welririx.Core.Data.StmtHandler.SqlBuilder;
     #endregion Imports

@@ -8,14 +8,12 @@ using System.Globalization;
 using Welririx.Core;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Data.StmtHandler.SqlBuilder;
-using Welririx.Core.Caching;
 using Welririx.Core.AccessControl;
 
 using Welririx.Billing.BatchProcesses.BillGeneration.LineItems;
 using Welririx.Billing.BatchProcesses.BillGeneration.Services;
 using Welririx.Core.Business;
 using Welririx.Billing.BillingCommon;
-using Welririx.Core.Diagnostics.Logging;
 using System.Collections.Generic;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Common

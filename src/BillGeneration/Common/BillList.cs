@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 
 using Welririx.Billing.BillingCommon;
-using Welririx.Billing.BillingCommon.Constants;
 using Welririx.Core;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Business;

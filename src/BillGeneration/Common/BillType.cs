@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Data;
 using Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special;
-using Welririx.Billing.BillingCommon.CalculateCharge;
 using Welririx.Core.BatchProcessing;
 using Welririx.Core.Business;
-using Welririx.Development.CommonObjectsHelper;
 using Welririx.Resources.RateTable;
 using Welririx.Core;
 using Welririx.Core.Data;
@@ -14,7 +12,6 @@ using Welririx.Core.Data.Provider.Dialect;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Security;
 using Welririx.Billing.BillingCommon.Cache;
-using Account = Welririx.Billing.BillingCommon.Account;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
 {

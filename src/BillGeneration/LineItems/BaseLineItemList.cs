@@ -4,6 +4,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
 
     using Welririx.Core;
     using Welririx.Core.Business;
+    using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 
     /// <summary>
     /// Holds the line items of one bill and totals them by category. Add keeps the list sorted by

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Welririx.Core;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-using Welririx.Billing.BatchProcesses.BillGeneration.Lookup;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
 {

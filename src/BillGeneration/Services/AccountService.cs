@@ -1,6 +1,5 @@
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 using Welririx.Core;
-using Welririx.Logging;
 using System;
 using System.Collections;
 using System.Data;

@@ -5,7 +5,6 @@ using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Provider.Dialect;
-using Welririx.Core.Logging;
 using Welririx.Resources.RateTable;
 using System;
 using System.Collections.Generic;

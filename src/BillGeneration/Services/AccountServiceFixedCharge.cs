@@ -2,13 +2,10 @@ using System;
 using System.Collections;
 using System.Data;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-using Welririx.Billing.BatchProcesses.BillGeneration.ProcessedObjects;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.Data.DatabaseObjects;
-using Welririx.Resources.RateTable.Orchestration;
 using Welririx.Billing.BillingCommon;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Services

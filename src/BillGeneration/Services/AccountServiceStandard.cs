@@ -1,8 +1,6 @@
 using System.Data;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-using Welririx.Billing.BatchProcesses.BillGeneration.ProcessedObjects;
 using Welririx.Core;
-using Welririx.Resources.RateTable.Orchestration;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
 {    

@@ -9,13 +9,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
     using Welririx.Core.Business;
     using Welririx.Core.Data;
     using Welririx.Core.AccessControl;
-    using WorkFlows = Welririx.Core.WorkFlows;
 
     using Welririx.Billing.BillingCommon;
     using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-    using Welririx.Resources.BillGeneration.Error;
     using Welririx.Resources.RateTable;
-    using Welririx.Resources.BillGeneration;
     using Welririx.Util.DataAccess.BillingCommon;
 
     /// <summary>

@@ -6,7 +6,6 @@ using Welririx.Billing.BatchProcesses.BillGeneration.BudgetBilling;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 using Welririx.Billing.BatchProcesses.BillGeneration.LineItems;
 using Welririx.Core;
-using Welririx.Core.Batch;
 using Welririx.Core.BatchManager;
 using Welririx.Core.Business;
 using Welririx.Core.Data;

@@ -6,7 +6,6 @@ using System.Linq;
 using Welririx.Billing.BatchProcesses.BillGeneration.BudgetBilling;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 using Welririx.Billing.BillingCommon;
-using Welririx.Configuration;
 using Welririx.Core;
 using Welririx.Core.BatchManager.BatchTasks;
 using Welririx.Core.Business;

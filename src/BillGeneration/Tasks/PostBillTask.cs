@@ -5,12 +5,9 @@ using Welririx.Core;
 using Welririx.Core.BatchManager.BatchTasks;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.ExpressionEvaluator;
-using Welririx.Core.Logging;
 using Welririx.Resources;
 using Welririx.Billing.BillingCommon;
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-using Welririx.Billing.BatchProcesses.BillGeneration.Task;
 using Welririx.Core.BatchManager;
 using Account = Welririx.Billing.BatchProcesses.BillGeneration.Common.Account;
 
@@ -83,7 +80,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                 new DBParameter("@BATCHIDENTIFIER", Accounts.LastRecordStart, DbType.Int32)
             };
 
-            result += Welririx.Core.DataServices.ExecSQL(Context.ClonedBillRun.UserInfo.UsersDefaultProvider, DefaultQueryService.CDRTransferredFeeLineItemsQuery, parameters, out reader);
+            result += Welririx.Core.Data.DataServices.ExecSQL(Context.ClonedBillRun.UserInfo.UsersDefaultProvider, DefaultQueryService.CDRTransferredFeeLineItemsQuery, parameters, out reader);
             using (reader)
                 while (reader.Read())
                     idList.Add(Converter.ConvertToType<long>(reader[0]));
@@ -338,7 +335,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                 new DBParameter("@Posted", "N", DbType.String)
             };
 
-            var query = QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
+            var query = BillingCommon.QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
 
             int affectedRowsCount;
             result = DatabaseOperations.ExecuteNonSelectQuery(query.InsertSettlementTransactions, parameters, Context.User,
@@ -362,7 +359,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                                      new DBParameter("@BillRunKey", Context.ClonedBillRun.BillRunKey, DbType.Int32),
                                      new DBParameter("@BillingPeriodToDate", Context.ClonedBillRun.BillingPeriodToDate, DbType.DateTime),
                                  };
-            var query = QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
+            var query = BillingCommon.QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
 
             int affectedRowsCount;
             result = DatabaseOperations.ExecuteNonSelectQuery(query.UpdateSettlementSchedulesLineItemKey, parameters, Context.User,
@@ -385,7 +382,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                                  {
                                      new DBParameter("@billrunkey", Context.ClonedBillRun.BillRunKey, DbType.Int32),
                                  };
-            var query = QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
+            var query = BillingCommon.QueryService.ResolveFor<BillingQueryService>(Context.ClonedBillRun.UserInfo.UsersDefaultProvider);
 
             int affectedRowsCount;
             result = DatabaseOperations.ExecuteNonSelectQuery(query.UpdateCumulativeVarianceForBillRun, parameters, Context.User,

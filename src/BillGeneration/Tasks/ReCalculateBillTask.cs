@@ -8,6 +8,7 @@ using Welririx.Core.Business;
 using Welririx.Core.BatchManager.BatchTasks;
 using Welririx.Core.BatchManager.Generation;
 using Welririx.Core.Data;
+using Welririx.Billing.BatchProcesses.BillGeneration.Common;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
 {

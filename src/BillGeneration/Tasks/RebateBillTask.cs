@@ -7,13 +7,9 @@ using Welririx.Billing.BatchProcesses.BillGeneration.Rebates;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
-using Welririx.Core.AddressBook;
 using Welririx.Core.Business;
 using Welririx.Core.ConfigurationNew.Derived.Billing;
 using Welririx.Core.Data;
-using Welririx.Core.Diagnostic.Logging;
-using Welririx.Core.ServerApplication;
-using Welririx.Core.ExternalResource;
 using Welririx.Resources;
 namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
 {

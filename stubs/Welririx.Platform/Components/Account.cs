@@ -19,7 +19,35 @@ namespace Welririx.Platform.Components
         }
 
         public int AccountKey { get; set; }
-        public string Number { get; private set; }
+        public string Number { get; set; }
+        public AccountStatus Status { get; set; }
+        public string DoNotSendBills { get; private set; }
+        public bool HasFinalBill { get; set; }
+
+        private IBillRunContext _billRunContext;
+
+        /// <summary>The bill run and bill this account is billed in (the library's BillRunContext).</summary>
+        public IBillRunContext BillRunContext
+        {
+            get { return _billRunContext ?? (_billRunContext = ServerApplication.NewComponent<IBillRunContext>(UserInfo)); }
+        }
+
+        public IEnumerable<IAccountService> AccountServices
+        {
+            get { throw new NotSupportedException("Account services are not part of the stand-in"); }
+        }
+
+        public IAccountTradeWasteCollection AccountTradeWastes
+        {
+            get { throw new NotSupportedException("Trade wastes are not part of the stand-in"); }
+        }
+
+        public Result Update()
+        {
+            Execute("UPDATE BILLING.ACCOUNT SET ACCOUNTSTATUS = @Status, FINALBILLFLAG = @Final WHERE ACCOUNTKEY = @Key",
+                P("Status", ((char)Status).ToString()), P("Final", HasFinalBill ? "Y" : "N"), P("Key", AccountKey));
+            return Result.Success;
+        }
 
         public bool HasCredits
         {
@@ -42,6 +70,10 @@ namespace Welririx.Platform.Components
         {
             AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
             Number = Converter.CastToString(row["ACCOUNTNUMBER"]);
+            string status = Converter.CastToString(row["ACCOUNTSTATUS"]);
+            Status = (AccountStatus)(status.Length > 0 ? status[0] : 'A');
+            DoNotSendBills = Converter.CastToString(row["DONOTSENDBILLS"]);
+            HasFinalBill = Converter.StringToBoolean(row["FINALBILLFLAG"]);
         }
 
         /// <summary>

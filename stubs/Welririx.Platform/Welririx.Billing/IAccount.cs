@@ -1,5 +1,6 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
+using System.Collections.Generic;
 using Welririx.Core;
 using Welririx.Core.Business;
 
@@ -9,8 +10,15 @@ namespace Welririx.Billing
     public interface IAccount : IComponent
     {
         int AccountKey { get; set; }
-        string Number { get; }
+        string Number { get; set; }
         bool HasCredits { get; }
+        AccountStatus Status { get; set; }
+        string DoNotSendBills { get; }
+        bool HasFinalBill { get; set; }
+        IBillRunContext BillRunContext { get; }
+        IEnumerable<IAccountService> AccountServices { get; }
+        IAccountTradeWasteCollection AccountTradeWastes { get; }
+        Result Update();
         Result LoadByKey();
         Result ReconcileAccount(DateTime reconcileDate);
     }

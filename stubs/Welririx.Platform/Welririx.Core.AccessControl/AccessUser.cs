@@ -21,6 +21,28 @@ namespace Welririx.Core.AccessControl
         public ComponentBatchFlags BatchFlags { get; set; }
         public IAccessUser UserInfo { get { return this; } set { } }
 
+        public Employee Employee { get { return new Employee(UserName); } }
+
+        public Result BeginTransaction(string name)
+        {
+            return UsersDefaultProvider.BeginTransaction(name);
+        }
+
+        public Result CommitTransaction(string name)
+        {
+            return UsersDefaultProvider.Commit(name);
+        }
+
+        public Result RollBackTransaction(string name)
+        {
+            return UsersDefaultProvider.Rollback(name);
+        }
+
+        public T NewComponent<T>()
+        {
+            return ServerApplication.NewComponent<T>(this);
+        }
+
         public CDBProvider GetProvider()
         {
             return UsersDefaultProvider;

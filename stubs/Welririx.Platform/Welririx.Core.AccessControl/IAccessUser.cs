@@ -4,9 +4,14 @@ using Welririx.Core.Data;
 namespace Welririx.Core.AccessControl
 {
     /// <summary>The signed-in user a process runs as, with its database provider.</summary>
-    public interface IAccessUser
+    public interface IAccessUser : IAccessUserBase
     {
-        string UserName { get; }
+        new string UserName { get; }
+        Employee Employee { get; }
+        Result BeginTransaction(string name);
+        Result CommitTransaction(string name);
+        Result RollBackTransaction(string name);
+        T NewComponent<T>();
         CDBProvider UsersDefaultProvider { get; }
         Welririx.Core.Business.ComponentBatchFlags BatchFlags { get; set; }
         CDBProvider GetProvider();

@@ -119,6 +119,18 @@ namespace Welririx.Core.BatchManager.Generation
         {
         }
 
+        /// <summary>Runs one more task at once, on a worker of its own (after a stage, for example).</summary>
+        protected void EnqueueTask(IBatchTask task)
+        {
+            using (var pool = new WorkerPool(1))
+            {
+                pool.TaskInvoked += HandleTaskInvoked;
+                pool.Start();
+                pool.EnqueueTask(task);
+                pool.Stop();
+            }
+        }
+
         private void RunStage(GeneratorStage stage)
         {
             int size = stage == GeneratorStage.Generation ? NumberOfWorkers : 1;

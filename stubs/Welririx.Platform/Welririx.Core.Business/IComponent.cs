@@ -8,5 +8,11 @@ namespace Welririx.Core.Business
     {
         ComponentBatchFlags BatchFlags { get; set; }
         IAccessUser UserInfo { get; set; }
+
+        /// <summary>Loads the component's record by its key; a component without one cannot.</summary>
+        Result LoadByKey()
+        {
+            return new Result(this, 1, ResultSeverity.Error, GetType().Name + " does not load by key");
+        }
     }
 }

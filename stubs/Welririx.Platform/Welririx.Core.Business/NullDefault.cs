@@ -6,11 +6,13 @@ namespace Welririx.Core.Business
     /// <summary>The values that stand for "not set" in component properties (stored as NULL).</summary>
     public static class NullDefault
     {
-        public static int IntDefault { get { return int.MinValue; } }
-        public static long LongDefault { get { return long.MinValue; } }
-        public static decimal DecimalDefault { get { return decimal.MinValue; } }
-        public static double DoubleDefault { get { return double.MinValue; } }
-        public static DateTime DateTimeDefault { get { return DateTime.MinValue; } }
+        public static int IntDefault { get { return 0; } }
+        public static long LongDefault { get { return 0; } }
+        public static decimal DecimalDefault { get { return 0; } }
+        public static double DoubleDefault { get { return 0; } }
+
+        /// <summary>A field, because the code hands it on by reference.</summary>
+        public static DateTime DateTimeDefault = DateTime.MinValue;
         public static string StringDefault { get { return string.Empty; } }
         public static bool BoolDefault { get { return false; } }
 
@@ -18,10 +20,6 @@ namespace Welririx.Core.Business
         public static object ToDb(object value)
         {
             if (value == null) return DBNull.Value;
-            if (value is int i && i == IntDefault) return DBNull.Value;
-            if (value is long l && l == LongDefault) return DBNull.Value;
-            if (value is decimal m && m == DecimalDefault) return DBNull.Value;
-            if (value is double d && d == DoubleDefault) return DBNull.Value;
             if (value is DateTime t && t == DateTimeDefault) return DBNull.Value;
             if (value is Enum) return Convert.ToInt32(value);
             return value;

@@ -23,9 +23,37 @@ namespace Welririx.Core.Data.Paging
 
         public int Count { get { return _all.Count; } }
 
-        public bool HasPaged { get { return _next > 0; } }
+        public bool? HasPaged { get { return _next > 0; } }
 
-        public bool HasMoreRecords { get { return _next < _all.Count; } }
+        public bool? HasMoreRecords { get { return _next < _all.Count; } }
+
+        /// <summary>All items in batches of MaxRecords (1000 when not set).</summary>
+        public IEnumerable<Welririx.Core.Collection.ICollection> Batches
+        {
+            get
+            {
+                int size = MaxRecords > 0 ? MaxRecords : 1000;
+                for (int i = 0; i < _all.Count; i += size)
+                    yield return new Batch(_all.Skip(i).Take(size).ToList());
+            }
+        }
+
+        private class Batch : Welririx.Core.Collection.ICollection
+        {
+            private readonly List<T> _items;
+
+            public Batch(List<T> items)
+            {
+                _items = items;
+            }
+
+            public int Count { get { return _items.Count; } }
+
+            public System.Collections.IEnumerator GetEnumerator()
+            {
+                return _items.GetEnumerator();
+            }
+        }
 
         public int GetTotalCount()
         {

@@ -32,6 +32,9 @@ namespace Welririx.Core.Data
         public bool IsOracle { get { return true; } }
         public bool InTransaction { get { return _transaction != null; } }
 
+        /// <summary>Makes SQL builders that run on this provider.</summary>
+        public StmtHandler.SqlBuilder.SqlBuilderFactory SqlBuilder { get { return new StmtHandler.SqlBuilder.SqlBuilderFactory(this); } }
+
         public object Clone()
         {
             return new CDBProvider(ConnectionString);
@@ -181,6 +184,38 @@ namespace Welririx.Core.Data
         public int Execute(string sql, IEnumerable<DBParameter> parameters)
         {
             return Run(sql, parameters, command => command.ExecuteNonQuery());
+        }
+
+        /// <summary>Runs the work again (up to three times in all) while it asks for a retry.</summary>
+        public Result ExecuteWithRetry(Func<Result> work)
+        {
+            Result result = work();
+            for (int attempt = 1; attempt < 3 && result.Severity == ResultSeverity.Retry; attempt++)
+                result = work();
+            return result;
+        }
+
+        /// <summary>The first column of the first row as a flag (a non-zero number or Y).</summary>
+        public bool ExecuteScalarAsBool(string sql, IEnumerable<DBParameter> parameters)
+        {
+            object value = Scalar(sql, parameters);
+            if (value == null || value == DBNull.Value) return false;
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture).Trim();
+            return text == "Y" || text == "y" || (decimal.TryParse(text, out var number) && number != 0);
+        }
+
+        public Result ExecuteAScalarCall(string sql, IEnumerable<DBParameter> parameters, out object value)
+        {
+            value = null;
+            try
+            {
+                value = Scalar(sql, parameters);
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 1, ResultSeverity.Error, "SQL failed: " + sql, e);
+            }
         }
 
         public object Scalar(string sql, IEnumerable<DBParameter> parameters)

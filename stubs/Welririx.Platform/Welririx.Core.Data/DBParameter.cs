@@ -24,7 +24,19 @@ namespace Welririx.Core.Data
             DbType = dbType;
         }
 
+        /// <summary>Where the parameter goes: a stored procedure's parameter or a statement's.</summary>
+        public enum ParameterDestination
+        {
+            Statement = 0,
+            Stored = 1,
+            Procedure = Stored
+        }
+
         public string Name { get; set; }
+
+        public string ParameterName { get { return Name; } set { Name = value; } }
+
+        public ParameterDestination Destination { get; set; }
         public object Value { get; set; }
         public DbType? DbType { get; set; }
         public ParameterDirection Direction { get; set; } = ParameterDirection.Input;

@@ -6,6 +6,13 @@ namespace Welririx.Core.Data
     /// <summary>A list of SQL parameters.</summary>
     public class DBParameterCollection : List<DBParameter>
     {
+        /// <summary>The parameter of that name, or null.</summary>
+        public DBParameter Contains(string name)
+        {
+            string wanted = name.TrimStart('@', ':');
+            return Find(p => string.Equals(p.Name.TrimStart('@', ':'), wanted, System.StringComparison.OrdinalIgnoreCase));
+        }
+
         public DBParameterCollection()
         {
         }

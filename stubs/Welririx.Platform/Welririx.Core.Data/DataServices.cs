@@ -76,6 +76,20 @@ namespace Welririx.Core.Data
             return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
         }
 
+        /// <summary>Runs a statement; a stored procedure is called with its parameters in order.</summary>
+        public static Result ExecSqlNonSelect(CDBProvider provider, DBStmtAndAll statement, out int rowsAffected)
+        {
+            string sql = statement.Statement;
+            if (statement.StatementType == DBStatementType.StoredProcedure)
+            {
+                var names = new List<string>();
+                foreach (var p in statement.Parameters)
+                    names.Add("@" + p.Name.TrimStart('@', ':'));
+                sql = "CALL " + statement.Statement + "(" + string.Join(", ", names) + ")";
+            }
+            return ExecSqlNonSelect(provider, sql, statement.Parameters, out rowsAffected);
+        }
+
         private static Result Failed(string sql, Exception e)
         {
             return new Result(null, 1, ResultSeverity.Error, "SQL failed: " + sql, e);

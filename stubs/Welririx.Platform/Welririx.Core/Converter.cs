@@ -59,6 +59,11 @@ namespace Welririx.Core
             return text == "Y" || text == "YES" || text == "T" || text == "TRUE" || text == "1";
         }
 
+        public static T ConvertToType<T>(object value)
+        {
+            return IsNull(value) ? default(T) : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+        }
+
         public static string ResultToString(Result result)
         {
             return result == null ? string.Empty : result.ToString();

@@ -20,6 +20,18 @@ namespace Welririx.Core
 
         public static SysConfig SysConfig { get; } = new SysConfig();
 
+        /// <summary>The server's configuration sections.</summary>
+        public static ConfigContext ConfigContext { get; } = new ConfigContext();
+
+        /// <summary>
+        /// Evaluates a formula (event handler) with its arguments. Formulas are scripts of the
+        /// server that the stand-in does not hold, so a formula cannot be evaluated here.
+        /// </summary>
+        public static Result InvokeSpecificEvent(Welririx.Billing.IEventHandler eventHandler, IAccessUser user, ref object returnValue, object[] arguments)
+        {
+            return new Result(typeof(ServerApplication), 1, ResultSeverity.Error, "Formula " + eventHandler.HandlerKey + " cannot be evaluated: formulas are not part of the stand-in");
+        }
+
         public static DateTime GetDateNow()
         {
             return DateTime.Now;

@@ -9,6 +9,12 @@ namespace Welririx.Core
         RLB = 2,
         PostPayment = 3,
         ReconcileRun = 4,
-        ReconcileBilling = 5
+        ReconcileBilling = 5,
+        BillRun = 6,
+        BILLRUN = BillRun,
+        BillGeneration = 7,
+        Billing = 8,
+        CalculateBills = 9,
+        RebatesAndAdjustments = 10
     }
 }

@@ -1,16 +1,12 @@
 using Welririx.Billing.BatchProcesses.BillGeneration.Common;
-using Welririx.Billing.BatchProcesses.BillGeneration.ProcessedBillReport;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
-using Welririx.Core.EventHandlingServices;
-using Welririx.Core.Exceptions;
 using Welririx.Resources.RateTable;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Welririx.Core.Diagnostics;
 
 namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special
 {

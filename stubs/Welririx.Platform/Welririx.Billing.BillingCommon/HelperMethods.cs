@@ -1,0 +1,60 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using Welririx.Core;
+using Welririx.Core.Business;
+using Welririx.Core.Data;
+using Welririx.Core.Security;
+
+namespace Welririx.Billing.BillingCommon
+{
+    /// <summary>Helpers of the billing components.</summary>
+    public static class HelperMethods
+    {
+        /// <summary>
+        /// NVL(expression, @parameter) (ISNULL on SQL Server), with the parameter that carries the
+        /// default value.
+        /// </summary>
+        public static string GetNullFunc(PlatformVendor vendor, string expression, object defaultValue, string parameterName, out DBParameter parameter)
+        {
+            parameter = new DBParameter(parameterName, defaultValue);
+            string function = vendor == PlatformVendor.SqlServer ? "ISNULL" : "NVL";
+            return function + "(" + expression + ", " + parameterName + ")";
+        }
+
+        /// <summary>One parameter a key (@p0, @p1, ...), added to the collection; returns their names.</summary>
+        public static string[] CreateParameters(int commitNumber, List<int> keys, DBParameterCollection parameters)
+        {
+            var names = new string[keys.Count];
+            for (int i = 0; i < keys.Count; i++)
+            {
+                names[i] = "@p" + i;
+                parameters.Add(new DBParameter(names[i], keys[i], DbType.Int32));
+            }
+            return names;
+        }
+
+        public static bool IsFeatureSwitchActivated(BillingFeatureSwitches featureSwitch)
+        {
+            return ServerApplication.NewComponent<IFeatureSwitchesCollection>(UserSecurityService.CurrentUser).IsActivated(featureSwitch);
+        }
+
+        /// <summary>The date of a column value; the default date for none.</summary>
+        public static DateTime ParseDateTimeValue(object value)
+        {
+            if (value == null || value == DBNull.Value)
+                return NullDefault.DateTimeDefault;
+            if (value is DateTime)
+                return (DateTime)value;
+            DateTime parsed;
+            return DateTime.TryParse(Convert.ToString(value), out parsed) ? parsed : NullDefault.DateTimeDefault;
+        }
+
+        /// <summary>A table of the distinct values of one column.</summary>
+        public static DataTable SelectDistinct(string tableName, DataTable source, string column)
+        {
+            return new DataView(source).ToTable(tableName, true, column);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+
+namespace Welririx.Billing
+{
+    /// <summary>An account activity row (BILLING.ACCOUNTACTIVITY); names the table for the SQL builders.</summary>
+    public interface IAccountActivity
+    {
+
+    }
+}

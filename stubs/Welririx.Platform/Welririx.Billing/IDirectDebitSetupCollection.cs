@@ -1,0 +1,20 @@
+// Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Core.Business;
+using Welririx.Core.Data;
+
+namespace Welririx.Billing
+{
+    /// <summary>The direct-debit setups.</summary>
+    public interface IDirectDebitSetupCollection : IComponent
+    {
+        int MaxRecords { get; set; }
+        int Count { get; }
+        IDirectDebitSetup this[int index] { get; }
+        Result Load();
+    }
+}
