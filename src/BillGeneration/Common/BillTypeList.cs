@@ -95,7 +95,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         {
             var result = Result.Success;
 
-            // Run types not listed here query with the default family and date.
+            // The bill runs (CDR, Utility, Interim) load the bill types of their family that are in
+            // effect at the period end; run types not listed here query with the default family and date.
             var billingFamily = NullDefault.IntDefault;
             var expireDate = NullDefault.DateTimeDefault;
             switch (clonedBillRun.RunType)
@@ -111,6 +112,15 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                     break;
                 case BillRunType.Generation:
                     billingFamily = (int)BillingFamily.ForCustomerBills;
+                    expireDate = clonedBillRun.BillingPeriodToDate;
+                    break;
+                case BillRunType.CDR:
+                case BillRunType.Utility:
+                    billingFamily = (int)BillingFamily.RegularAndFinal;
+                    expireDate = clonedBillRun.BillingPeriodToDate;
+                    break;
+                case BillRunType.Interim:
+                    billingFamily = (int)BillingFamily.Interim;
                     expireDate = clonedBillRun.BillingPeriodToDate;
                     break;
             }

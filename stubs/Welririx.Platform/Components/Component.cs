@@ -39,7 +39,7 @@ namespace Welririx.Platform.Components
         }
 
         /// <summary>The first row, or null.</summary>
-        protected DataRow QueryRow(string sql, params DBParameter[] parameters)
+        protected internal DataRow QueryRow(string sql, params DBParameter[] parameters)
         {
             var table = Query(sql, parameters);
             return table.Rows.Count == 0 ? null : table.Rows[0];
@@ -50,7 +50,7 @@ namespace Welririx.Platform.Components
             return Provider.Execute(sql, parameters);
         }
 
-        protected object Scalar(string sql, params DBParameter[] parameters)
+        protected internal object Scalar(string sql, params DBParameter[] parameters)
         {
             return Provider.Scalar(sql, parameters);
         }

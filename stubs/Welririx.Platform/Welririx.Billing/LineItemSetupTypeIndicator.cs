@@ -23,7 +23,6 @@ namespace Welririx.Billing
         SettlementSchedule = 16,
         PreviousBalance = 17,
         LateFee = 18,
-        DepositChargeOrRefund = 19,
         DepositRefund = 20,
         PrincipalAdjustment = 21,
         Charge = Service,
@@ -33,7 +32,8 @@ namespace Welririx.Billing
         PaymentReversal = Payrev,
         DepositCharge = Deposit,
         DepositAdjustment = Dep_Adjustment,
-        DepositFee = CDR_Deposit,
+        DepositFee = 19,
+        DepositChargeOrRefund = CDR_Deposit,
         StandardFee = CDR_Standard,
         AtCostFee = CDR_At_Cost,
         Surcharge = Surcharge_Discount

@@ -21,7 +21,9 @@ namespace Welririx.Core.Data
 
         public CDBProvider(string connectionString)
         {
-            ConnectionString = connectionString;
+            // A parameter that a statement names but the caller does not bind reads as NULL.
+            ConnectionString = connectionString.IndexOf("AllowUserVariables", StringComparison.OrdinalIgnoreCase) >= 0
+                ? connectionString : connectionString.TrimEnd(';') + ";AllowUserVariables=True";
             Dialect = new Provider.Dialect.Dialect();
         }
 
@@ -153,12 +155,10 @@ namespace Welririx.Core.Data
         {
             return Run(sql, parameters, command =>
             {
-                var table = new DataTable();
                 using (var reader = command.ExecuteReader())
                 {
-                    table.Load(reader);
+                    return ReadTable(reader, "Table");
                 }
-                return table;
             });
         }
 
@@ -171,14 +171,38 @@ namespace Welririx.Core.Data
                 {
                     do
                     {
-                        var table = new DataTable("Table" + (set.Tables.Count == 0 ? "" : set.Tables.Count.ToString()));
-                        table.Load(reader);
-                        set.Tables.Add(table);
+                        if (reader.FieldCount > 0)
+                            set.Tables.Add(ReadTable(reader, "Table" + (set.Tables.Count == 0 ? "" : set.Tables.Count.ToString())));
                     }
-                    while (!reader.IsClosed && reader.NextResult());
+                    while (reader.NextResult());
                 }
                 return set;
             });
+        }
+
+        /// <summary>
+        /// The rows of the current result, every row kept: no key is taken from the source tables,
+        /// so rows that share a key column (an account with several activities) stay apart.
+        /// </summary>
+        private static DataTable ReadTable(IDataReader reader, string name)
+        {
+            var table = new DataTable(name);
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                string column = reader.GetName(i);
+                string unique = column;
+                for (int n = 1; table.Columns.Contains(unique); n++)
+                    unique = column + n;
+                table.Columns.Add(unique, reader.GetFieldType(i));
+            }
+            var values = new object[reader.FieldCount];
+            while (reader.Read())
+            {
+                reader.GetValues(values);
+                table.Rows.Add(values);
+            }
+            table.AcceptChanges();
+            return table;
         }
 
         public int Execute(string sql, IEnumerable<DBParameter> parameters)
