@@ -395,10 +395,12 @@ CREATE SEQUENCE IF NOT EXISTS BILLING.ZEQ_REBATETRANSACTION START WITH 100000;
 INSERT IGNORE INTO BILLING.BILL (BILLKEY, ACCOUNTKEY, POSTEDFLAG, PAIDSTAT) VALUES (1, 1, 'N', 'Y');
 
 DELIMITER //
--- Opens a bill run: marks it processing and records its start and the accounts it considers.
+-- Opens a bill run: marks it processing and records its start, its generate date (the first
+-- time) and the accounts it considers.
 CREATE OR REPLACE PROCEDURE BILLING.BILLRUNSTART(p_billrunkey IN INT, p_numaccounts IN INT) AS
 BEGIN
   UPDATE BILLING.BILLRUN SET PROCESSINGFLAG = 'Y', STARTDTTM = SYSDATE, ENDDTTM = NULL,
+         BILLGENERATEDATE = NVL(BILLGENERATEDATE, SYSDATE),
          NUMBEROFACCOUNTS = p_numaccounts
    WHERE BILLRUNKEY = p_billrunkey;
 END;
