@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.BatchProcessing;
@@ -25,6 +26,12 @@ namespace Welririx.Platform.Components
 
         public Result LoadUserExceptionCodesForProcess(int billTypeKey, UserExceptionProcessType processType, DateTime asOf)
         {
+            return LoadUserExceptionCodesForProcess(billTypeKey, processType, asOf, null);
+        }
+
+        /// <summary>The codes in force; with severity levels given, only those of these levels.</summary>
+        public Result LoadUserExceptionCodesForProcess(int billTypeKey, UserExceptionProcessType processType, DateTime asOf, UserExceptionSeverityLevel[] severityLevels)
+        {
             _exceptions.Clear();
             try
             {
@@ -32,11 +39,16 @@ namespace Welririx.Platform.Components
                     "WHERE PROCESSTYPE = @Type AND BILLTYPEKEY IN (1, @BillType) AND (EFFDATE IS NULL OR EFFDATE <= @AsOf) AND (EXPDATE IS NULL OR EXPDATE > @AsOf) " +
                     "ORDER BY BATCHPROCESSEXCEPTIONKEY", P("Type", (int)processType), P("BillType", billTypeKey), P("AsOf", asOf));
                 foreach (DataRow row in rows.Rows)
+                {
+                    var level = (UserExceptionSeverityLevel)Converter.CastToInt(row["SEVERITYLEVEL"]);
+                    if (severityLevels != null && !severityLevels.Contains(level))
+                        continue;
                     _exceptions.Add(new BatchProcessException(Converter.CastToInt(row["BATCHPROCESSEXCEPTIONKEY"]), Converter.CastToString(row["CODE"]),
-                        Converter.CastToString(row["DESCRIPTION"]), (UserExceptionSeverityLevel)Converter.CastToInt(row["SEVERITYLEVEL"]))
+                        Converter.CastToString(row["DESCRIPTION"]), level)
                     {
                         MaxAmount = row["MAXAMOUNT"] == DBNull.Value ? (decimal?)null : Converter.ConvertToDecimal(row["MAXAMOUNT"])
                     });
+                }
                 return Result.Success;
             }
             catch (Exception e)

@@ -1,4 +1,5 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using Welririx.Billing;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 
@@ -30,5 +31,11 @@ namespace Welririx.Platform.Components
         }
 
         public FormulaEvent Event { get; private set; }
+
+        /// <summary>Loads the formula's script; key 1 (none) has nothing to load.</summary>
+        public Result LoadByKey()
+        {
+            return HandlerKey <= 1 ? Result.Success : Event.Load();
+        }
     }
 }

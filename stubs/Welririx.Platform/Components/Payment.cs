@@ -34,7 +34,7 @@ namespace Welririx.Platform.Components
             try
             {
                 int key = Converter.CastToInt(Scalar("SELECT BILLING.ZEQ_PAYMENT.NEXTVAL FROM DUAL"));
-                Execute("INSERT INTO BILLING.PAYMENT (PAYKEY, BATCHKEY, ACCOUNTKEY, PAYAMT, SOURCECODE, PAYMETHOD, TRACENO, RECEIVEDBY, RECEIVEDDTTM, DONATIONAMT, DONATIONFLAG) " +
+                Execute("INSERT INTO BILLING.PAYMENT (PAYKEY, BATCHKEY, ACCOUNTKEY, AMOUNT, SOURCECODE, PAYMETHOD, TRACENO, RECEIVEDBY, RECEIVEDDTTM, DONATIONAMT, DONATIONFLAG) " +
                     "VALUES (@Key, @Batch, @Account, @Amount, @Source, @Method, @Trace, @By, @Received, @Donation, @DonationFlag)",
                     P("Key", key), P("Batch", PaymentBatch.BatchKey), P("Account", Account.AccountKey), P("Amount", Amount), P("Source", Source.Code),
                     P("Method", Method), P("Trace", TraceNumber), P("By", ReceivedBy == null ? null : ReceivedBy.EmployeeID), P("Received", ReceivedDateTime),
@@ -55,7 +55,7 @@ namespace Welririx.Platform.Components
                 return Result.NoDataFound;
             PaymentBatch.BatchKey = Converter.CastToInt(row["BATCHKEY"]);
             Account.AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
-            Amount = Converter.ConvertToDecimal(row["PAYAMT"]);
+            Amount = Converter.ConvertToDecimal(row["AMOUNT"]);
             return Result.Success;
         }
 

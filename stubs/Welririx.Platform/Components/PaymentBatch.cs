@@ -97,7 +97,7 @@ namespace Welririx.Platform.Components
                         }
                         accounts.Add(account);
                     }
-                    decimal amount = Converter.ConvertToDecimal(payment["PAYAMT"]);
+                    decimal amount = Converter.ConvertToDecimal(payment["AMOUNT"]);
                     Execute("INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, TRANDATE, TRANBY, TRANAMT, UNAPPLIEDAMT, NEEDSJOURNAL) VALUES (@Account, @PayKey, @TranDate, @TranBy, @TranAmt, @Unapplied, 'Y')",
                         P("Account", accountKey), P("PayKey", payment["PAYKEY"]), P("TranDate", postDate), P("TranBy", UserInfo.UserName), P("TranAmt", -amount), P("Unapplied", amount));
                 }

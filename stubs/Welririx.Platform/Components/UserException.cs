@@ -21,6 +21,8 @@ namespace Welririx.Platform.Components
         public bool IsEvaluatedException { get; private set; }
         public UserExceptionSeverityLevel IsEvaluatedSeverityLevel { get; private set; }
         public IBatchProcessException CurrentBatchProcessException { get; private set; }
+        public bool IsRateTableMinCharge { get; set; }
+        public bool IsTradeWasteDynException { get; set; }
 
         public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountDirectDebit accountDirectDebit)
         {
@@ -30,6 +32,16 @@ namespace Welririx.Platform.Components
         public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountTransaction transaction)
         {
             return Evaluate(exceptions, account, transaction.Amount);
+        }
+
+        public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IBill bill)
+        {
+            return Evaluate(exceptions, account, bill.PrincipalLineItemsAmount);
+        }
+
+        public Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IBill bill, ILineItem lineItem)
+        {
+            return Evaluate(exceptions, account, lineItem.LineItemAmount);
         }
 
         /// <summary>The first code assigned to the account, or whose maximum the amount is above, is raised.</summary>
@@ -68,6 +80,12 @@ namespace Welririx.Platform.Components
                 + accountKey + ", " + runKey + ", " + (int)CurrentProcessType + ", " + exception.BatchProcessExceptionKey + ", 'UserException', "
                 + (int)ResultSeverity.Warning + ", 0, '" + (exception.Code + " " + exception.Description).Replace("'", "''") + "', '"
                 + (UserInfo.UserName ?? "").Replace("'", "''") + "', SYSDATE)";
+        }
+
+        /// <summary>The statement that stores the raised exception for the run, account and line-item setup.</summary>
+        public string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey, int lineItemSetupKey)
+        {
+            return GetPopulatedExceptionInsertQuery(exception, runKey, accountKey).Replace("'UserException'", "'UserException " + lineItemSetupKey + "'");
         }
     }
 }

@@ -5,7 +5,7 @@ using Welririx.Core;
 
 namespace Welririx.Billing.BillingCommon.Cache
 {
-    /// <summary>Components loaded once by key: the first TryGetValue of a key loads it.</summary>
+    /// <summary>Components by key, each loaded once: the first TryGetValue of a key loads it.</summary>
     public class ProxyCache<TKey, TValue>
     {
         private readonly ConcurrentDictionary<TKey, TValue> _items = new ConcurrentDictionary<TKey, TValue>();
@@ -14,6 +14,11 @@ namespace Welririx.Billing.BillingCommon.Cache
         public ProxyCache(Func<TKey, TValue> load)
         {
             _load = load;
+        }
+
+        public void Add(TKey key, TValue item)
+        {
+            _items[key] = item;
         }
 
         public Result TryGetValue(TKey key, out TValue value)
@@ -33,6 +38,11 @@ namespace Welririx.Billing.BillingCommon.Cache
                 value = default(TValue);
                 return new Result(this, 1, ResultSeverity.Error, "Not loaded: " + key, e);
             }
+        }
+
+        public void Clear()
+        {
+            _items.Clear();
         }
     }
 }

@@ -1,6 +1,7 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -9,8 +10,8 @@ using Welririx.Core.Data;
 namespace Welririx.Billing.BillingCommon
 {
     /// <summary>
-    /// An account's balances as of a date: the account transactions (BILLING.ACCTTRAN) on the
-    /// unpaid line items of its unpaid bills.
+    /// An account's balances as of a date, from its account transactions (BILLING.ACCTTRAN): on
+    /// the unpaid line items of its unpaid bills, or, for a bill, the account's balance.
     /// </summary>
     public class AccountBalance
     {
@@ -22,6 +23,9 @@ namespace Welririx.Billing.BillingCommon
             _user = user;
             _asOf = asOf;
         }
+
+        public IAccessUser User { get { return _user; } }
+        public DateTime AsOfDate { get { return _asOf; } }
 
         /// <summary>What the account owes on bills of the bill type that were delinquent on the date.</summary>
         public decimal GetDelinquentBalance(int accountKey, int billTypeKey)
@@ -72,6 +76,26 @@ namespace Welririx.Billing.BillingCommon
                 "SELECT SUM(T.TRANAMT) FROM BILLING.ACCTTRAN T INNER JOIN BILLING.LINEITEM L ON L.LINEITEMKEY = T.LINEITEMKEY " +
                 "INNER JOIN BILLING.BILL B ON B.BILLKEY = L.BILLKEY WHERE B.ACCOUNTKEY = @AccountKey AND B.BILLTYPEKEY = @BillTypeKey AND B.DELINQUENTDATE <= @OnDate",
                 new[] { new DBParameter("AccountKey", accountKey), new DBParameter("BillTypeKey", billTypeKey), new DBParameter("OnDate", _asOf) }));
+        }
+
+        /// <summary>
+        /// The statements that set the balance of the posted bills of one batch of a bill run,
+        /// for the given bill types.
+        /// </summary>
+        public DBStmtAndAll[] FetchUpdateBillBalanceQueries(DateTime asOfDate, IEnumerable<int> billTypeKeys, int batchIdentifier, int billRunKey)
+        {
+            var keys = billTypeKeys.Distinct().ToList();
+            var statement = new DBStmtAndAll(
+                "UPDATE BILLING.BILL SET BALANCE = (SELECT NVL(SUM(T.TRANAMT), 0) FROM BILLING.ACCTTRAN T " +
+                "WHERE T.ACCOUNTKEY = BILL.ACCOUNTKEY AND T.TRANDATE <= @AsOfDate), ACCTBALCALCFLAG = 'Y' " +
+                "WHERE BILLRUNKEY = @BillRunKey AND BATCHIDENTIFIER = @BatchIdentifier AND POSTEDFLAG = 'Y' AND BILLTYPEKEY IN (" +
+                string.Join(", ", keys.Select((k, i) => "@BillType" + i)) + ")");
+            statement.Parameters.Add(new DBParameter("@AsOfDate", asOfDate, DbType.DateTime));
+            statement.Parameters.Add(new DBParameter("@BillRunKey", billRunKey, DbType.Int32));
+            statement.Parameters.Add(new DBParameter("@BatchIdentifier", batchIdentifier, DbType.Int32));
+            for (int i = 0; i < keys.Count; i++)
+                statement.Parameters.Add(new DBParameter("@BillType" + i, keys[i], DbType.Int32));
+            return keys.Count == 0 ? new DBStmtAndAll[0] : new[] { statement };
         }
     }
 }

@@ -4,6 +4,6 @@ namespace Welririx.Billing
     /// <summary>The line item setup type a transaction belongs to (the values of LineItemSetupTypeIndicator).</summary>
     public enum TransactionTypeIndicator
     {
-        Penalty = 4
+        Penalty = 8
     }
 }

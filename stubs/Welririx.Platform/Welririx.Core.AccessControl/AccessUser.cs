@@ -39,6 +39,11 @@ namespace Welririx.Core.AccessControl
         public ComponentBatchFlags BatchFlags { get; set; }
         public IAccessUser UserInfo { get { return this; } set { } }
 
+        public T NewComponent<T>()
+        {
+            return ServerApplication.NewComponent<T>(this);
+        }
+
         public CDBProvider GetProvider()
         {
             return UsersDefaultProvider;

@@ -4,9 +4,10 @@ using Welririx.Core.Data;
 namespace Welririx.Core.AccessControl
 {
     /// <summary>The signed-in user a process runs as, with its database provider.</summary>
-    public interface IAccessUser
+    public interface IAccessUser : IAccessUserBase
     {
-        string UserName { get; set; }
+        new string UserName { get; set; }
+        T NewComponent<T>();
         CDBProvider UsersDefaultProvider { get; }
         Welririx.Core.Business.ComponentBatchFlags BatchFlags { get; set; }
         Employee Employee { get; }

@@ -10,5 +10,6 @@ namespace Welririx.Core.BatchProcessing
     {
         int Count { get; }
         Result LoadUserExceptionCodesForProcess(int billTypeKey, UserExceptionProcessType processType, DateTime asOf);
+        Result LoadUserExceptionCodesForProcess(int billTypeKey, UserExceptionProcessType processType, DateTime asOf, UserExceptionSeverityLevel[] severityLevels);
     }
 }

@@ -10,9 +10,14 @@ namespace Welririx.Core.BatchProcessing
         UserExceptionProcessType CurrentProcessType { get; set; }
         bool IsEvaluatedException { get; }
         UserExceptionSeverityLevel IsEvaluatedSeverityLevel { get; }
+        bool IsRateTableMinCharge { get; set; }
+        bool IsTradeWasteDynException { get; set; }
         IBatchProcessException CurrentBatchProcessException { get; }
         Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountDirectDebit accountDirectDebit);
         Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IAccountTransaction transaction);
+        Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IBill bill);
+        Result EvaluateException(ref IBatchProcessExceptionCollection exceptions, IAccount account, IBill bill, ILineItem lineItem);
         string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey);
+        string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey, int lineItemSetupKey);
     }
 }

@@ -30,5 +30,8 @@ namespace Welririx.Core.ConfigurationNew.Derived.Billing
         }
 
         public DelinquencySection Delinquency { get; set; } = new DelinquencySection();
+
+        /// <summary>No rebate section is configured, so the callers use their defaults.</summary>
+        public RebatesConfig Rebates { get; set; }
     }
 }

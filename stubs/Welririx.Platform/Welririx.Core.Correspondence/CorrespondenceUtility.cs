@@ -10,6 +10,8 @@ namespace Welririx.Core.Correspondence
     /// <summary>
     /// Schedules correspondence: the parameters are serialised to XML and stored with the setup
     /// as a scheduled item (CORE_CORRESPONDENCE.SCHEDULEDCORRESPONDENCE) for the output server.
+    /// The correspondence for bills (moniker Welririx.Billing.Bill, keyed by bill run) is their
+    /// output: the run's bills are marked output.
     /// </summary>
     public static class CorrespondenceUtility
     {
@@ -45,6 +47,26 @@ namespace Welririx.Core.Correspondence
             catch (Exception e)
             {
                 return new Result(null, 1, ResultSeverity.Error, "Scheduling correspondence " + setup.CorrespondenceProcessSetupKey, e);
+            }
+        }
+
+        public static Result ScheduleCorrespondence(int correspondenceProcessSetup, string parameterListXml)
+        {
+            CorrespondenceReportParameters parameters;
+            using (var reader = new StringReader(parameterListXml))
+                parameters = (CorrespondenceReportParameters)new XmlSerializer(typeof(CorrespondenceReportParameters)).Deserialize(reader);
+            if (parameters.CallerPrimaryBusinessObjectMoniker != "Welririx.Billing.Bill")
+                return new Result(typeof(CorrespondenceUtility), 1, ResultSeverity.Error, "No correspondence for " + parameters.CallerPrimaryBusinessObjectMoniker);
+            try
+            {
+                int rows = UserSecurityService.CurrentUser.GetProvider().Execute(
+                    "UPDATE BILLING.BILL SET OUTPUTFLAG = 'Y', OUTPUTDTTM = SYSDATE, CORRESPONDENCEPROCESSSETUP = @Setup WHERE BILLRUNKEY = @BillRunKey",
+                    new[] { new DBParameter("Setup", correspondenceProcessSetup), new DBParameter("BillRunKey", parameters.CallerPrimaryBusinessObjectPrimaryKey) });
+                return rows > 0 ? Result.Success : new Result(typeof(CorrespondenceUtility), 0, ResultSeverity.NoDataFound, "No bills to output");
+            }
+            catch (Exception e)
+            {
+                return new Result(typeof(CorrespondenceUtility), 1, ResultSeverity.Error, "Scheduling correspondence failed", e);
             }
         }
     }

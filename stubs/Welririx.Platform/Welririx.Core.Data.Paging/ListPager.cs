@@ -27,14 +27,22 @@ namespace Welririx.Core.Data.Paging
 
         public bool? HasMoreRecords { get { return _next < _all.Count; } }
 
-        /// <summary>The pages from the first on, MaxRecords items each (0 = all in one).</summary>
-        public IEnumerable<System.Collections.ICollection> Batches
+        /// <summary>All items in batches of MaxRecords (1000 when not set).</summary>
+        public IEnumerable<Welririx.Core.Collection.ICollection> Batches
         {
             get
             {
-                int size = MaxRecords > 0 ? MaxRecords : System.Math.Max(1, _all.Count);
+                int size = MaxRecords > 0 ? MaxRecords : 1000;
                 for (int i = 0; i < _all.Count; i += size)
-                    yield return _all.Skip(i).Take(size).ToList();
+                    yield return new Batch(_all.Skip(i).Take(size).ToList());
+            }
+        }
+
+        private class Batch : List<T>, Welririx.Core.Collection.ICollection
+        {
+            public Batch(List<T> items)
+                : base(items)
+            {
             }
         }
 

@@ -16,10 +16,14 @@ namespace Welririx.Core.Data.Provider.Dialect
             return RenderUpperFunction(expression);
         }
 
-        /// <summary>UPPER(expression) = value.</summary>
+        /// <summary>The dialect of the default provider.</summary>
+        public static Dialect Current { get; } = new Dialect();
+
+        /// <summary>A case-insensitive comparison: UPPER(expression) = UPPER(value).</summary>
         public string RenderUpperExpression(string expression, string value)
         {
-            return RenderUpperExpression(expression, ComparisonOperator.Equal, value);
+            return RenderUpperFunction(expression) + " = " + RenderUpperFunction(value);
+
         }
 
         /// <summary>UPPER(expression) compared with value (a literal or a parameter).</summary>
@@ -58,6 +62,13 @@ namespace Welririx.Core.Data.Provider.Dialect
                 default: op = "="; break;
             }
             return "NVL(" + column + ", " + nullValue + ") " + op + " " + value;
+
+        }
+
+        /// <summary>The key that the last insert into the table took from its sequence.</summary>
+        public string RenderIdentityCurrentValueExpression(string schema, string table)
+        {
+            return schema + ".ZEQ_" + table + ".CURRVAL";
         }
 
         public string RenderCurrentDateFunction()

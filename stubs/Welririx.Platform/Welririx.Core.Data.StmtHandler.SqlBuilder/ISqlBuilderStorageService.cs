@@ -3,14 +3,16 @@ using System.Collections.Generic;
 
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
-    /// <summary>Keeps the builders of a unit of work, one insert and one update builder a component type.</summary>
+    /// <summary>Keeps the builders of a unit of work, by the business type (table) they write.</summary>
     public interface ISqlBuilderStorageService
     {
-        IEnumerable<ITableInfoSqlBuilder> GetAll();
-        void Remove(ITableInfoSqlBuilder[] builders);
-        InsertSqlBuilder GetCreateBuilderFor<T>();
-        InsertSqlBuilder CreateInsertBuilderFor<T>();
+        ITableInfoSqlBuilder GetCreateBuilderFor<T>();
+        ITableInfoSqlBuilder CreateInsertBuilderFor<T>();
         UpdateSqlBuilder GetUpdateBuilderFor<T>();
+        UpdateSqlBuilder GetUpdateBuilderFor<T>(string key);
         UpdateSqlBuilder CreateUpdateBuilderFor<T>();
+        UpdateSqlBuilder CreateUpdateBuilderFor<T>(string key);
+        IEnumerable<ITableInfoSqlBuilder> GetAll();
+        void Remove(IEnumerable<ITableInfoSqlBuilder> builders);
     }
 }

@@ -1,21 +1,25 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
+using Welririx.Core;
 
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
+    /// <summary>Called after a builder has run its rows.</summary>
+    public delegate void SqlBuilderExecutionHandler(object source, SqlBuilderExecutionResultArgs args);
+
     /// <summary>
-    /// Collects rows for one table, each associated with an object (AssociateWith starts a row,
-    /// SetValueFor gives it its values, Where its conditions for an update), and writes them with
-    /// one statement a row. AfterExecution then tells which objects' rows were written and which failed.
+    /// A builder of one statement for one table, run once for each row: AssociateWith starts a
+    /// row for an object, SetValueFor sets its columns.
     /// </summary>
     public interface ITableInfoSqlBuilder
     {
         string Schema { get; }
         string Table { get; }
-        ISqlBuilderValues Where { get; }
-        event EventHandler<SqlBuilderExecutionResultArgs> AfterExecution;
-        ISqlBuilderValues AssociateWith(object associatedObject);
-        void SetPkBindDelegate(Action<object, object> pkBind);
-        Result Execute(out int recordsAffected);
+        event SqlBuilderExecutionHandler AfterExecution;
+        ITableInfoSqlBuilder AssociateWith(object associatedObject);
+        ITableInfoSqlBuilder SetValueFor(string column, object value, Type type);
+        ITableInfoSqlBuilder SetLiteralValueFor(string column, string sqlExpression);
+        void SetPkBindDelegate(Action<object, object> bind);
+        Result Execute(out int rowsAffected);
     }
 }

@@ -2,30 +2,42 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Welririx.Core;
 
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
-    /// <summary>What an execution wrote: the objects whose rows succeeded and those that failed.</summary>
+    /// <summary>What a builder's run did: the rows that failed and those that succeeded, and the keys it generated.</summary>
     public class SqlBuilderExecutionResultArgs : EventArgs
     {
-        private readonly List<object> _successes;
-        private readonly List<AssociatedObjectResult<object>> _failures;
+        private readonly List<KeyValuePair<SqlBuilderRow, Result>> _results;
+        private readonly List<object> _keys;
 
-        public SqlBuilderExecutionResultArgs(List<object> successes, List<AssociatedObjectResult<object>> failures)
+        public SqlBuilderExecutionResultArgs(TableInfoSqlBuilder sqlBuilder, List<KeyValuePair<SqlBuilderRow, Result>> results, List<object> keys)
         {
-            _successes = successes;
-            _failures = failures;
+            SqlBuilder = sqlBuilder;
+            _results = results;
+            _keys = keys;
+        }
+
+        public TableInfoSqlBuilder SqlBuilder { get; private set; }
+
+        public IEnumerable<AssociatedObjectResult<T>> GetResultFailures<T>()
+        {
+            return _results.Where(r => r.Value.HasFailed && r.Key.AssociatedObject is T)
+                .Select(r => new AssociatedObjectResult<T>((T)r.Key.AssociatedObject, r.Value)).ToList();
         }
 
         public IEnumerable<T> GetSuccessfulObjects<T>()
         {
-            return _successes.OfType<T>().ToList();
+            return _results.Where(r => r.Value.IsSuccess && r.Key.AssociatedObject is T)
+                .Select(r => (T)r.Key.AssociatedObject).ToList();
         }
 
-        /// <summary>The failed rows whose object is a T.</summary>
-        public IEnumerable<AssociatedObjectResult<T>> GetResultFailures<T>()
+        /// <summary>Hands the generated keys to the given rows, by position.</summary>
+        public void BindKeys<T>(T[] rows, Action<T, object> bind)
         {
-            return _failures.Where(f => f.AssociatedObject is T).Select(f => new AssociatedObjectResult<T>((T)f.AssociatedObject, f.FailedResult)).ToList();
+            for (int i = 0; i < rows.Length && i < _keys.Count; i++)
+                bind(rows[i], _keys[i]);
         }
     }
 }

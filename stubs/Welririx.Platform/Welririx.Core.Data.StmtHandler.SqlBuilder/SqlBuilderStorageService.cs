@@ -6,59 +6,100 @@ using System.Linq;
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
     /// <summary>
-    /// The builders of a unit of work on one provider (tables as TableInfoSqlBuilder names them).
-    /// A builder that has executed is no longer handed out, so rows queued while builders run go
-    /// to new ones.
+    /// The builders of a unit of work. A business interface names its table: IBill is
+    /// BILLING.BILL (key BILLKEY), ILineItemRate is BILLING.LINEITEMRATE, and so on; the rate
+    /// engine's ICalculationTable and ICalculationDetail live in RESOURCES_RATETABLE.
     /// </summary>
     public class SqlBuilderStorageService : ISqlBuilderStorageService
     {
+        private static readonly Dictionary<string, string> Schemas = new Dictionary<string, string>
+        {
+            { "ICalculationTable", "RESOURCES_RATETABLE" },
+            { "ICalculationDetail", "RESOURCES_RATETABLE" }
+        };
+
+        private readonly object _sync = new object();
+        private readonly List<KeyValuePair<string, TableInfoSqlBuilder>> _builders = new List<KeyValuePair<string, TableInfoSqlBuilder>>();
         private readonly CDBProvider _provider;
-        private readonly List<TableInfoSqlBuilder> _builders = new List<TableInfoSqlBuilder>();
 
         public SqlBuilderStorageService(CDBProvider provider)
         {
             _provider = provider;
         }
 
-        public IEnumerable<ITableInfoSqlBuilder> GetAll()
+        /// <summary>The table of a business type: the one its BusinessTable attribute names (no generated key), else by its name.</summary>
+        public static TableInfo TableFor(Type type)
         {
-            lock (_builders) return _builders.ToList();
+            var named = Welririx.Core.Schema.BusinessSchema.TableOf(type);
+            if (named != null)
+                return new TableInfo(named.Substring(0, named.IndexOf('.')), named.Substring(named.IndexOf('.') + 1), null);
+            string name = type.Name.StartsWith("I") ? type.Name.Substring(1) : type.Name;
+            string schema;
+            if (!Schemas.TryGetValue(type.Name, out schema))
+                schema = "BILLING";
+            string table = name.ToUpperInvariant();
+            return new TableInfo(schema, table, table + "KEY");
         }
 
-        public void Remove(ITableInfoSqlBuilder[] builders)
+        private static string Key(Type type, string kind, string key)
         {
-            lock (_builders) _builders.RemoveAll(b => builders.Contains(b));
+            return type.FullName + "|" + kind + "|" + (key ?? "");
         }
 
-        public InsertSqlBuilder GetCreateBuilderFor<T>()
+        private T Get<T>(string key) where T : TableInfoSqlBuilder
         {
-            return (InsertSqlBuilder)Find(typeof(T), false);
+            lock (_sync)
+                return _builders.Where(b => b.Key == key && !b.Value.IsExecuted).Select(b => b.Value).OfType<T>().LastOrDefault();
         }
 
-        public InsertSqlBuilder CreateInsertBuilderFor<T>()
+        private T Add<T>(string key, T builder) where T : TableInfoSqlBuilder
         {
-            return (InsertSqlBuilder)Add(new InsertSqlBuilder(_provider, typeof(T)));
+            lock (_sync)
+                _builders.Add(new KeyValuePair<string, TableInfoSqlBuilder>(key, builder));
+            return builder;
+        }
+
+        public ITableInfoSqlBuilder GetCreateBuilderFor<T>()
+        {
+            return Get<InsertSqlBuilder>(Key(typeof(T), "insert", null));
+        }
+
+        public ITableInfoSqlBuilder CreateInsertBuilderFor<T>()
+        {
+            return Add(Key(typeof(T), "insert", null), new InsertSqlBuilder(_provider, TableFor(typeof(T))));
         }
 
         public UpdateSqlBuilder GetUpdateBuilderFor<T>()
         {
-            return (UpdateSqlBuilder)Find(typeof(T), true);
+            return GetUpdateBuilderFor<T>(null);
+        }
+
+        public UpdateSqlBuilder GetUpdateBuilderFor<T>(string key)
+        {
+            return Get<UpdateSqlBuilder>(Key(typeof(T), "update", key));
         }
 
         public UpdateSqlBuilder CreateUpdateBuilderFor<T>()
         {
-            return (UpdateSqlBuilder)Add(new UpdateSqlBuilder(_provider, typeof(T)));
+            return CreateUpdateBuilderFor<T>(null);
         }
 
-        private TableInfoSqlBuilder Find(Type component, bool isUpdate)
+        public UpdateSqlBuilder CreateUpdateBuilderFor<T>(string key)
         {
-            lock (_builders) return _builders.FirstOrDefault(b => b.Component == component && b.IsUpdate == isUpdate && !b.HasExecuted);
+            return Add(Key(typeof(T), "update", key), new UpdateSqlBuilder(_provider, TableFor(typeof(T))));
         }
 
-        private TableInfoSqlBuilder Add(TableInfoSqlBuilder builder)
+        public IEnumerable<ITableInfoSqlBuilder> GetAll()
         {
-            lock (_builders) _builders.Add(builder);
-            return builder;
+            lock (_sync)
+                return _builders.Select(b => (ITableInfoSqlBuilder)b.Value).ToList();
+        }
+
+        public void Remove(IEnumerable<ITableInfoSqlBuilder> builders)
+        {
+            var gone = new HashSet<ITableInfoSqlBuilder>(builders);
+            lock (_sync)
+                _builders.RemoveAll(b => gone.Contains(b.Value));
         }
     }
 }

@@ -1,40 +1,60 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
 namespace Welririx.Core.Data.StmtHandler.SqlBuilder
 {
+    /// <summary>Updates, for each row object, the columns set on it where its WHERE columns match (several values of one column: any of them).</summary>
     public class UpdateSqlBuilder : TableInfoSqlBuilder, IUpdateSqlBuilder
     {
-        public UpdateSqlBuilder(CDBProvider provider, Type component)
-            : base(provider, component)
+        public UpdateSqlBuilder(CDBProvider provider, TableInfo tableInfo)
+            : base(provider, tableInfo)
         {
+            Where = new WhereBuilder(this);
         }
 
-        internal override bool IsUpdate { get { return true; } }
+        public WhereBuilder Where { get; private set; }
 
-        public ITableInfoSqlBuilder SetLiteralValueFor(string column, string literal)
+        public new UpdateSqlBuilder AssociateWith(object associatedObject)
         {
-            Current.Set(column, new Literal(literal));
+            base.AssociateWith(associatedObject);
             return this;
         }
 
-        /// <summary>A row without a where condition is refused: it would update the whole table.</summary>
-        internal override string Render(Row row, List<DBParameter> parameters)
+        public new UpdateSqlBuilder SetValueFor(string column, object value, System.Type type)
         {
-            if (row.Where.Count == 0)
-                throw new InvalidOperationException("An update of " + Schema + "." + Table + " has no WHERE condition");
-            var set = row.Values.Select(v => v.Column + " = " + (v.Value is Literal ? ((Literal)v.Value).Sql : Parameter(parameters, v.Value)));
-            var where = new StringBuilder();
-            foreach (var condition in row.Where)
+            base.SetValueFor(column, value, type);
+            return this;
+        }
+
+        protected override int ExecuteRow(CDBProvider provider, SqlBuilderRow row, out object key)
+        {
+            key = null;
+            if (row.Values.Count == 0)
+                return 0;
+            var parameters = new List<DBParameter>();
+            var sql = new StringBuilder("UPDATE " + Schema + "." + Table + " SET ");
+            for (int i = 0; i < row.Values.Count; i++)
             {
-                if (where.Length > 0)
-                    where.Append(condition.AndWithPrevious ? " AND " : " OR ");
-                where.Append(condition.Column).Append(" = ").Append(Parameter(parameters, condition.Value));
+                if (i > 0) sql.Append(", ");
+                sql.Append(row.Values[i].Column).Append(" = ");
+                AddParameter(parameters, row.Values[i], "v" + i + "_", sql);
             }
-            return "UPDATE " + Schema + "." + Table + " SET " + string.Join(", ", set) + " WHERE " + where;
+            // Conditions on one column select any of their values; those on different columns all apply.
+            var columns = row.Where.Select(w => w.Column.ToUpperInvariant()).Distinct().ToList();
+            for (int c = 0; c < columns.Count; c++)
+            {
+                sql.Append(c == 0 ? " WHERE (" : " AND (");
+                var values = row.Where.Where(w => w.Column.ToUpperInvariant() == columns[c]).ToList();
+                for (int i = 0; i < values.Count; i++)
+                {
+                    sql.Append(i == 0 ? "" : " OR ").Append(values[i].Column).Append(" = ");
+                    AddParameter(parameters, values[i], "w" + c + "_" + i + "_", sql);
+                }
+                sql.Append(")");
+            }
+            return provider.Execute(sql.ToString(), parameters);
         }
     }
 }

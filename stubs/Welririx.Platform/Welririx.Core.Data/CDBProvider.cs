@@ -22,7 +22,9 @@ namespace Welririx.Core.Data
 
         public CDBProvider(string connectionString)
         {
-            ConnectionString = connectionString;
+            // A parameter that a statement names but the caller does not bind reads as NULL.
+            ConnectionString = connectionString.IndexOf("AllowUserVariables", StringComparison.OrdinalIgnoreCase) >= 0
+                ? connectionString : connectionString.TrimEnd(';') + ";AllowUserVariables=True";
             Dialect = new Provider.Dialect.Dialect();
         }
 
@@ -33,25 +35,32 @@ namespace Welririx.Core.Data
         public bool IsOracle { get { return true; } }
         public bool InTransaction { get { return _transaction != null; } }
 
-        /// <summary>Creates the SQL builders that write components' rows on this provider.</summary>
-        public SqlBuilderFactory SqlBuilder { get { return new SqlBuilderFactory(this); } }
+        /// <summary>Makes SQL builders that run on this provider.</summary>
+        public StmtHandler.SqlBuilder.SqlBuilderFactory SqlBuilder { get { return new StmtHandler.SqlBuilder.SqlBuilderFactory(this); } }
 
         public object Clone()
         {
             return new CDBProvider(ConnectionString);
         }
 
-        /// <summary>Runs the work; a deadlock outside a transaction is tried once more.</summary>
+        /// <summary>
+        /// Runs the work again (up to three times in all) while it asks for a retry; a deadlock
+        /// outside a transaction is tried once more.
+        /// </summary>
         public Result ExecuteWithRetry(Func<Result> work)
         {
+            Result result;
             try
             {
-                return work();
+                result = work();
             }
             catch (MySqlException e) when (e.ErrorCode == MySqlErrorCode.LockDeadlock && !InTransaction)
             {
-                return work();
+                result = work();
             }
+            for (int attempt = 1; attempt < 3 && result.Severity == ResultSeverity.Retry; attempt++)
+                result = work();
+            return result;
         }
 
         public Result BeginTransaction(string name)
@@ -167,12 +176,10 @@ namespace Welririx.Core.Data
         {
             return Run(sql, parameters, command =>
             {
-                var table = new DataTable();
                 using (var reader = command.ExecuteReader())
                 {
-                    table.Load(reader);
+                    return ReadTable(reader, "Table");
                 }
-                return table;
             });
         }
 
@@ -185,14 +192,38 @@ namespace Welririx.Core.Data
                 {
                     do
                     {
-                        var table = new DataTable("Table" + (set.Tables.Count == 0 ? "" : set.Tables.Count.ToString()));
-                        table.Load(reader);
-                        set.Tables.Add(table);
+                        if (reader.FieldCount > 0)
+                            set.Tables.Add(ReadTable(reader, "Table" + (set.Tables.Count == 0 ? "" : set.Tables.Count.ToString())));
                     }
-                    while (!reader.IsClosed && reader.NextResult());
+                    while (reader.NextResult());
                 }
                 return set;
             });
+        }
+
+        /// <summary>
+        /// The rows of the current result, every row kept: no key is taken from the source tables,
+        /// so rows that share a key column (an account with several activities) stay apart.
+        /// </summary>
+        private static DataTable ReadTable(IDataReader reader, string name)
+        {
+            var table = new DataTable(name);
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                string column = reader.GetName(i);
+                string unique = column;
+                for (int n = 1; table.Columns.Contains(unique); n++)
+                    unique = column + n;
+                table.Columns.Add(unique, reader.GetFieldType(i));
+            }
+            var values = new object[reader.FieldCount];
+            while (reader.Read())
+            {
+                reader.GetValues(values);
+                table.Rows.Add(values);
+            }
+            table.AcceptChanges();
+            return table;
         }
 
         public int Execute(string sql, IEnumerable<DBParameter> parameters)
@@ -202,17 +233,31 @@ namespace Welririx.Core.Data
 
         public Result ExecuteAScalarCall(string sql, out object value)
         {
+            return ExecuteAScalarCall(sql, null, out value);
+        }
+
+        /// <summary>The first column of the first row as a flag (a non-zero number or Y).</summary>
+        public bool ExecuteScalarAsBool(string sql, IEnumerable<DBParameter> parameters)
+        {
+            object value = Scalar(sql, parameters);
+            if (value == null || value == DBNull.Value) return false;
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture).Trim();
+            return text == "Y" || text == "y" || (decimal.TryParse(text, out var number) && number != 0);
+        }
+
+        public Result ExecuteAScalarCall(string sql, IEnumerable<DBParameter> parameters, out object value)
+        {
             value = null;
             try
             {
-                value = Scalar(sql, null);
+                value = Scalar(sql, parameters);
                 if (value == DBNull.Value)
                     value = null;
                 return Result.Success;
             }
             catch (Exception e)
             {
-                return new Result(this, 4, ResultSeverity.Error, "SQL failed: " + sql, e);
+                return new Result(this, 1, ResultSeverity.Error, "SQL failed: " + sql, e);
             }
         }
 

@@ -24,15 +24,18 @@ namespace Welririx.Core.Data
             DbType = dbType;
         }
 
-        /// <summary>Where a parameter goes; a stored procedure's parameters are passed in order.</summary>
+        /// <summary>Where the parameter goes: a stored procedure's parameter or a statement's.</summary>
         public enum ParameterDestination
         {
-            Statement,
-            Procedure
+            Statement = 0,
+            Stored = 1,
+            Procedure = Stored
         }
 
         public string Name { get; set; }
+
         public string ParameterName { get { return Name; } set { Name = value; } }
+
         public ParameterDestination Destination { get; set; }
         public object Value { get; set; }
         public DbType? DbType { get; set; }

@@ -1,10 +1,12 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 namespace Welririx.Core.Data
 {
-    /// <summary>What the text of a statement is.</summary>
+    /// <summary>Whether a statement is SQL text or the name of a stored procedure.</summary>
     public enum DBStatementType
     {
-        SqlType,
-        StoredProcedureType
+        Text = 0,
+        SqlType = 0,
+        StoredProcedure = 1,
+        StoredProcedureType = 1
     }
 }

@@ -4,13 +4,15 @@ namespace Welririx.Core.Data
     /// <summary>A statement with its parameters: SQL text, or the name of a stored procedure.</summary>
     public class DBStmtAndAll
     {
-        public DBStmtAndAll(string statementText)
+        public DBStmtAndAll(string statement)
         {
-            StatementText = statementText;
+            Statement = statement;
             Parameters = new DBParameterCollection();
+            StatementType = DBStatementType.Text;
         }
 
-        public string StatementText { get; private set; }
+        public string Statement { get; set; }
+        public string StatementText { get { return Statement; } }
         public DBStatementType StatementType { get; set; }
         public DBParameterCollection Parameters { get; private set; }
     }

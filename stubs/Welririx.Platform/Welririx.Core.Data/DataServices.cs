@@ -76,13 +76,18 @@ namespace Welririx.Core.Data
             return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
         }
 
-        /// <summary>Runs a statement: its SQL text, or for a stored procedure CALL name(its parameters, in order).</summary>
+        /// <summary>Runs a statement; a stored procedure is called with its parameters in order.</summary>
         public static Result ExecSqlNonSelect(CDBProvider provider, DBStmtAndAll statement, out int rowsAffected)
         {
-            var parameters = statement.Parameters;
-            string sql = statement.StatementType != DBStatementType.StoredProcedureType ? statement.StatementText
-                : "CALL " + statement.StatementText + "(" + string.Join(", ", parameters.ConvertAll(p => "@" + p.Name.TrimStart('@'))) + ")";
-            return ExecSqlNonSelect(provider, sql, parameters, out rowsAffected);
+            string sql = statement.Statement;
+            if (statement.StatementType == DBStatementType.StoredProcedure)
+            {
+                var names = new List<string>();
+                foreach (var p in statement.Parameters)
+                    names.Add("@" + p.Name.TrimStart('@', ':'));
+                sql = "CALL " + statement.Statement + "(" + string.Join(", ", names) + ")";
+            }
+            return ExecSqlNonSelect(provider, sql, statement.Parameters, out rowsAffected);
         }
 
         private static Result Failed(string sql, Exception e)

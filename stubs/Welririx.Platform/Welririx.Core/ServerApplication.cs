@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Welririx.Billing;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
 using Welririx.Core.Security;
@@ -50,7 +51,7 @@ namespace Welririx.Core
             if (handler == null || handler.HandlerKey <= 1)
                 return Result.Success;
             object result;
-            var outcome = InvokeSpecificEvent(handler, UserSecurityService.CurrentUser, out result, arguments);
+            var outcome = Invoke(handler, UserSecurityService.CurrentUser, arguments, out result);
             if (outcome.IsSuccess && result != null && result != DBNull.Value)
                 value = (T)System.Convert.ChangeType(result, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture);
             return outcome;
@@ -81,8 +82,28 @@ namespace Welririx.Core
             return NewComponent<T>(user);
         }
 
-        /// <summary>Runs the formula of the handler with the arguments; result is the value it gives (null for none).</summary>
-        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, out object result, params object[] arguments)
+        /// <summary>Runs the formula of the handler with the arguments; returnValue is the value it gives (null for none).</summary>
+        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, ref object returnValue, object[] arguments)
+        {
+            object value;
+            var result = Invoke(handler, user, arguments, out value);
+            returnValue = value;
+            return result;
+        }
+
+        /// <summary>Runs a journal formula for an account transaction; result is the value it gives.</summary>
+        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, out object result, IAccount account, IAccountTransaction transaction)
+        {
+            return Invoke(handler, user, new object[] { account, transaction }, out result);
+        }
+
+        /// <summary>Runs a journal formula for a deposit transaction; result is the value it gives.</summary>
+        public static Result InvokeSpecificEvent(IEventHandler handler, IAccessUser user, out object result, IAccount account, IDepositTransaction transaction)
+        {
+            return Invoke(handler, user, new object[] { account, transaction }, out result);
+        }
+
+        private static Result Invoke(IEventHandler handler, IAccessUser user, object[] arguments, out object result)
         {
             result = null;
             if (handler == null || handler.Event == null)

@@ -17,6 +17,12 @@ namespace Welririx.Core
         DelinquencyRun = 10,
         PenaltyRun = 11,
         BillPenaltyRun = 12,
-        LineItemCalculation = 13
+        LineItemCalculation = 13,
+        BillRun = 14,
+        BILLRUN = BillRun,
+        BillGeneration = 15,
+        Billing = 16,
+        CalculateBills = 17,
+        RebatesAndAdjustments = 18
     }
 }
