@@ -18,6 +18,7 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
         event SqlBuilderExecutionHandler AfterExecution;
         ITableInfoSqlBuilder AssociateWith(object associatedObject);
         ITableInfoSqlBuilder SetValueFor(string column, object value, Type type);
+        ITableInfoSqlBuilder SetValueFor(Welririx.Core.Schema.BusinessAttribute attribute, object value, Type type);
         ITableInfoSqlBuilder SetLiteralValueFor(string column, string sqlExpression);
         void SetPkBindDelegate(Action<object, object> bind);
         Result Execute(out int rowsAffected);

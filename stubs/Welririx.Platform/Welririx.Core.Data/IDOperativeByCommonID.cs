@@ -20,7 +20,7 @@ namespace Welririx.Core.Data
         }
 
         /// <summary>An order-by operative.</summary>
-        public IDOperativeByCommonID(string schema, string commonId, Mapping.OrderByDirection direction)
+        public IDOperativeByCommonID(string schema, string commonId, OrderByDirection direction)
             : this(schema, commonId)
         {
             Direction = direction;
@@ -39,7 +39,7 @@ namespace Welririx.Core.Data
         public ComparisonOperator Comparison { get; private set; }
         public object Value { get; private set; }
         public bool IsCondition { get; private set; }
-        public Mapping.OrderByDirection Direction { get; private set; }
+        public OrderByDirection Direction { get; private set; }
 
         public string Entity { get { return CommonId.Split('.')[0]; } }
         public string Alias { get { return Entity.ToLowerInvariant(); } }

@@ -3,14 +3,9 @@ using Welririx.Core;
 
 namespace Welririx.Util.DataAccess.BillingCommon
 {
-    /// <summary>The Converter's casts as extension methods.</summary>
+    /// <summary>The Converter's casts as extension methods (CastToInt is one of Converter's own).</summary>
     public static class ConversionExtensions
     {
-        public static int CastToInt(this object value)
-        {
-            return Converter.CastToInt(value);
-        }
-
         public static double CastToDouble(this object value)
         {
             return Converter.CastToDouble(value);
