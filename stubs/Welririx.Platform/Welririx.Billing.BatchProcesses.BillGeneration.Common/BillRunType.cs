@@ -4,6 +4,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
     /// <summary>
     /// The kind of a bill run (CDR, Utility, Interim) and the modes in which bills are raised.
     /// The run kinds are also spelled InterimBill and UtilityBilling; each pair is one value.
+    /// An interim run's bills are the ones that Bill marks interim (RunType == FinalBill), so
+    /// FinalBill is the interim run too.
     /// </summary>
     public enum BillRunType
     {
@@ -17,7 +19,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         BillAdjustment = 6,
         FinalBillOrBillHistory = 7,
         BillHistory = 8,
-        FinalBill = 9,
+        FinalBill = Interim,
         Generation = 10,
         Print = 11,
         Selection = 12,
