@@ -617,8 +617,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             var queryParameters = new DBParameterCollection();
             queryParameters.Add(new DBParameter("@FromDate", billRun.BillingPeriodFromDate, DbType.DateTime));
             queryParameters.Add(new DBParameter("@ToDate", billRun.BillingPeriodToDate, DbType.DateTime));
-            // Only water services flagged as impervious-area-only are selected.
-            queryParameters.Add(new DBParameter("@AssetType", (int)ServiceDefinitionAssetType.Water, DbType.Int32));
+            // Only service-point services flagged as impervious-area-only are selected (the factory rates them as stormwater).
+            queryParameters.Add(new DBParameter("@AssetType", (int)ServiceDefinitionAssetType.ServicePoint, DbType.Int32));
             queryParameters.Add(new DBParameter("@ImperviousAreaOnly", "Y", DbType.String));
             DBParameter extendedStopDttm, imperviousArea;
             // The first branch uses the parcel's impervious-area records that take effect from the

@@ -325,9 +325,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                                                 "AccountServiceKey=" + this.AccountServiceKey;
 
                     // The table is looked up by the asset type's name, so the data set must
-                    // contain a table with that exact name.
+                    // contain a table with that exact name; impervious-area rows are in the
+                    // storm water table.
                     this.ServiceMeterReading.UnbilledMeterReadings =
-                        meterReadings.Tables[AssetType.ToString()].Select(expression);
+                        meterReadings.Tables[(this.IsBillImperviousAreaOnly ? ServiceDefinitionAssetType.StormWater : AssetType).ToString()].Select(expression);
                 }
             }
             catch (Exception watSrvEx)

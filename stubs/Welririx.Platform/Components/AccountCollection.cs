@@ -26,7 +26,8 @@ namespace Welririx.Platform.Components
         {
             _accounts.Clear();
             string sql;
-            var select = new DBOperativeCollection { new IDOperativeByCommonID("Billing", "Account.AccountKey"), new IDOperativeByCommonID("Billing", "Account.AccountNumber") };
+            var select = new DBOperativeCollection { new IDOperativeByCommonID("Billing", "Account.AccountKey"), new IDOperativeByCommonID("Billing", "Account.AccountNumber"),
+                new IDOperativeByCommonID("Billing", "Account.AccountStatus"), new IDOperativeByCommonID("Billing", "Account.DoNotSendBills"), new IDOperativeByCommonID("Billing", "Account.FinalBillFlag") };
             var result = CStmtHandler.GetInstance().GenerateSQL(select, criteria, null, out sql);
             if (result.HasFailed)
                 return result;

@@ -9,7 +9,7 @@ using Welririx.Core.Data;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A collection of account services, filled by Add.</summary>
+    /// <summary>A collection of account services (BILLING.ACCOUNTSERVICE), loaded by criteria or filled by Add.</summary>
     public class AccountServiceCollection : Component, IAccountServiceCollection
     {
         private readonly List<IAccountService> _services = new List<IAccountService>();
@@ -25,9 +25,26 @@ namespace Welririx.Platform.Components
             _services.Add(accountService);
         }
 
+        /// <summary>Loads the services that the criteria select, with their options.</summary>
         public Result Load(DBOperativeCollection criteria)
         {
-            throw new NotSupportedException("Account services are not part of the stand-in");
+            _services.Clear();
+            string sql;
+            var select = new DBOperativeCollection { new IDOperativeByCommonID("Billing", "AccountService.AccountServiceKey") };
+            var result = CStmtHandler.GetInstance().GenerateSQL(select, criteria, null, out sql);
+            if (result.HasFailed)
+                return result;
+            sql = "SELECT S.ACCOUNTSERVICEKEY, S.STOPDTTM, S.SERVICEOPTIONSKEY, O.FIXEDCHGINADVANCEFLAG FROM BILLING.ACCOUNTSERVICE S " +
+                  "LEFT JOIN BILLING.SERVICEOPTIONS O ON O.SERVICEOPTIONSKEY = S.SERVICEOPTIONSKEY WHERE S.ACCOUNTSERVICEKEY IN (" + sql + ") ORDER BY S.ACCOUNTSERVICEKEY";
+            if (MaxRecords > 0)
+                sql += " LIMIT " + MaxRecords;
+            foreach (System.Data.DataRow row in Query(sql).Rows)
+            {
+                var service = new AccountService(UserInfo);
+                service.Fill(row);
+                _services.Add(service);
+            }
+            return Result.Success;
         }
 
         public IEnumerator<IAccountService> GetEnumerator()

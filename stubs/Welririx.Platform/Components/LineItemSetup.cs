@@ -1,6 +1,8 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
 using System.Collections;
+using System.Data;
+using Welririx.Core.Data;
 using Welririx.Billing;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -10,11 +12,11 @@ namespace Welririx.Platform.Components
 {
     /// <summary>
     /// A line-item setup (BILLING.LINEITEMSETUP) with its bill-type entries
-    /// (BILLING.BILLTYPELINEITEMSETUP). Rate-table charges are not part of the stand-in.
+    /// (BILLING.BILLTYPELINEITEMSETUP), and its charges rated over its rate table.
     /// </summary>
     public class LineItemSetup : Component, ILineItemSetup
     {
-        private const string NoRating = "Rate-table charges are not part of the stand-in";
+        private const string NoAccountCharge = "Account-based charges are not part of the stand-in";
 
         public LineItemSetup(IAccessUser user) : base(user)
         {
@@ -31,7 +33,7 @@ namespace Welririx.Platform.Components
         public bool IncludeInBudgetedAmount { get { return false; } }
         public bool IsBudgetBillingVariant { get { return false; } }
         public RateChangeAlgorithm RateChangeAlgorithm { get { return RateChangeAlgorithm.MostRecentRate; } }
-        public LineItemSetupSrvBasedOption ServiceBasedTypeIndicator { get { return LineItemSetupSrvBasedOption.None; } }
+        public LineItemSetupSrvBasedOption ServiceBasedTypeIndicator { get; private set; }
         public ILineItemSetup SettlementLineItemSetup { get { return null; } }
         public IList BillTypeLineItemSetups { get; private set; }
 
@@ -44,6 +46,7 @@ namespace Welririx.Platform.Components
             PrintText = Converter.CastToString(row["PRINTTEXT"]);
             TypeIndicator = (LineItemSetupTypeIndicator)Enum.Parse(typeof(LineItemSetupTypeIndicator), Converter.CastToString(row["TYPEINDICATOR"]));
             OneOffTypeIndicator = (LineItemSetupOneOffOption)Enum.Parse(typeof(LineItemSetupOneOffOption), Converter.CastToString(row["ONEOFFOPTIONINDICATOR"]));
+            ServiceBasedTypeIndicator = (LineItemSetupSrvBasedOption)Converter.CastToInt(row["SRVBASEDOPTIONINDICATOR"]);
             ((EventHandler)ValueFormula).HandlerKey = Converter.CastToInt(row["VALUEFORMULAKEY"]);
             BillTypeLineItemSetups.Clear();
             foreach (System.Data.DataRow entry in Query("SELECT * FROM BILLING.BILLTYPELINEITEMSETUP WHERE LINEITEMSETUPKEY = @Key", P("Key", LineItemSetupKey)).Rows)
@@ -53,32 +56,144 @@ namespace Welririx.Platform.Components
 
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime serviceBeginDate, int accountKey, IAccount account, double amount, string formulaInput, ref CalculationDetailParameters calculationDetails, ref decimal chargeAmount)
         {
-            throw new NotSupportedException(NoRating);
+            throw new NotSupportedException(NoAccountCharge);
         }
 
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime serviceBeginDate, int accountKey, IAccount account, double amount, string formulaInput, ref ArrayList calculationDetails, ref decimal chargeAmount)
         {
-            throw new NotSupportedException(NoRating);
+            throw new NotSupportedException(NoAccountCharge);
         }
 
+        /// <summary>The charge for the range-based units (usage, area or annual amount) of the period.</summary>
         public Result CalculateConsumptionChargeAmount(IProcessUtility processUtility, ref bool minimumChargeApplied, ref double usage, ref decimal chargeAmount, ref ArrayList calculationDetails)
         {
-            throw new NotSupportedException(NoRating);
+            usage = processUtility.RangeBasedUnits;
+            return Rate(processUtility, processUtility.RangeBasedUnits, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
+        /// <summary>The charge for the benchmarked usage (average annual consumption).</summary>
         public Result CalculatePercentageChargeAmount(IProcessUtility processUtility, ref bool minimumChargeApplied, ref double usage, ref decimal chargeAmount, ref ArrayList calculationDetails)
         {
-            throw new NotSupportedException(NoRating);
+            usage = processUtility.BenchMarkedUsage;
+            return Rate(processUtility, processUtility.BenchMarkedUsage, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
+        /// <summary>The charge for a quantity: the range-based units, or one when there are none.</summary>
         public Result CalculateQuantityChargeAmount(IProcessUtility processUtility, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails)
         {
-            throw new NotSupportedException(NoRating);
+            double units = processUtility.RangeBasedUnits > 0 ? processUtility.RangeBasedUnits : 1;
+            return Rate(processUtility, units, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
+        /// <summary>The charge for the waste-type units gathered by the service.</summary>
         public Result CalculateTradeWasteChargeAmount(IProcessUtility processUtility, ref bool minimumChargeApplied, ref double usage, ref decimal chargeAmount, ref ArrayList calculationDetails)
         {
-            throw new NotSupportedException(NoRating);
+            double units = 0;
+            foreach (DictionaryEntry entry in processUtility.WasteTypes)
+                units += Converter.CastToDouble(entry.Value);
+            usage = units;
+            return Rate(processUtility, units, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
+        }
+
+        /// <summary>
+        /// Rates the units over the setup's rate table (RESOURCES_RATETABLE.RATETABLESETUP, the latest
+        /// effective on or before the period end) and its details (per node, the latest effective on or
+        /// before the period end). A detail charges RTUNIT (rate type 1, flat), units x RTUNIT (2, per
+        /// unit) or the steps RTUSGn/RTCHGn (5, stepped: units up to RTUSGn at RTCHGn each); with
+        /// RTSTDDAYS above 0 the charge is prorated by the service days over the standard days; then
+        /// the minimum and maximum charges apply. Each detail adds one calculation detail row.
+        /// </summary>
+        private Result Rate(IProcessUtility processUtility, double units, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails)
+        {
+            try
+            {
+                DateTime periodEnd = processUtility.EffectivePeriodEnd;
+                var details = Query(
+                    "SELECT D.* FROM RESOURCES_RATETABLE.RATETABLEDETAIL D WHERE D.RATETABLESETUPKEY = " +
+                    "(SELECT S.RATETABLESETUPKEY FROM RESOURCES_RATETABLE.RATETABLESETUP S " +
+                    "WHERE S.LINEITEMSETUPKEY = @Setup AND S.EFFECTIVEDATE <= @PeriodEnd ORDER BY S.EFFECTIVEDATE DESC LIMIT 1) AND D.EFFECTIVEDATE <= @PeriodEnd " +
+                    "AND D.EFFECTIVEDATE = (SELECT MAX(N.EFFECTIVEDATE) FROM RESOURCES_RATETABLE.RATETABLEDETAIL N WHERE N.RATETABLESETUPKEY = D.RATETABLESETUPKEY " +
+                    "AND N.NODENAME = D.NODENAME AND N.EFFECTIVEDATE <= @PeriodEnd) ORDER BY D.SORTORDER",
+                    P("Setup", LineItemSetupKey), P("PeriodEnd", periodEnd));
+                if (details.Rows.Count == 0)
+                    return new Result(this, 3, ResultSeverity.Error, "No rate table is effective for line item setup " + Code + " on " + periodEnd.ToShortDateString());
+
+                decimal total = 0;
+                foreach (System.Data.DataRow detail in details.Rows)
+                {
+                    int rateType = Converter.CastToInt(detail["RATETYPE"]);
+                    decimal unitRate = Converter.ConvertToDecimal(detail["RTUNIT"]);
+                    decimal amount;
+                    var steps = new decimal[10, 2];
+                    int numberOfSteps = 0;
+                    if (rateType == 1)
+                        amount = unitRate;
+                    else if (rateType == 5)
+                    {
+                        amount = 0;
+                        double left = units, lower = 0;
+                        for (int i = 1; i <= 10 && left > 0 && detail["RTUSG" + i] != DBNull.Value; i++)
+                        {
+                            double upper = Converter.CastToDouble(detail["RTUSG" + i]);
+                            double inStep = Math.Min(left, upper - lower);
+                            decimal stepCharge = (decimal)inStep * Converter.ConvertToDecimal(detail["RTCHG" + i]);
+                            steps[i - 1, 0] = (decimal)inStep;
+                            steps[i - 1, 1] = stepCharge;
+                            amount += stepCharge;
+                            left -= inStep;
+                            lower = upper;
+                            numberOfSteps = i;
+                        }
+                    }
+                    else
+                        amount = (decimal)units * unitRate;
+
+                    int standardDays = Converter.CastToInt(detail["RTSTDDAYS"]);
+                    if (standardDays > 0)
+                        amount = amount * processUtility.NumberServiceDays / standardDays;
+                    decimal minimum = Converter.ConvertToDecimal(detail["RTMINCHG"]);
+                    decimal maximum = Converter.ConvertToDecimal(detail["RTMAXCHG"]);
+                    if (minimum > 0 && amount < minimum)
+                    {
+                        amount = minimum;
+                        minimumChargeApplied = true;
+                    }
+                    if (maximum > 0 && amount > maximum)
+                        amount = maximum;
+                    amount = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
+                    total += amount;
+
+                    var row = new DBParameterCollection
+                    {
+                        new DBParameter("@RATETABLEDETAILKEY", detail["RATETABLEDETAILKEY"], DbType.Int32),
+                        new DBParameter("@RTRATECODE", detail["NODENAME"], DbType.String),
+                        new DBParameter("@RTUNIT", unitRate, DbType.Decimal),
+                        new DBParameter("@RTMINCHG", minimum, DbType.Decimal),
+                        new DBParameter("@RTMAXCHG", maximum, DbType.Decimal),
+                        new DBParameter("@RTSTDDAYS", standardDays, DbType.Int32),
+                        new DBParameter("@RTUSGDAYS", processUtility.NumberServiceDays, DbType.Int32),
+                        new DBParameter("@NUMBEROFSTEPS", numberOfSteps, DbType.Int32),
+                        new DBParameter("@CONVERTEDUNITS", units, DbType.Double),
+                        new DBParameter("@TOTALBILLABLEUSAGE", units, DbType.Double),
+                        new DBParameter("@FULLAMT", amount, DbType.Decimal),
+                        new DBParameter("@EFFDATE", processUtility.EffectivePeriodBegin, DbType.DateTime),
+                        new DBParameter("@EFFTODATE", periodEnd, DbType.DateTime),
+                        new DBParameter("@ADDBY", UserInfo.UserName, DbType.String)
+                    };
+                    for (int i = 1; i <= numberOfSteps; i++)
+                    {
+                        row.Add(new DBParameter("@RTUSG" + i, steps[i - 1, 0], DbType.Decimal));
+                        row.Add(new DBParameter("@RTCHG" + i, steps[i - 1, 1], DbType.Decimal));
+                    }
+                    calculationDetails.Add(row);
+                }
+                chargeAmount = total;
+                return Result.Success;
+            }
+            catch (Exception e)
+            {
+                return new Result(this, 4, ResultSeverity.Error, "Rating of line item setup " + Code + " failed", e);
+            }
         }
 
         private class BillTypeLineItemSetup : IBillTypeLineItemSetup

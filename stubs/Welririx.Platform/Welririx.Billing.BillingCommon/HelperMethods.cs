@@ -30,7 +30,9 @@ namespace Welririx.Billing.BillingCommon
             for (int i = 0; i < keys.Count; i++)
             {
                 names[i] = "@p" + i;
-                parameters.Add(new DBParameter(names[i], keys[i], DbType.Int32));
+                // A query that pages the same accounts twice binds the keys once.
+                if (parameters.Contains(names[i]) == null)
+                    parameters.Add(new DBParameter(names[i], keys[i], DbType.Int32));
             }
             return names;
         }

@@ -2,16 +2,16 @@
 
 namespace Welririx.Billing
 {
-    /// <summary>Service-based option of a line-item setup.</summary>
+    /// <summary>Service-based option of a line-item setup (LINEITEMSETUP.SRVBASEDOPTIONINDICATOR; 1 is the fixed charge in advance).</summary>
     public enum LineItemSetupSrvBasedOption
     {
         None = 0,
-        MeterABO = 1,
+        MeterABO = 6,
         Consumption = 2,
         Percentage = 3,
         Quantity = 4,
         TradeWaste = 5,
-        FixedCharge = 6,
+        FixedCharge = 1,
         Stormwater = 7,
         ByUsage = 8,
         ConsumptionBased = 9

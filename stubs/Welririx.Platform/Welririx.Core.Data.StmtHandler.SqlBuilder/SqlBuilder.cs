@@ -34,8 +34,9 @@ namespace Welririx.Core.Data.StmtHandler.SqlBuilder
         {
             get
             {
+                // A builder made for one row (no AssociateWith) starts its row at the first value.
                 if (TableInfo.Data.Count == 0)
-                    throw new InvalidOperationException("AssociateWith starts a row before its values are set");
+                    TableInfo.Data.Add(new SqlBuilderRow(null));
                 return TableInfo.Data[TableInfo.Data.Count - 1];
             }
         }

@@ -13,6 +13,7 @@ namespace Welririx.Resources.RateTable
         {
             UserInfo = user;
             WasteTypes = new Hashtable();
+            MeterSizes = new ArrayList();
         }
 
         public IAccessUser UserInfo { get; private set; }
