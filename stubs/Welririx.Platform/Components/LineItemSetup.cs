@@ -30,11 +30,27 @@ namespace Welririx.Platform.Components
         public LineItemSetupTypeIndicator TypeIndicator { get; private set; }
         public LineItemSetupOneOffOption OneOffTypeIndicator { get; private set; }
         public IEventHandler ValueFormula { get; private set; }
-        public bool IncludeInBudgetedAmount { get { return false; } }
-        public bool IsBudgetBillingVariant { get { return false; } }
+        public bool IncludeInBudgetedAmount { get; private set; }
+        public bool IsBudgetBillingVariant { get; private set; }
         public RateChangeAlgorithm RateChangeAlgorithm { get { return RateChangeAlgorithm.MostRecentRate; } }
         public LineItemSetupSrvBasedOption ServiceBasedTypeIndicator { get; private set; }
-        public ILineItemSetup SettlementLineItemSetup { get { return null; } }
+        private int _settlementLineItemSetupKey;
+        private ILineItemSetup _settlementLineItemSetup;
+
+        /// <summary>The setup that a budget-billing variance of this setup is settled on, or null.</summary>
+        public ILineItemSetup SettlementLineItemSetup
+        {
+            get
+            {
+                if (_settlementLineItemSetup == null && _settlementLineItemSetupKey > 1)
+                {
+                    var setup = new LineItemSetup(UserInfo) { LineItemSetupKey = _settlementLineItemSetupKey };
+                    setup.LoadByKey().Assert();
+                    _settlementLineItemSetup = setup;
+                }
+                return _settlementLineItemSetup;
+            }
+        }
         public IList BillTypeLineItemSetups { get; private set; }
 
         public Result LoadByKey()
@@ -47,6 +63,9 @@ namespace Welririx.Platform.Components
             TypeIndicator = (LineItemSetupTypeIndicator)Enum.Parse(typeof(LineItemSetupTypeIndicator), Converter.CastToString(row["TYPEINDICATOR"]));
             OneOffTypeIndicator = (LineItemSetupOneOffOption)Enum.Parse(typeof(LineItemSetupOneOffOption), Converter.CastToString(row["ONEOFFOPTIONINDICATOR"]));
             ServiceBasedTypeIndicator = (LineItemSetupSrvBasedOption)Converter.CastToInt(row["SRVBASEDOPTIONINDICATOR"]);
+            IncludeInBudgetedAmount = Converter.StringToBoolean(row["INCLUDEINBUDGETFLAG"]);
+            IsBudgetBillingVariant = Converter.StringToBoolean(row["BUDGETVARIANTFLAG"]);
+            _settlementLineItemSetupKey = Converter.CastToInt(row["SETTLEMENTLINEITEMSETUPKEY"]);
             ((EventHandler)ValueFormula).HandlerKey = Converter.CastToInt(row["VALUEFORMULAKEY"]);
             BillTypeLineItemSetups.Clear();
             foreach (System.Data.DataRow entry in Query("SELECT * FROM BILLING.BILLTYPELINEITEMSETUP WHERE LINEITEMSETUPKEY = @Key", P("Key", LineItemSetupKey)).Rows)
