@@ -32,14 +32,21 @@ namespace Welririx.Platform.Components
             get { return _billRunContext ?? (_billRunContext = ServerApplication.NewComponent<IBillRunContext>(UserInfo)); }
         }
 
+        /// <summary>The account's services (BILLING.ACCOUNTSERVICE).</summary>
         public IEnumerable<IAccountService> AccountServices
         {
-            get { throw new NotSupportedException("Account services are not part of the stand-in"); }
+            get
+            {
+                var services = new AccountServiceCollection(UserInfo);
+                services.LoadForAccount(AccountKey).Assert();
+                return services;
+            }
         }
 
+        /// <summary>The account's trade wastes (BILLING.ACCOUNTTRADEWASTE).</summary>
         public IAccountTradeWasteCollection AccountTradeWastes
         {
-            get { throw new NotSupportedException("Trade wastes are not part of the stand-in"); }
+            get { return new AccountTradeWasteCollection(UserInfo, AccountKey); }
         }
 
         public Result Update()

@@ -27,27 +27,29 @@ namespace Welririx.Platform.Components
 
         public IAccountServiceTWFieldCollection AccountTWFields
         {
-            get { throw new NotSupportedException("Trade-waste fields are not part of the stand-in"); }
+            get { return new AccountServiceTWFieldCollection(UserInfo, AccountServiceKey); }
         }
 
         internal void Fill(DataRow row)
         {
             AccountServiceKey = Converter.CastToInt(row["ACCOUNTSERVICEKEY"]);
             StopDateTime = Converter.CastToDateTime(row["STOPDTTM"]);
-            ServiceOptions = new Options(Converter.CastToInt(row["SERVICEOPTIONSKEY"]), Converter.StringToBoolean(row["FIXEDCHGINADVANCEFLAG"]));
+            ServiceOptions = new Options(Converter.CastToInt(row["SERVICEOPTIONSKEY"]), Converter.StringToBoolean(row["FIXEDCHGINADVANCEFLAG"]),
+                (TradeWasteRate)Converter.CastToInt(row["TRADEWASTERATE"]));
         }
 
         private class Options : IServiceOptions
         {
-            public Options(int key, bool fixedChargeInAdvance)
+            public Options(int key, bool fixedChargeInAdvance, TradeWasteRate tradeWasteRate)
             {
                 ServiceOptionsKey = key;
                 IsFixedChargeInAdvance = fixedChargeInAdvance;
+                TradeWasteRate = tradeWasteRate;
             }
 
             public int ServiceOptionsKey { get; private set; }
             public bool IsFixedChargeInAdvance { get; private set; }
-            public TradeWasteRate TradeWasteRate { get { return default(TradeWasteRate); } }
+            public TradeWasteRate TradeWasteRate { get; private set; }
         }
     }
 }

@@ -28,17 +28,34 @@ namespace Welririx.Platform.Components
         /// <summary>Loads the services that the criteria select, with their options.</summary>
         public Result Load(DBOperativeCollection criteria)
         {
-            _services.Clear();
             string sql;
             var select = new DBOperativeCollection { new IDOperativeByCommonID("Billing", "AccountService.AccountServiceKey") };
             var result = CStmtHandler.GetInstance().GenerateSQL(select, criteria, null, out sql);
             if (result.HasFailed)
                 return result;
-            sql = "SELECT S.ACCOUNTSERVICEKEY, S.STOPDTTM, S.SERVICEOPTIONSKEY, O.FIXEDCHGINADVANCEFLAG FROM BILLING.ACCOUNTSERVICE S " +
-                  "LEFT JOIN BILLING.SERVICEOPTIONS O ON O.SERVICEOPTIONSKEY = S.SERVICEOPTIONSKEY WHERE S.ACCOUNTSERVICEKEY IN (" + sql + ") ORDER BY S.ACCOUNTSERVICEKEY";
+            return Fill("S.ACCOUNTSERVICEKEY IN (" + sql + ")");
+        }
+
+        /// <summary>Loads the service of the key.</summary>
+        public Result LoadByKey(int accountServiceKey)
+        {
+            return Fill("S.ACCOUNTSERVICEKEY = @Key", P("Key", accountServiceKey));
+        }
+
+        /// <summary>Loads the services of the account.</summary>
+        public Result LoadForAccount(int accountKey)
+        {
+            return Fill("S.ACCOUNTKEY = @Key", P("Key", accountKey));
+        }
+
+        private Result Fill(string condition, params DBParameter[] parameters)
+        {
+            _services.Clear();
+            string sql = "SELECT S.ACCOUNTSERVICEKEY, S.STOPDTTM, S.SERVICEOPTIONSKEY, O.FIXEDCHGINADVANCEFLAG, O.TRADEWASTERATE FROM BILLING.ACCOUNTSERVICE S " +
+                  "LEFT JOIN BILLING.SERVICEOPTIONS O ON O.SERVICEOPTIONSKEY = S.SERVICEOPTIONSKEY WHERE " + condition + " ORDER BY S.ACCOUNTSERVICEKEY";
             if (MaxRecords > 0)
                 sql += " LIMIT " + MaxRecords;
-            foreach (System.Data.DataRow row in Query(sql).Rows)
+            foreach (System.Data.DataRow row in Query(sql, parameters).Rows)
             {
                 var service = new AccountService(UserInfo);
                 service.Fill(row);

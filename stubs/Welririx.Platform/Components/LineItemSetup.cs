@@ -104,14 +104,14 @@ namespace Welririx.Platform.Components
             return Rate(processUtility, units, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
-        /// <summary>The charge for the waste-type units gathered by the service.</summary>
+        /// <summary>The charge for the waste-type units gathered by the service: a rate node named after a waste type code rates that type's units, any other node all of them.</summary>
         public Result CalculateTradeWasteChargeAmount(IProcessUtility processUtility, ref bool minimumChargeApplied, ref double usage, ref decimal chargeAmount, ref ArrayList calculationDetails)
         {
             double units = 0;
             foreach (DictionaryEntry entry in processUtility.WasteTypes)
                 units += Converter.CastToDouble(entry.Value);
             usage = units;
-            return Rate(processUtility, units, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
+            return Rate(processUtility, units, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails, processUtility.WasteTypes);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Welririx.Platform.Components
         /// RTSTDDAYS above 0 the charge is prorated by the service days over the standard days; then
         /// the minimum and maximum charges apply. Each detail adds one calculation detail row.
         /// </summary>
-        private Result Rate(IProcessUtility processUtility, double units, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails)
+        private Result Rate(IProcessUtility processUtility, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
         {
             try
             {
@@ -140,6 +140,8 @@ namespace Welririx.Platform.Components
                 decimal total = 0;
                 foreach (System.Data.DataRow detail in details.Rows)
                 {
+                    string node = Converter.CastToString(detail["NODENAME"]);
+                    double units = unitsByNode != null && node != null && unitsByNode.ContainsKey(node) ? Converter.CastToDouble(unitsByNode[node]) : allUnits;
                     int rateType = Converter.CastToInt(detail["RATETYPE"]);
                     decimal unitRate = Converter.ConvertToDecimal(detail["RTUNIT"]);
                     decimal amount;
