@@ -46,9 +46,9 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
 								return new OneoffLineItem(typeIndicator);
 						}
 					}
+
 				case LineItemSetupTypeIndicator.SettlementSchedule:
 					return new SettlementLineItem(typeIndicator);
-
 				case LineItemSetupTypeIndicator.Adjustment:
 					return new AdjustmentLineItem(typeIndicator);
 				case LineItemSetupTypeIndicator.Payment:

@@ -1,6 +1,8 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using Welririx.Core.Data;
 using Welririx.Billing;
@@ -32,7 +34,7 @@ namespace Welririx.Platform.Components
         public IEventHandler ValueFormula { get; private set; }
         public bool IncludeInBudgetedAmount { get; private set; }
         public bool IsBudgetBillingVariant { get; private set; }
-        public RateChangeAlgorithm RateChangeAlgorithm { get { return RateChangeAlgorithm.MostRecentRate; } }
+        public RateChangeAlgorithm RateChangeAlgorithm { get; private set; }
         public LineItemSetupSrvBasedOption ServiceBasedTypeIndicator { get; private set; }
         private int _settlementLineItemSetupKey;
         private ILineItemSetup _settlementLineItemSetup;
@@ -63,6 +65,7 @@ namespace Welririx.Platform.Components
             TypeIndicator = (LineItemSetupTypeIndicator)Enum.Parse(typeof(LineItemSetupTypeIndicator), Converter.CastToString(row["TYPEINDICATOR"]));
             OneOffTypeIndicator = (LineItemSetupOneOffOption)Enum.Parse(typeof(LineItemSetupOneOffOption), Converter.CastToString(row["ONEOFFOPTIONINDICATOR"]));
             ServiceBasedTypeIndicator = (LineItemSetupSrvBasedOption)Converter.CastToInt(row["SRVBASEDOPTIONINDICATOR"]);
+            RateChangeAlgorithm = (RateChangeAlgorithm)Converter.CastToInt(row["RATECHANGEALGORITHM"]);
             IncludeInBudgetedAmount = Converter.StringToBoolean(row["INCLUDEINBUDGETFLAG"]);
             IsBudgetBillingVariant = Converter.StringToBoolean(row["BUDGETVARIANTFLAG"]);
             _settlementLineItemSetupKey = Converter.CastToInt(row["SETTLEMENTLINEITEMSETUPKEY"]);
@@ -115,106 +118,145 @@ namespace Welririx.Platform.Components
         }
 
         /// <summary>
-        /// Rates the units over the setup's rate table (RESOURCES_RATETABLE.RATETABLESETUP, the latest
-        /// effective on or before the period end) and its details (per node, the latest effective on or
-        /// before the period end). A detail charges RTUNIT (rate type 1, flat), units x RTUNIT (2, per
+        /// Rates the units over the setup's rate table: the latest (RESOURCES_RATETABLE.RATETABLESETUP)
+        /// effective on or before the period end, and of its nodes (RATETABLEDETAIL) each version in
+        /// force during the period. A version charges RTUNIT (rate type 1, flat), units x RTUNIT (2, per
         /// unit) or the steps RTUSGn/RTCHGn (5, stepped: units up to RTUSGn at RTCHGn each); with
-        /// RTSTDDAYS above 0 the charge is prorated by the service days over the standard days; then
-        /// the minimum and maximum charges apply. Each detail adds one calculation detail row.
+        /// RTSTDDAYS above 0 it is prorated by the service days over the standard days; where a rate
+        /// changes within the period each version is prorated by the days it is in force, unless that
+        /// proration is switched off; then the version's minimum and maximum charges apply. The
+        /// service's rate-change handler (if any) filters the tables and nodes and wraps each charge.
+        /// Each version rated adds one calculation detail row.
         /// </summary>
         private Result Rate(IProcessUtility processUtility, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
         {
             try
             {
-                DateTime periodEnd = processUtility.EffectivePeriodEnd;
-                var details = Query(
-                    "SELECT D.* FROM RESOURCES_RATETABLE.RATETABLEDETAIL D WHERE D.RATETABLESETUPKEY = " +
-                    "(SELECT S.RATETABLESETUPKEY FROM RESOURCES_RATETABLE.RATETABLESETUP S " +
-                    "WHERE S.LINEITEMSETUPKEY = @Setup AND S.EFFECTIVEDATE <= @PeriodEnd ORDER BY S.EFFECTIVEDATE DESC LIMIT 1) AND D.EFFECTIVEDATE <= @PeriodEnd " +
-                    "AND D.EFFECTIVEDATE = (SELECT MAX(N.EFFECTIVEDATE) FROM RESOURCES_RATETABLE.RATETABLEDETAIL N WHERE N.RATETABLESETUPKEY = D.RATETABLESETUPKEY " +
-                    "AND N.NODENAME = D.NODENAME AND N.EFFECTIVEDATE <= @PeriodEnd) ORDER BY D.SORTORDER",
-                    P("Setup", LineItemSetupKey), P("PeriodEnd", periodEnd));
-                if (details.Rows.Count == 0)
+                DateTime periodStart, periodEnd;
+                processUtility.GetRateUsageComparisonDays(out periodStart, out periodEnd);
+                IRateChangeHandler handler = processUtility.RateChangeHandler;
+
+                IEnumerable<IRateTableSetup> tables = Query(
+                    "SELECT RATETABLESETUPKEY, EFFECTIVEDATE FROM RESOURCES_RATETABLE.RATETABLESETUP WHERE LINEITEMSETUPKEY = @Setup AND EFFECTIVEDATE <= @PeriodEnd ORDER BY EFFECTIVEDATE DESC",
+                    P("Setup", LineItemSetupKey), P("PeriodEnd", periodEnd)).Rows.Cast<DataRow>()
+                    .Select(r => (IRateTableSetup)new RateTableSetup(Converter.CastToInt(r["RATETABLESETUPKEY"]), Converter.CastToDateTime(r["EFFECTIVEDATE"]))).ToList();
+                if (handler != null)
+                    handler.FilterRateTables(ref tables);
+                IRateTableSetup table = tables.FirstOrDefault();
+                if (table == null)
                     return new Result(this, 3, ResultSeverity.Error, "No rate table is effective for line item setup " + Code + " on " + periodEnd.ToShortDateString());
 
-                decimal total = 0;
-                foreach (System.Data.DataRow detail in details.Rows)
+                var versions = Query("SELECT * FROM RESOURCES_RATETABLE.RATETABLEDETAIL WHERE RATETABLESETUPKEY = @Table AND EFFECTIVEDATE <= @PeriodEnd ORDER BY SORTORDER, EFFECTIVEDATE DESC",
+                    P("Table", table.RateTableSetupKey), P("PeriodEnd", periodEnd)).Rows.Cast<DataRow>().Select(r => new RateTableDetail(r, table)).ToList();
+                // Of each node, the version in force at the period start and those starting within the period.
+                IEnumerable<IRateTableDetail> effective = versions.Where(v => v.EffectiveDate > periodStart ||
+                    v == versions.FirstOrDefault(o => o.NodeName == v.NodeName && o.EffectiveDate <= periodStart)).Cast<IRateTableDetail>().ToList();
+                IEnumerable<IRateTableDetail> branch = effective;
+                if (handler != null)
                 {
-                    string node = Converter.CastToString(detail["NODENAME"]);
-                    double units = unitsByNode != null && node != null && unitsByNode.ContainsKey(node) ? Converter.CastToDouble(unitsByNode[node]) : allUnits;
-                    int rateType = Converter.CastToInt(detail["RATETYPE"]);
-                    decimal unitRate = Converter.ConvertToDecimal(detail["RTUNIT"]);
-                    decimal amount;
-                    var steps = new decimal[10, 2];
-                    int numberOfSteps = 0;
-                    if (rateType == 1)
-                        amount = unitRate;
-                    else if (rateType == 5)
-                    {
-                        amount = 0;
-                        double left = units, lower = 0;
-                        for (int i = 1; i <= 10 && left > 0 && detail["RTUSG" + i] != DBNull.Value; i++)
-                        {
-                            double upper = Converter.CastToDouble(detail["RTUSG" + i]);
-                            double inStep = Math.Min(left, upper - lower);
-                            decimal stepCharge = (decimal)inStep * Converter.ConvertToDecimal(detail["RTCHG" + i]);
-                            steps[i - 1, 0] = (decimal)inStep;
-                            steps[i - 1, 1] = stepCharge;
-                            amount += stepCharge;
-                            left -= inStep;
-                            lower = upper;
-                            numberOfSteps = i;
-                        }
-                    }
-                    else
-                        amount = (decimal)units * unitRate;
+                    handler.FilterBranchDetails(ref branch);
+                    handler.SetRateTableDetails(branch, effective);
+                }
 
-                    int standardDays = Converter.CastToInt(detail["RTSTDDAYS"]);
-                    if (standardDays > 0)
-                        amount = amount * processUtility.NumberServiceDays / standardDays;
-                    decimal minimum = Converter.ConvertToDecimal(detail["RTMINCHG"]);
-                    decimal maximum = Converter.ConvertToDecimal(detail["RTMAXCHG"]);
-                    if (minimum > 0 && amount < minimum)
+                int periodDays = (periodEnd.Date - periodStart.Date).Days + 1;
+                decimal total = 0;
+                var result = Result.Success;
+                foreach (var node in branch.Cast<RateTableDetail>().GroupBy(d => d.NodeName))
+                {
+                    var nodeVersions = node.OrderBy(d => d.EffectiveDate).ToList();
+                    for (int n = 0; n < nodeVersions.Count; n++)
                     {
-                        amount = minimum;
-                        minimumChargeApplied = true;
+                        RateTableDetail detail = nodeVersions[n];
+                        DateTime from = detail.EffectiveDate > periodStart ? detail.EffectiveDate.Date : periodStart.Date;
+                        DateTime to = n + 1 < nodeVersions.Count ? nodeVersions[n + 1].EffectiveDate.Date.AddDays(-1) : periodEnd.Date;
+                        detail.NumberChargeDays = periodDays;
+                        detail.NumberRateChangeDays = (to - from).Days + 1;
+                        detail.RangeBasedUnits = unitsByNode != null && detail.NodeName != null && unitsByNode.ContainsKey(detail.NodeName) ? Converter.CastToDouble(unitsByNode[detail.NodeName]) : allUnits;
+                        if (handler != null)
+                            result += handler.BeforeChargeCalculation(detail);
+                        total += RateVersion(processUtility, detail, ref minimumChargeApplied, calculationDetails, from, to);
+                        if (handler != null)
+                            result += handler.AfterChargeCalculation(detail);
                     }
-                    if (maximum > 0 && amount > maximum)
-                        amount = maximum;
-                    amount = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
-                    total += amount;
-
-                    var row = new DBParameterCollection
-                    {
-                        new DBParameter("@RATETABLEDETAILKEY", detail["RATETABLEDETAILKEY"], DbType.Int32),
-                        new DBParameter("@RTRATECODE", detail["NODENAME"], DbType.String),
-                        new DBParameter("@RTUNIT", unitRate, DbType.Decimal),
-                        new DBParameter("@RTMINCHG", minimum, DbType.Decimal),
-                        new DBParameter("@RTMAXCHG", maximum, DbType.Decimal),
-                        new DBParameter("@RTSTDDAYS", standardDays, DbType.Int32),
-                        new DBParameter("@RTUSGDAYS", processUtility.NumberServiceDays, DbType.Int32),
-                        new DBParameter("@NUMBEROFSTEPS", numberOfSteps, DbType.Int32),
-                        new DBParameter("@CONVERTEDUNITS", units, DbType.Double),
-                        new DBParameter("@TOTALBILLABLEUSAGE", units, DbType.Double),
-                        new DBParameter("@FULLAMT", amount, DbType.Decimal),
-                        new DBParameter("@EFFDATE", processUtility.EffectivePeriodBegin, DbType.DateTime),
-                        new DBParameter("@EFFTODATE", periodEnd, DbType.DateTime),
-                        new DBParameter("@ADDBY", UserInfo.UserName, DbType.String)
-                    };
-                    for (int i = 1; i <= numberOfSteps; i++)
-                    {
-                        row.Add(new DBParameter("@RTUSG" + i, steps[i - 1, 0], DbType.Decimal));
-                        row.Add(new DBParameter("@RTCHG" + i, steps[i - 1, 1], DbType.Decimal));
-                    }
-                    calculationDetails.Add(row);
                 }
                 chargeAmount = total;
-                return Result.Success;
+                return result;
             }
             catch (Exception e)
             {
                 return new Result(this, 4, ResultSeverity.Error, "Rating of line item setup " + Code + " failed", e);
             }
+        }
+
+        private decimal RateVersion(IProcessUtility processUtility, RateTableDetail detail, ref bool minimumChargeApplied, ArrayList calculationDetails, DateTime from, DateTime to)
+        {
+            DataRow row = detail.Row;
+            double units = detail.RangeBasedUnits;
+            int rateType = Converter.CastToInt(row["RATETYPE"]);
+            decimal unitRate = Converter.ConvertToDecimal(row["RTUNIT"]);
+            decimal amount;
+            var steps = new decimal[10, 2];
+            int numberOfSteps = 0;
+            if (rateType == 1)
+                amount = unitRate;
+            else if (rateType == 5)
+            {
+                amount = 0;
+                double left = units, lower = 0;
+                for (int i = 1; i <= 10 && left > 0 && row["RTUSG" + i] != DBNull.Value; i++)
+                {
+                    double upper = Converter.CastToDouble(row["RTUSG" + i]);
+                    double inStep = Math.Min(left, upper - lower);
+                    decimal stepCharge = (decimal)inStep * Converter.ConvertToDecimal(row["RTCHG" + i]);
+                    steps[i - 1, 0] = (decimal)inStep;
+                    steps[i - 1, 1] = stepCharge;
+                    amount += stepCharge;
+                    left -= inStep;
+                    lower = upper;
+                    numberOfSteps = i;
+                }
+            }
+            else
+                amount = (decimal)units * unitRate;
+
+            int standardDays = Converter.CastToInt(row["RTSTDDAYS"]);
+            if (standardDays > 0)
+                amount = amount * processUtility.NumberServiceDays / standardDays;
+            if (!detail.IsRateChangeProrationDisabled && detail.NumberRateChangeDays < detail.NumberChargeDays)
+                amount = amount * detail.NumberRateChangeDays / detail.NumberChargeDays;
+            if (detail.MinimumCharge > 0 && amount < detail.MinimumCharge)
+            {
+                amount = detail.MinimumCharge;
+                minimumChargeApplied = true;
+            }
+            if (detail.MaximumCharge > 0 && amount > detail.MaximumCharge)
+                amount = detail.MaximumCharge;
+            amount = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
+
+            var parameters = new DBParameterCollection
+            {
+                new DBParameter("@RATETABLEDETAILKEY", detail.RateTableDetailKey, DbType.Int32),
+                new DBParameter("@RTRATECODE", detail.NodeName, DbType.String),
+                new DBParameter("@RTUNIT", unitRate, DbType.Decimal),
+                new DBParameter("@RTMINCHG", detail.MinimumCharge, DbType.Decimal),
+                new DBParameter("@RTMAXCHG", detail.MaximumCharge, DbType.Decimal),
+                new DBParameter("@RTSTDDAYS", standardDays, DbType.Int32),
+                new DBParameter("@RTUSGDAYS", processUtility.NumberServiceDays, DbType.Int32),
+                new DBParameter("@NUMBEROFSTEPS", numberOfSteps, DbType.Int32),
+                new DBParameter("@CONVERTEDUNITS", units, DbType.Double),
+                new DBParameter("@TOTALBILLABLEUSAGE", units, DbType.Double),
+                new DBParameter("@FULLAMT", amount, DbType.Decimal),
+                new DBParameter("@EFFDATE", from, DbType.DateTime),
+                new DBParameter("@EFFTODATE", to, DbType.DateTime),
+                new DBParameter("@ADDBY", UserInfo.UserName, DbType.String)
+            };
+            for (int i = 1; i <= numberOfSteps; i++)
+            {
+                parameters.Add(new DBParameter("@RTUSG" + i, steps[i - 1, 0], DbType.Decimal));
+                parameters.Add(new DBParameter("@RTCHG" + i, steps[i - 1, 1], DbType.Decimal));
+            }
+            calculationDetails.Add(parameters);
+            return amount;
         }
 
         private class BillTypeLineItemSetup : IBillTypeLineItemSetup
