@@ -47,6 +47,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
 						}
 					}
 
+				case LineItemSetupTypeIndicator.SettlementSchedule:
+					return new SettlementLineItem(typeIndicator);
 				case LineItemSetupTypeIndicator.Adjustment:
 					return new AdjustmentLineItem(typeIndicator);
 				case LineItemSetupTypeIndicator.Payment:

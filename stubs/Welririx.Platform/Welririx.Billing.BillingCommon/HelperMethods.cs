@@ -59,7 +59,9 @@ namespace Welririx.Billing.BillingCommon
             foreach (var value in values ?? Enumerable.Empty<int>())
             {
                 string name = prefix + names.Count;
-                parameters.Add(new DBParameter(name, value));
+                // A query that pages the same accounts twice binds the keys once.
+                if (parameters.Contains(name) == null)
+                    parameters.Add(new DBParameter(name, value));
                 names.Add(name);
             }
             if (names.Count == 0)
