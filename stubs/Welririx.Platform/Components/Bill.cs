@@ -63,8 +63,12 @@ namespace Welririx.Platform.Components
         public decimal CumulativeVarianceAmount { get; set; }
         public decimal VarianceAmount { get; set; }
         public decimal ActualAmount { get; set; }
-        public IBudgetBillingPlan BudgetBillingPlan { get { throw new NotSupportedException("Budget billing is not part of the stand-in"); } }
-        public ISettlement Settlement { get { throw new NotSupportedException("Budget billing is not part of the stand-in"); } }
+        private BudgetBillingPlan _budgetBillingPlan;
+        private Settlement _settlement;
+
+        /// <summary>The bill's budget billing plan and settlement (BUDGETBILLINGPLANKEY, SETTLEMENTKEY of the bill).</summary>
+        public IBudgetBillingPlan BudgetBillingPlan { get { return _budgetBillingPlan ?? (_budgetBillingPlan = new BudgetBillingPlan(UserInfo)); } }
+        public ISettlement Settlement { get { return _settlement ?? (_settlement = new Settlement(UserInfo)); } }
         public IList<ILineItem> LineItems { get; private set; }
 
         public Result Load()
@@ -104,6 +108,8 @@ namespace Welririx.Platform.Components
             PreviousBill.BillKey = Converter.CastToInt(row["PREVIOUSBILLKEY"]);
             ReversedBill = Converter.CastToInt(row["REVERSEDBILLKEY"]);
             ActualAmount = Converter.ConvertToDecimal(row["ACTUALAMT"]);
+            BudgetBillingPlan.BudgetBillingPlanKey = Converter.CastToInt(row["BUDGETBILLINGPLANKEY"]);
+            Settlement.SettlementKey = Converter.CastToInt(row["SETTLEMENTKEY"]);
             return Result.Success;
         }
 
