@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Welririx.Billing.BatchProcesses.JournalsRun.States;
 using Welririx.Billing.BatchProcesses.JournalsRun.Tasks;
+using Welririx.Billing.BatchProcesses.TransactionsRun.Lib;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -28,6 +29,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
         private readonly IJournalRun _journalRun;
         private readonly object _sync = new object();
 
+        private PagerService _pagerService;
         private int _accountTranJournalCount = 0;
         private int _depTranJournalCount = 0;
 
