@@ -8,6 +8,7 @@ using Welririx.Core.Data;
 using Welririx.Billing;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
+using Welririx.Core.Business;
 using Welririx.Resources.RateTable;
 
 namespace Welririx.Platform.Components
@@ -15,12 +16,11 @@ namespace Welririx.Platform.Components
     /// <summary>
     /// A line-item setup (BILLING.LINEITEMSETUP) with its bill-type entries
     /// (BILLING.BILLTYPELINEITEMSETUP), and its charges rated over its rate table. An account
-    /// charge of the delinquency actions is the setup's flat amount (CHARGEAMT).
+    /// charge of the delinquency actions is the setup's flat amount (CHARGEAMT); the bill run's
+    /// account charges (a bill type's minimum charge, surcharges) are rated as of a date.
     /// </summary>
     public class LineItemSetup : Component, ILineItemSetup
     {
-        private const string NoAccountCharge = "Account-based charges are not part of the stand-in";
-
         public LineItemSetup(IAccessUser user) : base(user)
         {
             ValueFormula = new FormulaEventHandler(user, 1);
@@ -97,12 +97,26 @@ namespace Welririx.Platform.Components
 
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime serviceBeginDate, int accountKey, IAccount account, double amount, string formulaInput, ref CalculationDetailParameters calculationDetails, ref decimal chargeAmount)
         {
-            throw new NotSupportedException(NoAccountCharge);
+            ArrayList details = calculationDetails ?? new CalculationDetailParameters();
+            var result = CalculateAccountChargeAmount(processUtility, serviceBeginDate, accountKey, account, amount, formulaInput, ref details, ref chargeAmount);
+            calculationDetails = (CalculationDetailParameters)details;
+            return result;
         }
 
+        /// <summary>
+        /// The account's charge: the amount's units (or the flat rate) rated over the setup's rate
+        /// table as in force on the service begin date (the default date: today), with no service's
+        /// rate-change handler and no proration by days.
+        /// </summary>
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime serviceBeginDate, int accountKey, IAccount account, double amount, string formulaInput, ref ArrayList calculationDetails, ref decimal chargeAmount)
         {
-            throw new NotSupportedException(NoAccountCharge);
+            if (!IsLoaded)
+                return new Result(this, 2, ResultSeverity.Error, "Line-item setup " + LineItemSetupKey + " is not loaded");
+            DateTime asOf = (serviceBeginDate == NullDefault.DateTimeDefault ? ServerApplication.GetDateToday() : serviceBeginDate).Date;
+            bool minimumChargeApplied = false;
+            if (calculationDetails == null)
+                calculationDetails = new CalculationDetailParameters();
+            return Rate(asOf, asOf, null, null, amount, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
         /// <summary>The charge for the range-based units (usage, area or annual amount) of the period.</summary>
@@ -149,12 +163,16 @@ namespace Welririx.Platform.Components
         /// </summary>
         private Result Rate(IProcessUtility processUtility, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
         {
+            DateTime periodStart, periodEnd;
+            processUtility.GetRateUsageComparisonDays(out periodStart, out periodEnd);
+            return Rate(periodStart, periodEnd, processUtility.RateChangeHandler, processUtility.NumberServiceDays, allUnits, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails, unitsByNode);
+        }
+
+        /// <summary>Rates the units over the period; without service days (null) no node is prorated by its standard days.</summary>
+        private Result Rate(DateTime periodStart, DateTime periodEnd, IRateChangeHandler handler, int? serviceDays, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
+        {
             try
             {
-                DateTime periodStart, periodEnd;
-                processUtility.GetRateUsageComparisonDays(out periodStart, out periodEnd);
-                IRateChangeHandler handler = processUtility.RateChangeHandler;
-
                 IEnumerable<IRateTableSetup> tables = Query(
                     "SELECT RATETABLESETUPKEY, EFFECTIVEDATE FROM RESOURCES_RATETABLE.RATETABLESETUP WHERE LINEITEMSETUPKEY = @Setup AND EFFECTIVEDATE <= @PeriodEnd ORDER BY EFFECTIVEDATE DESC",
                     P("Setup", LineItemSetupKey), P("PeriodEnd", periodEnd)).Rows.Cast<DataRow>()
@@ -193,7 +211,7 @@ namespace Welririx.Platform.Components
                         detail.RangeBasedUnits = unitsByNode != null && detail.NodeName != null && unitsByNode.ContainsKey(detail.NodeName) ? Converter.CastToDouble(unitsByNode[detail.NodeName]) : allUnits;
                         if (handler != null)
                             result += handler.BeforeChargeCalculation(detail);
-                        total += RateVersion(processUtility, detail, ref minimumChargeApplied, calculationDetails, from, to);
+                        total += RateVersion(serviceDays, detail, ref minimumChargeApplied, calculationDetails, from, to);
                         if (handler != null)
                             result += handler.AfterChargeCalculation(detail);
                     }
@@ -207,7 +225,7 @@ namespace Welririx.Platform.Components
             }
         }
 
-        private decimal RateVersion(IProcessUtility processUtility, RateTableDetail detail, ref bool minimumChargeApplied, ArrayList calculationDetails, DateTime from, DateTime to)
+        private decimal RateVersion(int? serviceDays, RateTableDetail detail, ref bool minimumChargeApplied, ArrayList calculationDetails, DateTime from, DateTime to)
         {
             DataRow row = detail.Row;
             double units = detail.RangeBasedUnits;
@@ -239,8 +257,8 @@ namespace Welririx.Platform.Components
                 amount = (decimal)units * unitRate;
 
             int standardDays = Converter.CastToInt(row["RTSTDDAYS"]);
-            if (standardDays > 0)
-                amount = amount * processUtility.NumberServiceDays / standardDays;
+            if (standardDays > 0 && serviceDays.HasValue)
+                amount = amount * serviceDays.Value / standardDays;
             if (!detail.IsRateChangeProrationDisabled && detail.NumberRateChangeDays < detail.NumberChargeDays)
                 amount = amount * detail.NumberRateChangeDays / detail.NumberChargeDays;
             if (detail.MinimumCharge > 0 && amount < detail.MinimumCharge)
@@ -260,7 +278,7 @@ namespace Welririx.Platform.Components
                 new DBParameter("@RTMINCHG", detail.MinimumCharge, DbType.Decimal),
                 new DBParameter("@RTMAXCHG", detail.MaximumCharge, DbType.Decimal),
                 new DBParameter("@RTSTDDAYS", standardDays, DbType.Int32),
-                new DBParameter("@RTUSGDAYS", processUtility.NumberServiceDays, DbType.Int32),
+                new DBParameter("@RTUSGDAYS", serviceDays ?? 0, DbType.Int32),
                 new DBParameter("@NUMBEROFSTEPS", numberOfSteps, DbType.Int32),
                 new DBParameter("@CONVERTEDUNITS", units, DbType.Double),
                 new DBParameter("@TOTALBILLABLEUSAGE", units, DbType.Double),

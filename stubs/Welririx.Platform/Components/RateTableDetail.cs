@@ -2,6 +2,8 @@
 using System;
 using System.Data;
 using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Core.Data;
 using Welririx.Resources.RateTable;
 
 namespace Welririx.Platform.Components
@@ -33,6 +35,19 @@ namespace Welririx.Platform.Components
             NodeSource = string.Empty;
             MinimumCharge = Converter.ConvertToDecimal(row["RTMINCHG"]);
             MaximumCharge = Converter.ConvertToDecimal(row["RTMAXCHG"]);
+        }
+
+        /// <summary>The node version of the key, with its rate table.</summary>
+        public static RateTableDetail Load(IAccessUser user, int rateTableDetailKey)
+        {
+            var provider = user.GetProvider();
+            var rows = provider.Query("SELECT D.*, S.EFFECTIVEDATE AS SETUPEFFECTIVEDATE FROM RESOURCES_RATETABLE.RATETABLEDETAIL D " +
+                "INNER JOIN RESOURCES_RATETABLE.RATETABLESETUP S ON S.RATETABLESETUPKEY = D.RATETABLESETUPKEY WHERE D.RATETABLEDETAILKEY = @Key",
+                new[] { new DBParameter("Key", rateTableDetailKey) });
+            if (rows.Rows.Count == 0)
+                throw new ResultException(new Result(typeof(RateTableDetail), 1, ResultSeverity.Error, "Rate table detail " + rateTableDetailKey + " does not exist"));
+            DataRow row = rows.Rows[0];
+            return new RateTableDetail(row, new RateTableSetup(Converter.CastToInt(row["RATETABLESETUPKEY"]), Converter.CastToDateTime(row["SETUPEFFECTIVEDATE"])));
         }
 
         internal DataRow Row { get; private set; }

@@ -45,10 +45,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             {
                 throw new ResultException(new Result(this, 1, ResultSeverity.Error, "No average annual consumption setup for account " + key));
             });
-            RateTableDetailProxyCache = new ProxyCache<int, IRateTableDetail>(key =>
-            {
-                throw new ResultException(new Result(this, 1, ResultSeverity.Error, "No rate table detail " + key));
-            });
+            RateTableDetailProxyCache = new ProxyCache<int, IRateTableDetail>(key => RateTableDetail.Load(UserSecurityService.CurrentUser, key));
         }
 
         public ProxyCache<int, IBillType> BillTypeProxyCache { get; private set; }
