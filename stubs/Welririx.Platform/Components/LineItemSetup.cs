@@ -106,7 +106,8 @@ namespace Welririx.Platform.Components
         /// <summary>
         /// The account's charge: the amount's units (or the flat rate) rated over the setup's rate
         /// table as in force on the service begin date (the default date: today), with no service's
-        /// rate-change handler and no proration by days.
+        /// rate-change handler, no proration by days and no rounding (a surcharge's rate is a
+        /// fraction such as 0.015, which the caller applies and rounds).
         /// </summary>
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime serviceBeginDate, int accountKey, IAccount account, double amount, string formulaInput, ref ArrayList calculationDetails, ref decimal chargeAmount)
         {
@@ -116,7 +117,7 @@ namespace Welririx.Platform.Components
             bool minimumChargeApplied = false;
             if (calculationDetails == null)
                 calculationDetails = new CalculationDetailParameters();
-            return Rate(asOf, asOf, null, null, amount, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
+            return Rate(asOf, asOf, null, null, false, amount, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails);
         }
 
         /// <summary>The charge for the range-based units (usage, area or annual amount) of the period.</summary>
@@ -165,11 +166,14 @@ namespace Welririx.Platform.Components
         {
             DateTime periodStart, periodEnd;
             processUtility.GetRateUsageComparisonDays(out periodStart, out periodEnd);
-            return Rate(periodStart, periodEnd, processUtility.RateChangeHandler, processUtility.NumberServiceDays, allUnits, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails, unitsByNode);
+            return Rate(periodStart, periodEnd, processUtility.RateChangeHandler, processUtility.NumberServiceDays, true, allUnits, ref minimumChargeApplied, ref chargeAmount, ref calculationDetails, unitsByNode);
         }
 
-        /// <summary>Rates the units over the period; without service days (null) no node is prorated by its standard days.</summary>
-        private Result Rate(DateTime periodStart, DateTime periodEnd, IRateChangeHandler handler, int? serviceDays, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
+        /// <summary>
+        /// Rates the units over the period; without service days (null) no node is prorated by its
+        /// standard days, and each version's charge is rounded to cents only where asked.
+        /// </summary>
+        private Result Rate(DateTime periodStart, DateTime periodEnd, IRateChangeHandler handler, int? serviceDays, bool roundToCents, double allUnits, ref bool minimumChargeApplied, ref decimal chargeAmount, ref ArrayList calculationDetails, Hashtable unitsByNode = null)
         {
             try
             {
@@ -211,7 +215,7 @@ namespace Welririx.Platform.Components
                         detail.RangeBasedUnits = unitsByNode != null && detail.NodeName != null && unitsByNode.ContainsKey(detail.NodeName) ? Converter.CastToDouble(unitsByNode[detail.NodeName]) : allUnits;
                         if (handler != null)
                             result += handler.BeforeChargeCalculation(detail);
-                        total += RateVersion(serviceDays, detail, ref minimumChargeApplied, calculationDetails, from, to);
+                        total += RateVersion(serviceDays, roundToCents, detail, ref minimumChargeApplied, calculationDetails, from, to);
                         if (handler != null)
                             result += handler.AfterChargeCalculation(detail);
                     }
@@ -225,7 +229,7 @@ namespace Welririx.Platform.Components
             }
         }
 
-        private decimal RateVersion(int? serviceDays, RateTableDetail detail, ref bool minimumChargeApplied, ArrayList calculationDetails, DateTime from, DateTime to)
+        private decimal RateVersion(int? serviceDays, bool roundToCents, RateTableDetail detail, ref bool minimumChargeApplied, ArrayList calculationDetails, DateTime from, DateTime to)
         {
             DataRow row = detail.Row;
             double units = detail.RangeBasedUnits;
@@ -268,7 +272,8 @@ namespace Welririx.Platform.Components
             }
             if (detail.MaximumCharge > 0 && amount > detail.MaximumCharge)
                 amount = detail.MaximumCharge;
-            amount = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
+            if (roundToCents)
+                amount = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
 
             var parameters = new DBParameterCollection
             {
