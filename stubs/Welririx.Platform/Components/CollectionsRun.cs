@@ -38,12 +38,12 @@ namespace Welririx.Platform.Components
         public int AccountsProcessed { get; set; }
         public int ScheduleKey { get; private set; }
 
-    /// <summary>What the run does to the delinquencies it advances (none: the batches decide).</summary>
-    public DelinquencyRunType RunType { get; private set; }
+        /// <summary>What the run does to the delinquencies it advances (none: the batches decide).</summary>
+        public DelinquencyRunType RunType { get; private set; }
 
-    /// <summary>The delinquency group and scheme the run puts accounts into.</summary>
-    public string GroupCode { get; private set; }
-    public string SchemeCode { get; private set; }
+        /// <summary>The delinquency group and scheme the run puts accounts into.</summary>
+        public string GroupCode { get; private set; }
+        public string SchemeCode { get; private set; }
 
         /// <summary>The run's criteria (the library's class), made on first use: the run key, its schedule and the start time.</summary>
         public IDelinquencyRunCriteria DelinquencyRunCriteria
@@ -72,11 +72,11 @@ namespace Welririx.Platform.Components
                 return new Result(this, 1, ResultSeverity.Error, "Collections run " + CollectionsRunKey + " does not exist");
             ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);
             CommitNumber = Converter.CastToInt(row["COMMITNUMBER"]);
-        RunType = (DelinquencyRunType)Converter.CastToInt(row["RUNTYPE"]);
+            RunType = (DelinquencyRunType)Converter.CastToInt(row["RUNTYPE"]);
             ProcessingType = (CollectionsProcessType)Converter.CastToString(row["PROCESSTYPE"]).FirstOrDefault();
             CollectionsStatus = Converter.CastToString(row["COLLECTIONSSTATUS"]);
-        GroupCode = Converter.CastToString(row["GROUPCODE"]);
-        SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
+            GroupCode = Converter.CastToString(row["GROUPCODE"]);
+            SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
             IsCollectionsExecutesLienProcess = Converter.StringToBoolean(row["LIENPROCESSFLAG"]);
             AccountDelinquencyKey = Math.Max(1, Converter.CastToInt(row["ACCOUNTDELINQUENCYKEY"]));
             CompletedDateTime = Converter.CastToDateTime(row["COMPLETEDDTTM"]);

@@ -79,12 +79,12 @@ namespace Welririx.Platform.Components
 
         public int ScheduleKey { get; private set; }
 
-    /// <summary>What the run does to the delinquencies it advances (none: the batches decide).</summary>
-    public DelinquencyRunType RunType { get; private set; }
+        /// <summary>What the run does to the delinquencies it advances (none: the batches decide).</summary>
+        public DelinquencyRunType RunType { get; private set; }
 
-    /// <summary>The delinquency group and scheme a transfer moves accounts into.</summary>
-    public string GroupCode { get; private set; }
-    public string SchemeCode { get; private set; }
+        /// <summary>The delinquency group and scheme a transfer moves accounts into.</summary>
+        public string GroupCode { get; private set; }
+        public string SchemeCode { get; private set; }
 
         public Result LoadByKey()
         {
@@ -93,9 +93,9 @@ namespace Welririx.Platform.Components
                 return new Result(this, 1, ResultSeverity.Error, "Delinquency run " + DelinquencyRunKey + " does not exist");
             ScheduleKey = Converter.CastToInt(row["SCHEDULEKEY"]);
             CommitNumber = Converter.CastToInt(row["COMMITNUMBER"]);
-        RunType = (DelinquencyRunType)Converter.CastToInt(row["RUNTYPE"]);
-        GroupCode = Converter.CastToString(row["GROUPCODE"]);
-        SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
+            RunType = (DelinquencyRunType)Converter.CastToInt(row["RUNTYPE"]);
+            GroupCode = Converter.CastToString(row["GROUPCODE"]);
+            SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
             DelinquencyProcessType = (DelinquencyProcessType)Converter.CastToString(row["PROCESSTYPE"]).FirstOrDefault();
             ((BillType)BillType).BillTypeKey = Math.Max(1, Converter.CastToInt(row["BILLTYPEKEY"]));
             AccountArea.Code = Converter.CastToString(row["AREA"]);

@@ -161,7 +161,8 @@ namespace Welririx.Core
             return found.FirstOrDefault(t => !found.Any(o => o != t && t.IsAssignableFrom(o))) ?? found[0];
         }
 
-        private static Assembly[] Assemblies()
+        /// <summary>The Welririx assemblies beside the program, loaded once.</summary>
+        private static readonly Lazy<Assembly[]> LoadedAssemblies = new Lazy<Assembly[]>(() =>
         {
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Welririx.*.dll"))
             {
@@ -170,6 +171,11 @@ namespace Welririx.Core
                     Assembly.Load(name);
             }
             return AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name.StartsWith("Welririx")).ToArray();
+        });
+
+        private static Assembly[] Assemblies()
+        {
+            return LoadedAssemblies.Value;
         }
     }
 }
