@@ -1,4 +1,7 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
 using Welririx.Core.Data;
 
 namespace Welririx.Core.Data.Provider.Dialect
@@ -74,6 +77,129 @@ namespace Welririx.Core.Data.Provider.Dialect
         public string RenderCurrentDateFunction()
         {
             return "SYSDATE";
+        }
+
+        private static readonly Regex DeleteWithoutFrom = new Regex(@"^(\s*DELETE)(\s+)(?!FROM\b)(?=[\w.]+\s)", RegexOptions.IgnoreCase);
+        private static readonly Regex SetColumnList = new Regex(@"\bSET\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex MergeHead = new Regex(@"^\s*MERGE\s+INTO\s+(?<target>[\w.]+(\s+(?!USING\b)\w+)?)\s+USING\s*\(", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The statement in the forms that MariaDB parses: the Oracle forms it lacks are rewritten.
+        /// DELETE table WHERE gets its FROM; SET (c1, ..., cn) = (SELECT e1, ..., en FROM rest)
+        /// becomes one scalar subquery a column; MERGE INTO t USING (sub) s ON (cond) WHEN MATCHED
+        /// THEN UPDATE SET ... becomes UPDATE t, (sub) s SET ... WHERE cond.
+        /// </summary>
+        public string Translate(string sql)
+        {
+            if (string.IsNullOrEmpty(sql))
+                return sql;
+            sql = DeleteWithoutFrom.Replace(sql, "$1 FROM$2");
+            sql = TranslateMerge(sql);
+            for (Match match = SetColumnList.Match(sql); match.Success; match = SetColumnList.Match(sql, match.Index + 3))
+                sql = TranslateSetColumnList(sql, match);
+            return sql;
+        }
+
+        private static string TranslateMerge(string sql)
+        {
+            Match head = MergeHead.Match(sql);
+            if (!head.Success)
+                return sql;
+            int subEnd = ClosingBracket(sql, head.Index + head.Length - 1);
+            Match on = new Regex(@"\G\s*(?<alias>\w+)\s+ON\s*\(", RegexOptions.IgnoreCase).Match(sql, subEnd + 1);
+            if (subEnd < 0 || !on.Success)
+                return sql;
+            int condEnd = ClosingBracket(sql, on.Index + on.Length - 1);
+            Match matched = new Regex(@"\G\s*WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\b", RegexOptions.IgnoreCase).Match(sql, condEnd + 1);
+            if (condEnd < 0 || !matched.Success)
+                return sql;
+            string source = sql.Substring(head.Index + head.Length - 1, subEnd - (head.Index + head.Length - 1) + 1);
+            string condition = sql.Substring(on.Index + on.Length, condEnd - (on.Index + on.Length));
+            return "UPDATE " + head.Groups["target"].Value + ", " + source + " " + on.Groups["alias"].Value
+                + " SET" + sql.Substring(matched.Index + matched.Length) + " WHERE " + condition;
+        }
+
+        private static string TranslateSetColumnList(string sql, Match match)
+        {
+            int columnsEnd = ClosingBracket(sql, match.Index + match.Length - 1);
+            if (columnsEnd < 0)
+                return sql;
+            Match equals = new Regex(@"\G\s*=\s*\(").Match(sql, columnsEnd + 1);
+            if (!equals.Success)
+                return sql;
+            int valueStart = equals.Index + equals.Length - 1;
+            int valueEnd = ClosingBracket(sql, valueStart);
+            if (valueEnd < 0)
+                return sql;
+            List<string> columns = SplitTopLevel(sql.Substring(match.Index + match.Length, columnsEnd - match.Index - match.Length), 0, out _);
+            string value = sql.Substring(valueStart + 1, valueEnd - valueStart - 1);
+            var set = new StringBuilder();
+            if (columns.Count == 1)
+                set.Append(columns[0].Trim()).Append(" = (").Append(value).Append(")");
+            else
+            {
+                Match select = new Regex(@"^\s*SELECT\b", RegexOptions.IgnoreCase).Match(value);
+                if (!select.Success)
+                    return sql;
+                List<string> expressions = SplitTopLevel(value, select.Length, out int fromIndex);
+                if (fromIndex < 0 || expressions.Count != columns.Count)
+                    return sql;
+                for (int i = 0; i < columns.Count; i++)
+                    set.Append(i == 0 ? "" : ", ").Append(columns[i].Trim()).Append(" = (SELECT ").Append(expressions[i].Trim())
+                        .Append(" ").Append(value.Substring(fromIndex)).Append(")");
+            }
+            return sql.Substring(0, match.Index) + "SET " + set + sql.Substring(valueEnd + 1);
+        }
+
+        /// <summary>
+        /// The text from start split at its commas outside brackets and quotes, up to the end or to
+        /// the first FROM outside brackets (whose index is handed out, or -1).
+        /// </summary>
+        private static List<string> SplitTopLevel(string text, int start, out int fromIndex)
+        {
+            var parts = new List<string>();
+            int depth = 0, partStart = start;
+            fromIndex = -1;
+            for (int i = start; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '\'')
+                    i = text.IndexOf('\'', i + 1) < 0 ? text.Length : text.IndexOf('\'', i + 1);
+                else if (c == '(') depth++;
+                else if (c == ')') depth--;
+                else if (c == ',' && depth == 0)
+                {
+                    parts.Add(text.Substring(partStart, i - partStart));
+                    partStart = i + 1;
+                }
+                else if (depth == 0 && (i == 0 || !char.IsLetterOrDigit(text[i - 1]) && text[i - 1] != '_')
+                    && string.Compare(text, i, "FROM", 0, 4, System.StringComparison.OrdinalIgnoreCase) == 0
+                    && (i + 4 == text.Length || !char.IsLetterOrDigit(text[i + 4]) && text[i + 4] != '_'))
+                {
+                    fromIndex = i;
+                    break;
+                }
+            }
+            parts.Add(text.Substring(partStart, (fromIndex < 0 ? text.Length : fromIndex) - partStart));
+            return parts;
+        }
+
+        /// <summary>The index of the bracket that closes the one at open, quotes skipped; -1 if none.</summary>
+        private static int ClosingBracket(string text, int open)
+        {
+            int depth = 0;
+            for (int i = open; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '\'')
+                {
+                    i = text.IndexOf('\'', i + 1);
+                    if (i < 0) return -1;
+                }
+                else if (c == '(') depth++;
+                else if (c == ')' && --depth == 0) return i;
+            }
+            return -1;
         }
     }
 }

@@ -135,7 +135,10 @@ namespace Welririx.Core.Data
             _connection = null;
         }
 
-        /// <summary>Runs work on a command for the SQL, inside the open transaction if there is one.</summary>
+        /// <summary>
+        /// Runs work on a command for the SQL (the Oracle forms that MariaDB lacks translated by the
+        /// dialect), inside the open transaction if there is one.
+        /// </summary>
         public T Run<T>(string sql, IEnumerable<DBParameter> parameters, Func<MySqlCommand, T> work)
         {
             lock (_sync)
@@ -151,7 +154,7 @@ namespace Welririx.Core.Data
                 {
                     using (var command = connection.CreateCommand())
                     {
-                        command.CommandText = sql;
+                        command.CommandText = Dialect.Translate(sql);
                         command.Transaction = _transaction;
                         if (parameters != null)
                         {
