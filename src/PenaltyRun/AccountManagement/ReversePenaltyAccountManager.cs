@@ -48,19 +48,21 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
       /// <summary>
       /// Filters to bills with REVERSEFLAG 'N' that match the penalty key clause. An account, bill
       /// or line item key above 1 narrows it to that entity; otherwise, when ReversalOfRun's key is
-      /// 1, it narrows to line items recorded for this run.
+      /// 1, it narrows to line items recorded for this run. Line items that this run has already
+      /// reversed are left out, so running it again reverses nothing twice.
       /// </summary>
       public string GetInnerWhereClause()
       {
         DBParameterCollection pkparams = new DBParameterCollection();
-        string innerWhere = "WHERE " + Dialect.RenderUpperExpression("Bill.REVERSEFLAG", ComparisonOperator.Equal, "'N'") + " AND " + Context.ClonedPenalty.GetPenaltyKeyWhereClause("AcctTran", ref pkparams);
+        AddParameter(new DBParameter("@Penalty", Context.ClonedPenalty.PenaltyKey, DbType.Int32));
+        string innerWhere = "WHERE " + Dialect.RenderUpperExpression("Bill.REVERSEFLAG", ComparisonOperator.Equal, "'N'") + " AND " + Context.ClonedPenalty.GetPenaltyKeyWhereClause("AcctTran", ref pkparams) +
+          " AND NOT EXISTS (SELECT 1 FROM Billing.AcctTran Reversed WHERE Reversed.LineItemKey = LineItem.LineItemKey AND Reversed.PenaltyKey = @Penalty)";
         if (Context.ClonedPenalty.Account.AccountKey > 1 || Context.ClonedPenalty.Bill.BillKey > 1 || Context.ClonedPenalty.LineItem.LineItemKey > 1)
         {
           innerWhere += " AND " + Context.ClonedPenalty.GetEntityKey(pkparams);
         }
         else if (Context.ClonedPenalty.ReversalOfRun.PenaltyKey == 1)
         {
-          AddParameter(new DBParameter("@Penalty", Context.ClonedPenalty.PenaltyKey, DbType.Int32));
           innerWhere += " AND LineItem.LineItemKey in (SELECT PLI.LineItemKey From Billing.PenaltyLineItems PLI WHERE PLI.PenaltyRunKey = @Penalty)";
         }
         // Parameters from the penalty key clause are added to the shared set, so every query that

@@ -77,7 +77,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                 if (!result.IsSuccess)
                     break;
 
-                reversalTotal += (bill.ReversalAmount + bill.ReversalPaymentAmount);
+                reversalTotal += bill.ReversalAmount;
             }
             return result;
         }

@@ -172,9 +172,12 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                 }
                 if (result.IsSuccess)
                 {
-                    // The paid flag is checked again last, because the charges and payments on the
-                    // line have just changed.
-                    result += ValidateLineItemPaidStatus();
+                    // The penalty date and penalized flag are put back as they were before the
+                    // reversed run; the paid flag is checked again last, because the charges and
+                    // payments on the line have just changed.
+                    result += UpdatePenaltyDate();
+                    if (result.IsSuccess)
+                        result += ValidateLineItemPaidStatus();
                 }
             }
             else
@@ -385,9 +388,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 
         private void CalculatePaymentAmount()
         {
-            // This resets _reversalAmount, not _reversalPaymentAmount, so repeated calls add onto
-            // the existing payment total.
-            _reversalAmount = NullDefault.DecimalDefault;
+            _reversalPaymentAmount = NullDefault.DecimalDefault;
             foreach (IAccountTransaction accTr in _appliedPaymentTransactions)
             {
                 _reversalPaymentAmount += accTr.Amount;

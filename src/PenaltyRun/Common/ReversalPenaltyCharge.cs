@@ -87,7 +87,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                     new DBParameter("@PenaltyKey", clonedPenalty.PenaltyKey, DbType.Int32),
                     new DBParameter("@TranAmount", TransactionAmount, DbType.Decimal),
                     new DBParameter("@TransactionBy", clonedPenalty.UserInfo.Employee.EmployeeID, DbType.String),
-                    new DBParameter("@TransactionDate", DateTime.Now, DbType.DateTime),
+                    new DBParameter("@TransactionDate", TransactionDate, DbType.DateTime),
                     new DBParameter("@Designation", (int)TransactionDesignator, DbType.Int32),
                     new DBParameter("@TransactionType", (int)TransactionType, DbType.Int32),
                     new DBParameter("@AdjustmentKey", _adjustmentKey, DbType.Int32),

@@ -204,8 +204,9 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Tasks
         }
 
         /// <summary>
-        /// Deletes all activities in the AccountActivity table for the specified account
-        /// with a line item key of 1.
+        /// Deletes the activities in the AccountActivity table for the specified account with a
+        /// line item key of 1, of the penalties that no longer leave a penalty or interest balance
+        /// on any line item they charged; a line item left out of a waiver keeps its activity.
         /// </summary>
         /// <param name="accountKey">The account's key identifier.</param>
         /// <returns>A <see cref="Result"/> instance indicating success or failure of the operation.</returns>
@@ -215,8 +216,12 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Tasks
             var dbParams = new DBParameterCollection();
             // The penalty-key condition and its parameters come from the cloned penalty and are
             // appended after the fixed filters, so the string must end with AND.
-            string query = @" DELETE FROM Billing.AccountActivity WHERE AccountKey = @AccountKey  AND LineItemKey = 1 AND " + Context.ClonedPenalty.GetPenaltyKeyWhereClause(NullDefault.StringDefault, ref dbParams);
+            string query = @" DELETE FROM Billing.AccountActivity WHERE AccountKey = @AccountKey  AND LineItemKey = 1 AND " + Context.ClonedPenalty.GetPenaltyKeyWhereClause(NullDefault.StringDefault, ref dbParams) +
+                " AND NOT EXISTS (SELECT 1 FROM Billing.AcctTran Charged WHERE Charged.AccountKey = @AccountKey AND Charged.PenaltyKey = AccountActivity.PenaltyKey" +
+                " AND (SELECT SUM(Owed.TranAmt) FROM Billing.AcctTran Owed WHERE Owed.LineItemKey = Charged.LineItemKey AND Owed.TransactionDesignator IN (@DesignatorPenalty, @DesignatorInterest)) > 0)";
             dbParams.Add(new DBParameter("@AccountKey", Convert.ToInt32(accountKey), System.Data.DbType.Int32));
+            dbParams.Add(new DBParameter("@DesignatorPenalty", (int)TransactionDesignator.PenaltyCharge, System.Data.DbType.Int32));
+            dbParams.Add(new DBParameter("@DesignatorInterest", (int)TransactionDesignator.InterestCharge, System.Data.DbType.Int32));
 
             res += DatabaseOperations.ExecuteNonSelectQuery(query, dbParams, Context.ClonedPenalty.UserInfo);
 

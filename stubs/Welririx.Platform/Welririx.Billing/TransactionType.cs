@@ -4,11 +4,11 @@ namespace Welririx.Billing
     /// <summary>The type of an account or deposit transaction (TRANSACTIONTYPE), stored as its number.</summary>
     public enum TransactionType
     {
-        Charge = 1,
         Adjustment = 2,
-        Rebate = 3,
+        Charge = 3,
         Tax = 4,
-        Payment = 5,
+        Rebate = 6,
+        Payment = 9,
         PaymentAdjustment = 10
     }
 }
