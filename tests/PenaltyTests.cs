@@ -11,7 +11,8 @@ namespace Tests
         /// is paid. The penalty table charges 5.00 flat and 1.5 percent a line item every 30 days.
         /// Run 601 is a penalty run, 602 a projection (both of billing cycle PT, the accounts' own),
         /// 603 the reversal of 601, 604 the waiver of the line items listed for it (line item 60001),
-        /// 605 the waiver of run 601 by adjustment 6901.
+        /// 605 the waiver of run 601 by adjustment 6901, 606 an appeal for account 602, 607 a cancel/re-bill
+        /// penalty run of cycle PT.
         /// </summary>
         private static void Seed()
         {
@@ -22,8 +23,8 @@ DELETE FROM BILLING.ACCTTRAN WHERE ACCOUNTKEY IN (601,602,603);
 DELETE FROM BILLING.LINEITEMPENALTYSTAGE WHERE LINEITEMPENALTYKEY IN (SELECT LINEITEMPENALTYKEY FROM BILLING.LINEITEMPENALTY WHERE ACCOUNTKEY IN (601,602,603));
 DELETE FROM BILLING.LINEITEMPENALTY WHERE ACCOUNTKEY IN (601,602,603);
 DELETE FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601,602,603);
-DELETE FROM BILLING.PENALTY WHERE PENALTYKEY IN (601,602,603,604,605);
-DELETE FROM BILLING.PENALTYLINEITEMS WHERE PENALTYRUNKEY IN (601,602,603,604,605);
+DELETE FROM BILLING.PENALTY WHERE PENALTYKEY BETWEEN 601 AND 607;
+DELETE FROM BILLING.PENALTYLINEITEMS WHERE PENALTYRUNKEY BETWEEN 601 AND 607;
 DELETE FROM BILLING.ADJUSTMENT WHERE ADJUSTMENTKEY = 6901;
 DELETE FROM BILLING.APPROVALLINK WHERE LINEITEMSETUPKEY = 62;
 DELETE FROM BILLING.BILLTYPE WHERE BILLTYPEKEY = 6;
@@ -49,6 +50,7 @@ INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, BIL
  (601, 'N', '2026-12-01', 1, 'PT'), (602, 'P', '2026-12-01', 1, 'PT'), (603, 'R', '2026-12-02', 601, NULL), (604, 'R', '2026-12-02', 1, NULL);
 INSERT INTO BILLING.ADJUSTMENT (ADJUSTMENTKEY, ACCOUNTKEY, STATUS, LINEITEMSETUPKEY) VALUES (6901, 601, 'P', 62);
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, ADJUSTMENTKEY) VALUES (605, 'R', '2026-12-02', 601, 6901);
+INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, ACCOUNTKEY, BILLINGCYCLE, CANCELREBILL) VALUES (606, 'A', '2026-12-01', 602, NULL, 'N'), (607, 'N', '2026-12-01', 1, 'PT', 'Y');
 INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 60001);");
         }
 
@@ -87,6 +89,29 @@ INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 6
         }
 
         [Fact]
+        public void AppealRunChargesTheAppealedAccountOnly()
+        {
+            Seed();
+
+            var result = Jobs.Penalty(Db.User(), 606, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(0m, Penalties("ACCOUNTKEY = 601"));
+            Assert.Equal(6.20m, Penalties("ACCOUNTKEY = 602 AND PENALTYKEY = 606 AND TRANDATE = '2026-12-01'"));
+        }
+
+        [Fact]
+        public void CancelRebillRunDatesItsPenaltiesAtTheClock()
+        {
+            Seed();
+
+            var result = Jobs.Penalty(Db.User(), 607, 2, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(18.45m, Penalties("ACCOUNTKEY IN (601, 602) AND PENALTYKEY = 607 AND TRANDATE >= CURDATE()"));
+        }
+
+        [Fact]
         public void ReversalRunTakesBackThePenaltiesOfTheRun()
         {
             Seed();
@@ -96,8 +121,9 @@ INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 6
 
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Equal(0m, Penalties("ACCOUNTKEY IN (601, 602)"));
-            Assert.Equal(-18.45m, Penalties("PENALTYKEY = 603 AND SOURCEKEY = 601"));
+            Assert.Equal(-18.45m, Penalties("PENALTYKEY = 603 AND SOURCEKEY = 601 AND TRANDATE = '2026-12-02'"));
             Assert.Equal(0m, Db.Decimal("SELECT COUNT(*) FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601, 602)"));
+            Assert.Equal("2026-11-15", Db.Text("SELECT TO_CHAR(PENALTYDATE, 'YYYY-MM-DD') FROM BILLING.LINEITEM WHERE LINEITEMKEY = 60001"));
         }
 
         [Fact]
