@@ -11,8 +11,8 @@ namespace Tests
         /// is paid. The penalty table charges 5.00 flat and 1.5 percent a line item every 30 days.
         /// Run 601 is a penalty run, 602 a projection (both of billing cycle PT, the accounts' own),
         /// 603 the reversal of 601, 604 the waiver of the line items listed for it (line item 60001),
-        /// 605 the waiver of run 601 by adjustment 6901, 606 an appeal for account 602, 607 a cancel/re-bill
-        /// penalty run of cycle PT.
+        /// 605 the waiver of run 601 by adjustment 6901 (one account a batch), 606 an appeal for account
+        /// 602, 607 a cancel/re-bill penalty run of cycle PT.
         /// </summary>
         private static void Seed()
         {
@@ -49,7 +49,7 @@ INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, LINEITEMKEY, TRANDATE, TRANAMT, TRANSA
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, BILLINGCYCLE) VALUES
  (601, 'N', '2026-12-01', 1, 'PT'), (602, 'P', '2026-12-01', 1, 'PT'), (603, 'R', '2026-12-02', 601, NULL), (604, 'R', '2026-12-02', 1, NULL);
 INSERT INTO BILLING.ADJUSTMENT (ADJUSTMENTKEY, ACCOUNTKEY, STATUS, LINEITEMSETUPKEY) VALUES (6901, 601, 'P', 62);
-INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, ADJUSTMENTKEY) VALUES (605, 'R', '2026-12-02', 601, 6901);
+INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, ADJUSTMENTKEY, COMMITNUMBER) VALUES (605, 'R', '2026-12-02', 601, 6901, 1);
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, ACCOUNTKEY, BILLINGCYCLE, CANCELREBILL) VALUES (606, 'A', '2026-12-01', 602, NULL, 'N'), (607, 'N', '2026-12-01', 1, 'PT', 'Y');
 INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 60001);");
         }

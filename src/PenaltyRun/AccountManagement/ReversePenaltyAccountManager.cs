@@ -13,7 +13,13 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
     public class ReversePenaltyAccountManager : BaseAccountManager
     {
       #region Constructors
-      public ReversePenaltyAccountManager(PenaltyContext context) : base(context) { }
+      public ReversePenaltyAccountManager(PenaltyContext context) : base(context)
+      {
+        // A waiver by adjustment sets the adjustment's amount and approval from the accounts of
+        // its batch, so all its accounts go in one batch.
+        if (context.ClonedPenalty.Adjustment != null)
+          TaskBatchSize = ServerApplication.SysConfig.MaxBatchUpdateLimit;
+      }
       #endregion
       #region Protected Methods
       /// <summary>
