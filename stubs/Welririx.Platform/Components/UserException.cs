@@ -73,12 +73,15 @@ namespace Welririx.Platform.Components
             }
         }
 
-        /// <summary>The statement that stores the raised exception for the run and account.</summary>
+        /// <summary>
+        /// The statement that stores the raised exception for the run and account, with the code's
+        /// severity level; the caller gives no error code or schedule key, so those stay empty.
+        /// </summary>
         public string GetPopulatedExceptionInsertQuery(IBatchProcessException exception, int runKey, int accountKey)
         {
-            return "INSERT INTO CORE_BATCHPROCESSING.USEREXCEPTION (ACCOUNTKEY, RUNKEY, PROCESSTYPE, BATCHPROCESSEXCEPTIONKEY, SOURCE, SEVERITY, ERRORCODE, DESCRIPTION, ADDBY, ADDDTTM) VALUES ("
+            return "INSERT INTO CORE_BATCHPROCESSING.USEREXCEPTION (ACCOUNTKEY, RUNKEY, PROCESSTYPE, BATCHPROCESSEXCEPTIONKEY, SOURCE, SEVERITY, DESCRIPTION, ADDBY, ADDDTTM) VALUES ("
                 + accountKey + ", " + runKey + ", " + (int)CurrentProcessType + ", " + exception.BatchProcessExceptionKey + ", 'UserException', "
-                + (int)ResultSeverity.Warning + ", 0, '" + (exception.Code + " " + exception.Description).Replace("'", "''") + "', '"
+                + (int)exception.SeverityLevel + ", '" + (exception.Code + " " + exception.Description).Replace("'", "''") + "', '"
                 + (UserInfo.UserName ?? "").Replace("'", "''") + "', SYSDATE)";
         }
 

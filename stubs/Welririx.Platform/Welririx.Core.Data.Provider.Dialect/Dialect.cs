@@ -51,7 +51,12 @@ namespace Welririx.Core.Data.Provider.Dialect
             return RenderNullFunction() + "(" + expression + ", " + System.Convert.ToString(replacement, System.Globalization.CultureInfo.InvariantCulture) + ")";
         }
 
-        /// <summary>The condition "NVL(column, nullValue) op value": a null date counts as nullValue.</summary>
+        /// <summary>
+        /// The condition "column op value" on a date that may be empty, where an empty date is open
+        /// and passes (a mandate with no expiry date is in force). The only caller, the prenote
+        /// query, gives the current date as both nullValue and value, so substituting nullValue
+        /// ("NVL(column, nullValue) op value") would make an empty date fail a strict comparison.
+        /// </summary>
         public string RenderNullDateExpression(string column, string nullValue, Welririx.Core.Data.ComparisonOperator comparison, string value)
         {
             string op;
@@ -64,7 +69,7 @@ namespace Welririx.Core.Data.Provider.Dialect
                 case Welririx.Core.Data.ComparisonOperator.LessThanEqual: op = "<="; break;
                 default: op = "="; break;
             }
-            return "NVL(" + column + ", " + nullValue + ") " + op + " " + value;
+            return "(" + column + " IS NULL OR " + column + " " + op + " " + value + ")";
 
         }
 
