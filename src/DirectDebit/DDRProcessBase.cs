@@ -333,7 +333,8 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
                 }
 
                 // increment totals
-                if (result.IsSuccess)
+                // A date whose bank accounts were all excepted has its empty batch deleted.
+                if (result.IsSuccess && objExtractDate.EDPaymentBatch.PaymentBatchCount > 0)
                 {
                     rundata.DDRunPaymentBatchCount++;
                     rundata.DDRunDebitAmount += objExtractDate.EDDebitAmount;
@@ -519,7 +520,10 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 
         private void WriteOutException(DDRBill objBill)
         {
-            DDRunProcessData.DDRunBillsCount--;
+            lock (_sync)
+            {
+                DDRunProcessData.DDRunBillsCount--;
+            }
 
             // write hard exception
             if (objBill.Exception == DDRExceptionType.User)
@@ -843,6 +847,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
                     {
                         string sExMessage = "Total Amount to be direct debited on Account " + p_objDDBankAccount.Bills[i].AccountNumber +
                             " exceeds the maximum allowed debitable amount from the same Bank Account. See the Direct Debit Set Up.";
+                        p_objDDBankAccount.Bills[i].Exception = DDRExceptionType.OverMaximumAmount;
                         p_objDDBankAccount.Bills[i].ExceptionMessage = sExMessage;
                     }
                 }
@@ -1158,7 +1163,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         /// ***************************************************************************
         /// <summary>
         /// Public function to mark the bill with the direct debit run
-        /// or to log its exception.
+        /// or to count its exception.
         /// </summary>
         /// <param name="p_objBill"></param>
         /// <returns></returns>
@@ -1183,9 +1188,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
                 }
                 else
                 {
-                    ProcessLog.Save(p_objBill.AccountKey, p_objBill.ExceptionMessage, "DDRPROCESSBASE",
-						DDRunProcessData.DDRunKey, DDRunLoginUser, UserExceptionProcessType.DirectDebit, DDRunProcessData.DDRunSchedulekey);
-
+                    // The exception is written out by the caller (WriteOutException).
                     if (result.IsSuccess)
                     {
                         DDRunProcessData.DDRunBillsInException++;

@@ -52,7 +52,9 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 		private IDirectDebitRun m_objDDRun = null;
 		private DirectDebitRunPhases m_enDDRunPhases;
 		private int m_nDDRunPreNoteBanksCount=NullDefault.IntDefault;
-		private int m_nDDRunBillsCount=NullDefault.IntDefault;
+		// One count for the run data and all its copies (each task works on a copy), so that the
+		// bills every task writes out as exceptions come off the run's one total.
+		private int[] m_nDDRunBillsCount = { NullDefault.IntDefault };
 		private int m_nDDRunAccountsCount = NullDefault.IntDefault;
 		private int m_nDDRunPaymentBatchCount=NullDefault.IntDefault;
 		private decimal m_dDDRunDebitedAmount=NullDefault.DecimalDefault;
@@ -280,8 +282,8 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 
 		public int DDRunBillsCount 
 		{
-			get {return m_nDDRunBillsCount;}
-			set {m_nDDRunBillsCount = value;}
+			get {return m_nDDRunBillsCount[0];}
+			set {m_nDDRunBillsCount[0] = value;}
 		}
 		
 		public int DDRunPreNoteBanksCount 
@@ -875,7 +877,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 					objDDBankAccount.Bills.Add(objDDBill);
 					// Counts accumulate across calls because nothing resets them; a second load on
 					// the same instance adds to the previous totals.
-					this.m_nDDRunBillsCount++;
+					this.m_nDDRunBillsCount[0]++;
 				}
 			}
 			// The end event always reports success, whatever objResult holds.
@@ -907,6 +909,23 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 			if (objResult.IsSuccess)
 			{
 				objResult += this.ClearDirectDebitBills(p_objUser);
+			}
+
+			// The run's figures go with the rows they counted, so the tasks' progress adds up the
+			// figures of this run alone.
+			if (objResult.IsSuccess)
+			{
+				IDirectDebitRun objDDRun = ServerApplication.NewComponent<IDirectDebitRun>(p_objUser);
+				objDDRun.DirectDebitRunKey = DDRunKey;
+				objResult += objDDRun.LoadByKey();
+				if (objResult.IsSuccess)
+				{
+					objDDRun.NumberOfBills = objDDRun.PreNoteBankAccountCount = objDDRun.NumberOfAccounts = objDDRun.NumberOfACHEntries = objDDRun.PaymentBatchCount = NullDefault.IntDefault;
+					objDDRun.ACHEntryAmount = NullDefault.DecimalDefault;
+					objResult += objDDRun.Update();
+					objDDRun.Schedule.Task.SetCondition(new DirectDebitRunTaskCondition() { DirectDebitRunKey = DDRunKey });
+					objResult += objDDRun.Schedule.Task.Update();
+				}
 			}
             return objResult;
 		}
