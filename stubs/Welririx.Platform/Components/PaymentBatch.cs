@@ -67,9 +67,9 @@ namespace Welririx.Platform.Components
 
         /// <summary>
         /// Posts the payments loaded in Payments, all or none: each becomes a credit transaction of
-        /// its account (BILLING.ACCTTRAN, marked for the journals run), the accounts' credits are
-        /// applied to their open items oldest first, and the batch is marked posted by the run. A
-        /// payment whose account does not exist fails the batch. No date means now.
+        /// its account (BILLING.ACCTTRAN, a payment of principal, marked for the journals run), the
+        /// accounts' credits are applied to their open items oldest first, and the batch is marked
+        /// posted by the run. A payment whose account does not exist fails the batch. No date means now.
         /// </summary>
         public Result Post(DateTime postDate, int runKey)
         {
@@ -98,8 +98,10 @@ namespace Welririx.Platform.Components
                         accounts.Add(account);
                     }
                     decimal amount = Converter.ConvertToDecimal(payment["AMOUNT"]);
-                    Execute("INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, TRANDATE, TRANBY, TRANAMT, UNAPPLIEDAMT, NEEDSJOURNAL) VALUES (@Account, @PayKey, @TranDate, @TranBy, @TranAmt, @Unapplied, 'Y')",
-                        P("Account", accountKey), P("PayKey", payment["PAYKEY"]), P("TranDate", postDate), P("TranBy", UserInfo.UserName), P("TranAmt", -amount), P("Unapplied", amount));
+                    Execute("INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, TRANDATE, TRANBY, TRANAMT, UNAPPLIEDAMT, TRANSACTIONDESIGNATOR, TRANSACTIONTYPE, NEEDSJOURNAL) " +
+                        "VALUES (@Account, @PayKey, @TranDate, @TranBy, @TranAmt, @Unapplied, @Designator, @Type, 'Y')",
+                        P("Account", accountKey), P("PayKey", payment["PAYKEY"]), P("TranDate", postDate), P("TranBy", UserInfo.UserName), P("TranAmt", -amount), P("Unapplied", amount),
+                        P("Designator", (int)TransactionDesignator.Principal), P("Type", (int)TransactionType.Payment));
                 }
                 foreach (var account in accounts)
                 {

@@ -17,11 +17,13 @@ namespace Welririx.Core.BatchManager.Generation
     /// chain). In each stage GetTasksToEnqueue gives the tasks to run; in the Generation stage it
     /// is called again whenever a worker is free, until it returns null or an empty list. The
     /// tasks of one list that are nobody's successor go to the workers; each runs with its
-    /// successors on one worker thread. Every task's result adds to LastInvocationResult.
+    /// successors on one worker thread. Every task's result adds to LastInvocationResult, one
+    /// finished task at a time.
     /// </summary>
     public abstract class WelririxGenerator<T> where T : DefaultGenerationContext<T>, new()
     {
         private readonly object _sync = new object();
+        private readonly object _taskInvoked = new object();
         private readonly Dictionary<GeneratorStage, IOrderedBatchTask> _chains = new Dictionary<GeneratorStage, IOrderedBatchTask>();
         private Result _lastInvocationResult = Result.Success;
 
@@ -160,18 +162,22 @@ namespace Welririx.Core.BatchManager.Generation
             OnStageFinished(this, new GeneratorEventArgs(stage));
         }
 
+        /// <summary>Takes the finished task's result and raises its after-task event, one task at a time.</summary>
         private void HandleTaskInvoked(object source, WorkerEventArgs e)
         {
-            try
+            lock (_taskInvoked)
             {
-                LastInvocationResult += e.Task.LastInvocationResult;
-                if (e.Task.LastInvocationResult.HasFailed)
-                    OnTaskError(this, new BatchTaskEventArgs(e.Task));
-                OnAfterTaskInvoked(this, e);
-            }
-            catch (Exception ex)
-            {
-                LastInvocationResult += new Result(this, 1, ResultSeverity.Critical, "After " + e.Task.GetType().Name, ex);
+                try
+                {
+                    LastInvocationResult += e.Task.LastInvocationResult;
+                    if (e.Task.LastInvocationResult.HasFailed)
+                        OnTaskError(this, new BatchTaskEventArgs(e.Task));
+                    OnAfterTaskInvoked(this, e);
+                }
+                catch (Exception ex)
+                {
+                    LastInvocationResult += new Result(this, 1, ResultSeverity.Critical, "After " + e.Task.GetType().Name, ex);
+                }
             }
         }
 
