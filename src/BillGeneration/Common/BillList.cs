@@ -63,6 +63,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                 Add(billToBeAdded);
             }
 
+            // A recalculation updates the run's bill that the earlier activities are tied to.
+            if (clonedBillRun.IsReCalculate)
+                billToBeAdded.BillKey = newBills.Rows.Cast<DataRow>().Select(row => Converter.CastToInt(row["BillKey"]))
+                    .Where(key => key > 1).DefaultIfEmpty(billToBeAdded.BillKey).Max();
+
             return result;
         }
 

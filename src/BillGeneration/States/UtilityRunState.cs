@@ -39,7 +39,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.States
 
             if ( !isLoadingCalculatedBills )
             {
-                EnqueueTask( new InitializeServiceBillTask() );
+                // A recalculation bills the activities of the run's bills again, so it adds none.
+                if ( !BillRun.IsReCalculate )
+                {
+                    EnqueueTask( new InitializeServiceBillTask() );
+                }
                 EnqueueTask( new CalculateBillTask() );
                 if ( BillGenerationContext.FeatureSwitches.IsActivated( BillingFeatureSwitches.BudgetBilling ) )
                 {

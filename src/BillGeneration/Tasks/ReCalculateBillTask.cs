@@ -128,11 +128,12 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
         {
             ArrayList lst = new ArrayList();
             lst.Add(GetAccountHistoricalUsageDetail_DeleteQuery(Context.ClonedBillRun.GetProvider()));
+            // The calculation details are found through the rate rows, so they go first.
+            lst.Add(GetCalculationDetail_DeleteQuery(Context.ClonedBillRun.GetProvider()));
             // Only rate rows with a real account service (key above 1) are deleted here. The rows
             // at or below 1 are kept and unlinked by the next statement.
             lst.Add(GetLineItemRate_DeleteQuery(Context.ClonedBillRun.GetProvider()));
             lst.Add(GetLineItemRate_UpdateQuery(Context.ClonedBillRun.GetProvider()));
-            lst.Add(GetCalculationDetail_DeleteQuery(Context.ClonedBillRun.GetProvider()));
             // The fixed-charge update has one form for SQL Server, which uses UPDATE ... FROM, and
             // another for Oracle, which uses a correlated subquery. Any change to which rows it
             // touches must be made in both.
