@@ -55,8 +55,8 @@ namespace Welririx.Platform.Components
         public bool IsAbortPosting { get; set; }
         public bool IsSQLServer { get { return Provider.IsSQLServer; } }
         public bool WasSecondStepPosted { get { return false; } }
-        public bool NoReadyToBillException { get { return false; } }
-        public bool NoServicesToBillException { get { return false; } }
+        public bool NoReadyToBillException { get; private set; }
+        public bool NoServicesToBillException { get; private set; }
         public bool IsWaterLicensed { get { return false; } }
         public bool IsSewerLicensed { get { return false; } }
         public bool IsStormLicensed { get { return false; } }
@@ -137,6 +137,8 @@ namespace Welririx.Platform.Components
             IsProcessing = Flag(row, "PROCESSINGFLAG");
             IsResumeMode = Flag(row, "RESUMEFLAG");
             IsAbortPosting = Flag(row, "ABORTPOSTINGFLAG");
+            NoReadyToBillException = Flag(row, "NOREADYTOBILLEXCEPTIONFLAG");
+            NoServicesToBillException = Flag(row, "NOSERVICESTOBILLEXCEPTIONFLAG");
             NumberOfBillsInRun = Converter.CastToInt(row["NUMBEROFBILLSINRUN"]);
             RunAverageBPM = Converter.CastToDouble(row["RUNAVERAGEBPM"]);
             NumberOfExceptions = Converter.CastToInt(row["NUMBEROFEXCEPTIONS"]);

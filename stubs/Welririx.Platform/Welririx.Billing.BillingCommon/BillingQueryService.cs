@@ -25,9 +25,10 @@ namespace Welririx.Billing.BillingCommon
         public string IsReadingForDifferentLocation { get { throw new NotSupportedException("Meter readings are not part of the stand-in"); } }
 
         /// <summary>
-        /// The unbilled settlement schedules of the plans (keys joined into the text by the caller)
-        /// due by @BillingPeriodTo, each with the pay and print orders of its settlement line-item
-        /// setup on the plan's bill type and the count of the settlement's later schedules.
+        /// The unbilled settlement schedules of the active plans among the plans (keys joined into the
+        /// text by the caller) due by @BillingPeriodTo, each with the pay and print orders of its
+        /// settlement line-item setup on the plan's bill type and the count of the settlement's later
+        /// schedules.
         /// </summary>
         public string ActiveSettlementSchedulesForAccounts(string planKeys)
         {
@@ -39,7 +40,7 @@ namespace Welririx.Billing.BillingCommon
                    "INNER JOIN BILLING.BUDGETBILLINGPLAN BBPlan ON BBPlan.BUDGETBILLINGPLANKEY = Settlement.BUDGETBILLINGPLANKEY " +
                    "INNER JOIN BILLING.LINEITEMSETUP LISU ON LISU.LINEITEMSETUPKEY = Schedule.LINEITEMSETUPKEY " +
                    "INNER JOIN BILLING.BILLTYPELINEITEMSETUP BTLISU ON BTLISU.LINEITEMSETUPKEY = Schedule.LINEITEMSETUPKEY AND BTLISU.BILLTYPEKEY = BBPlan.BILLTYPEKEY " +
-                   "WHERE Settlement.BUDGETBILLINGPLANKEY IN (" + planKeys + ") AND Schedule.LINEITEMKEY = 1 AND Schedule.SCHEDULEDDATE <= @BillingPeriodTo " +
+                   "WHERE Settlement.BUDGETBILLINGPLANKEY IN (" + planKeys + ") AND BBPlan.STATUS = 'A' AND Schedule.LINEITEMKEY = 1 AND Schedule.SCHEDULEDDATE <= @BillingPeriodTo " +
                    "ORDER BY Schedule.SCHEDULEDDATE, Schedule.SETTLEMENTSCHEDULEKEY";
         }
 
