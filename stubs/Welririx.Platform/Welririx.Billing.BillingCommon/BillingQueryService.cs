@@ -7,8 +7,6 @@ namespace Welririx.Billing.BillingCommon
     /// <summary>The billing server's own queries and procedure names.</summary>
     public class BillingQueryService
     {
-        private const string BudgetBillingNotHere = "Budget billing queries are not part of the stand-in";
-
         public BillingQueryService(CDBProvider provider)
         {
             Provider = provider;
@@ -78,10 +76,52 @@ namespace Welririx.Billing.BillingCommon
             return "SELECT NVL(BUDGETEDAMOUNT, 0) FROM BILLING.BUDGETBILLINGPLAN WHERE BUDGETBILLINGPLANKEY = @BudgetBillingPlanKey AND PLANSTARTDATE <= @BillingPeriodToDate";
         }
 
-        public string InsertSettlementTransactions { get { throw new NotSupportedException(BudgetBillingNotHere); } }
+        /// <summary>
+        /// Posting: one charge transaction (@TypeCharge, @TypePrincipal) for each settlement line item
+        /// (its setup's one-off option @OneOffOption) of the run's unposted bills of the batch.
+        /// </summary>
+        public string InsertSettlementTransactions
+        {
+            get
+            {
+                return "INSERT INTO BILLING.ACCTTRAN (LINEITEMKEY, REFTRANNO, TRANAMT, TRANSACTIONTYPE, TRANSACTIONDESIGNATOR, ACCOUNTKEY, ADJUSTMENTKEY, TRANBY, TRANDATE, ADDBY) " +
+                       "SELECT LineItem.LINEITEMKEY, 1, LineItem.LINEITEMAMT, @TypeCharge, @TypePrincipal, Bill.ACCOUNTKEY, 1, @EmployeeId, @TransactionDateTime, @UserName " +
+                       "FROM BILLING.BILL Bill INNER JOIN BILLING.LINEITEM LineItem ON LineItem.BILLKEY = Bill.BILLKEY " +
+                       "INNER JOIN BILLING.LINEITEMSETUP LISU ON LISU.LINEITEMSETUPKEY = LineItem.LINEITEMSETUPKEY AND LISU.ONEOFFOPTIONINDICATOR = @OneOffOption " +
+                       "WHERE Bill.BILLRUNKEY = @BillRunKey AND Bill.BATCHIDENTIFIER = @BatchIdentifier AND UPPER(Bill.POSTEDFLAG) = @Posted";
+            }
+        }
 
-        public string UpdateSettlementSchedulesLineItemKey { get { throw new NotSupportedException(BudgetBillingNotHere); } }
+        /// <summary>
+        /// Posting: the unbilled settlement schedules due by @BillingPeriodToDate get the line item
+        /// of their setup on their plan account's unposted bill of the run (@BillRunKey).
+        /// </summary>
+        public string UpdateSettlementSchedulesLineItemKey
+        {
+            get
+            {
+                return "UPDATE BILLING.SETTLEMENTSCHEDULE Schedule, BILLING.SETTLEMENT Settlement, BILLING.BUDGETBILLINGPLAN BBPlan, BILLING.BILL Bill, BILLING.LINEITEM LineItem " +
+                       "SET Schedule.LINEITEMKEY = LineItem.LINEITEMKEY " +
+                       "WHERE Settlement.SETTLEMENTKEY = Schedule.SETTLEMENTKEY AND BBPlan.BUDGETBILLINGPLANKEY = Settlement.BUDGETBILLINGPLANKEY " +
+                       "AND Bill.ACCOUNTKEY = BBPlan.ACCOUNTKEY AND Bill.BILLRUNKEY = @BillRunKey AND UPPER(Bill.POSTEDFLAG) = 'N' " +
+                       "AND LineItem.BILLKEY = Bill.BILLKEY AND LineItem.LINEITEMSETUPKEY = Schedule.LINEITEMSETUPKEY " +
+                       "AND Schedule.LINEITEMKEY = 1 AND Schedule.SCHEDULEDDATE <= @BillingPeriodToDate";
+            }
+        }
 
-        public string UpdateCumulativeVarianceForBillRun { get { throw new NotSupportedException(BudgetBillingNotHere); } }
+        /// <summary>
+        /// Posting: each unposted budgeted bill of the run (@billrunkey) gets its plan's cumulative
+        /// variance: the variances of the plan's posted bills before it and its own.
+        /// </summary>
+        public string UpdateCumulativeVarianceForBillRun
+        {
+            get
+            {
+                return "UPDATE BILLING.BILL Budgeted SET CUMVARIAMT = (SELECT SUM(PlanBill.VARIAMT) FROM BILLING.BILL PlanBill " +
+                       "WHERE PlanBill.BUDGETBILLINGPLANKEY = Budgeted.BUDGETBILLINGPLANKEY AND (PlanBill.BILLKEY = Budgeted.BILLKEY " +
+                       "OR UPPER(PlanBill.POSTEDFLAG) = 'Y' AND PlanBill.BILLKEY < Budgeted.BILLKEY)) " +
+                       "WHERE Budgeted.BILLRUNKEY = @billrunkey AND Budgeted.BUDGETBILLINGPLANKEY > 1 AND UPPER(Budgeted.POSTEDFLAG) = 'N'";
+            }
+        }
     }
 }

@@ -2,12 +2,12 @@
 
 namespace Welririx.Billing
 {
-    /// <summary>The kind of one-off charge an account transaction records.</summary>
+    /// <summary>The kind of one-off charge an account transaction records: the line-item setup's ONEOFFOPTIONINDICATOR.</summary>
     public enum OneOff
     {
         None = 0,
-        Surcharge = 1,
-        Discount = 2,
-        Settlement = 3
+        Discount = 4,
+        Settlement = 6,
+        Surcharge = 7
     }
 }

@@ -2,11 +2,11 @@
 
 namespace Welririx.Billing
 {
-    /// <summary>Annual maximum period of a rebate group.</summary>
+    /// <summary>Annual maximum period of a rebate group (REBATEGROUP.REBATEANNUALMAXOPTION); no option stored is no annual maximum.</summary>
     public enum RebateGroupAnnualMax
     {
-        None = 0,
         NoAnnualMaximum = 1,
+        None = NoAnnualMaximum,
         CalendarYear = 2,
         FiscalYear = 3
     }

@@ -52,8 +52,14 @@ namespace Welririx.Core.BatchManager.Generation
             set { lock (_sync) _lastInvocationResult = value ?? Result.Success; }
         }
 
+        /// <summary>
+        /// The state's three chains are built first, from the run's flags as they stand when the
+        /// generation starts (tasks of the run change them as it goes), then the stages run.
+        /// </summary>
         public virtual void Generate()
         {
+            foreach (var stage in new[] { GeneratorStage.PreGeneration, GeneratorStage.Generation, GeneratorStage.PostGeneration })
+                Chain(stage);
             RunStage(GeneratorStage.PreGeneration);
             RunStage(GeneratorStage.Generation);
             RunStage(GeneratorStage.PostGeneration);
@@ -68,6 +74,15 @@ namespace Welririx.Core.BatchManager.Generation
         protected List<IBatchTask> GetTasksFromRunState(GeneratorStage stage)
         {
             var tasks = new List<IBatchTask>();
+            IOrderedBatchTask chain = Chain(stage);
+            if (chain != null)
+                CloneChain(chain, tasks);
+            return tasks;
+        }
+
+        /// <summary>The state's chain for the stage, built the first time it is asked for.</summary>
+        private IOrderedBatchTask Chain(GeneratorStage stage)
+        {
             IOrderedBatchTask chain;
             lock (_chains)
             {
@@ -82,9 +97,7 @@ namespace Welririx.Core.BatchManager.Generation
                     _chains[stage] = chain;
                 }
             }
-            if (chain != null)
-                CloneChain(chain, tasks);
-            return tasks;
+            return chain;
         }
 
         private static IOrderedBatchTask CloneChain(IOrderedBatchTask task, List<IBatchTask> tasks)
