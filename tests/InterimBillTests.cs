@@ -70,5 +70,21 @@ INSERT INTO BILLING.BILLRUN (BILLRUNKEY, RUNTYPE, BILLTYPEKEY, COMMITNUMBER, BIL
             Assert.Equal(1m, Db.Decimal("SELECT BILLKEY FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY = 8923"));
             Assert.Equal("Y|N|2", Db.Text("SELECT CALCULATEDFLAG || '|' || PROCESSINGFLAG || '|' || NUMBEROFBILLSINRUN FROM BILLING.BILLRUN WHERE BILLRUNKEY = 8901"));
         }
+
+        /// <summary>Posting the calculated run posts both interim bills; each bill's principal holds its one-off charge.</summary>
+        [Fact]
+        public void InterimPostingPostsTheBillsWithTheirOneOffCharges()
+        {
+            Seed();
+            Assert.True(Jobs.Bill(Db.User(), 8901, 1, TextWriter.Null).IsSuccess);
+            Db.Exec("UPDATE BILLING.BILLRUN SET POSTINGFLAG = 'Y' WHERE BILLRUNKEY = 8901");
+
+            var result = Jobs.Bill(Db.User(), 8901, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal("8921 40.00 Y N|8922 15.00 Y N", Db.Text("SELECT GROUP_CONCAT(B.ACCOUNTKEY || ' ' || B.PRINCIPALTOTALAMOUNT || ' ' || B.POSTEDFLAG || ' ' || A.PRESELECTEDFORINTERIMBILL " +
+                                                               "ORDER BY B.ACCOUNTKEY SEPARATOR '|') FROM BILLING.BILL B INNER JOIN BILLING.ACCOUNT A ON A.ACCOUNTKEY = B.ACCOUNTKEY WHERE B.BILLRUNKEY = 8901"));
+            Assert.Equal("Y|N", Db.Text("SELECT POSTEDFLAG || '|' || POSTINGFLAG FROM BILLING.BILLRUN WHERE BILLRUNKEY = 8901"));
+        }
     }
 }

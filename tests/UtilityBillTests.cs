@@ -1,5 +1,6 @@
 using System.IO;
 using Host;
+using Welririx.Core;
 using Xunit;
 
 namespace Tests
@@ -12,8 +13,7 @@ namespace Tests
         /// fixed charge of 600 a year on a budget plan of 120 a bill with 25 of an earlier settlement
         /// due, and an account with no service.
         /// </summary>
-        [Fact]
-        public void UtilityRunBillsFixedChargeStormwaterAndBudgetPlanAccounts()
+        private static void Seed()
         {
             Db.Exec(@"DELETE FROM BILLING.LINEITEM WHERE BILLKEY IN (SELECT BILLKEY FROM BILLING.BILL WHERE BILLRUNKEY = 9700);
 DELETE FROM BILLING.LINEITEMRATE WHERE BILLRUNKEY = 9700; DELETE FROM BILLING.LINEITEMIMPERVIOUSAREA WHERE BILLRUNKEY = 9700;
@@ -29,8 +29,7 @@ DELETE FROM RESOURCES_RATETABLE.RATETABLEDETAIL WHERE RATETABLEDETAILKEY BETWEEN
 DELETE FROM PROPERTY.ADDRPRCL WHERE ADDRKEY = 9702; DELETE FROM PROPERTY.PARCELIMPERVIOUSAREA WHERE PRCLKEY = 9702;
 DELETE FROM BILLING.BUDGETBILLINGPLAN WHERE BUDGETBILLINGPLANKEY = 9703; DELETE FROM BILLING.SETTLEMENT WHERE SETTLEMENTKEY = 9703;
 DELETE FROM BILLING.SETTLEMENTSCHEDULE WHERE SETTLEMENTKEY = 9703;
-DELETE FROM BILLING.FEATURESWITCH WHERE FEATURESWITCH IN ('BudgetBilling', 'ENHANCED_METERED_USAGE_ANALYSIS');
-INSERT INTO BILLING.FEATURESWITCH VALUES ('BudgetBilling', 'Y'), ('ENHANCED_METERED_USAGE_ANALYSIS', 'Y');
+DELETE FROM BILLING.ACCTTRAN WHERE ACCOUNTKEY BETWEEN 9701 AND 9704;
 INSERT INTO BILLING.BILLTYPE (BILLTYPEKEY, BILLTYPE, BILLINGFAMILY, EFFDATE) VALUES (9700, 'UTILITY', 4, '2020-01-01');
 INSERT INTO BILLING.BILLRUN (BILLRUNKEY, RUNTYPE, BILLTYPEKEY, BILLPERFRDATE, BILLPERTODATE, BILLDATE, DUEDATE, CYCLECODE)
  VALUES (9700, 2, 9700, '2026-10-01', '2026-12-31', '2027-01-05', '2027-01-25', 'UT97');
@@ -63,24 +62,58 @@ INSERT INTO BILLING.BUDGETBILLINGPLAN (BUDGETBILLINGPLANKEY, ACCOUNTKEY, BILLTYP
 INSERT INTO BILLING.SETTLEMENT (SETTLEMENTKEY, BUDGETBILLINGPLANKEY, SETTLEMENTDATE) VALUES (9703, 9703, '2026-09-30');
 INSERT INTO BILLING.SETTLEMENTSCHEDULE (SETTLEMENTSCHEDULEKEY, SETTLEMENTKEY, LINEITEMSETUPKEY, SETTLEMENTAMOUNT, SCHEDULEDDATE) VALUES
  (97031, 9703, 9704, 25, '2026-11-15'), (97032, 9703, 9704, 25, '2027-02-15');");
+        }
+
+        /// <summary>The run, with budget billing on.</summary>
+        private static Result Bill()
+        {
+            Db.Exec("DELETE FROM BILLING.FEATURESWITCH WHERE FEATURESWITCH IN ('BudgetBilling', 'ENHANCED_METERED_USAGE_ANALYSIS'); INSERT INTO BILLING.FEATURESWITCH VALUES ('BudgetBilling', 'Y'), ('ENHANCED_METERED_USAGE_ANALYSIS', 'Y')");
             try
             {
-                var result = Jobs.Bill(Db.User(), 9700, 2, TextWriter.Null);
-
-                Assert.True(result.IsSuccess, result.ToString());
-                // 400 a year over one of four periods, and the fixed charge billed on to the next setup date.
-                Assert.Equal("100.00|2026-12-31", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || TO_CHAR(S.FIXEDCHGTODATE, 'YYYY-MM-DD') FROM BILLING.BILL B, BILLING.ADDRESSSERVICE S WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9701 AND S.ADDRESSSERVICEKEY = 9701"));
-                // floor(1250 x 40%) = 500 m2 x 0.73 x 92 / 365 days.
-                Assert.Equal("92.00|500", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || A.IMPERVIOUSAREA FROM BILLING.BILL B, BILLING.LINEITEMIMPERVIOUSAREA A WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9702 AND A.BILLRUNKEY = 9700 AND A.ACCOUNTKEY = 9702"));
-                // The 150 charge billed at the budgeted 120, with the settlement due in the period and not the later one.
-                Assert.Equal("120.00|150.00|9703|A", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || L.ACTUALAMT || '|' || B.BUDGETBILLINGPLANKEY || '|' || P.STATUS FROM BILLING.BILL B, BILLING.LINEITEM L, BILLING.BUDGETBILLINGPLAN P WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9703 AND L.BILLKEY = B.BILLKEY AND L.LINEITEMSETUPKEY = 9703 AND P.BUDGETBILLINGPLANKEY = 9703"));
-                Assert.Equal(25m, Db.Decimal("SELECT SUM(L.LINEITEMAMT) FROM BILLING.LINEITEM L, BILLING.BILL B WHERE L.BILLKEY = B.BILLKEY AND B.BILLRUNKEY = 9700 AND L.LINEITEMSETUPKEY = 9704"));
-                Assert.Equal(0m, Db.Decimal("SELECT COUNT(*) FROM BILLING.BILL WHERE BILLRUNKEY = 9700 AND ACCOUNTKEY = 9704"));
+                return Jobs.Bill(Db.User(), 9700, 2, TextWriter.Null);
             }
             finally
             {
                 Db.Exec("DELETE FROM BILLING.FEATURESWITCH WHERE FEATURESWITCH IN ('BudgetBilling', 'ENHANCED_METERED_USAGE_ANALYSIS')");
             }
+        }
+
+        [Fact]
+        public void UtilityRunBillsFixedChargeStormwaterAndBudgetPlanAccounts()
+        {
+            Seed();
+
+            var result = Bill();
+
+            Assert.True(result.IsSuccess, result.ToString());
+            // 400 a year over one of four periods, and the fixed charge billed on to the next setup date.
+            Assert.Equal("100.00|2026-12-31", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || TO_CHAR(S.FIXEDCHGTODATE, 'YYYY-MM-DD') FROM BILLING.BILL B, BILLING.ADDRESSSERVICE S WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9701 AND S.ADDRESSSERVICEKEY = 9701"));
+            // floor(1250 x 40%) = 500 m2 x 0.73 x 92 / 365 days.
+            Assert.Equal("92.00|500", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || A.IMPERVIOUSAREA FROM BILLING.BILL B, BILLING.LINEITEMIMPERVIOUSAREA A WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9702 AND A.BILLRUNKEY = 9700 AND A.ACCOUNTKEY = 9702"));
+            // The 150 charge billed at the budgeted 120, with the settlement due in the period and not the later one.
+            Assert.Equal("120.00|150.00|9703|A", Db.Text("SELECT B.PRINCIPALTOTALAMOUNT || '|' || L.ACTUALAMT || '|' || B.BUDGETBILLINGPLANKEY || '|' || P.STATUS FROM BILLING.BILL B, BILLING.LINEITEM L, BILLING.BUDGETBILLINGPLAN P WHERE B.BILLRUNKEY = 9700 AND B.ACCOUNTKEY = 9703 AND L.BILLKEY = B.BILLKEY AND L.LINEITEMSETUPKEY = 9703 AND P.BUDGETBILLINGPLANKEY = 9703"));
+            Assert.Equal(25m, Db.Decimal("SELECT SUM(L.LINEITEMAMT) FROM BILLING.LINEITEM L, BILLING.BILL B WHERE L.BILLKEY = B.BILLKEY AND B.BILLRUNKEY = 9700 AND L.LINEITEMSETUPKEY = 9704"));
+            Assert.Equal(0m, Db.Decimal("SELECT COUNT(*) FROM BILLING.BILL WHERE BILLRUNKEY = 9700 AND ACCOUNTKEY = 9704"));
+        }
+
+        /// <summary>
+        /// Posting the calculated run: the final account (9701) is finalized and the active one
+        /// (9702) is not; the settlement due in the period gets its line item and a charge.
+        /// </summary>
+        [Fact]
+        public void UtilityPostingFinalizesTheFinalAccountAndPostsTheSettlement()
+        {
+            Seed();
+            Assert.True(Bill().IsSuccess);
+            Db.Exec("UPDATE BILLING.ACCOUNT SET ACCOUNTSTATUS = 'F' WHERE ACCOUNTKEY = 9701; UPDATE BILLING.BILLRUN SET POSTINGFLAG = 'Y' WHERE BILLRUNKEY = 9700");
+
+            var result = Bill();
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal("3|Y|N", Db.Text("SELECT (SELECT COUNT(*) FROM BILLING.BILL WHERE BILLRUNKEY = 9700 AND POSTEDFLAG = 'Y') || '|' || POSTEDFLAG || '|' || POSTINGFLAG FROM BILLING.BILLRUN WHERE BILLRUNKEY = 9700"));
+            Assert.Equal("Y|N", Db.Text("SELECT GROUP_CONCAT(FINALBILLFLAG ORDER BY ACCOUNTKEY SEPARATOR '|') FROM BILLING.ACCOUNT WHERE ACCOUNTKEY IN (9701, 9702)"));
+            Assert.Equal("25.00|1", Db.Text("SELECT T.TRANAMT || '|' || (SELECT LINEITEMKEY FROM BILLING.SETTLEMENTSCHEDULE WHERE SETTLEMENTSCHEDULEKEY = 97032) FROM BILLING.SETTLEMENTSCHEDULE S " +
+                                           "INNER JOIN BILLING.ACCTTRAN T ON T.LINEITEMKEY = S.LINEITEMKEY AND T.ACCOUNTKEY = 9703 WHERE S.SETTLEMENTSCHEDULEKEY = 97031"));
         }
     }
 }
