@@ -3,9 +3,9 @@
 using System;
 using Welririx.Core;
 
-namespace Welririx.Billing
+namespace Welririx.Resources
 {
-    /// <summary>A FiscalYear record; names its table for the SQL builders.</summary>
+    /// <summary>A fiscal year (the component "Welririx.Resources.FiscalYear"): the one that holds a date.</summary>
     public interface IFiscalYear
     {
         DateTime StartDate { get; }
