@@ -38,9 +38,9 @@ namespace Host
                 Console.WriteLine("Result: " + result);
                 return result.IsSuccess ? 0 : 1;
             }
-            catch (TargetInvocationException e) when (e.InnerException is ResultException)
+            catch (TargetInvocationException e)
             {
-                Console.Error.WriteLine("error: " + ((ResultException)e.InnerException).Result.Description);
+                Console.Error.WriteLine("error: " + (e.InnerException is ResultException ? ((ResultException)e.InnerException).Result.Description : e.InnerException.Message));
                 return 1;
             }
         }

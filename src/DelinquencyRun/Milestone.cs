@@ -466,7 +466,7 @@ WHEN MATCHED THEN UPDATE SET
                 DBParameterCollection queryParameters = new DBParameterCollection();
                 // An explicit forceful resolver wins; otherwise the current employee is recorded
                 // as the resolver.
-                queryParameters.Add(new DBParameter("@RESOLVEDBY", forcefullResolvedBy ?? this.MilestoneProxy.UserInfo.Employee.EmployeeID));
+                queryParameters.Add(new DBParameter("@RESOLVEDBY", string.IsNullOrWhiteSpace(forcefullResolvedBy) ? this.MilestoneProxy.UserInfo.Employee.EmployeeID : forcefullResolvedBy));
                 queryParameters.Add(new DBParameter("@ACCOUNTKEY", accountDelinquency.Account.AccountKey, System.Data.DbType.Int32));
                 queryParameters.Add(new DBParameter("@DELINQUENCYMSALERTKEY", this.MilestoneProxy.MilestoneKey, System.Data.DbType.Int32));
                 // Expiry and modification times both come from the local clock, read in two

@@ -162,11 +162,10 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement
                     + " AND BILL.DELINQUENTDATE <= " + Dialect.RenderCurrentDateFunction());
             sb.AppendLine("\tLEFT JOIN BILLING.LINEITEM ON LINEITEM.BILLKEY=BILL.BILLKEY "
                     + " AND " + Dialect.RenderUpperExpression("LINEITEM.PENDTYPE", "'N'"));
-            // This is an inner join on a left-joined table, so rows with no qualifying line item
-            // drop out, not just their amounts.
-            sb.AppendLine("\tJOIN BILLING.LINEITEMSETUP ON LINEITEM.LINEITEMSETUPKEY=LINEITEMSETUP.LINEITEMSETUPKEY "
+            // A delinquency with no qualifying line item keeps its row, with a balance of 0.
+            sb.AppendLine("\tLEFT JOIN BILLING.LINEITEMSETUP ON LINEITEM.LINEITEMSETUPKEY=LINEITEMSETUP.LINEITEMSETUPKEY "
             + " AND " + Dialect.RenderUpperExpression("LINEITEMSETUP.DELINQUENCYEXEMPTFLAG", "'N'"));
-            sb.AppendLine("\tLEFT JOIN BILLING.ACCTTRAN ON ACCTTRAN.LINEITEMKEY=LINEITEM.LINEITEMKEY "
+            sb.AppendLine("\tLEFT JOIN BILLING.ACCTTRAN ON ACCTTRAN.LINEITEMKEY=LINEITEM.LINEITEMKEY AND LINEITEMSETUP.LINEITEMSETUPKEY IS NOT NULL "
                 + " LEFT JOIN BILLING.BILLTYPE EXEMPTBILLTYPE ON EXEMPTBILLTYPE.BILLTYPEKEY = BILL.BILLTYPEKEY "
                 + " AND " + Dialect.RenderUpperExpression("EXEMPTBILLTYPE.DELINQUENCYEXEMPTFLAG", "'N'"));
 

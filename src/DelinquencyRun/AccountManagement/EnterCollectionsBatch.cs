@@ -6,6 +6,7 @@ using System.Data;
 using System.Linq;
 using Welririx.Billing.BatchProcesses.DelinquencyRun.Common;
 using Welririx.Core;
+using Welririx.Core.AccessControl;
 using Welririx.Core.Data;
 
 #endregion
@@ -34,10 +35,10 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement
             foreach (var accountRow in accountRows)
             {
                 account = new Account(accountRow.Key) { AccessUser = context.User };
-                // Each account takes the run's collections status and line item keys before its
-                // delinquencies are added.
+                // Each account takes the run's collections status and those of the run's line
+                // items that are on its own bills before its delinquencies are added.
                 account.CollectionsStatus = CollectionsRun.CollectionsStatus;
-                account.CopyLineItemKeys(CollectionsRun.LineItems);
+                account.CopyLineItemKeys(OwnLineItems(context.User, accountRow.Key));
                 foreach (DataRow row in accountRow.ToList())
                 {
                     account.AccountDelinquencys.Add(CreateAccountDelinquency(account, row));
@@ -47,6 +48,15 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun.AccountManagement
          
             return accounts;
         }
+        private IList<long> OwnLineItems(IAccessUser user, int accountKey)
+        {
+            DataSet own;
+            var parameters = new DBParameterCollection { new DBParameter("@AccountKey", accountKey, DbType.Int32) };
+            DataServices.ExecSQL(user.GetProvider(), "SELECT LINEITEM.LINEITEMKEY FROM BILLING.LINEITEM LINEITEM INNER JOIN BILLING.BILL BILL ON BILL.BILLKEY = LINEITEM.BILLKEY WHERE BILL.ACCOUNTKEY = @AccountKey", parameters, out own).Assert();
+            var ownKeys = own.Tables[0].Rows.Cast<DataRow>().Select(row => Converter.CastToLong(row[0])).ToList();
+            return CollectionsRun.LineItems.Where(ownKeys.Contains).ToList();
+        }
+
         private AccountDelinquency CreateAccountDelinquency(Account account, DataRow dataRow)
         {
             decimal balance = Convert.ToDecimal(dataRow["CollectionsBalance"]);

@@ -12,7 +12,10 @@ using Welririx.Core.Data;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A delinquency run (BILLING.DELINQUENCYRUN), its account and bill-type lists and its criteria.</summary>
+    /// <summary>
+    /// A delinquency run (BILLING.DELINQUENCYRUN), its account and bill-type lists, the history row
+    /// that a payment-reversal run re-enters from, and its criteria.
+    /// </summary>
     public class DelinquencyRun : Component, IDelinquencyRun
     {
         private IDelinquencyRunCriteria _criteria;
@@ -107,6 +110,14 @@ namespace Welririx.Platform.Components
             WaterMeterReadingCycle.Code = Converter.CastToString(row["READINGCYCLE"]);
             IsAutoDecAndResolve = Converter.StringToBoolean(row["AUTODECANDRESOLVEFLAG"]);
             IsNSFReversal = Converter.StringToBoolean(row["NSFREVERSALFLAG"]);
+            DelinquencyHistory = null;
+            if (Converter.CastToInt(row["DELINQUENCYHISTORYKEY"]) > 1)
+            {
+                var history = new DelinquencyHistory(UserInfo) { DelinquencyHistoryKey = Converter.CastToInt(row["DELINQUENCYHISTORYKEY"]) };
+                if (history.LoadByKey().IsNoDataFound)
+                    return new Result(this, 2, ResultSeverity.Error, "Delinquency history " + history.DelinquencyHistoryKey + " of run " + DelinquencyRunKey + " does not exist");
+                DelinquencyHistory = history;
+            }
             NumberOfExceptions = Converter.CastToInt(row["EXCEPTIONS"]);
             NumberOfEntryAccounts = Converter.CastToInt(row["ENTRYACCOUNTS"]);
             NumberOfAdvancedAccounts = Converter.CastToInt(row["ADVANCEDACCOUNTS"]);

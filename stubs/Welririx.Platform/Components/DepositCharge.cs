@@ -7,7 +7,7 @@ using Welririx.Resources.RateTable;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A deposit charge (BILLING.DEPOSITCHARGE).</summary>
+    /// <summary>A deposit charge (BILLING.DEPOSITCHARGE) with its calculation details.</summary>
     public class DepositCharge : Component, IDepositCharge
     {
         public DepositCharge(IAccessUser user) : base(user)
@@ -27,6 +27,7 @@ namespace Welririx.Platform.Components
                     "VALUES (@Account, @Setup, @Date, @Amount, 0, @Paid, @ChargedBy)",
                 P("Account", Account.AccountKey), P("Setup", LineItemSetup.LineItemSetupKey), P("Date", ChargedDateTime), P("Amount", Amount),
                 P("Paid", IsFullyPaid ? "Y" : "N"), P("ChargedBy", ChargedBy == null ? null : ChargedBy.EmployeeID));
+            ((CalculationDetailCollection)calculationDetails).SaveForLastInsertedCharge("DEPOSITCHARGEKEY", Account.AccountKey);
             return Result.Success;
         }
     }

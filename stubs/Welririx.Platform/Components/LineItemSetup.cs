@@ -15,9 +15,9 @@ namespace Welririx.Platform.Components
 {
     /// <summary>
     /// A line-item setup (BILLING.LINEITEMSETUP) with its bill-type entries
-    /// (BILLING.BILLTYPELINEITEMSETUP), and its charges rated over its rate table. An account
-    /// charge of the delinquency actions is the setup's flat amount (CHARGEAMT); the bill run's
-    /// account charges (a bill type's minimum charge, surcharges) are rated as of a date.
+    /// (BILLING.BILLTYPELINEITEMSETUP), and its charges rated over its rate table. Account
+    /// charges (a bill type's minimum charge, surcharges, the delinquency actions' charges) are
+    /// rated as of a date.
     /// </summary>
     public class LineItemSetup : Component, ILineItemSetup
     {
@@ -56,20 +56,20 @@ namespace Welririx.Platform.Components
         }
         public IList BillTypeLineItemSetups { get; private set; }
         public bool IsLoaded { get; private set; }
-        public decimal ChargeAmount { get; private set; }
 
         public Result Load()
         {
             return LoadByKey();
         }
 
+        /// <summary>The account charge of a delinquency action: the quantity rated as of the date, as the overload below rates.</summary>
         public Result CalculateAccountChargeAmount(IProcessUtility processUtility, DateTime asOf, IAccount account, int quantity, string unit, ref ICalculationDetailCollection calculationDetails, ref decimal amount)
         {
-            if (!IsLoaded)
-                return new Result(this, 2, ResultSeverity.Error, "Line-item setup " + LineItemSetupKey + " is not loaded");
-            amount = ChargeAmount;
-            calculationDetails.Add(PrintText, amount);
-            return Result.Success;
+            ArrayList details = new CalculationDetailParameters();
+            var result = CalculateAccountChargeAmount(processUtility, asOf, account.AccountKey, account, quantity, unit, ref details, ref amount);
+            foreach (DBParameterCollection detail in details)
+                calculationDetails.Add(detail);
+            return result;
         }
 
         public Result LoadByKey()
@@ -78,10 +78,9 @@ namespace Welririx.Platform.Components
             if (row == null)
                 return new Result(this, 1, ResultSeverity.Error, "Line item setup " + LineItemSetupKey + " does not exist");
             Code = Converter.CastToString(row["CODE"]);
-            ChargeAmount = Converter.ConvertToDecimal(row["CHARGEAMT"]);
             IsLoaded = true;
             PrintText = Converter.CastToString(row["PRINTTEXT"]);
-            TypeIndicator = (LineItemSetupTypeIndicator)Enum.Parse(typeof(LineItemSetupTypeIndicator), Converter.CastToString(row["TYPEINDICATOR"]));
+            TypeIndicator = (LineItemSetupTypeIndicator)Converter.CastToInt(row["TYPEINDICATOR"]);
             OneOffTypeIndicator = (LineItemSetupOneOffOption)Enum.Parse(typeof(LineItemSetupOneOffOption), Converter.CastToString(row["ONEOFFOPTIONINDICATOR"]));
             ServiceBasedTypeIndicator = (LineItemSetupSrvBasedOption)Converter.CastToInt(row["SRVBASEDOPTIONINDICATOR"]);
             RateChangeAlgorithm = (RateChangeAlgorithm)Converter.CastToInt(row["RATECHANGEALGORITHM"]);

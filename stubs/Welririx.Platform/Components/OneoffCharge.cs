@@ -7,7 +7,7 @@ using Welririx.Resources.RateTable;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A one-off charge (BILLING.ONEOFFCHARGE).</summary>
+    /// <summary>A one-off charge (BILLING.ONEOFFCHARGE) with its calculation details.</summary>
     public class OneoffCharge : Component, IOneoffCharge
     {
         public OneoffCharge(IAccessUser user) : base(user)
@@ -33,10 +33,12 @@ namespace Welririx.Platform.Components
 
         public Result AddOneoffChargeDetails(ICalculationDetailCollection calculationDetails, TransactionDesignator designator)
         {
-            Execute("INSERT INTO BILLING.ONEOFFCHARGE (ACCOUNTKEY, LINEITEMSETUPKEY, CHARGEDATE, AMOUNT, AMOUNTPAID, FULLYPAIDSTAT, CHARGEDBY, PRINTTEXT, TRANSACTIONDESIGNATOR) " +
-                    "VALUES (@Account, @Setup, @Date, @Amount, 0, @Paid, @ChargedBy, @PrintText, @Designator)",
+            Execute("INSERT INTO BILLING.ONEOFFCHARGE (ACCOUNTKEY, LINEITEMSETUPKEY, CHARGEDATE, AMOUNT, AMOUNTPAID, FULLYPAIDSTAT, CHARGEDBY, PRINTTEXT, TRANSACTIONDESIGNATOR, QUANTITY) " +
+                    "VALUES (@Account, @Setup, @Date, @Amount, 0, @Paid, @ChargedBy, @PrintText, @Designator, @Quantity)",
                 P("Account", Account.AccountKey), P("Setup", LineItemSetup.LineItemSetupKey), P("Date", ChargedDateTime), P("Amount", Amount),
-                P("Paid", IsFullyPaid ? "Y" : "N"), P("ChargedBy", ChargedBy == null ? null : ChargedBy.EmployeeID), P("PrintText", PrintText), P("Designator", (int)designator));
+                P("Paid", IsFullyPaid ? "Y" : "N"), P("ChargedBy", ChargedBy == null ? null : ChargedBy.EmployeeID), P("PrintText", PrintText), P("Designator", (int)designator),
+                P("Quantity", Quantity));
+            ((CalculationDetailCollection)calculationDetails).SaveForLastInsertedCharge("ONEOFFCHARGEKEY", Account.AccountKey);
             return Result.Success;
         }
     }

@@ -1,12 +1,12 @@
 // Part of the stand-in for the missing billing platform that the batch processes of src/ run on.
-using System.Collections.Generic;
 using Welririx.Core.Business;
+using Welririx.Core.Data;
 
 namespace Welririx.Resources.RateTable
 {
-    /// <summary>The calculation details of a priced charge.</summary>
-    public interface ICalculationDetailCollection : IComponent, IEnumerable<CalculationDetail>
+    /// <summary>The calculation details of a priced charge: one rated detail row's parameters each.</summary>
+    public interface ICalculationDetailCollection : IComponent
     {
-        void Add(string description, decimal amount);
+        void Add(DBParameterCollection detail);
     }
 }
