@@ -12,10 +12,15 @@ using Welririx.Core.Data;
 
 namespace Welririx.Platform.Components
 {
-    /// <summary>A collections or lien run (BILLING.COLLECTIONSRUN), its line items and its criteria.</summary>
+    /// <summary>
+    /// A collections or lien run (BILLING.COLLECTIONSRUN), its line items, the history row that a
+    /// payment-reversal run re-enters from (its account is then the one account the run selects),
+    /// and its criteria.
+    /// </summary>
     public class CollectionsRun : Component, ICollectionsRun
     {
         private IDelinquencyRunCriteria _criteria;
+        private int _accountKey;
 
         public CollectionsRun(IAccessUser user) : base(user)
         {
@@ -57,6 +62,7 @@ namespace Welririx.Platform.Components
                     _criteria.ProcessType = UserExceptionProcessType.CollectionDelinquencyEntryRun;
                 }
                 _criteria.RunKey = CollectionsRunKey;
+                _criteria.Account.AccountKey = _accountKey;
                 _criteria.ScheduleKey = ScheduleKey;
                 _criteria.RunType = RunType;
                 _criteria.GroupCode = GroupCode;
@@ -79,6 +85,11 @@ namespace Welririx.Platform.Components
             SchemeCode = Converter.CastToString(row["SCHEMECODE"]);
             IsCollectionsExecutesLienProcess = Converter.StringToBoolean(row["LIENPROCESSFLAG"]);
             AccountDelinquencyKey = Math.Max(1, Converter.CastToInt(row["ACCOUNTDELINQUENCYKEY"]));
+            var loaded = Components.DelinquencyHistory.LoadForRun(UserInfo, row["DELINQUENCYHISTORYKEY"], "collections run " + CollectionsRunKey, out var history);
+            if (loaded.HasFailed)
+                return loaded;
+            DelinquencyHistory = history;
+            _accountKey = history == null ? 0 : history.AccountKey;
             CompletedDateTime = Converter.CastToDateTime(row["COMPLETEDDTTM"]);
             NumberOfExceptions = Converter.CastToInt(row["EXCEPTIONS"]);
             CollectionsAccountsProcessed = Converter.CastToInt(row["COLLECTIONSACCOUNTS"]);

@@ -24,6 +24,7 @@ namespace Welririx.Platform.Components
         }
 
         public int DelinquencyHistoryKey { get; set; }
+        public int AccountKey { get; private set; }
         public IDelinquencyMilestone Milestone { get; private set; }
         public DateTime DelinquencyEntryDate { get; private set; }
         public decimal DelinquencyEntryAmount { get; private set; }
@@ -39,11 +40,24 @@ namespace Welririx.Platform.Components
             var milestone = new DelinquencyMilestone(UserInfo) { MilestoneKey = Math.Max(1, Converter.CastToInt(row["MILESTONEKEY"])) };
             if (milestone.MilestoneKey > 1) milestone.LoadByKey();
             Milestone = milestone;
+            AccountKey = Converter.CastToInt(row["ACCOUNTKEY"]);
             DelinquencyEntryDate = Converter.CastToDateTime(row["DELINQUENCYENTRYDATE"]);
             DelinquencyEntryAmount = Converter.ConvertToDecimal(row["DELINQUENCYENTRYAMOUNT"]);
             Collections.CollectionsKey = Math.Max(1, Converter.CastToInt(row["COLLECTIONSKEY"]));
             AddressLien.LienKey = Math.Max(1, Converter.CastToInt(row["ADDRESSLIENKEY"]));
             ParcelLien.LienKey = Math.Max(1, Converter.CastToInt(row["PARCELLIENKEY"]));
+            return Result.Success;
+        }
+
+        /// <summary>
+        /// The history row that a run record names for a payment reversal, loaded: none for a key
+        /// of 1 or less, an error naming the run where the row does not exist.
+        /// </summary>
+        public static Result LoadForRun(IAccessUser user, object key, string run, out DelinquencyHistory history)
+        {
+            history = Converter.CastToInt(key) > 1 ? new DelinquencyHistory(user) { DelinquencyHistoryKey = Converter.CastToInt(key) } : null;
+            if (history != null && history.LoadByKey().IsNoDataFound)
+                return new Result(history, 2, ResultSeverity.Error, "Delinquency history " + key + " of " + run + " does not exist");
             return Result.Success;
         }
     }

@@ -110,14 +110,10 @@ namespace Welririx.Platform.Components
             WaterMeterReadingCycle.Code = Converter.CastToString(row["READINGCYCLE"]);
             IsAutoDecAndResolve = Converter.StringToBoolean(row["AUTODECANDRESOLVEFLAG"]);
             IsNSFReversal = Converter.StringToBoolean(row["NSFREVERSALFLAG"]);
-            DelinquencyHistory = null;
-            if (Converter.CastToInt(row["DELINQUENCYHISTORYKEY"]) > 1)
-            {
-                var history = new DelinquencyHistory(UserInfo) { DelinquencyHistoryKey = Converter.CastToInt(row["DELINQUENCYHISTORYKEY"]) };
-                if (history.LoadByKey().IsNoDataFound)
-                    return new Result(this, 2, ResultSeverity.Error, "Delinquency history " + history.DelinquencyHistoryKey + " of run " + DelinquencyRunKey + " does not exist");
-                DelinquencyHistory = history;
-            }
+            var loaded = Components.DelinquencyHistory.LoadForRun(UserInfo, row["DELINQUENCYHISTORYKEY"], "run " + DelinquencyRunKey, out var history);
+            if (loaded.HasFailed)
+                return loaded;
+            DelinquencyHistory = history;
             NumberOfExceptions = Converter.CastToInt(row["EXCEPTIONS"]);
             NumberOfEntryAccounts = Converter.CastToInt(row["ENTRYACCOUNTS"]);
             NumberOfAdvancedAccounts = Converter.CastToInt(row["ADVANCEDACCOUNTS"]);
