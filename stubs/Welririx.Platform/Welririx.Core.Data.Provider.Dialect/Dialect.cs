@@ -87,6 +87,10 @@ namespace Welririx.Core.Data.Provider.Dialect
         private static readonly Regex DeleteWithoutFrom = new Regex(@"^(\s*DELETE)(\s+)(?!FROM\b)(?=[\w.]+\s)", RegexOptions.IgnoreCase);
         private static readonly Regex SetColumnList = new Regex(@"\bSET\s*\(", RegexOptions.IgnoreCase);
         private static readonly Regex MergeHead = new Regex(@"^\s*MERGE\s+INTO\s+(?<target>[\w.]+(\s+(?!USING\b)\w+)?)\s+USING\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex MergeOn = new Regex(@"\G\s*(?<alias>\w+)\s+ON\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex MergeMatched = new Regex(@"\G\s*WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\b", RegexOptions.IgnoreCase);
+        private static readonly Regex EqualsBracket = new Regex(@"\G\s*=\s*\(");
+        private static readonly Regex SelectHead = new Regex(@"^\s*SELECT\b", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The statement in the forms that MariaDB parses: the Oracle forms it lacks are rewritten.
@@ -111,12 +115,16 @@ namespace Welririx.Core.Data.Provider.Dialect
             if (!head.Success)
                 return sql;
             int subEnd = ClosingBracket(sql, head.Index + head.Length - 1);
-            Match on = new Regex(@"\G\s*(?<alias>\w+)\s+ON\s*\(", RegexOptions.IgnoreCase).Match(sql, subEnd + 1);
-            if (subEnd < 0 || !on.Success)
+            if (subEnd < 0)
+                return sql;
+            Match on = MergeOn.Match(sql, subEnd + 1);
+            if (!on.Success)
                 return sql;
             int condEnd = ClosingBracket(sql, on.Index + on.Length - 1);
-            Match matched = new Regex(@"\G\s*WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\b", RegexOptions.IgnoreCase).Match(sql, condEnd + 1);
-            if (condEnd < 0 || !matched.Success)
+            if (condEnd < 0)
+                return sql;
+            Match matched = MergeMatched.Match(sql, condEnd + 1);
+            if (!matched.Success)
                 return sql;
             string source = sql.Substring(head.Index + head.Length - 1, subEnd - (head.Index + head.Length - 1) + 1);
             string condition = sql.Substring(on.Index + on.Length, condEnd - (on.Index + on.Length));
@@ -129,7 +137,7 @@ namespace Welririx.Core.Data.Provider.Dialect
             int columnsEnd = ClosingBracket(sql, match.Index + match.Length - 1);
             if (columnsEnd < 0)
                 return sql;
-            Match equals = new Regex(@"\G\s*=\s*\(").Match(sql, columnsEnd + 1);
+            Match equals = EqualsBracket.Match(sql, columnsEnd + 1);
             if (!equals.Success)
                 return sql;
             int valueStart = equals.Index + equals.Length - 1;
@@ -143,7 +151,7 @@ namespace Welririx.Core.Data.Provider.Dialect
                 set.Append(columns[0].Trim()).Append(" = (").Append(value).Append(")");
             else
             {
-                Match select = new Regex(@"^\s*SELECT\b", RegexOptions.IgnoreCase).Match(value);
+                Match select = SelectHead.Match(value);
                 if (!select.Success)
                     return sql;
                 List<string> expressions = SplitTopLevel(value, select.Length, out int fromIndex);
