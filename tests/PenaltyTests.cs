@@ -10,9 +10,9 @@ namespace Tests
         /// Accounts 601 and 602 owe overdue bills (line items of 100 and 50, and 80); account 603's bill
         /// is paid. The penalty table charges 5.00 flat and 1.5 percent a line item every 30 days.
         /// Run 601 is a penalty run, 602 a projection (both of billing cycle PT, the accounts' own),
-        /// 603 the reversal of 601, 604 the waiver of the line items listed for it (line item 60001),
-        /// 605 the waiver of run 601 by adjustment 6901 (one account a batch), 606 an appeal for account
-        /// 602, 607 a cancel/re-bill penalty run of cycle PT.
+        /// 603 the reversal of 601 (one account a commit), 604 the waiver of the line items listed for
+        /// it (line item 60001), 605 the waiver of run 601 by adjustment 6901 (one account a batch),
+        /// 606 an appeal for account 602, 607 a cancel/re-bill penalty run of cycle PT.
         /// </summary>
         private static void Seed()
         {
@@ -26,6 +26,7 @@ DELETE FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601,602,603);
 DELETE FROM BILLING.PENALTY WHERE PENALTYKEY BETWEEN 601 AND 607;
 DELETE FROM BILLING.PENALTYLINEITEMS WHERE PENALTYRUNKEY BETWEEN 601 AND 607;
 DELETE FROM BILLING.ADJUSTMENT WHERE ADJUSTMENTKEY = 6901;
+DELETE FROM BILLING.PAYMENT WHERE PAYKEY = 6801;
 DELETE FROM BILLING.APPROVALLINK WHERE LINEITEMSETUPKEY = 62;
 DELETE FROM BILLING.BILLTYPE WHERE BILLTYPEKEY = 6;
 DELETE FROM BILLING.BILLTYPELINEITEMSETUP WHERE BILLTYPEKEY = 6;
@@ -47,7 +48,8 @@ INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, LINEITEMKEY, TRANDATE, TRANAMT, TRANSA
  (601, 60001, '2026-10-25', 100, 3, 1), (601, 60002, '2026-10-25', 50, 3, 1), (602, 60003, '2026-10-25', 80, 3, 1),
  (603, 60004, '2026-10-25', 60, 3, 1), (603, 60004, '2026-11-05', -60, 9, 1);
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, BILLINGCYCLE) VALUES
- (601, 'N', '2026-12-01', 1, 'PT'), (602, 'P', '2026-12-01', 1, 'PT'), (603, 'R', '2026-12-02', 601, NULL), (604, 'R', '2026-12-02', 1, NULL);
+ (601, 'N', '2026-12-01', 1, 'PT'), (602, 'P', '2026-12-01', 1, 'PT'), (604, 'R', '2026-12-02', 1, NULL);
+INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, COMMITNUMBER) VALUES (603, 'R', '2026-12-02', 601, 1);
 INSERT INTO BILLING.ADJUSTMENT (ADJUSTMENTKEY, ACCOUNTKEY, STATUS, LINEITEMSETUPKEY) VALUES (6901, 601, 'P', 62);
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, REVERSALOFRUNKEY, ADJUSTMENTKEY, COMMITNUMBER) VALUES (605, 'R', '2026-12-02', 601, 6901, 1);
 INSERT INTO BILLING.PENALTY (PENALTYKEY, RUNTYPE, RUNDATE, ACCOUNTKEY, BILLINGCYCLE, CANCELREBILL) VALUES (606, 'A', '2026-12-01', 602, NULL, 'N'), (607, 'N', '2026-12-01', 1, 'PT', 'Y');
@@ -112,10 +114,12 @@ INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 6
         }
 
         [Fact]
-        public void ReversalRunTakesBackThePenaltiesOfTheRun()
+        public void ReversalRunTakesBackThePenaltiesOfTheRunOnTwoWorkers()
         {
             Seed();
             Assert.True(Jobs.Penalty(Db.User(), 601, 1, TextWriter.Null).IsSuccess);
+            Db.Exec(@"INSERT INTO BILLING.PAYMENT (PAYKEY, STATUS, ACCOUNTKEY, AMOUNT) VALUES (6801, 'POSTED', 601, 1);
+INSERT INTO BILLING.ACCTTRAN (ACCOUNTKEY, PAYKEY, LINEITEMKEY, TRANDATE, TRANAMT, TRANSACTIONTYPE, TRANSACTIONDESIGNATOR, PENALTYKEY) VALUES (601, 6801, 60001, '2026-12-05', -1, 9, 8, 601);");
 
             var result = Jobs.Penalty(Db.User(), 603, 2, TextWriter.Null);
 
@@ -124,6 +128,8 @@ INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 6
             Assert.Equal(-18.45m, Penalties("PENALTYKEY = 603 AND SOURCEKEY = 601 AND TRANDATE = '2026-12-02'"));
             Assert.Equal(0m, Db.Decimal("SELECT COUNT(*) FROM BILLING.ACCOUNTACTIVITY WHERE ACCOUNTKEY IN (601, 602)"));
             Assert.Equal("2026-11-15", Db.Text("SELECT TO_CHAR(PENALTYDATE, 'YYYY-MM-DD') FROM BILLING.LINEITEM WHERE LINEITEMKEY = 60001"));
+            Assert.Equal(0m, Db.Decimal("SELECT SUM(TRANAMT) FROM BILLING.ACCTTRAN WHERE PAYKEY = 6801"));
+            Assert.Equal("2|2|-18.45", Db.Text("SELECT NUMBEROFACCOUNTS || '|' || TOTALNUMBEROFACCOUNTS || '|' || TOTALAMOUNT FROM BILLING.PENALTY WHERE PENALTYKEY = 603"));
         }
 
         [Fact]

@@ -11,7 +11,8 @@ namespace Welririx.Core.Data
     /// <summary>
     /// A connection to the database (MariaDB in Oracle mode, through MySqlConnector). Outside a
     /// transaction every statement takes a pooled connection of its own; BeginTransaction holds
-    /// one connection until the outermost named transaction commits or rolls back.
+    /// one connection until the outermost named transaction commits or rolls back, and reads
+    /// committed rows, as the billing database server does.
     /// </summary>
     public class CDBProvider
     {
@@ -73,7 +74,7 @@ namespace Welririx.Core.Data
                     {
                         _connection = new MySqlConnection(ConnectionString);
                         _connection.Open();
-                        _transaction = _connection.BeginTransaction();
+                        _transaction = _connection.BeginTransaction(IsolationLevel.ReadCommitted);
                     }
                     _transactionNames.Push(name);
                     return Result.Success;
