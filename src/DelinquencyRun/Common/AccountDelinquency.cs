@@ -782,10 +782,10 @@ AND PARCELLIENKEY=@PARCELLIENKEY";
             parameters.Add(new DBParameter("@ADDBY", this.Account.AccessUser.UserName));
             parameters.Add(new DBParameter("@ADDDTTM", DateTime.Now, DbType.DateTime));
             // The milestone entry date comes from the run start time. The delinquency entry date
-            // comes from MilestoneEntryDateTime, which defaults to the time this object was
-            // created.
+            // is EntryDateTime, as the history row has it: the entry time, or the original entry
+            // date that a re-entry carries over.
             parameters.Add(new DBParameter("@MILESTONEENTRYDATE", this.RunCriteria.ProcessStartTime, DbType.DateTime));
-            parameters.Add(new DBParameter("@DELINQUENCYENTRYDATE", this.MilestoneEntryDateTime, DbType.DateTime));
+            parameters.Add(new DBParameter("@DELINQUENCYENTRYDATE", this.EntryDateTime, DbType.DateTime));
             parameters.Add(new DBParameter("@DELINQUENCYENTRYAMOUNT", this.EntryAmount, DbType.Currency));
             parameters.Add(new DBParameter("@EXTENSION", 0, DbType.Int32));
             parameters.Add(new DBParameter("@MILESTONEKEY", milestone.MilestoneProxy.MilestoneKey, DbType.Int32));

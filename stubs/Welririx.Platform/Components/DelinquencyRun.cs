@@ -14,11 +14,13 @@ namespace Welririx.Platform.Components
 {
     /// <summary>
     /// A delinquency run (BILLING.DELINQUENCYRUN), its account and bill-type lists, the history row
-    /// that a payment-reversal run re-enters from, and its criteria.
+    /// that a payment-reversal run re-enters from (its account is then the one account the run
+    /// selects), and its criteria.
     /// </summary>
     public class DelinquencyRun : Component, IDelinquencyRun
     {
         private IDelinquencyRunCriteria _criteria;
+        private int _accountKey;
 
         public DelinquencyRun(IAccessUser user) : base(user)
         {
@@ -72,6 +74,7 @@ namespace Welririx.Platform.Components
                     _criteria.ProcessType = UserExceptionProcessType.DelinquencyRun;
                 }
                 _criteria.RunKey = DelinquencyRunKey;
+                _criteria.Account.AccountKey = _accountKey;
                 _criteria.ScheduleKey = ScheduleKey;
                 _criteria.RunType = RunType;
                 _criteria.GroupCode = GroupCode;
@@ -114,6 +117,7 @@ namespace Welririx.Platform.Components
             if (loaded.HasFailed)
                 return loaded;
             DelinquencyHistory = history;
+            _accountKey = history == null ? 0 : history.AccountKey;
             NumberOfExceptions = Converter.CastToInt(row["EXCEPTIONS"]);
             NumberOfEntryAccounts = Converter.CastToInt(row["ENTRYACCOUNTS"]);
             NumberOfAdvancedAccounts = Converter.CastToInt(row["ADVANCEDACCOUNTS"]);
