@@ -515,7 +515,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
                 // INSTDT values 2020-01-05 and 2021-03-01 merge to 2020-01-05. A null REMDT on any
                 // duplicate means the meter is still installed, so the merged REMDT stays null;
                 // otherwise the latest removal date is used.
-                firstReading["INSTDT"] = readings.Min(r => Convert.ToDateTime(r["INSTDT"]));
+                var installedReadings = readings.Where(r => r["INSTDT"] != DBNull.Value).ToList();
+                firstReading["INSTDT"] = installedReadings.Any()
+                    ? (object)installedReadings.Min(r => Convert.ToDateTime(r["INSTDT"]))
+                    : DBNull.Value;
                 if (readings.Any(r => r["REMDT"] == DBNull.Value))
                 {
                     firstReading["REMDT"] = DBNull.Value;
