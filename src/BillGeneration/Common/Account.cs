@@ -369,7 +369,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
             Result result = Result.Success;
             serviceAssetType = ServiceDefinitionAssetType.Unknown;
 
-            if (assetType != null)
+            if (assetType != null && assetType != DBNull.Value)
             {
                 try
                 {
@@ -477,6 +477,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                 account.Status = (AccountStatus)AccountStatus.ToCharArray()[0];
                 account.Number = AccountNumber;
                 account.AccountKey = AccountKey;
+                return account;
             }
             return base.ConvertTo(context, culture, value, destinationType);
         }
