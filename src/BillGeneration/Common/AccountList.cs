@@ -32,6 +32,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         private readonly int _lastRecordStart = 1;
         private ISqlBuilderStorageService _builderService;
         private IAccessUser _user;
+        private Result _builderResult = Result.Success;
         #endregion Private Variables
 
         #region Constructors
@@ -288,7 +289,16 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
 
             try
             {
+                _builderResult = Result.Success;
                 ExecuteSqlBuilders();
+                if (_builderResult.HasFailed)
+                {
+                    res += _builderResult;
+                    foreach (Bill bill in AllEligibleBills.Where(b => !BillGenerationContext.BillFailures.Contains(b)).ToList())
+                    {
+                        BillGenerationContext.AddFailedBill(bill, _builderResult);
+                    }
+                }
             }
             finally
             {
@@ -482,11 +492,12 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                     ProcessLog.Publish(ProcessLog.BulkInsertLog,
                                        string.Format("Started {0}.{1}", service.Schema, service.Table));
                     var res = service.Execute(out totalRowsAffected);
-                    // A failed builder is logged only. Execution carries on and the failure does
-                    // not reach Save's result.
+                    // A failed builder is logged and recorded. Execution carries on and Save
+                    // reports the failure.
                     if (res.HasFailed)
                     {
                         ProcessLog.Publish(ProcessLog.BillRunLog, service, Converter.ResultToString(res));
+                        _builderResult += res;
                     }
                     ProcessLog.Publish(ProcessLog.BillRunLog, this,
                                        "Completed executing builder for " + service.Schema + "." +
