@@ -715,7 +715,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
 				result += EvaluteBillTypeDueDate(ref calculated);
 			}
 
-			if (DueDate == NullDefault.DateTimeDefault)
+			if (DueDate.Date == NullDefault.DateTimeDefault.Date)
 			{
 				result += new Result(this, 2519980L, ResultSeverity.Failure, "Due Date is NULL in CalculateDueDate().");
 			}
