@@ -56,9 +56,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
             result += billToBeAdded.LoadActivities(clonedBillRun, newBills, meterReadings);
 
             // The bill is added only when it holds unprocessed activity and has no stored key (key
-            // 1 or less). When a reused bill is already listed, Add puts it in the list a second
-            // time.
-            if (result.IsSuccess && billToBeAdded.UnprocessedActivities.Count > 0 && billToBeAdded.BillKey <= 1)
+            // 1 or less). A reused bill that is already listed is not added a second time.
+            if (result.IsSuccess && billToBeAdded.UnprocessedActivities.Count > 0 && billToBeAdded.BillKey <= 1 && !Contains(billToBeAdded))
             {
                 Add(billToBeAdded);
             }
@@ -126,10 +125,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
             {
                 if (null == bill) continue;
                 bill.BatchIdentifier = batchIdentifier;
-                result += bill.ProcessEachBill();
-                // Failures add up, so once one bill fails, every later bill is also marked for
-                // removal, even when its own processing succeeds.
-                if (result.HasFailed) billsToBeRemoved.Add(bill);
+                var billResult = bill.ProcessEachBill();
+                result += billResult;
+                // Failures add up in the overall result, but only a bill whose own processing
+                // failed is marked for removal.
+                if (billResult.HasFailed) billsToBeRemoved.Add(bill);
             }
 
             //Clean up: Remove the faulty bills from the bill collection.
