@@ -53,10 +53,9 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         public Result TryGetValue(int billTypeKey, IBillRun clonedBillRun, out BillType billType)
         {
             var result = Result.Success;
-            // Double-checked lookup: the first check runs without the lock, and the check inside
-            // the lock stops two threads from both loading and adding the same key. The unlocked
-            // read is not synchronised with writes made under the lock.
-            if (!_list.TryGetValue(billTypeKey, out billType))
+            // Double-checked lookup: the first check takes the lock only for the read, and the check
+            // inside the lock stops two threads from both loading and adding the same key.
+            if (!TryGetCached(billTypeKey, out billType))
             {
                 var lockTaken = false;
                 try
@@ -64,9 +63,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                     Monitor.Enter(_list, ref lockTaken);
                     if (!_list.TryGetValue(billTypeKey, out billType))
                     {
-                        // The load adds every effective type that matches, so it throws on a
-                        // duplicate key if an earlier load already added one of them.
-                        // ProcessBillTypes catches that, and the failure ends up in the result.
+                        // The load adds every effective type that matches, and replaces any type
+                        // that an earlier load already added.
                         result += LoadBillTypes(clonedBillRun);
                         if (result.IsSuccess)
                         {
@@ -89,6 +87,14 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
             }
 
             return result;
+        }
+
+        private bool TryGetCached(int billTypeKey, out BillType billType)
+        {
+            lock (_list)
+            {
+                return _list.TryGetValue(billTypeKey, out billType);
+            }
         }
 
         private Result LoadBillTypes(IBillRun clonedBillRun)
@@ -176,7 +182,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                             // loaded.
                             break;
                         }
-                        _list.Add(billType.BillTypeKey, billType);
+                        _list[billType.BillTypeKey] = billType;
                     }
                 }
                 catch (Exception ex)
