@@ -25,10 +25,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
         /// </summary>
         protected override bool CanPostSave
         {
-            // Post-save always runs for a reversal, whatever its key is.
+            // Post-save runs only for a reversal whose key is set.
             get
             {
-                return true;
+                return this.PaymentReversal > 1;
             }
         }
 
