@@ -489,7 +489,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
                 .SetValueFor("FIXEDCHGCHARGEDAYS", numberChargeDays, typeof (int))
                 .SetValueFor("FIXEDCHGPERIODDAYS", periodDays, typeof (int))
                 .SetValueFor("FIXEDCHGNUMBERPERIODS", numberPeriods, typeof (int))
-                .SetValueFor("FIXEDCHGRATEPERPERIOD", ratePerPeriod, typeof (int))
+                .SetValueFor("FIXEDCHGRATEPERPERIOD", ratePerPeriod, typeof (decimal))
                 .SetValueFor("ADDRESSSERVICEKEY", _accountService.AddressServicekey, typeof (int))
                 .SetValueFor("CALCULATIONDETAILKEY", calcDetailKey, typeof (long));
 
@@ -522,7 +522,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
             var negConsAccountService = ((AccountServiceConsumption) this._accountService);
             DBParameterCollection localParams = negConsAccountService.NegConsLineItemRateParams[index];
 
-            ITableInfoSqlBuilder builder = BuilderService.CreateInsertBuilderFor<ILineItemRate>();
+            ITableInfoSqlBuilder builder = BuilderService.GetCreateBuilderFor<ILineItemRate>();
             if (builder == null)
             {
                 builder = BuilderService.CreateInsertBuilderFor<ILineItemRate>();
