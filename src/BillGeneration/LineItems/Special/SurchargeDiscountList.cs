@@ -107,20 +107,21 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special
 
         /// <summary>
         /// Acts only for bill adjustment runs with the historical-amount feature switch on. The
-        /// penalty type must not come from an account property, and no value may be loaded yet
-        /// (still the decimal default). Otherwise it returns success without touching the bill.
+        /// penalty type must not come from an account property. The value is loaded while it is
+        /// still the decimal default; every bill gets its own base amount. Otherwise it returns
+        /// success without touching the bill.
         /// </summary>
         private Result CheckEarlyPaymentDeferredPenalty(Common.Bill bill, SurchargeDiscount surchargeDiscount)
         {
             var res = Result.Success;
             if (res.IsSuccess && _billType.ClonedBillRun.RunType == BillRunType.BillAdjustment
                 && BillGenerationContext.FeatureSwitches.IsActivated(BillingFeatureSwitches.CalculateAmountHistoricalBillAdjustment)
-                && _billType.DiscountPenaltyType != DiscountPenaltyType.AccountProperty
-                && _billType.DiscountPenaltyValue == NullDefault.DecimalDefault)
+                && _billType.DiscountPenaltyType != DiscountPenaltyType.AccountProperty)
             {
-                // The value is loaded onto the shared bill type, so later bills of this type skip
-                // this branch once it is no longer the default.
-                res += _billType.GetDiscountPenaltyValue(bill.Account);
+                // The value is loaded onto the shared bill type once, so later bills of this type
+                // keep it and only take their own base amount.
+                if (_billType.DiscountPenaltyValue == NullDefault.DecimalDefault)
+                    res += _billType.GetDiscountPenaltyValue(bill.Account);
                 if (res.IsSuccess)
                 {
                     bill.DiscountPenaltyApplyLineItemAmount =
