@@ -58,10 +58,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Rebates
                     if (item.EntitlementTypeObject != null)
                     {
                         item.EntitlementTypeObject.EntitlementTypeKey = Converter.CastToInt(row["ENTITLEMENTTYPEKEY"]);
-                        result += item.EntitlementTypeObject.LoadByKey();
+                        Result loadResult = item.EntitlementTypeObject.LoadByKey();
+                        result += loadResult;
                         // A failed type load skips the row, but the failure stays in the
                         // accumulated result and later rows are still processed.
-                        if (result.IsSuccess)
+                        if (loadResult.IsSuccess)
                         {
                             item.EffectiveDate = Convert.ToDateTime(row["EFFECTIVEDATE"]);
                             if (row["EXPIREDATE"] != DBNull.Value)
