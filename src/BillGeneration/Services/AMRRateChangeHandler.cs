@@ -23,6 +23,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
         private IEnumerable<IRateTableDetail> _effectiveRateDetails;
 
         private bool originalIsProrateStepsOnRateChange = false;
+        private bool originalIsRateChangeProrationDisabled = false;
         private decimal originalMinimumCharge = 0.00M;
         private decimal originalMaximumCharge = 0.00M;
 
@@ -104,7 +105,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             if (_qualifiesForAMR && IsReadingBasedDetail(currentDetail))
             {
                 // set prorate
-                originalIsProrateStepsOnRateChange = currentDetail.IsRateChangeProrationDisabled;
+                originalIsRateChangeProrationDisabled = currentDetail.IsRateChangeProrationDisabled;
+                originalIsProrateStepsOnRateChange = currentDetail.IsProrateStepsOnRateChange;
                 originalMinimumCharge = currentDetail.MinimumCharge;
                 originalMaximumCharge = currentDetail.MaximumCharge;
 
@@ -125,12 +127,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             if (_qualifiesForAMR && IsReadingBasedDetail(currentDetail))
             {
                 // clear proration properties
-                currentDetail.IsRateChangeProrationDisabled = originalIsProrateStepsOnRateChange;
+                currentDetail.IsRateChangeProrationDisabled = originalIsRateChangeProrationDisabled;
                 currentDetail.MinimumCharge = originalMinimumCharge;
                 currentDetail.MaximumCharge = originalMaximumCharge;
-                // Forced to false rather than restored, because the original value of this flag is
-                // never saved.
-                currentDetail.IsProrateStepsOnRateChange = false;
+                // Restored to the value saved before the charge calculation.
+                currentDetail.IsProrateStepsOnRateChange = originalIsProrateStepsOnRateChange;
             }
             return result;
         }
