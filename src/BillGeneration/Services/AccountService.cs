@@ -509,7 +509,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                 if (ServiceSuspendFromDate.CompareTo(NullDefault.DateTimeDefault) != 0)
                 {
                     if (ServiceSuspendToDate.CompareTo(NullDefault.DateTimeDefault) != 0)
-                        suspendedDays = CalculateSuspendedDays(bill.BillFromDate, bill.BillToDate);
+                        suspendedDays = CalculateSuspendedDays(bill.BillFromDate, bill.BillToDate.AddDays(1));
                 }
 
             }
@@ -572,6 +572,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             {
                 TimeSpan ts1 = serviceSuspendToDate.Subtract(serviceSuspendFromDate);
                 suspendedDays = ts1.Days + 1;
+            }
+            else if (serviceSuspendFromDate <= targetPeriodFrom && serviceSuspendToDate > targetPeriodTo)
+            {
+                TimeSpan ts2 = targetPeriodTo.Subtract(targetPeriodFrom);
+                suspendedDays = ts2.Days;
             }
 
             return suspendedDays;
