@@ -854,10 +854,11 @@ FROM   (SELECT 	CASE
 
                 if (result.IsSuccess)
                 {
-                    // With no previously posted bills there is nothing to credit back, so this is
-                    // returned as an error.
+                    // With no previously posted bills, or no readings for them, there is nothing to
+                    // credit back, so this is returned as an error.
                     if ((previousBilledReadingInfo.Tables[BillTableName] == null) ||
-                        (previousBilledReadingInfo.Tables[BillTableName].Rows.Count == 0))
+                        (previousBilledReadingInfo.Tables[BillTableName].Rows.Count == 0) ||
+                        (previousBilledReadingInfo.Tables[LineItemRateTableName] == null))
                     {
                         result += new Result(this, SystemExceptionCode, ResultSeverity.Error,
                                               "Unable to load previously posted bills to process negative consumption in LoadPreviouslyBilledInfo().");
@@ -871,8 +872,8 @@ FROM   (SELECT 	CASE
                         DataRelation readingRelation = new DataRelation("BillAndReading", parentBillKey, childReadingBillKey);
                         previousBilledReadingInfo.Relations.Add(readingRelation);
 
-                        // tblLineItemRate is added to the set only when readings were found, so
-                        // this lookup depends on the reading query having returned rows.
+                        // tblLineItemRate is added to the set only when readings were found; the
+                        // check above ensures it is present before this lookup.
                         DataColumn childLineItemRateBillKey = previousBilledReadingInfo.Tables[LineItemRateTableName].Columns["BillKey"];
                         DataRelation lineItemRateRelation = new DataRelation("BillAndLineItemRate", parentBillKey, childLineItemRateBillKey);
                         previousBilledReadingInfo.Relations.Add(lineItemRateRelation);
