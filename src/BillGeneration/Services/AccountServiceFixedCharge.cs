@@ -245,15 +245,12 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             Result res = Core.Result.Success;
 
             // Load these setup details once per bill run clone.
-            if (bill.BillType.ClonedBillRun.FrequencyInfo.Count == 0)
+            lock (bill.BillType.ClonedBillRun.FrequencyInfo)
             {
-                lock (bill.BillType.ClonedBillRun.FrequencyInfo)
+                // Load these setup details once per bill run clone.
+                if (bill.BillType.ClonedBillRun.FrequencyInfo.Count == 0)
                 {
-                    // Load these setup details once per bill run clone.
-                    if (bill.BillType.ClonedBillRun.FrequencyInfo.Count == 0)
-                    {
-                        res += LoadSetupDetails(bill.BillType.ClonedBillRun);
-                    }
+                    res += LoadSetupDetails(bill.BillType.ClonedBillRun);
                 }
             }
 
@@ -525,6 +522,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             Result res = Core.Result.Success;
 
             int periodsInYear = GetPeriodsInYear(Frequency);
+            if (periodsInYear <= 0)
+            {
+                res += new Result(this, 1, ResultSeverity.Error, "No periods in year for FCIA Frequency " + Frequency + " for Account Service Key " + AccountServiceKey);
+                return res;
+            }
             // Example: 1200 a year at quarterly frequency gives 300 per period.
             decimal unProratedChargePerPeriod = LineItemAmount/periodsInYear;
             
