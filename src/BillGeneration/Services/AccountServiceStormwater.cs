@@ -89,7 +89,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                 this._currentIndex++;
             }
 
-            /// <summary>stores a new Impervious area followed by the item at the current index</summary>
+            /// <summary>stores a new Impervious area followed by the last stored item</summary>
             /// <param name="effectiveDate">effectiveDate</param>
             /// <param name="parcelKey">parcelKey</param>
             /// <param name="imperviousAreaValue">imperviousAreaValue</param>
@@ -101,10 +101,9 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                     ImperviousAreaValue = imperviousAreaValue
                 };
 
-                ImperviousArea lastImperviousArea = base[this._currentIndex];
-                // The list then holds the entry at the current index plus two appended copies: the
-                // new entry and the earlier one.
-                this.Add(accountServiceStormWater);
+                ImperviousArea lastImperviousArea = base[this._currentIndex - 1];
+                // The new entry takes the last stored entry's place, and that entry moves after it.
+                base[this._currentIndex - 1] = accountServiceStormWater;
                 this.Add(lastImperviousArea);
             }
             #endregion
