@@ -100,6 +100,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                 // the charge is not cut down to a part of the period.
                 currentDetail.NumberRateChangeDays = currentDetail.NumberChargeDays;
                 _originalIsDisableRateChangeProration = currentDetail.IsRateChangeProrationDisabled;
+                _originalIsProrateStepsOnRateChange = currentDetail.IsProrateStepsOnRateChange;
                 currentDetail.IsRateChangeProrationDisabled = true;
             }
 
@@ -113,9 +114,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
             if (_hasRateSplit)
             {
                 currentDetail.IsRateChangeProrationDisabled = _originalIsDisableRateChangeProration;
-                // Forced to false rather than restored, because its original value is not saved
-                // here.
-                currentDetail.IsProrateStepsOnRateChange = false;
+                // Restored to the value saved before the calculation.
+                currentDetail.IsProrateStepsOnRateChange = _originalIsProrateStepsOnRateChange;
             }
 
             return result;
