@@ -659,47 +659,48 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
                     foreach (var successObject in uniqueObjSuccesses)
                     {
                         resAccount += successObject.CreateLineItemTrackReads();
-                        if (resAccount.IsSuccess)
+                    }
+                    if (resAccount.IsSuccess)
+                    {
+                        // now process any associated objs that failed on SaveChanges - potentially resolvable
+                        //  failures are unique contraint violations (which almost certainly means this bill has
+                        //  already been run on a previous batch)
+                        foreach (var failureObject in uniqueObjFailures )
                         {
-                            // now process any associated objs that failed on SaveChanges - potentially resolvable
-                            //  failures are unique contraint violations (which almost certainly means this bill has
-                            //  already been run on a previous batch)
-                            foreach (var failureObject in uniqueObjFailures )
+                            var successObject = uniqueObjSuccesses.FirstOrDefault(s => s.Bill.BillKey == failureObject.AssociatedObject.Bill.BillKey
+                                && s._accountService.AccountServiceKey == failureObject.AssociatedObject._accountService.AccountServiceKey);
+                            if (successObject != null
+                                && failureObject.FailedResult.Code == UniqueConstraintFailureCode)
                             {
-                                if (failureObject.AssociatedObject.Bill.BillKey == successObject.Bill.BillKey
-                                    && failureObject.AssociatedObject._accountService.AccountServiceKey == successObject._accountService.AccountServiceKey
-                                    && failureObject.FailedResult.Code == UniqueConstraintFailureCode)
+                                // bill not processed due to unique constraint failure - these records are probably result of previous batch submission of bills on the same date
+                                //  so will process the meterreads and create a line item tracked read for them
+                                failureObject.AssociatedObject._assetTrackedReadingKeys.RemoveAll(x => x <= 1);
+                                // A failed duplicate takes on the keys from a successful
+                                // insert for the same bill and account service, so its line
+                                // item reads point at existing rows.
+                                for (int revisedReadingKey = 0; revisedReadingKey < successObject._assetTrackedReadingKeys.Count; revisedReadingKey++)
                                 {
-                                    // bill not processed due to unique constraint failure - these records are probably result of previous batch submission of bills on the same date
-                                    //  so will process the meterreads and create a line item tracked read for them
-                                    failureObject.AssociatedObject._assetTrackedReadingKeys.RemoveAll(x => x <= 1);
-                                    // A failed duplicate takes on the keys from a successful
-                                    // insert for the same bill and account service, so its line
-                                    // item reads point at existing rows.
-                                    for (int revisedReadingKey = 0; revisedReadingKey < successObject._assetTrackedReadingKeys.Count; revisedReadingKey++)
-                                    {
-                                        failureObject.AssociatedObject._assetTrackedReadingKeys.Add(successObject._assetTrackedReadingKeys[revisedReadingKey]);
-                                    }
-                                    if (resAccount.IsSuccess)
-                                    {
-                                        resAccount += failureObject.AssociatedObject.CreateLineItemTrackReads();
-                                    }
-                                
+                                    failureObject.AssociatedObject._assetTrackedReadingKeys.Add(successObject._assetTrackedReadingKeys[revisedReadingKey]);
                                 }
-                                else
+                                if (resAccount.IsSuccess)
                                 {
-                                    // log the failure and add the failed bill the failures collections
-                                    ProcessLog.Publish (
-                                        ProcessLog.BillRunLog,
-                                        "Unable to create readings for Bill " +
-                                        failureObject.AssociatedObject.Bill.BillKey + ", Account " +
-                                        failureObject.AssociatedObject.Bill.Account.AccountKey +
-                                        " due to an insert failure.  This is possibly due to BillType storing by Service only and not by combo of Service and BillType." );
+                                    resAccount += failureObject.AssociatedObject.CreateLineItemTrackReads();
+                                }
+                            
+                            }
+                            else
+                            {
+                                // log the failure and add the failed bill the failures collections
+                                ProcessLog.Publish (
+                                    ProcessLog.BillRunLog,
+                                    "Unable to create readings for Bill " +
+                                    failureObject.AssociatedObject.Bill.BillKey + ", Account " +
+                                    failureObject.AssociatedObject.Bill.Account.AccountKey +
+                                    " due to an insert failure.  This is possibly due to BillType storing by Service only and not by combo of Service and BillType." );
 
-                                    BillGenerationContext.AddFailedBill ( failureObject.AssociatedObject.Bill, failureObject.FailedResult );
-                                }
-                            }    
-                        }
+                                BillGenerationContext.AddFailedBill ( failureObject.AssociatedObject.Bill, failureObject.FailedResult );
+                            }
+                        }    
                     }
                 };
             }
