@@ -198,7 +198,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
             {
                 // The system-error flag and statistics are updated only on success. A failed load
                 // leaves the failure count and the flag unrecorded.
-                BillGenerationContext.HasSystemError = systemError;
+                if (systemError) BillGenerationContext.HasSystemError = true;
 
                 Context.Statistics.IncrementTotalAccountsConsidered(Accounts.EligibleAccounts.Count());
                 Context.Statistics.IncrementBillsInException(failures);
