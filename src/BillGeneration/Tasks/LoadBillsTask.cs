@@ -111,6 +111,14 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                             break;
                         }
                     }
+                    else
+                    {
+                        invocationResult += ProcessLog.Save(account.AccountKey, invocationResult, this,
+                            Context.ClonedBillRun.BillRunKey, Context.User, UserExceptionProcessType.BILLRUN,
+                            Context.ClonedBillRun.Schedule.ScheduleKey);
+                        BillGenerationContext.HasSystemError = true;
+                        invocationResult = Result.Success;
+                    }
                 }
             }
             return invocationResult;
