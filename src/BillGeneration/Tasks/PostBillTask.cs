@@ -32,8 +32,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                     resultStatus += Context.User.GetProvider().ExecuteWithRetry(() =>
                     {
                         Result result = Result.Success;
-                        resultStatus += Context.ClonedBillRun.BeginTransaction(_postBillsTransaction);
-                        if (resultStatus.IsSuccess)
+                        result += Context.ClonedBillRun.BeginTransaction(_postBillsTransaction);
+                        if (result.IsSuccess)
                             result += PostBill();
                         return result;
                     });
