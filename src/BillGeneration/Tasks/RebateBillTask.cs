@@ -129,6 +129,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                         // rather than processed.
                         if (res.IsSuccess)
                         {
+                            var resetAfterRollback = false;
                             try
                             {
                                 res = res + eligibleIdentites.LoadRebateEligibleIdentities(accountKey, Context.User);
@@ -152,12 +153,12 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                                     });
 
                                     // A bill that still fails after retries flags a system error
-                                    // and is reset to success so later bills keep processing; the
-                                    // finally block then commits.
+                                    // and, once the finally block has rolled it back and saved it,
+                                    // is reset to success so later bills keep processing.
                                     if (res.HasFailed)
                                     {
                                         BillGenerationContext.HasSystemError = true;
-                                        res = Result.Success;   //  Set the Success so that it does not mark the invocation as error.
+                                        resetAfterRollback = true;
                                     }
                                 }
                                 else
@@ -181,6 +182,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                                     // Failures are saved against the account as a rebates and
                                     // adjustments exception for this bill run.
                                     res = res + ProcessLog.Save(accountKey, res, this, Context.ClonedBillRun.BillRunKey, Context.User, UserExceptionProcessType.RebatesAndAdjustments, Context.ClonedBillRun.Schedule.ScheduleKey);
+                                    if (resetAfterRollback)
+                                        res = Result.Success;   //  Set the Success so that it does not mark the invocation as error.
                                 }
                             }
                         }
