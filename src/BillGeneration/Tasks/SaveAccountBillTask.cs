@@ -99,9 +99,12 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                         {
                             result += Context.User.CommitTransaction("BillTransaction");
                         }
-                        foreach (Bill bill in Accounts.AllEligibleBills.Except(BillGenerationContext.BillFailures))
+                        if (result.IsSuccess)
                         {
-                            BillGenerationContext.IncrementPrincipalTotal(bill.PrincipalTotalAmount);
+                            foreach (Bill bill in Accounts.AllEligibleBills.Except(BillGenerationContext.BillFailures))
+                            {
+                                BillGenerationContext.IncrementPrincipalTotal(bill.PrincipalTotalAmount);
+                            }
                         }
                     }else
                     {
