@@ -56,9 +56,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                 // Fetch the Updated Bill Run Object
                 opResult += Context.ClonedBillRun.Load();
 
-                // Only the outer result is tested here, and nothing assigns to it before this
-                // point, so the load outcome in opResult does not stop the progress update.
-                if (result.IsSuccess)
+                // The progress update runs only when the bill run was loaded successfully.
+                if (opResult.IsSuccess)
                 {
                     if (Context.Statistics.ActivityEntries.Count > 0)
                     {
@@ -68,14 +67,14 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
 
                     // Update Bill Run Progress in Database
                     opResult += this.UpdateProcessProgress();
+                }
 
-                    // Failures from the load, activity and progress steps are logged through the
-                    // context, not returned; LastInvocationResult records only an exception thrown
-                    // inside the try block.
-                    if (opResult.HasFailed)
-                    {
-                        Context.LogException(opResult, this);
-                    }
+                // Failures from the load, activity and progress steps are logged through the
+                // context, not returned; LastInvocationResult records only an exception thrown
+                // inside the try block.
+                if (opResult.HasFailed)
+                {
+                    Context.LogException(opResult, this);
                 }
             }
             catch (Exception lastException)
@@ -274,7 +273,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
         }
 
         /// <summary>
-        /// Sets allBillsPosted to true only when the first row returned holds zero. The first count
+        /// Sets allBillsPosted to true only when every row returned holds zero. The first count
         /// is unposted bills of this run; the second is user exceptions of severity 1 and process
         /// type 1 raised for this run.
         /// </summary>
@@ -291,9 +290,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
             queryString.Append(" WHERE Bill.BillRunKey=" + Context.ClonedBillRun.BillRunKey +
                 " AND " + this.Context.ClonedBillRun.GetProvider().Dialect.RenderUpperExpression("Bill.PostedFlag", "'N'") + " ");
 
-             // UNION removes duplicate rows, so when both counts are equal a single row comes
-             // back.
-             queryString.Append(" UNION ");
+             // UNION ALL keeps both counts as separate rows, even when they are equal.
+             queryString.Append(" UNION ALL ");
 
              queryString.Append(" SELECT Count(*) FROM CORE_BATCHPROCESSING.USEREXCEPTION UserException ");
              queryString.Append(" INNER JOIN BILLING.ACCOUNT Account ON Account.AccountKey = UserException.AccountKey ");
@@ -310,7 +308,9 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
             // Any failure, or an empty result, leaves allBillsPosted false.
             if ((result.IsSuccess) && (dsLoadBillCount.Tables.Count > 0) && (dsLoadBillCount.Tables[0].Rows.Count > 0))
             {
-                int billCount = Converter.CastToInt(dsLoadBillCount.Tables[0].Rows[0][0]);
+                int billCount = 0;
+                foreach (DataRow countRow in dsLoadBillCount.Tables[0].Rows)
+                    billCount += Converter.CastToInt(countRow[0]);
                 if (billCount == 0)
                     allBillsPosted = true;
             }
@@ -353,7 +353,14 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                 // is never changed afterwards.
                 if (Context.Statistics.IsComplete)
                 {
-                    Context.ClonedBillRun.PrincipalTotal = GetPrincipalAmount();
+                    try
+                    {
+                        Context.ClonedBillRun.PrincipalTotal = GetPrincipalAmount();
+                    }
+                    catch (ResultException principalException)
+                    {
+                        result += new Result(this, 2519999L, ResultSeverity.SevereError, principalException);
+                    }
                 }
                 else if ((Context.Statistics.TotalAccountsConsidered > 0) &&
                     (Context.ClonedBillRun.TotalNumberOfBills == 0))
