@@ -698,6 +698,11 @@ namespace Welririx.Billing.BatchProcesses.DelinquencyRun
 			entryMilestone = null;
 			IDelinquencyGroup group = Groups.GetGroup(RunCriteria.GroupCode, Setups.GetSetup(_accountDelinquency.BillTypeKey));
 			IDelinquencyScheme scheme = Schemes.GetScheme(RunCriteria.SchemeCode, group);
+			if (scheme == null)
+			{
+				result += new Result(this, -1L, ResultSeverity.Error, string.Format("GroupCode({0}) and SchemeCode({1}) were not able to be located in GetCollectionsEntryMilestone()", RunCriteria.GroupCode, RunCriteria.SchemeCode));
+				return result;
+			}
 			// The delinquent balance has to be at least the group minimum; an equal amount
 			// qualifies.
 			if (scheme.Group.MinimumEntryAmount <= _accountDelinquency.DelinquentBalance)
