@@ -791,7 +791,7 @@ AND PARCELLIENKEY=@PARCELLIENKEY";
             parameters.Add(new DBParameter("@MILESTONEKEY", milestone.MilestoneProxy.MilestoneKey, DbType.Int32));
 
             DateTime dueDate = NullDefault.DateTimeDefault;
-            milestone.CalculateDueDate(out dueDate);
+            result += milestone.CalculateDueDate(out dueDate);
 
             parameters.Add(new DBParameter("@MILESTONEDUEDATE", dueDate, DbType.DateTime));
             parameters.Add(new DBParameter("@BILLTYPEKEY", this.BillTypeKey, DbType.Int32));
@@ -846,7 +846,8 @@ AND PARCELLIENKEY=@PARCELLIENKEY";
             query.Append(" MODDTTM=@MODDTTM, EXTENSION = 0 WHERE ACCOUNTDELINQUENCYKEY=@ACCOUNTDELINQUENCYKEY ");
 
             DateTime dueDate = NullDefault.DateTimeDefault;
-            milestone.CalculateDueDate(out dueDate);
+            Result result = Result.Success;
+            result += milestone.CalculateDueDate(out dueDate);
 
             parameters.Add(new DBParameter("@MILESTONEDUEDATE", dueDate, DbType.DateTime));
             parameters.Add(new DBParameter("@MILESTONEENTRYDATE", this.RunCriteria.ProcessStartTime, DbType.DateTime));
@@ -857,8 +858,10 @@ AND PARCELLIENKEY=@PARCELLIENKEY";
             parameters.Add(new DBParameter("@ACCOUNTDELINQUENCYKEY", this.AccountDelinquencyKey, DbType.Int32));
             parameters.Add(new DBParameter("@NEXTMILESTONEDATE", milestone.GetNextMilestoneDate(this.RunCriteria.ProcessStartTime, this), DbType.DateTime));
 
-            Result result = Result.Success;
-            result += DatabaseOperations.ExecuteNonSelectQuery(query.ToString(), parameters, this.Account.AccessUser);
+            if (result.IsSuccess)
+            {
+                result += DatabaseOperations.ExecuteNonSelectQuery(query.ToString(), parameters, this.Account.AccessUser);
+            }
 
             // This is set to nullto re-retriev from the database
             _accountDelinquency = null;
