@@ -110,16 +110,16 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         }
 
         /// <summary>
-        /// The finalizer clears the lists, which may still be referenced elsewhere through Bills or
-        /// BABillTypes.
+        /// The finalizer drops this account's references to the lists, which may still be referenced
+        /// elsewhere through Bills or BABillTypes.
         /// </summary>
         ~DDRBankAccount()
         {
             if (m_objBABillTypes != null)
-                m_objBABillTypes.Clear();
+                m_objBABillTypes = null;
 
             if (m_objBABills != null)
-                m_objBABills.Clear();
+                m_objBABills = null;
         }
 
         #endregion
