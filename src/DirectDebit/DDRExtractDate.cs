@@ -123,15 +123,15 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         }
 
         /// <summary>
-        /// The finalizer clears the bank account collection, which callers may still hold through
-        /// EDBankAccounts.
+        /// The finalizer drops its reference to the bank account collection, which callers may
+        /// still hold through EDBankAccounts.
         /// </summary>
         ~DDRExtractDate()
         {
 
             m_objDDRProcessData = null;
             if (m_objEDBankAccounts != null)
-                m_objEDBankAccounts.Clear();
+                m_objEDBankAccounts = null;
             m_objEDPaymentBatch = null;
         }
 
