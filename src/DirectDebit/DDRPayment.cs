@@ -85,13 +85,13 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         }
 
         /// <summary>
-        /// Only empties the bill key list when the object is finalized; it releases nothing else.
+        /// Only drops its reference to the bill key list when the object is finalized; it releases nothing else.
         /// </summary>
         ~DDRPayment()
         {
             if (m_alBillKeys != null)
             {
-                m_alBillKeys.Clear();
+                m_alBillKeys = null;
             }
         }
     }
