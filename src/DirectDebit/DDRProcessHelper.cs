@@ -255,11 +255,14 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 			{
 				object objValue;
 				result  += ((IReadOnlyComponent)p_objUser).GetProvider().ExecuteAScalarCall(p_sSqlQuery, out objValue);
-				// A null scalar leaves the caller's value untouched, so a positive value passed in
-				// would be returned as if it were the new key.
+				// A null scalar resets the caller's value to zero, so it is reported as a failure below.
 				if(objValue != null)
 				{
 					p_nPrimaryKey = Converter.CastToInt(objValue);
+				}
+				else
+				{
+					p_nPrimaryKey = 0;
 				}
 				// Any key of zero or below is treated as a failure, and the error entry is added
 				// even when the scalar call itself succeeded.
@@ -456,9 +459,8 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 			{
 				if( p_dValue != null && p_dValue != DBNull.Value)
 				{
-					// This is an unboxing cast, so a boxed int or double throws and falls back to
-					// the default instead of being converted.
-					dValue = (decimal)p_dValue;
+					// Any boxed numeric value is converted to decimal.
+					dValue = Convert.ToDecimal(p_dValue);
 				}
 				else
 				{
