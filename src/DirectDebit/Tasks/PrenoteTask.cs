@@ -128,8 +128,8 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 							} // end of if ( NULL BankAccount ) 
 							else
 							{
-								// A null account reaches the failure block below and is
-								// dereferenced there.
+								// A null account reaches the failure block below, which
+								// skips marking it.
 								tempInvocationResult +=
 									new Result(
 									this,
@@ -147,13 +147,16 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 								// Mark the prenoted bank account as system Exception
 								// We are in this area because we could not successfully process the prenote
 								// and we must mark this account as system....
-								ddrPreNoteBankAccount.Exception = DDRExceptionType.System;
+								if( ddrPreNoteBankAccount != null )
+								{
+									ddrPreNoteBankAccount.Exception = DDRExceptionType.System;
+								}
 
 								ProcessLog.Publish(
 									"PrenoteTask.Invoke()",
 									string.Concat(
 									"Error while processing BankAccountKey ",
-									ddrPreNoteBankAccount.BankAccountKey,									
+									ddrPreNoteBankAccount != null ? ( object ) ddrPreNoteBankAccount.BankAccountKey : null,
 									" to PreNote. ",
 									Converter.ResultToString(
 									tempInvocationResult)
