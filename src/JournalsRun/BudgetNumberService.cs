@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Welririx.Core.AccessControl;
 using Welririx.Resources;
 using Welririx.Core;
@@ -80,7 +81,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
     #region PRIVATE Section
        
     private IAccessUser _user;
-    private IDictionary<string, IBudgetNumber> _budgetNumbers = new Dictionary<string, IBudgetNumber>();
+    private IDictionary<string, IBudgetNumber> _budgetNumbers = new ConcurrentDictionary<string, IBudgetNumber>();
    
     #endregion
   }
