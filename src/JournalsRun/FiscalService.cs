@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Welririx.Core.AccessControl;
 using Welririx.Core;
 using Welririx.Resources;
@@ -13,7 +14,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
   public class FiscalService : IFiscalService
   {
     private IAccessUser _user;
-    private IDictionary<DateTime, int[]> _periods = new Dictionary<DateTime, int[]>(); 
+    private IDictionary<DateTime, int[]> _periods = new ConcurrentDictionary<DateTime, int[]>(); 
 
     public FiscalService( IAccessUser clonedUser)
     {
