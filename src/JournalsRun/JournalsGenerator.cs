@@ -141,9 +141,14 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                 return null;
             }
 
+            var tasksWithContexts = new List<IBatchTask>();
             foreach (IBatchTask task in tasks)
             {
                 var contextTask = task as WelririxContextTask;
+                if (contextTask == null || contextTask.Context != null)
+                {
+                    continue;
+                }
                 // One batch is fetched per task, so a run of N tasks can pull up to N batches from
                 // the TransactionManager in one call.
                 if (TransactionManager.PhaseStatus != JournalRunPhaseStatus.NoMoreTransactions)
@@ -157,19 +162,20 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                         var newContext = CreateContext();
                         newContext.Transactions = trans;
                         contextTask.Context = newContext;
+                        tasksWithContexts.Add(task);
                         continue;
                     }
 
-                    // Returning null here drops any batch just fetched for this task, and also any
-                    // tasks already given contexts earlier in this loop.
-                    return null;
+                    // No more transactions were found, so stop and keep the tasks already given
+                    // contexts earlier in this loop.
+                    break;
                 }
 
-                return null;
+                break;
             }
 
-            // Always return the tasks to the framework to enqueue them as soon as they are available
-            return tasks;
+            // Return the tasks given contexts to the framework to enqueue them as soon as they are available
+            return tasksWithContexts.Count > 0 ? tasksWithContexts : null;
         }
 
         /// <summary>
@@ -246,9 +252,8 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                 if (createJournalsTask.Context.ClonedJournal.ProcessedWithException ||
                     createJournalsTask.LastInvocationResult.HasFailed)
                 {
-                    // Copies the clone's exception flag, so a task that failed without the clone
-                    // flag being set writes false here.
-                    _journalRun.ProcessedWithException = createJournalsTask.Context.ClonedJournal.ProcessedWithException;
+                    // Either the clone's exception flag or the task's failure marks the run.
+                    _journalRun.ProcessedWithException = true;
                     _journalRun.Update().Assert();
                 }
                 else if (createJournalsTask.Journals.Count > 0)
