@@ -103,6 +103,13 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun.Tasks {
           result = PopulateJournalInfo(transactionEntry, ref journal, ref hasError);
           if (result.IsSuccess) {
             result = Journals.Add(journal);
+            if (result.HasFailed) {
+              // A journal that cannot be added is logged and counted as a row error, and the loop
+              // goes on.
+              hasError = true;
+              result = result + ProcessLog.Save(1, result, "CreateJournalsTask:PopulateJournalInfo", Context.ClonedJournal.JournalRunKey, Context.User, UserExceptionProcessType.RLB, Context.ClonedJournal.Schedule.ScheduleKey);
+              result = Result.Success;
+            }
           }
           else {
             // A row that fails to populate is written to the process log and result is reset to
