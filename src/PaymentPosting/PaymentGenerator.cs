@@ -138,7 +138,7 @@ namespace Welririx.Billing.BatchProcesses.PaymentPosting {
 
 				}
 				else {
-					tasksToEnqueue.Add(welririxContextTask);
+					tasksToEnqueue.Add(task);
 				}
 			}
 
