@@ -178,7 +178,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
                 //reset parameters
                 Parameters.Clear();
                 //set penalty context required data
-                SetContextData(context, accountKeys);
+                SetContextData(context, accountKeys).Assert();
             }
             return accountKeys;
         }
