@@ -69,8 +69,8 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
 
         /// <summary>
         /// Inserts an exception record for each evaluated user exception and stops at the first
-        /// level one exception, which marks the whole account as failed. The returned result is
-        /// always success; database failures only end the loops early.
+        /// level one exception, which marks the whole account as failed. The returned result
+        /// carries any database failure, which also ends the loops early.
         /// </summary>
         public Result EvaluateUserExceptions(out bool isLevelOneException)
         {
@@ -112,7 +112,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
             }
 
             isLevelOneException = levelOneException != null;
-            return Result.Success;
+            return result;
         }
 
         /// <summary>
