@@ -322,11 +322,19 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                     }
                     finally
                     {
-                        // account can be null here if the constructor threw; the failure is still
-                        // passed on.
+                        // account can be null here if the constructor threw; the failure is then
+                        // published to the process log instead.
                         if (subResult.HasFailed)
                         {
-                            Context.Accounts.AddFailedAccount(account, subResult);
+                            if (account != null)
+                            {
+                                Context.Accounts.AddFailedAccount(account, subResult);
+                            }
+                            else
+                            {
+                                ProcessLog.Publish("LoadLineItemTask:LoadAccounts", "Unable to load account #" + acct.Number + ". " + Converter.ResultToString(subResult));
+                                Context.HasErrors = true;
+                            }
                         }
                     }
                 }
