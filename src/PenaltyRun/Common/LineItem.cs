@@ -217,20 +217,22 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                         }
                     };
             }         
+           var keepPaid = this.IsPaidStat;
            // A paid, non-income line item is set back to unpaid, except a one-time item whose
            // one-off option is not OneTimeAmount.
            if(this.IsPaidStat && this.LineItemSetupTypeIndicator != LineItemSetupTypeIndicator.Income)
             {
                if(this.LineItemSetupTypeIndicator != LineItemSetupTypeIndicator.OneTime || this.LineItemSetupOneOffOption == LineItemSetupOneOffOption.OneTimeAmount)
                {
+                   keepPaid = false;
                    result += LineItemProxy.SetPaidStatusFlagAndValidateDebts(false); 
                }
             } 
            // This only queues the row in the shared builder; the database write happens when the
-           // builder executes, and PAIDSTAT is always written as "N".
+           // builder executes, and PAIDSTAT is written as "N" unless the item stays paid.
            penalizeAllBill.AssociateWith(this).SetValueFor("PENALTYDATE", this.PenaltyDate, typeof(DateTime))
                                                 .SetValueFor("PENALIZEDFLAG", IsFullyPenalized ? "Y" : "N", typeof(string))
-                                                .SetValueFor("PAIDSTAT", "N" , typeof(string));
+                                                .SetValueFor("PAIDSTAT", keepPaid ? "Y" : "N" , typeof(string));
             // The key is used as a plain where value, not annotated.
             const bool annotate = false;
             penalizeAllBill.Where.SetValueFor("LINEITEMKEY", LineItemKey, typeof(long), annotate);
