@@ -177,7 +177,14 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                     var _penaltyDetails = args.GetSuccessfulObjects<PenaltyDetail>();
                     foreach (var pd in _penaltyDetails)
                     {
-                        pd.PenaltyCharges.SaveCharges(_lineItem, pd.LineItemPenaltyKey);
+                        var saveResult = pd.PenaltyCharges.SaveCharges(_lineItem, pd.LineItemPenaltyKey);
+                        if (saveResult.HasFailed)
+                        {
+                            ProcessLog.Publish(ProcessLog.BillRunLog,
+                                "Unable to create PenaltyCharges for " + pd.LineItem.Bill.Account.AccountNumber + (" due to an update/insert failure"));
+                            this.LineItem.Bill.Account.Context.Accounts.AddFailedAccount(
+                                pd.LineItem.Bill.Account, saveResult);
+                        }
                     }
                 };
             }
