@@ -46,8 +46,9 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
                 row["RefTransactionNumber"] = item.RefTransactionNumber;
                 row["TableType"] = item.TableType;
                 row["IsReversalProcessed"] = "N";
-                // AcceptChanges commits the pending rows, but the new row was never added to the
-                // table, so the table that gets passed has no rows in it.
+                paymentTransactions.Rows.Add(row);
+                // AcceptChanges commits the pending rows, including the new row just added to the
+                // table, so the table that gets passed holds that row.
                 paymentTransactions.AcceptChanges();
                 // The result is assigned here, not added, so the outcome of CreateDataTable and of
                 // earlier iterations is replaced.
