@@ -154,6 +154,8 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Tasks
                             reversalTotal += apfeeamount;
                             accountPenalizedCount += 1;
                             res += Context.User.CommitTransaction("Initialize");
+                            if (res.HasFailed)
+                                break;
                         }
                         else
                         {
