@@ -42,17 +42,18 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Tasks
             {
                 Result ltemp = Result.Success;
                 ltemp += Context.ClonedPenalty.Load();
-                if(res.IsSuccess)
+                if(ltemp.IsSuccess)
                 {
                     ltemp += this.UpdateProcessProgress();
                 }
+                res += ltemp;
             }
             catch (Exception err)
             {
                 res += new Result(this, (Int64)BatchProcessResultsCodes.NonAuthorizedException, ResultSeverity.Error, err);
             }
             // Assignment rather than +=, so this reports only the latest invocation; results from
-            // Load and UpdateProcessProgress collect in ltemp and are not reported here.
+            // Load and UpdateProcessProgress collect in ltemp and are folded into res above.
             LastInvocationResult = res;
         }
 
