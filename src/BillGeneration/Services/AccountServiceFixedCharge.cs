@@ -439,7 +439,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Services
 
                 if (closestsuspendTo.CompareTo(NullDefault.DateTimeDefault) != 0)
                 {
-                    suspendedDays = CalculateSuspendedDays(_chargeDateFrom, _chargeDateTo);
+                    suspendedDays = CalculateSuspendedDays(_chargeDateFrom, _chargeDateTo.AddDays(1));
                 }
             }
 
