@@ -121,6 +121,28 @@ INSERT INTO BILLING.RESPONSIBLEPARTY VALUES (8415, 8201, '2020-01-01'); INSERT I
             }
         }
 
+        /// <summary>
+        /// A scheduled run with no due date of its own, its accounts delinquent 10 days after the due
+        /// date: 8201 and 8202 are of a class whose formula gives the due date, and 8203's class
+        /// gives none, so its bill is not saved.
+        /// </summary>
+        [Fact]
+        public void CdrRunWithNoDueDateBillsTheAccountsWhoseClassGivesOne()
+        {
+            Seed();
+            Db.Exec(@"UPDATE BILLING.BILLRUN SET DUEDATE = NULL, SCHEDULEKEY = 8418 WHERE BILLRUNKEY = 8401;
+DELETE FROM BILLING.CLASS WHERE CODE = 'CDRD'; DELETE FROM CORE.EVENTHANDLER WHERE HANDLERKEY = 8418;
+INSERT INTO CORE.EVENTHANDLER VALUES (8418, 'SELECT DATE ''2026-12-21'' FROM DUAL');
+INSERT INTO BILLING.CLASS (CODE, DUEDATEFORMULAKEY, DELINQUENTDATEDAYS) VALUES ('CDRD', 8418, 10);
+UPDATE BILLING.CLASS SET DELINQUENTDATEDAYS = 10 WHERE CODE = 'CDRT';
+UPDATE BILLING.ACCOUNT SET ACCTCLASS = 'CDRD' WHERE ACCOUNTKEY IN (8201, 8202)");
+
+            var result = Bill();
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal("8201 2026-12-21 2026-12-31|8202 2026-12-21 2026-12-31", Db.Text("SELECT GROUP_CONCAT(ACCOUNTKEY || ' ' || TO_CHAR(DUEDATE, 'YYYY-MM-DD') || ' ' || TO_CHAR(DELINQUENTDATE, 'YYYY-MM-DD') ORDER BY ACCOUNTKEY SEPARATOR '|') FROM BILLING.BILL WHERE BILLRUNKEY = 8401"));
+        }
+
         [Fact]
         public void CdrRefreshSetsBalancesOfPostedBillsAndOutputMarksBillsOutput()
         {

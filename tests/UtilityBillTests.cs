@@ -97,6 +97,22 @@ INSERT INTO BILLING.SETTLEMENTSCHEDULE (SETTLEMENTSCHEDULEKEY, SETTLEMENTKEY, LI
         }
 
         /// <summary>
+        /// The quarterly fixed charge of account 9701 with its service suspended from Nov 1 to
+        /// Mar 31: the 61 suspended days of the quarter's 92 (Nov 1 to Dec 31) come off its 100.
+        /// </summary>
+        [Fact]
+        public void UtilityRunTakesTheSuspendedDaysOffTheFixedCharge()
+        {
+            Seed();
+            Db.Exec("UPDATE BILLING.ACCOUNTSERVICE SET SUSPENDFROMDATE = '2026-11-01', SUSPENDTODATE = '2027-03-31' WHERE ACCOUNTSERVICEKEY = 9701");
+
+            var result = Bill();
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(33.70m, Db.Decimal("SELECT PRINCIPALTOTALAMOUNT FROM BILLING.BILL WHERE BILLRUNKEY = 9700 AND ACCOUNTKEY = 9701"));
+        }
+
+        /// <summary>
         /// Posting the calculated run: the final account (9701) is finalized and the active one
         /// (9702) is not; the settlement due in the period gets its line item and a charge.
         /// </summary>
