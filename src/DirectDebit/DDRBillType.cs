@@ -54,7 +54,6 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         {
             if (m_objBTBillingAccounts != null)
             {
-                m_objBTBillingAccounts.Clear();
                 m_objBTBillingAccounts = null;
             }
         }

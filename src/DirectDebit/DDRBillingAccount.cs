@@ -54,7 +54,6 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
         {
             if (m_objPayments != null)
             {
-                m_objPayments.Clear();
                 m_objPayments = null;
             }
         }
