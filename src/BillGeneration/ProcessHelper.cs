@@ -232,7 +232,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration
             return result;
         }
         /// <summary>
-        /// Resets the cached formulae handlers. [LM-39454]
+        /// Resets the cached formulae handlers.
         /// </summary>
         public static void ResetCache()
         {
