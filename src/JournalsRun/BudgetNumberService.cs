@@ -51,7 +51,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                 // result never leaves this method.
                 budgetNumber = null;
                 
-                result += new Result((long)7346996,
+                result += new Result(7346996L,
                                      ResultSeverity.Error,
                                      "CreateJournalsTask: ProcessJournalTransaction - " +
                                      "GetBudgetNumberForCode failed for BudgetNumberCode -'" +
@@ -68,7 +68,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
       catch(Exception ex)
       {
         budgetNumber = null;
-        result += new Result((long)7346996,
+        result += new Result(7346996L,
                              ResultSeverity.Error,
                              "CreateJournalsTask: ProcessJournalTransaction - " +
                              "GetBudgetNumberForCode failed for BudgetNumberCode -'" +

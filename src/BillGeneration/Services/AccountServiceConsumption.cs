@@ -690,7 +690,7 @@ FROM   (SELECT 	CASE
                                 // example, a step of 100 units charged 250.00 gives 2.50 per unit,
                                 // so 40 credited units give -100.00.
                                 double creditedUsage = creditUsageToApply > usage ? usage : creditUsageToApply;
-                                decimal stepUnitPrice = (decimal)GetStepRatePerUnit(usage, charge);
+                                decimal stepUnitPrice = GetStepRatePerUnit(usage, charge);
                                 // The multiply runs in double and is then cast back to decimal, so
                                 // the result can carry binary rounding.
                                 decimal stepCharge = (decimal)((double)stepUnitPrice * creditedUsage);

@@ -230,7 +230,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 							// This replaces Success with a warning-severity result whose code is
 							// 0, so callers can tell a partial failure from a clean run.
 							invocationResult = new Result(
-								( long ) 0,
+								0,
 								ResultSeverity.Warning,
 								"At least one Account has encountered an error during processing.");
 						}

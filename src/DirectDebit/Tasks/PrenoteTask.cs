@@ -226,7 +226,7 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 					if( isAnyAccountFailed == true )
 					{
 						invocationResult = new Result(
-							( long ) 0,
+							0,
 							ResultSeverity.Warning,
 							"At least one account has encountered an error during processing"
 							);                    

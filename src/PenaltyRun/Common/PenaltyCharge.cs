@@ -64,7 +64,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Common
         /// </summary>
         public int TransactionType
         {
-            get { return ((int)AccountTransactionType.BillAdjustment).CastToInt(); }
+            get { return (int)AccountTransactionType.BillAdjustment; }
         }
         public int AppFeeKey
         {

@@ -78,7 +78,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.Tasks
                         // a run is downgraded to a warning rather than reported as clean.
                         if (Context.HasErrors && Context.ClonedPenalty.Schedule.ScheduleKey > 1)
                         {
-                            res = new Result((Int64)0, ResultSeverity.Warning, "At least one Account has encountered an error during processing.");
+                            res = new Result(0, ResultSeverity.Warning, "At least one Account has encountered an error during processing.");
                         }
                         Context.Statistics.IncrementAccountsProcessed(accountPenalizedCount);
                         Context.Statistics.IncrementBillsInException(exceptionCount);

@@ -68,7 +68,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special
             }
             else
             {
-                res += new Result(this, (long) 1, ResultSeverity.Error, "Unable to get Surcharges information in LoadSurcharges().");
+                res += new Result(this, 1, ResultSeverity.Error, "Unable to get Surcharges information in LoadSurcharges().");
             }
 
             return res;
