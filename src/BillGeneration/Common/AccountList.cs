@@ -32,7 +32,6 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         private readonly int _lastRecordStart = 1;
         private ISqlBuilderStorageService _builderService;
         private IAccessUser _user;
-        private Result _builderResult = Result.Success;
         #endregion Private Variables
 
         #region Constructors
@@ -289,14 +288,14 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
 
             try
             {
-                _builderResult = Result.Success;
-                ExecuteSqlBuilders();
-                if (_builderResult.HasFailed)
+                Result builderResult = ExecuteSqlBuilders();
+                if (builderResult.HasFailed)
                 {
-                    res += _builderResult;
-                    foreach (Bill bill in AllEligibleBills.Where(b => !BillGenerationContext.BillFailures.Contains(b)).ToList())
+                    res += builderResult;
+                    // AddFailedBill passes over a bill that has already failed.
+                    foreach (Bill bill in AllEligibleBills)
                     {
-                        BillGenerationContext.AddFailedBill(bill, _builderResult);
+                        BillGenerationContext.AddFailedBill(bill, builderResult);
                     }
                 }
             }
@@ -474,10 +473,11 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         #region Private Methods
 
         /// <summary>
-        /// Executes the SQL builders.
+        /// Executes the SQL builders, and returns the failures of those that failed.
         /// </summary>
-        private void ExecuteSqlBuilders()
+        private Result ExecuteSqlBuilders()
         {
+            Result builderResult = Result.Success;
             int totalRowsAffected;
             var allServices = SqlBuilderService.GetAll().ToArray();
             // Running a builder may queue more builders. Builders already run are removed and the
@@ -497,7 +497,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                     if (res.HasFailed)
                     {
                         ProcessLog.Publish(ProcessLog.BillRunLog, service, Converter.ResultToString(res));
-                        _builderResult += res;
+                        builderResult += res;
                     }
                     ProcessLog.Publish(ProcessLog.BillRunLog, this,
                                        "Completed executing builder for " + service.Schema + "." +
@@ -510,6 +510,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
                 allServices = SqlBuilderService.GetAll().ToArray();
 
             }
+            return builderResult;
         }
 
         /// <summary>
