@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Data;
 using Welririx.Core;
 using Welririx.Core.Business;
@@ -18,7 +19,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
     {
         #region Properties
 
-        private readonly Dictionary<int, BillType> _list = new Dictionary<int, BillType>();
+        private readonly ConcurrentDictionary<int, BillType> _list = new ConcurrentDictionary<int, BillType>();
         public BillingFamily BillingFamily
         {
             get { return _billingFamily; }
@@ -53,9 +54,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
         public Result TryGetValue(int billTypeKey, IBillRun clonedBillRun, out BillType billType)
         {
             var result = Result.Success;
-            // Double-checked lookup: the first check takes the lock only for the read, and the check
-            // inside the lock stops two threads from both loading and adding the same key.
-            if (!TryGetCached(billTypeKey, out billType))
+            // Double-checked lookup: the first check runs without the lock on the concurrent
+            // dictionary, and the check inside the lock stops two threads from both loading and
+            // adding the same key.
+            if (!_list.TryGetValue(billTypeKey, out billType))
             {
                 var lockTaken = false;
                 try
@@ -87,14 +89,6 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Common
             }
 
             return result;
-        }
-
-        private bool TryGetCached(int billTypeKey, out BillType billType)
-        {
-            lock (_list)
-            {
-                return _list.TryGetValue(billTypeKey, out billType);
-            }
         }
 
         private Result LoadBillTypes(IBillRun clonedBillRun)
