@@ -156,7 +156,7 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                     DataTable trans = GetTransactions();
 
                     // if more transactions found then create context with new batch of transactions and attach it to next availble task
-                    if (contextTask != null && contextTask.Context == null && (trans != null && trans.Rows.Count > 0))
+                    if (trans != null && trans.Rows.Count > 0)
                     {
                         // Create new context JournalsContext with Flags referencing to next processing phase
                         var newContext = CreateContext();
@@ -165,12 +165,10 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun
                         tasksWithContexts.Add(task);
                         continue;
                     }
-
-                    // No more transactions were found, so stop and keep the tasks already given
-                    // contexts earlier in this loop.
-                    break;
                 }
 
+                // No more transactions were found, so stop and keep the tasks already given
+                // contexts earlier in this loop.
                 break;
             }
 
