@@ -103,17 +103,13 @@ namespace Welririx.Billing.BatchProcesses.JournalsRun.Tasks {
           result = PopulateJournalInfo(transactionEntry, ref journal, ref hasError);
           if (result.IsSuccess) {
             result = Journals.Add(journal);
-            if (result.HasFailed) {
-              // A journal that cannot be added is logged and counted as a row error, and the loop
-              // goes on.
-              hasError = true;
-              result = result + ProcessLog.Save(1, result, "CreateJournalsTask:PopulateJournalInfo", Context.ClonedJournal.JournalRunKey, Context.User, UserExceptionProcessType.RLB, Context.ClonedJournal.Schedule.ScheduleKey);
-              result = Result.Success;
-            }
+            // A journal that cannot be added counts as a row error, as a row that fails to
+            // populate does.
+            hasError = hasError || result.HasFailed;
           }
-          else {
-            // A row that fails to populate is written to the process log and result is reset to
-            // success, so one bad transaction skips only itself and the loop goes on.
+          if (result.HasFailed) {
+            // A row that fails to populate or to be added is written to the process log and result
+            // is reset to success, so one bad transaction skips only itself and the loop goes on.
             result = result + ProcessLog.Save(1, result, "CreateJournalsTask:PopulateJournalInfo", Context.ClonedJournal.JournalRunKey, Context.User, UserExceptionProcessType.RLB, Context.ClonedJournal.Schedule.ScheduleKey);
             result = Result.Success;
           }
