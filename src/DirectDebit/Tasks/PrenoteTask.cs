@@ -128,8 +128,8 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 							} // end of if ( NULL BankAccount ) 
 							else
 							{
-								// A null account reaches the failure block below, which
-								// skips marking it.
+								// A null account reaches the failure block below, which logs
+								// it; there is no account to mark.
 								tempInvocationResult +=
 									new Result(
 									this,
@@ -144,14 +144,6 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit.Tasks
 								tempInvocationResult.IsSuccess == false
 								)
 							{
-								// Mark the prenoted bank account as system Exception
-								// We are in this area because we could not successfully process the prenote
-								// and we must mark this account as system....
-								if( ddrPreNoteBankAccount != null )
-								{
-									ddrPreNoteBankAccount.Exception = DDRExceptionType.System;
-								}
-
 								ProcessLog.Publish(
 									"PrenoteTask.Invoke()",
 									string.Concat(
