@@ -77,6 +77,20 @@ INSERT INTO BILLING.PENALTYLINEITEMS (PENALTYRUNKEY, LINEITEMKEY) VALUES (604, 6
             Assert.Equal("2|2|0|18.45", Db.Text("SELECT NUMBEROFACCOUNTS || '|' || TOTALNUMBEROFACCOUNTS || '|' || NUMBEROFEXCEPTIONS || '|' || TOTALAMOUNT FROM BILLING.PENALTY WHERE PENALTYKEY = 601"));
         }
 
+        /// <summary>A line item never penalised has no penalty date yet: it is penalised from its bill's delinquent date.</summary>
+        [Fact]
+        public void PenaltyRunChargesALineItemWithNoPenaltyDateYet()
+        {
+            Seed();
+            Db.Exec("UPDATE BILLING.LINEITEM SET PENALTYDATE = NULL WHERE LINEITEMKEY = 60002");
+
+            var result = Jobs.Penalty(Db.User(), 601, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal(5.75m, Penalties("LINEITEMKEY = 60002"));
+            Assert.Equal("2026-12-31", Db.Text("SELECT TO_CHAR(PENALTYDATE, 'YYYY-MM-DD') FROM BILLING.LINEITEM WHERE LINEITEMKEY = 60002"));
+        }
+
         [Fact]
         public void ProjectionRunWritesNoPenalty()
         {

@@ -222,7 +222,7 @@ namespace Welririx.Billing.BatchProcesses.PenaltyRun.AccountManagement
             AddParameter(new DBParameter("@RunDate", Context.ClonedPenalty.RunDate, System.Data.DbType.DateTime));
             string query = " WHERE " + Dialect.RenderUpperExpression("Bill.PaidStat", ComparisonOperator.NotEquals, "'Y'") +
                 " AND " + Dialect.RenderUpperExpression("LineItem.PendType", "'N'") + " AND " + Dialect.RenderUpperExpression("LineItem.PenalizedFlag", "'N'") +
-                " AND Bill.DelinquentDate <= @RunDate AND LineItemSetup.PenaltyCodeKey > 1 AND LineItem.PenaltyDate <= @RunDate " +
+                " AND Bill.DelinquentDate <= @RunDate AND LineItemSetup.PenaltyCodeKey > 1 AND " + Dialect.RenderNullExpression("LineItem.PenaltyDate", "Bill.DelinquentDate") + " <= @RunDate " +
                 " AND " + Dialect.RenderNullExpression("PagedAccounts.PENEXEMPT", "' '") + "=' ' ";
 
             if (isListPager)
