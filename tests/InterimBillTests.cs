@@ -71,6 +71,31 @@ INSERT INTO BILLING.BILLRUN (BILLRUNKEY, RUNTYPE, BILLTYPEKEY, COMMITNUMBER, BIL
             Assert.Equal("Y|N|2", Db.Text("SELECT CALCULATEDFLAG || '|' || PROCESSINGFLAG || '|' || NUMBEROFBILLSINRUN FROM BILLING.BILLRUN WHERE BILLRUNKEY = 8901"));
         }
 
+        /// <summary>
+        /// An NSF charge on 8921: its one-off charge's rate row gets the NSF line item, and a deposit
+        /// charge's rate row of the same key number is left alone.
+        /// </summary>
+        [Fact]
+        public void InterimRunLinksAnNsfChargesRateRowToItsLineItem()
+        {
+            Seed();
+            Db.Exec(@"DELETE FROM BILLING.LINEITEMSETUP WHERE LINEITEMSETUPKEY = 8915; DELETE FROM BILLING.ONEOFFCHARGE WHERE ONEOFFCHARGEKEY = 8934;
+DELETE FROM BILLING.LINEITEMRATE WHERE LINEITEMRATEKEY IN (89341, 89342);
+INSERT INTO BILLING.LINEITEMSETUP (LINEITEMSETUPKEY, CODE, TYPEINDICATOR, PRINTTEXT, EFFDATE) VALUES (8915, 'NSF', 7, 'Dishonour fee', '2020-01-01');
+INSERT INTO BILLING.BILLTYPELINEITEMSETUP (BILLTYPEKEY, LINEITEMSETUPKEY, PRINTORDER, CALCULATIONORDER) VALUES (8902, 8915, 5, 5);
+INSERT INTO BILLING.ONEOFFCHARGE (ONEOFFCHARGEKEY, ACCOUNTKEY, AMOUNT, PRINTTEXT, CHARGEDDTTM) VALUES (8934, 8921, 12.00, 'Dishonour fee', '2026-11-20');
+INSERT INTO BILLING.ACCOUNTACTIVITY (ACCOUNTKEY, LINEITEMSETUPKEY, ONEOFFCHARGEKEY, ADJUSTMENTKEY, PAYMENTKEY, DEPOSITCHARGEKEY) VALUES (8921, 8915, 8934, 1, 1, 1);
+INSERT INTO BILLING.LINEITEMRATE (LINEITEMRATEKEY, ACCOUNTKEY, ONEOFFCHARGEKEY, DEPOSITCHARGEKEY) VALUES (89341, 8921, 8934, 1), (89342, 8922, 1, 8934);");
+
+            var result = Jobs.Bill(Db.User(), 8901, 1, TextWriter.Null);
+
+            Assert.True(result.IsSuccess, result.ToString());
+            Assert.Equal("Reconnection 40.00|Adjustment 5.00|Dishonour fee 12.00", LineItems(8921));
+            Assert.Equal("Y|N", Db.Text("SELECT (SELECT CASE WHEN R.LINEITEMKEY = L.LINEITEMKEY THEN 'Y' ELSE 'N' END FROM BILLING.LINEITEMRATE R WHERE R.LINEITEMRATEKEY = 89341) || '|' || " +
+                                      "(SELECT CASE WHEN LINEITEMKEY = 1 THEN 'N' ELSE 'Y' END FROM BILLING.LINEITEMRATE WHERE LINEITEMRATEKEY = 89342) " +
+                                      "FROM BILLING.LINEITEM L WHERE L.LINEITEMSETUPKEY = 8915 AND L.BILLKEY = (SELECT BILLKEY FROM BILLING.BILL WHERE BILLRUNKEY = 8901 AND ACCOUNTKEY = 8921)"));
+        }
+
         /// <summary>Posting the calculated run posts both interim bills; each bill's principal holds its one-off charge.</summary>
         [Fact]
         public void InterimPostingPostsTheBillsWithTheirOneOffCharges()

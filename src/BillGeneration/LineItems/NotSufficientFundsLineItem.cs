@@ -80,8 +80,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
         }
         
         /// <summary>
-        /// Runs the base save first and writes the key only when that save succeeds. The key goes
-        /// into the DEPOSITCHARGEKEY column, not ONEOFFCHARGEKEY as in OneoffLineItem.
+        /// Runs the base save first and writes the key only when that save succeeds. The rate rows
+        /// are found by their ONEOFFCHARGEKEY, as in OneoffLineItem.
         /// </summary>
         protected override Result PostLineItemSave()
         {
@@ -91,7 +91,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems
 
             if (result.IsSuccess)
             {
-                result += UpdateLineItemKeyInLineItemRate("DEPOSITCHARGEKEY", Oneoff);
+                result += UpdateLineItemKeyInLineItemRate("ONEOFFCHARGEKEY", Oneoff);
             }
 
             return result;
