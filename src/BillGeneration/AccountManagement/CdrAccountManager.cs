@@ -169,11 +169,10 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.AccountManagement
             DBParameter typeIndicator = new DBParameter("@TypeIndicator", (int)LineItemTypeIndicator.Application, DbType.Int32);
             AddParameter(parameters, typeIndicator);
             
-			// Key values greater than 1 mark a real linked record. The second one-off branch is
-			// already covered by the first, so any one-off charge dated by @ToDate qualifies
-			// whatever its line item type.
+			// Key values greater than 1 mark a real linked record. A one-off charge dated by @ToDate
+			// qualifies, one of the application type only when it is of this bill type.
 			return " BillTypeLineItemSetup.BillTypeKey > 1 AND BillType.BillingFamily=@BillingFamily " +
-                   " AND ( ( AccountActivity.OneoffChargeKey>1 AND OneoffCharge.ChargedDTTM <= @ToDate ) " +
+                   " AND ( ( AccountActivity.OneoffChargeKey>1 AND OneoffCharge.ChargedDTTM <= @ToDate AND LineItemSetup.TYPEINDICATOR<>@TypeIndicator ) " +
                    " OR ( AccountActivity.OneOffChargeKey>1 AND OneoffCharge.ChargedDTTM <= @ToDate  " +
                    " AND LineItemSetup.TYPEINDICATOR=@TypeIndicator AND OneoffCharge.BillTypeKey=BillTypeLineItemSetup.BillTypeKey ) " +
                    " OR AccountActivity.PaymentKey>1 " + " OR AccountActivity.PenaltyKey>1 " +
