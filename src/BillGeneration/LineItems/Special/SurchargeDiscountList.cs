@@ -235,9 +235,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special
                 HelperMethods.GetNullFunc(_billType.ClonedBillRun.UserInfo.GetProvider().PlatformVendor, "EXPDATE", _billType.ClonedBillRun.BillingPeriodFromDate, "@BillingFrom", out paramBillingFrom) + " >= @BillRunFromDate ";
             dbParams.Add(paramBillingFrom);
 
-            // A bill type key of 1 or less on the run leaves out the bill type filter, so setups
-            // of every bill type are loaded.
-            if (((IBillTypeBase)((IBillRunBase)_billType.ClonedBillRun).BillType).BillTypeKey > 1)
+            // Only this list's bill type's setups are loaded, also in a run over every bill type.
+            if (_billType.BillTypeKey > 1)
             {
                 dbParams.Add(new DBParameter("@BillTypeKey", _billType.BillTypeKey, DbType.Int32));
                 query += " AND BillTypeLineItemSetup.BILLTYPEKEY=@BillTypeKey ";  
@@ -297,7 +296,7 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.LineItems.Special
             // Without it, setups with no expiry date would be filtered out.
             dbParams.Add(paramBillingFrom);
             
-            if (((IBillTypeBase)((IBillRunBase)_billType.ClonedBillRun).BillType).BillTypeKey > 1)
+            if (_billType.BillTypeKey > 1)
             {
                 dbParams.Add(new DBParameter("@BillTypeKey", _billType.BillTypeKey, DbType.Int32));
                 query += " AND BillTypeLineItemSetup.BILLTYPEKEY=@BillTypeKey ";
