@@ -80,9 +80,9 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
             // Prepare report parameter list.
             CorrespondenceReportParameters correspondenceParameters = new CorrespondenceReportParameters();
             correspondenceParameters.CallerPrimaryBusinessObjectPrimaryKey = Context.ClonedBillRun.BillRunKey;
-            // The run key together with this moniker identifies the records the correspondence is
-            // produced for.
-            correspondenceParameters.CallerPrimaryBusinessObjectMoniker = "Welririx.Billing.Bill";
+            // The run key together with the run's moniker identifies the run whose bills the
+            // correspondence is produced for.
+            correspondenceParameters.CallerPrimaryBusinessObjectMoniker = "Welririx.Billing.BillRun";
 
             // Convert the parameter list into an xml.
             string parameterListObjectXml;

@@ -10,8 +10,8 @@ namespace Welririx.Core.Correspondence
     /// <summary>
     /// Schedules correspondence: the parameters are serialised to XML and stored with the setup
     /// as a scheduled item (CORE_CORRESPONDENCE.SCHEDULEDCORRESPONDENCE) for the output server.
-    /// The correspondence for bills (moniker Welririx.Billing.Bill, keyed by bill run) is their
-    /// output: the run's bills are marked output.
+    /// The correspondence for a bill run (moniker Welririx.Billing.BillRun, keyed by bill run) is
+    /// its bills' output: the run's bills are marked output.
     /// </summary>
     public static class CorrespondenceUtility
     {
@@ -55,7 +55,7 @@ namespace Welririx.Core.Correspondence
             CorrespondenceReportParameters parameters;
             using (var reader = new StringReader(parameterListXml))
                 parameters = (CorrespondenceReportParameters)new XmlSerializer(typeof(CorrespondenceReportParameters)).Deserialize(reader);
-            if (parameters.CallerPrimaryBusinessObjectMoniker != "Welririx.Billing.Bill")
+            if (parameters.CallerPrimaryBusinessObjectMoniker != "Welririx.Billing.BillRun")
                 return new Result(typeof(CorrespondenceUtility), 1, ResultSeverity.Error, "No correspondence for " + parameters.CallerPrimaryBusinessObjectMoniker);
             try
             {
