@@ -43,8 +43,8 @@ namespace Welririx.Billing.BatchProcesses.BillGeneration.Tasks
                     res += this.Context.User.GetProvider().ExecuteWithRetry(()=>
                            {
                                Result result = Result.Success;
-                               res += this.Context.User.BeginTransaction("ReCalculateTask");
-                               if (res.IsSuccess)
+                               result += this.Context.User.BeginTransaction("ReCalculateTask");
+                               if (result.IsSuccess)
                                    result += this.ExecuteAllQueries();
                                return result;
                            });
