@@ -232,9 +232,9 @@ namespace Welririx.Billing.BatchProcesses.DirectDebit
 		/// <param name="p_nPrimaryKey">Out Parameter</param>
 		public Result GetPrimaryKey(IAccessUser p_objUser, ref int p_nPrimaryKey)
 		{
-			// SCOPE_IDENTITY returns the identity from the current scope, so this must run on the
-			// same connection and scope as the insert.
-			return GetPrimaryKey(" SELECT SCOPE_IDENTITY() ", p_objUser, ref p_nPrimaryKey);
+			// @@IDENTITY returns the last identity of the session, so this must run on the same
+			// connection as the insert; a separate call is a scope of its own.
+			return GetPrimaryKey(" SELECT @@IDENTITY ", p_objUser, ref p_nPrimaryKey);
 		}
 
 		public Result GetKeyBySQLQuery(string p_sSqlQuery, IAccessUser p_objUser, ref int p_nPrimaryKey)
