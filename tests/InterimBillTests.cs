@@ -91,9 +91,9 @@ INSERT INTO BILLING.LINEITEMRATE (LINEITEMRATEKEY, ACCOUNTKEY, ONEOFFCHARGEKEY, 
 
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Equal("Reconnection 40.00|Adjustment 5.00|Dishonour fee 12.00", LineItems(8921));
-            Assert.Equal("Y|N", Db.Text("SELECT (SELECT CASE WHEN R.LINEITEMKEY = L.LINEITEMKEY THEN 'Y' ELSE 'N' END FROM BILLING.LINEITEMRATE R WHERE R.LINEITEMRATEKEY = 89341) || '|' || " +
-                                      "(SELECT CASE WHEN LINEITEMKEY = 1 THEN 'N' ELSE 'Y' END FROM BILLING.LINEITEMRATE WHERE LINEITEMRATEKEY = 89342) " +
-                                      "FROM BILLING.LINEITEM L WHERE L.LINEITEMSETUPKEY = 8915 AND L.BILLKEY = (SELECT BILLKEY FROM BILLING.BILL WHERE BILLRUNKEY = 8901 AND ACCOUNTKEY = 8921)"));
+            Assert.Equal(Db.Decimal("SELECT L.LINEITEMKEY FROM BILLING.LINEITEM L INNER JOIN BILLING.BILL B ON B.BILLKEY = L.BILLKEY WHERE B.BILLRUNKEY = 8901 AND L.LINEITEMSETUPKEY = 8915"),
+                         Db.Decimal("SELECT LINEITEMKEY FROM BILLING.LINEITEMRATE WHERE LINEITEMRATEKEY = 89341"));
+            Assert.Equal(1m, Db.Decimal("SELECT LINEITEMKEY FROM BILLING.LINEITEMRATE WHERE LINEITEMRATEKEY = 89342"));
         }
 
         /// <summary>Posting the calculated run posts both interim bills; each bill's principal holds its one-off charge.</summary>
